@@ -478,8 +478,8 @@ namespace AlreRa.Forms.Services
 				HttpMethod.Get,
 				"kLoyaltyCustomer",
 				id,
-				queryfilter: null,
-				queryexpand: null,
+				filter: null,
+				order: null,
 				async (success_result) =>
 				{
 					result = new Result_LoyaltyCustomer(success_result);
@@ -524,7 +524,7 @@ namespace AlreRa.Forms.Services
 							var sync_obj = realm.Find<SyncObj>(alias);
 							if (sync_obj != null)
 							{
-								Syvatec.Forms.Syvatec.SyncQueue.AddTask(new WorkTask(realm, sync_obj, System.DateTime.UtcNow, WorkTaskEnum.start_sync));
+								Syvatec.Forms.Syvatec.SyncQueue.AddTask(new WorkTask(realm, sync_obj, System.DateTime.UtcNow, WorkTaskEnum.Download));
 							}
 						}
 					});

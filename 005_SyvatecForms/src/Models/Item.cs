@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using Syvatec.RESTClient.Interfaces;
 
 namespace Syvatec.Forms.Models
 {

@@ -4,12 +4,10 @@ using Newtonsoft.Json;
 using Realms;
 using PropertyChanged;
 using Newtonsoft.Json.Converters;
-using Syvatec.Forms.Interfaces;
 using System.Net.Http;
 using Syvatec.Forms.Services;
 using System.Linq;
 using Syvatec.Forms.Helpers;
-using Syvatec.Forms.Migrations;
 using Newtonsoft.Json.Linq;
 using Realms.Weaving;
 

@@ -1,14 +1,12 @@
 using JsonSubTypes;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-using Syvatec.Forms.Interfaces;
 using Syvatec.Forms.Services;
 using Realms;
 using System.Net.Http;
 using System.Linq;
 using Syvatec.Forms.Helpers;
 using PropertyChanged;
-using Syvatec.Forms.Migrations;
 using System;
 using Newtonsoft.Json.Linq;
 using Realms.Weaving;

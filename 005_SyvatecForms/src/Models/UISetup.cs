@@ -9,7 +9,6 @@ using Xamarin.Essentials;
 using Xamarin.Forms;
 using Syncfusion.XForms.TextInputLayout;
 using Syvatec.Forms.Helpers;
-using System.Drawing.Imaging;
 
 namespace Syvatec.Forms.Models
 {

@@ -1,7 +1,6 @@
 using System;
 using Newtonsoft.Json;
 using Syvatec.Forms.Helpers;
-using Syvatec.RESTClient.Interfaces;
 
 namespace Syvatec.Forms.Models
 {

@@ -1,6 +1,5 @@
 using System;
 using Newtonsoft.Json;
-using Syvatec.RESTClient.Interfaces;
 
 namespace Syvatec.Forms.Models
 {

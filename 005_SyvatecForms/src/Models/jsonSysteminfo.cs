@@ -1,6 +1,5 @@
 using System;
 using Newtonsoft.Json;
-using Syvatec.Forms.Interfaces;
 
 namespace Syvatec.Forms.Models
 {

@@ -1,5 +1,4 @@
 using System;
-using Syvatec.RESTClient.Interfaces;
 
 namespace Syvatec.Forms.Models
 {

@@ -1,7 +1,6 @@
 using System;
 using Newtonsoft.Json;
 using Syvatec.Forms.Extensions;
-using Syvatec.Forms.Interfaces;
 
 namespace Syvatec.Forms.Models
 {

@@ -4,7 +4,7 @@ namespace Syvatec.Forms.Services
    using System;
    using System.Collections.Generic;
    using System.Linq;
-   using Syvatec.Forms;
+   using global::Syvatec.Forms;
    using Xamarin.Forms;
 
    public class DataReaderEventArgs : EventArgs

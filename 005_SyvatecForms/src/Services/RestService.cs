@@ -136,10 +136,10 @@ namespace Syvatec.Forms.Services
             if (token != null && _token != token)
             {
                 _token = token;
-                // The header value carries the scheme and a space before the token. Substring(9)
-                // drops the 9 characters of "Syvatec ", so "Syvatec abc" becomes "abc". Values
-                // shorter than 9 characters throw here.
-                connection.AuthToken = token.Substring(9);
+                // The header value carries the scheme and a space before the token. Substring(8)
+                // drops the 8 characters of "Syvatec ", so "Syvatec abc" becomes "abc". Values
+                // shorter than 8 characters throw here.
+                connection.AuthToken = token.Substring(8);
                 if (connection.SyvatecHost == SyvatecService.Connection.SyvatecHost)
                 {
                     connection.Update();
@@ -322,7 +322,7 @@ namespace Syvatec.Forms.Services
                                     {
                                         await Syvatec.DisplayAlert(exception.Message);
                                     });
-                                }, off_line: true, force: false))
+                                }))
                                 {
                                     _event.Set();
                                     await MakeRequest<T, U>(connection,
@@ -521,7 +521,7 @@ namespace Syvatec.Forms.Services
 
         /// <summary>
         /// Same flow as MakeRequest, but the body may be a raw stream sent as octet-stream. The
-        /// ping command here also gets no short timeout. A recall resends the same Stream object.
+        /// ping command here also gets no short timeout. A recall resends the same buffered body.
         /// </summary>
         public async Task MakeRequestWithStream<T, U>(
             Connection connection,
@@ -582,8 +582,10 @@ namespace Syvatec.Forms.Services
                     {
                         mediatype = "application/octet-stream";
 
-                        // A stream body replaces any form body set above.
-                        request.Content = new StreamContent(stream);
+                        // A stream body replaces any form body set above. It is buffered once, so a
+                        // recall resends the whole body although the request disposes its content.
+                        if (!(stream is MemoryStream)) { var buffer = new MemoryStream(); await stream.CopyToAsync(buffer); stream = buffer; }
+                        request.Content = new ByteArrayContent(((MemoryStream)stream).ToArray());
                     }
 
                     if (!string.IsNullOrEmpty(mediatype))
@@ -657,7 +659,7 @@ namespace Syvatec.Forms.Services
                                     {
                                         await Syvatec.DisplayAlert(exception.Message);
                                     });
-                                }, off_line: true, force: false))
+                                }))
                                 {
                                     _event.Set();
                                     await MakeRequestWithStream<T, U>(connection,
@@ -979,7 +981,7 @@ namespace Syvatec.Forms.Services
                                     {
                                         await Syvatec.DisplayAlert(exception.Message);
                                     });
-                                }, off_line: false, force: false))
+                                }))
                                 {
                                     _event.Set();
                                     await MakeRestRequest(connection,
@@ -1280,7 +1282,7 @@ namespace Syvatec.Forms.Services
                                     {
                                         await Syvatec.DisplayAlert(exception.Message);
                                     });
-                                }, off_line: false, force: false))
+                                }))
                                 {
                                     _event.Set();
                                     await MakeRestRequest(connection,

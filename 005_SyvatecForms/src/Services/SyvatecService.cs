@@ -919,7 +919,7 @@ namespace Syvatec.Forms.Services
 
             try
             {
-                await LoginAsync(
+                result = await LoginAsync(
                     (exception) =>
                     {
                         Syvatec.InvokeOnMainThread(async () =>
@@ -1609,7 +1609,7 @@ namespace Syvatec.Forms.Services
                     {
                         realm.Write(() =>
                         {
-                            sync_obj.StatusRaw = updateWarning ? (int)SyncStatusEnum.WithWarning : (int)SyncStatusEnum.WithError;
+                            sync_obj.StatusRaw = updateWarning ? (int)SyncStatusEnum.UpdateWarning : (int)SyncStatusEnum.WithError;
                             realm.Add(sync_obj, true);
                             package.ErrorMessage = e.Message;
                             package.IsBusy = false;
@@ -1620,7 +1620,7 @@ namespace Syvatec.Forms.Services
                 });
 
                 message.Name = name;
-                message.Status = updateWarning ? SyncStatusEnum.WithWarning : SyncStatusEnum.WithError;
+                message.Status = updateWarning ? SyncStatusEnum.UpdateWarning : SyncStatusEnum.WithError;
                 message.Progress = 0;
                 if (Syvatec.OfflinePageIsVisible)
                 {
@@ -1837,7 +1837,7 @@ namespace Syvatec.Forms.Services
                         return;
                     }
 
-                    result = success_result.data.ToArray(); 
+                    result = success_result.data.ToArray<jsonBoardsdata>(); 
                     success_result.data = null;
                 },
                 (exception) =>

@@ -13,7 +13,7 @@ using Syvatec.Forms.Resources;
 using Xamarin.Essentials;
 using static Syvatec.Forms.Helpers.SyvatecHelpers;
 using Xamarin.Forms;
-using static Syvatec.SyvatecC;
+using static Syvatec.Forms.Syvatec;
 
 namespace Syvatec.Forms.ViewModels
 {
@@ -182,7 +182,7 @@ namespace Syvatec.Forms.ViewModels
         {
             if (baseSource == null || searchBarIsVisible) return;
 
-            SyvatecStatic.InvokeOnMainThread(async () =>
+            Syvatec.InvokeOnMainThread(async () =>
             {
                 await Task.Delay(50);
 
@@ -243,7 +243,7 @@ namespace Syvatec.Forms.ViewModels
 
         void TruncateAll()
         {
-            SyvatecStatic.InvokeOnMainThread(async () =>
+            Syvatec.InvokeOnMainThread(async () =>
             {
                 IsBusy = true;
                 await Task.Delay(50);
@@ -302,7 +302,7 @@ namespace Syvatec.Forms.ViewModels
             using (ManualResetEvent manualReset = new ManualResetEvent(false))
             {
                 // Dispatch a message to the main thread
-                SyvatecStatic.InvokeOnMainThread(() =>
+                Syvatec.InvokeOnMainThread(() =>
                 {
                     RealmDB((realm) =>
                     {

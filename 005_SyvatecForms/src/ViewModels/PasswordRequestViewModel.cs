@@ -4,7 +4,7 @@ using Syvatec.Forms.ValidationRules;
 using Syvatec.Forms.Views;
 using Xamarin.Forms;
 using static Syvatec.Forms.Services.SyvatecService;
-using static Syvatec.SyvatecC;
+using static Syvatec.Forms.Syvatec;
 
 namespace Syvatec.Forms.ViewModels
 {

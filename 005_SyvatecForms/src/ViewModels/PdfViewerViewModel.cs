@@ -2,7 +2,7 @@ using System.Threading.Tasks;
 using Syvatec.Forms.Views;
 using Xamarin.Essentials;
 using Xamarin.Forms;
-using static Syvatec.SyvatecC;
+using static Syvatec.Forms.Syvatec;
 
 namespace Syvatec.Forms.ViewModels
 {

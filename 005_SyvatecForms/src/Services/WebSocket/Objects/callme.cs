@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using System;
 using System.Runtime.CompilerServices;
-using Syvatec.Forms.Resx;
 
 namespace Syvatec.Forms.Services.WebSocket.Objects
 {

@@ -1,0 +1,116 @@
+using Syncfusion.XForms.Buttons;
+using Syvatec.Forms.Models;
+using Xamarin.Forms;
+
+namespace Syvatec.Forms
+{
+    public static partial class Syvatec
+    {
+        #region Resource colours and styles
+
+        static Color Alpha(Color c, double a) => c.MultiplyAlpha(a);
+
+        /// <summary>
+        /// The brand colours and the shades derived from them (text emphasis, dividers, app bar,
+        /// raised surfaces) under the keys the pages read.
+        /// </summary>
+        static void SetColors(ResourceDictionary r, CustomUI ui)
+        {
+            r["Primary"] = ui.Primary;
+            r["PrimaryVariant"] = ui.PrimaryVariant;
+            r["OnPrimary"] = ui.OnPrimary;
+            r["Secondary"] = ui.Secondary;
+            r["SecondaryVariant"] = ui.SecondaryVariant;
+            r["OnSecondary"] = ui.OnSecondary;
+            r["Surface"] = ui.Surface;
+            r["OnSurface"] = ui.OnSurface;
+            r["Background"] = ui.Background;
+            r["OnBackground"] = ui.OnBackground;
+            r["Error"] = ui.Error;
+            r["OnError"] = ui.OnError;
+
+            r["OnSurface_Active"] = Alpha(ui.OnSurface, 0.87);
+            r["OnSurface_Inactive"] = Alpha(ui.OnSurface, 0.60);
+            r["OnSurface_Disabled"] = Alpha(ui.OnSurface, 0.38);
+            r["OnPrimary_Disabled"] = Alpha(ui.OnPrimary, 0.38);
+            r["Divider"] = Alpha(ui.OnSurface, 0.12);
+            r["SurfacePrimary"] = ui.Primary;
+            r["OnSurfacePrimary"] = ui.OnPrimary;
+            r["OnSurfacePrimary_Active"] = Alpha(ui.OnPrimary, 0.87);
+            r["OnSurfacePrimary_Disabled"] = Alpha(ui.OnPrimary, 0.38);
+            r["OnContainer_OnSurface"] = Alpha(ui.OnSurface, 0.60);
+            r["OnContainer_OnPrimary"] = Alpha(ui.OnPrimary, 0.87);
+            r["Elevation"] = ColorOverlay(ui.Surface, ui.OnSurface, 0.05);
+            r["Elevation2"] = ColorOverlay(ui.Surface, ui.OnSurface, 0.08);
+            r["Grey"] = Color.FromHex("#9E9E9E");
+            r["Orange"] = Color.Orange;
+            r["SplashTextColor"] = ui.Background;
+        }
+
+        static Style Style<T>(params Setter[] setters)
+        {
+            var style = new Style(typeof(T));
+            foreach (var setter in setters) style.Setters.Add(setter);
+            return style;
+        }
+
+        static Setter Set(BindableProperty property, object value) => new Setter { Property = property, Value = value };
+
+        /// <summary>
+        /// The styles that XAML (StaticResource) and code read by key: icon labels in the "Icons"
+        /// font, titles, menu, toolbar, text and contained buttons, the scan FAB and the entries.
+        /// </summary>
+        static void SetStyles(ResourceDictionary r, CustomUI ui)
+        {
+            r["ICON"] = Style<Label>(
+                Set(Label.FontFamilyProperty, "Icons"), Set(Label.FontSizeProperty, 24d),
+                Set(Label.TextColorProperty, Alpha(ui.OnSurface, 0.60)),
+                Set(Label.VerticalTextAlignmentProperty, TextAlignment.Center), Set(Label.HorizontalTextAlignmentProperty, TextAlignment.Center));
+            r["ICON_SecondaryPallet"] = Style<Span>(
+                Set(Span.FontFamilyProperty, "Icons"), Set(Span.TextColorProperty, ui.Secondary));
+            r["TITLE"] = Style<Label>(
+                Set(Label.FontSizeProperty, 20d), Set(Label.TextColorProperty, ui.OnPrimary),
+                Set(View.VerticalOptionsProperty, LayoutOptions.Center), Set(Label.LineBreakModeProperty, LineBreakMode.TailTruncation));
+            r["TITLEHOME"] = Style<Label>(
+                Set(Label.FontSizeProperty, 20d), Set(Label.TextColorProperty, ui.OnPrimary),
+                Set(View.VerticalOptionsProperty, LayoutOptions.Center), Set(View.HorizontalOptionsProperty, LayoutOptions.StartAndExpand));
+            r["TITLEVIEW"] = Style<StackLayout>(
+                Set(StackLayout.OrientationProperty, StackOrientation.Horizontal), Set(Layout.PaddingProperty, new Thickness(8, 0)),
+                Set(StackLayout.SpacingProperty, 8d), Set(View.HorizontalOptionsProperty, LayoutOptions.FillAndExpand));
+            r["TITLEVIEWHOME"] = Style<StackLayout>(
+                Set(StackLayout.OrientationProperty, StackOrientation.Horizontal), Set(Layout.PaddingProperty, new Thickness(8, 0)),
+                Set(View.HorizontalOptionsProperty, LayoutOptions.FillAndExpand));
+
+            r["MENU"] = Style<SfButton>(
+                Set(VisualElement.BackgroundColorProperty, Color.Transparent), Set(SfButton.TextColorProperty, ui.OnSurface),
+                Set(SfButton.FontSizeProperty, 14d), Set(VisualElement.HeightRequestProperty, 40d));
+            r["TOOLBAR"] = Style<SfButton>(
+                Set(VisualElement.BackgroundColorProperty, Color.Transparent), Set(SfButton.TextColorProperty, ui.OnPrimary),
+                Set(SfButton.FontFamilyProperty, "Icons"), Set(SfButton.FontSizeProperty, 24d),
+                Set(VisualElement.WidthRequestProperty, 48d), Set(VisualElement.HeightRequestProperty, 48d));
+            r["TEXT"] = Style<SfButton>(
+                Set(VisualElement.BackgroundColorProperty, Color.Transparent), Set(SfButton.TextColorProperty, ui.Primary),
+                Set(SfButton.FontSizeProperty, 14d));
+            r["CONTAINED"] = Style<SfButton>(
+                Set(VisualElement.BackgroundColorProperty, ui.Primary), Set(SfButton.TextColorProperty, ui.OnPrimary),
+                Set(SfButton.FontSizeProperty, 14d), Set(SfButton.CornerRadiusProperty, new Thickness(4)), Set(VisualElement.HeightRequestProperty, 44d));
+            r["IconButton"] = Style<SfButton>(
+                Set(VisualElement.BackgroundColorProperty, Color.Transparent), Set(SfButton.TextColorProperty, Alpha(ui.OnSurface, 0.60)),
+                Set(SfButton.FontFamilyProperty, "Icons"), Set(SfButton.FontSizeProperty, 24d));
+            r["FABScan"] = Style<SfButton>(
+                Set(VisualElement.BackgroundColorProperty, ui.Secondary), Set(SfButton.TextColorProperty, ui.OnSecondary),
+                Set(SfButton.FontFamilyProperty, "Icons"), Set(SfButton.FontSizeProperty, 24d), Set(SfButton.TextProperty, Resources.Alias.qr_code_scanner),
+                Set(SfButton.CornerRadiusProperty, new Thickness(28)), Set(VisualElement.WidthRequestProperty, 56d), Set(VisualElement.HeightRequestProperty, 56d),
+                Set(View.HorizontalOptionsProperty, LayoutOptions.End), Set(View.VerticalOptionsProperty, LayoutOptions.End), Set(View.MarginProperty, new Thickness(16)));
+
+            r["Entry_OnSurface"] = Style<Entry>(
+                Set(Entry.TextColorProperty, ui.OnSurface), Set(Entry.PlaceholderColorProperty, Alpha(ui.OnSurface, 0.60)));
+            r["Entry_OnPrimary"] = Style<Entry>(
+                Set(Entry.TextColorProperty, ui.OnPrimary), Set(Entry.PlaceholderColorProperty, Alpha(ui.OnPrimary, 0.60)));
+
+            r["AbsoluteAllowSelectStyle"] = Style<AbsoluteLayout>(Set(VisualElement.InputTransparentProperty, false));
+        }
+
+        #endregion
+    }
+}
