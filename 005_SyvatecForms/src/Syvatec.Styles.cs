@@ -1,4 +1,6 @@
+using Syncfusion.XForms.Backdrop;
 using Syncfusion.XForms.Buttons;
+using Syncfusion.XForms.TextInputLayout;
 using Syvatec.Forms.Models;
 using Xamarin.Forms;
 
@@ -93,20 +95,33 @@ namespace Syvatec.Forms
                 Set(SfButton.FontSizeProperty, 14d));
             r["CONTAINED"] = Style<SfButton>(
                 Set(VisualElement.BackgroundColorProperty, ui.Primary), Set(SfButton.TextColorProperty, ui.OnPrimary),
-                Set(SfButton.FontSizeProperty, 14d), Set(SfButton.CornerRadiusProperty, new Thickness(4)), Set(VisualElement.HeightRequestProperty, 44d));
+                Set(SfButton.FontSizeProperty, 14d), Set(Button.CornerRadiusProperty, 4), Set(VisualElement.HeightRequestProperty, 44d));
             r["IconButton"] = Style<SfButton>(
                 Set(VisualElement.BackgroundColorProperty, Color.Transparent), Set(SfButton.TextColorProperty, Alpha(ui.OnSurface, 0.60)),
                 Set(SfButton.FontFamilyProperty, "Icons"), Set(SfButton.FontSizeProperty, 24d));
             r["FABScan"] = Style<SfButton>(
                 Set(VisualElement.BackgroundColorProperty, ui.Secondary), Set(SfButton.TextColorProperty, ui.OnSecondary),
                 Set(SfButton.FontFamilyProperty, "Icons"), Set(SfButton.FontSizeProperty, 24d), Set(SfButton.TextProperty, Resources.Alias.qr_code_scanner),
-                Set(SfButton.CornerRadiusProperty, new Thickness(28)), Set(VisualElement.WidthRequestProperty, 56d), Set(VisualElement.HeightRequestProperty, 56d),
+                Set(Button.CornerRadiusProperty, 28), Set(VisualElement.WidthRequestProperty, 56d), Set(VisualElement.HeightRequestProperty, 56d),
                 Set(View.HorizontalOptionsProperty, LayoutOptions.End), Set(View.VerticalOptionsProperty, LayoutOptions.End), Set(View.MarginProperty, new Thickness(16)));
 
             r["Entry_OnSurface"] = Style<Entry>(
                 Set(Entry.TextColorProperty, ui.OnSurface), Set(Entry.PlaceholderColorProperty, Alpha(ui.OnSurface, 0.60)));
             r["Entry_OnPrimary"] = Style<Entry>(
                 Set(Entry.TextColorProperty, ui.OnPrimary), Set(Entry.PlaceholderColorProperty, Alpha(ui.OnPrimary, 0.60)));
+
+            r["InputLayout_OnSurface"] = Style<SfTextInputLayout>(
+                Set(SfTextInputLayout.ContainerTypeProperty, ui.ContainerType), Set(SfTextInputLayout.FocusedColorProperty, ui.Primary),
+                Set(SfTextInputLayout.UnfocusedColorProperty, Alpha(ui.OnSurface, 0.60)), Set(SfTextInputLayout.ErrorColorProperty, ui.Error));
+            r["InputLayout_OnSurface_LeadingViewInside"] = Style<SfTextInputLayout>(
+                Set(SfTextInputLayout.ContainerTypeProperty, ui.ContainerType), Set(SfTextInputLayout.FocusedColorProperty, ui.Primary),
+                Set(SfTextInputLayout.UnfocusedColorProperty, Alpha(ui.OnSurface, 0.60)), Set(SfTextInputLayout.ErrorColorProperty, ui.Error),
+                Set(SfTextInputLayout.LeadingViewPositionProperty, ViewPosition.Inside));
+            r["InputLayout_OnPrimary_LeadingViewInside"] = Style<SfTextInputLayout>(
+                Set(SfTextInputLayout.ContainerTypeProperty, ui.ContainerType), Set(SfTextInputLayout.FocusedColorProperty, ui.OnPrimary),
+                Set(SfTextInputLayout.UnfocusedColorProperty, Alpha(ui.OnPrimary, 0.60)), Set(SfTextInputLayout.ErrorColorProperty, ui.Error),
+                Set(SfTextInputLayout.LeadingViewPositionProperty, ViewPosition.Inside));
+            r["DynamicSurfaceColorStyle"] = Style<BackdropBackLayer>(Set(VisualElement.BackgroundColorProperty, ui.Surface));
 
             r["AbsoluteAllowSelectStyle"] = Style<AbsoluteLayout>(Set(VisualElement.InputTransparentProperty, false));
         }
