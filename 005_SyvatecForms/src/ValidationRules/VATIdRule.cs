@@ -1,7 +1,7 @@
 namespace Syvatec.Forms.ValidationRules
 {
    using System.Threading.Tasks;
-   using Syvatec.Forms.Resources;
+   using global::Syvatec.Forms.Resources;
 
    public class VATIdRule<T> : IValidationRule<T>
    {

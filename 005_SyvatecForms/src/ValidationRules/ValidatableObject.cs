@@ -8,8 +8,8 @@ namespace Syvatec.Forms.ValidationRules
    using System.Threading;
    using System.Threading.Tasks;
 
-   using Syvatec.Forms.Helpers;
-   using Syvatec.Forms.Resources;
+   using global::Syvatec.Forms.Helpers;
+   using global::Syvatec.Forms.Resources;
 
    /// <summary>
    /// <para>This class implements the main validation process. To do it uses a list of Validation Rules. You can use at you will the standard rules provided, or,

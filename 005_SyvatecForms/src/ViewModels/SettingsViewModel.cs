@@ -129,8 +129,8 @@ namespace Syvatec.Forms.ViewModels
         public Thickness Step1Margin { get; set; }
         #endregion
         #region Constructor
-        readonly Syvatec.Forms.Views.SettingsPage _page;
-        public SettingsViewModel(Syvatec.Forms.Views.SettingsPage page) : base(page)
+        readonly global::Syvatec.Forms.Views.SettingsPage _page;
+        public SettingsViewModel(global::Syvatec.Forms.Views.SettingsPage page) : base(page)
         {
             if (DeviceInfo.Platform == DevicePlatform.iOS)
             {
@@ -158,7 +158,7 @@ namespace Syvatec.Forms.ViewModels
                 Value = string.IsNullOrEmpty(_connection.SyvatecHost) ? (string.IsNullOrEmpty(SyvatecHost_Default) ? null : SyvatecHost_Default) : _connection.SyvatecHost,
                 Label = AppResources.SyvatecHost
             };
-            SyvatecHost.Validations.Add(new Syvatec.Forms.ValidationRules.IsNotNullOrEmptyRule<string>
+            SyvatecHost.Validations.Add(new global::Syvatec.Forms.ValidationRules.IsNotNullOrEmptyRule<string>
             {
                 ValidationMessage = AppResources.IsRequired
             });
@@ -171,7 +171,7 @@ namespace Syvatec.Forms.ViewModels
                 Value = string.IsNullOrEmpty(_connection.Environment) ? (string.IsNullOrEmpty(SyvatecEnvironment_Default) ? null : SyvatecEnvironment_Default) : _connection.Environment,
                 Label = AppResources.Environment
             };
-            SyvatecEnvironment.Validations.Add(new Syvatec.Forms.ValidationRules.IsNotNullOrEmptyRule<string>
+            SyvatecEnvironment.Validations.Add(new global::Syvatec.Forms.ValidationRules.IsNotNullOrEmptyRule<string>
             {
                 ValidationMessage = AppResources.IsRequired
             });
@@ -181,7 +181,7 @@ namespace Syvatec.Forms.ViewModels
                 Value = string.IsNullOrEmpty(_connection.UserName) ? (string.IsNullOrEmpty(UserName_Default) ? null : UserName_Default) : _connection.UserName,
                 Label = AppResources.UserName
             };
-            UserName.Validations.Add(new Syvatec.Forms.ValidationRules.IsNotNullOrEmptyRule<string>
+            UserName.Validations.Add(new global::Syvatec.Forms.ValidationRules.IsNotNullOrEmptyRule<string>
             {
                 ValidationMessage = AppResources.IsRequired
             });
@@ -193,17 +193,17 @@ namespace Syvatec.Forms.ViewModels
                 Value = Syvatec.SettingsMode || string.IsNullOrEmpty(_connection.Password) ? (string.IsNullOrEmpty(Password_Default) ? null : Password_Default) : _connection.Password,
                 Label = AppResources.Password
             };
-            Password.Validations.Add(new Syvatec.Forms.ValidationRules.IsNotNullOrEmptyRule<string>
+            Password.Validations.Add(new global::Syvatec.Forms.ValidationRules.IsNotNullOrEmptyRule<string>
             {
                 ValidationMessage = AppResources.IsRequired
             });
 
             DeviceName = new ValidatableObject<string>
             {
-                Value = Syvatec.Forms.Services.SyvatecService.DeviceName,
+                Value = global::Syvatec.Forms.Services.SyvatecService.DeviceName,
                 Label = AppResources.DeviceName
             };
-            DeviceName.Validations.Add(new Syvatec.Forms.ValidationRules.IsNotNullOrEmptyRule<string>
+            DeviceName.Validations.Add(new global::Syvatec.Forms.ValidationRules.IsNotNullOrEmptyRule<string>
             {
                 ValidationMessage = AppResources.IsRequired
             });
@@ -214,7 +214,7 @@ namespace Syvatec.Forms.ViewModels
                 Description = _connection.StoreDescription,
                 Label = AppResources.Store
             };
-            Store.Validations.Add(new Syvatec.Forms.ValidationRules.IsNotNullOrEmptyRule<string>
+            Store.Validations.Add(new global::Syvatec.Forms.ValidationRules.IsNotNullOrEmptyRule<string>
             {
                 ValidationMessage = AppResources.IsRequired
             });

@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using Rg.Plugins.Popup.Pages;
 using Rg.Plugins.Popup.Services;
-using Syvatec.Forms.Controllers;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -58,7 +58,7 @@ namespace Syvatec.Forms.Views
             // Only taps in the second tab open a day. An index of -1 means no data point was hit.
             if (ViewModel.TabSelected == 1 && e.SelectedDataPointIndex > -1)
             {
-                var selectedItem = (e.SelectedSeries.ItemsSource as System.Collections.ObjectModel.ObservableCollection<Syvatec.Forms.Models.jsonChartData>)[e.SelectedDataPointIndex];
+                var selectedItem = (e.SelectedSeries.ItemsSource as System.Collections.ObjectModel.ObservableCollection<global::Syvatec.Forms.Models.jsonChartData>)[e.SelectedDataPointIndex];
                 ViewModel.CurrentDate = selectedItem.datetime;
                 ViewModel.TabSelected = 0;
             }

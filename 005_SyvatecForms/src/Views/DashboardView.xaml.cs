@@ -1,7 +1,7 @@
 namespace Syvatec.Forms.Views {
-    using Syvatec.Forms.Converters;
-    using Syvatec.Forms.Models;
-    using Syvatec.Forms.Selectors;
+    using global::Syvatec.Forms.Converters;
+    using global::Syvatec.Forms.Models;
+    using global::Syvatec.Forms.Selectors;
     using Xamarin.Forms;
     using Xamarin.Forms.Xaml;
 

@@ -8,8 +8,8 @@ namespace Syvatec.Forms.Views
     using Syncfusion.GridCommon.ScrollAxis;
     using Syncfusion.ListView.XForms;
     using Syncfusion.ListView.XForms.Control.Helpers;
-    using Syvatec.Forms.ViewModels;
-    using Syvatec.Forms.Views.Extensions;
+    using global::Syvatec.Forms.ViewModels;
+    using global::Syvatec.Forms.Views.Extensions;
     using Xamarin.Essentials;
     using Xamarin.Forms;
     using Xamarin.Forms.Xaml;

@@ -1,9 +1,9 @@
 namespace Syvatec.Forms.Views {
   using System;
   using System.Threading.Tasks;
-  using Syvatec.Forms.Services;
-  using Syvatec.Forms.ViewModels;
-  using Syvatec.Forms.Views.CustomViews;
+  using global::Syvatec.Forms.Services;
+  using global::Syvatec.Forms.ViewModels;
+  using global::Syvatec.Forms.Views.CustomViews;
   using Syvatec.Models;
   using Xamarin.Essentials;
   using Xamarin.Forms;

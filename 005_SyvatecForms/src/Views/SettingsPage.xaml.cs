@@ -19,7 +19,7 @@ using Syvatec.Forms.Resources;
 
 namespace Syvatec.Forms.Views {
     [XamlCompilation (XamlCompilationOptions.Compile)]
-    public partial class SettingsPage: Syncfusion.XForms.Backdrop.SfBackdropPage, Syvatec.Forms.ViewModels.IPageHasViewModel, Syvatec.Forms.Services.IModalPage {
+    public partial class SettingsPage: Syncfusion.XForms.Backdrop.SfBackdropPage, global::Syvatec.Forms.ViewModels.IPageHasViewModel, global::Syvatec.Forms.Services.IModalPage {
 
         public SettingsViewModel ViewModel { get; set; }
         private string validateStoreContext = null;
@@ -27,7 +27,7 @@ namespace Syvatec.Forms.Views {
         private bool storage_changed = false;
         private readonly bool Logged;
         private bool Saving = false;
-        readonly Syvatec.Forms.Services.IBarcodeReaderService service;
+        readonly global::Syvatec.Forms.Services.IBarcodeReaderService service;
         readonly bool _init;
 
         private bool qrcode_reading = false;
