@@ -148,7 +148,7 @@ namespace Syvatec.Forms.Views
             this.collectionView.LayoutManager.ScrollToRowIndex(index, Syncfusion.ListView.XForms.ScrollToPosition.Center, true);
         }
 
-        private void collectionView_ItemTapped(object sender, ItemTappedEventArgs e)
+        private void collectionView_ItemTapped(object sender, Syncfusion.ListView.XForms.ItemTappedEventArgs e)
         {
             if (e.ItemData is ChoicePickerItem i)
             {
