@@ -75,7 +75,7 @@ namespace AlreRa.Server
                 {
                     session.DeviceRef = f("deviceref"); session.DeviceId = f("deviceid"); session.Store = f("store");
                     var info = new JsonObject { ["devicename"] = f("devicename"), ["store"] = f("store"), ["application"] = f("application"), ["version"] = f("version"), ["lastlogin"] = ServerState.Stamp(DateTime.Now) };
-                    settings = state.DeviceSettings(session.DeviceRef, session.DeviceId, f("settings"), f("request_counter") == "true", f("reset") == "true", info);
+                    settings = state.DeviceSettings(session.DeviceRef, session.DeviceId, f("settings"), f("reset") == "true", info);
                 }
                 var data = new JsonObject
                 {

@@ -53,6 +53,8 @@ namespace AlreRa.Server
         /// <summary>The app upgrade offered at login: toupgrade ("0"/"1"), version, apk (a file path).</summary>
         public JsonObject Upgrade = new JsonObject { ["toupgrade"] = "0", ["version"] = "", ["apk"] = "" };
         public TimeSpan SessionTimeout = TimeSpan.FromHours(8);
+        /// <summary>Life of an activation token (the waiting list shows tokens expiring after now + 7 days - 30 minutes).</summary>
+        public TimeSpan TokenLifetime = TimeSpan.FromDays(30);
         /// <summary>Rows per OffLine_GetNextPackage page.</summary>
         public int PageSize = 3;
         public SocketHub Hub = new SocketHub();
@@ -69,7 +71,7 @@ namespace AlreRa.Server
             foreach (var kv in seed["data"]?.AsObject() ?? new JsonObject())
                 s.Data[kv.Key] = kv.Value.AsArray().Select(n => n.DeepClone().AsObject()).ToList();
             foreach (var t in s.Data.GetValueOrDefault("kLoyaltyCustomerActivationToken") ?? new List<JsonObject>())
-                if (t["expiration"] == null) t["expiration"] = Stamp(DateTime.Now.AddDays(7));
+                if (t["expiration"] == null) t["expiration"] = Stamp(DateTime.Now + s.TokenLifetime);
             s.customerCounter = s.Customers.Count;
             foreach (var kv in seed["sync"]?.AsObject() ?? new JsonObject())
             {
@@ -140,7 +142,7 @@ namespace AlreRa.Server
         public void ExpireSessions() { lock (Lock) Sessions.Clear(); Log("all sessions expired"); }
 
         /// <summary>Registers the device that logs in with a store and gives back its settings (DeviceId, DeviceNo, …) as the app stores them.</summary>
-        public string DeviceSettings(string deviceref, string deviceid, string settings, bool counter, bool reset, JsonObject info)
+        public string DeviceSettings(string deviceref, string deviceid, string settings, bool reset, JsonObject info)
         {
             lock (Lock)
             {
@@ -222,7 +224,7 @@ namespace AlreRa.Server
             var t = new JsonObject
             {
                 ["id"] = Guid.NewGuid().ToString(), ["token"] = NewToken(), ["customer"] = (string)customer["id"],
-                ["expiration"] = Stamp(DateTime.Now.AddDays(7)), ["used"] = "0", ["code"] = sms ? NewSmsCode() : "",
+                ["expiration"] = Stamp(DateTime.Now + TokenLifetime), ["used"] = "0", ["code"] = sms ? NewSmsCode() : "",
                 ["template"] = sms ? "VALIDATEACCOUNT_SMS" : "VALIDATEACCOUNT_MAIL", ["tokensource"] = sms ? "SMS" : "Mail",
                 ["source"] = "AlreRa", ["processistruction"] = "VALIDATEACCOUNT", ["store"] = store,
                 ["payload"] = payload.ToJsonString()
