@@ -83,8 +83,7 @@ namespace AlreRa.Server
                     ["version"] = (string)state.Upgrade["version"], ["toupgrade"] = (string)state.Upgrade["toupgrade"], ["apk"] = (string)state.Upgrade["apk"],
                     ["settings"] = settings
                 };
-                // The app keeps the header value from its 10th character: "Syvatec" and two spaces.
-                ctx.Response.Headers["Authorization"] = "Syvatec  " + session.Token;
+                ctx.Response.Headers["Authorization"] = "Syvatec " + session.Token;
                 await Reply(ctx, state, session, "login", data);
             });
 
