@@ -446,10 +446,7 @@ namespace Syvatec.Forms
                 });
             });
 
-            if (value == null)
-                Preferences.Remove(key);
-            else
-                Preferences.Set(key, value);
+            Preferences.Set(key, value);
 
             if (sync)
             {

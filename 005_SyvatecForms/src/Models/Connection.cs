@@ -52,7 +52,7 @@ namespace Syvatec.Forms.Models
         public void Reload()
         {
             SyvatecHost = Preferences.Get(nameof(SyvatecHost), null);
-            IsSecure = Preferences.Get(nameof(IsSecure), false);
+            IsSecure = Preferences.Get(nameof(IsSecure), null) == bool.TrueString;
             Environment = Preferences.Get(nameof(Environment), null);
             AuthToken = Preferences.Get(nameof(AuthToken), null);
             StoreId = Preferences.Get(nameof(StoreId), null);
@@ -81,7 +81,7 @@ namespace Syvatec.Forms.Models
         public void Save(bool addInSettings)
         {
             Set(nameof(SyvatecHost), SyvatecHost);
-            Preferences.Set(nameof(IsSecure), IsSecure);
+            Set(nameof(IsSecure), IsSecure.ToString());
             Set(nameof(Environment), Environment);
             Set(nameof(AuthToken), AuthToken);
             Set(nameof(StoreId), StoreId);
@@ -105,12 +105,12 @@ namespace Syvatec.Forms.Models
             }
         }
 
+        /// <summary>
+        /// Null removes the key.
+        /// </summary>
         static void Set(string key, string value)
         {
-            if (value == null)
-                Preferences.Remove(key);
-            else
-                Preferences.Set(key, value);
+            Preferences.Set(key, value);
         }
 
         static string AddInKey(string addin, string setting) => $"AddIn.{addin}.{setting}";
