@@ -309,6 +309,17 @@ namespace Syvatec.Forms.Helpers
         }
 
         /// <summary>
+        /// The items whose asynchronous predicate holds, checked one after the other in order.
+        /// </summary>
+        public static async Task<IEnumerable<T>> WhereAsync2<T>(this IEnumerable<T> source, Func<T, Task<bool>> predicate)
+        {
+            var result = new List<T>();
+            foreach (var item in source.ToList())
+                if (await predicate(item)) result.Add(item);
+            return result;
+        }
+
+        /// <summary>
         /// Monday of the date's week; weekEnd is its Sunday.
         /// </summary>
         public static DateTime WeekStart(this DateTime date, out DateTime weekEnd)
