@@ -7,7 +7,6 @@ using Syvatec.Forms.Converters;
 using Syvatec.Forms.Helpers;
 using Syvatec.Forms.Models;
 using Xunit;
-using Hub = Syvatec.Forms.Syvatec;
 
 namespace AlreRa.Tests
 {
@@ -53,8 +52,7 @@ namespace AlreRa.Tests
         [Fact]
         public void CrudSyncAppliesServerRowsToRealmModels()
         {
-            Xamarin.Essentials.DeviceStandIn.AppDataDirectory = Directory.CreateTempSubdirectory("core").FullName;
-            Hub.RealmDB(realm =>
+            using (var realm = Realms.Realm.GetInstance(Path.Combine(Directory.CreateTempSubdirectory("core").FullName, "sync.realm")))
             {
                 realm.Write(() =>
                 {
@@ -80,7 +78,7 @@ namespace AlreRa.Tests
                 Assert.True(realm.Find<Country>("FR").Deleted);
                 var zip = realm.Find<MunicipalityZipCode>("Z1");
                 Assert.Equal(("M1", 3, "00100"), (zip.ParentIdRaw, zip.Sequence, zip.ZipCode));
-            });
+            }
         }
     }
 }
