@@ -120,8 +120,8 @@ namespace Syvatec.Forms
         }
 
         /// <summary>
-        /// After the splash: the shell opens and the home page shows the login when nobody is
-        /// logged in.
+        /// After the splash: the configured add-ins get their tables, the shell opens (its home
+        /// page shows the login when nobody is logged in) and the network level is probed.
         /// </summary>
         public static void StartApp()
         {
@@ -132,7 +132,6 @@ namespace Syvatec.Forms
                     InitSyncObj(false);
                     App.StartShell();
                     await GetConnectivityStatus(true);
-                    if (HomePage != null) await HomePage.Show();
                 }
                 catch (Exception ex)
                 {
