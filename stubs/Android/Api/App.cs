@@ -9,6 +9,17 @@ namespace Android.App
 {
     public enum Result { Canceled = 0, FirstUser = 1, Ok = -1 }
 
+    /// <summary>Declares an activity in the app's manifest.</summary>
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class ActivityAttribute : Attribute
+    {
+        public string Label { get; set; }
+        public string Icon { get; set; }
+        public string Theme { get; set; }
+        public bool MainLauncher { get; set; }
+        public ConfigChanges ConfigurationChanges { get; set; }
+    }
+
     public class Application : Context
     {
         static Context context;
@@ -34,6 +45,8 @@ namespace Android.App
         /// <summary>Intents the app started with StartActivityForResult (e.g. a settings screen), oldest first.</summary>
         public static List<(Intent Intent, int RequestCode)> StartedIntents { get; } = new List<(Intent, int)>();
 
+        Android.Views.Window window;
+        public Android.Views.Window Window => window ??= new Android.Views.Window(this);
         public bool IsFinishing { get; private set; }
         public bool IsDestroyed { get; private set; }
         public bool IsResumed { get; private set; }

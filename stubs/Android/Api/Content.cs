@@ -8,6 +8,8 @@ namespace Android.Content
     /// <summary>An app context: its package, its package manager, content resolver and external files folder.</summary>
     public abstract class Context : Java.Lang.Object
     {
+        public const string InputMethodService = "input_method";
+        public virtual Java.Lang.Object GetSystemService(string name) => name == InputMethodService ? Android.Views.InputMethods.InputMethodManager.Instance : null;
         public virtual string PackageName => Android.App.Application.PackageNameValue;
         public virtual Context ApplicationContext => Android.App.Application.Context;
         public virtual PackageManager PackageManager => PackageManager.Instance;

@@ -7,6 +7,9 @@ namespace Android.Content.PM
 {
     public enum PackageInstallMode { FullInstall = 1, InheritExisting = 2 }
 
+    [Flags]
+    public enum ConfigChanges { Orientation = 128, ScreenSize = 1024, UiMode = 512, SmallestScreenSize = 2048 }
+
     public enum Permission { Denied = -1, Granted = 0 }
 
     public class PackageManager : Java.Lang.Object

@@ -15,6 +15,9 @@ namespace Android.Views
     {
         public View(Context context) { Context = context; }
         public Context Context { get; }
+        /// <summary>The token of the window the view is attached to.</summary>
+        public Android.OS.IBinder WindowToken { get; } = new WindowBinder();
+        sealed class WindowBinder : Java.Lang.Object, Android.OS.IBinder { }
         public int MeasuredWidth { get; protected set; }
         public int MeasuredHeight { get; protected set; }
 
