@@ -124,6 +124,29 @@ namespace Syvatec.Forms
             r["DynamicSurfaceColorStyle"] = Style<BackdropBackLayer>(Set(VisualElement.BackgroundColorProperty, ui.Surface));
 
             r["AbsoluteAllowSelectStyle"] = Style<AbsoluteLayout>(Set(VisualElement.InputTransparentProperty, false));
+            r["SyvatecMenuItemTemplate"] = new DataTemplate(CreateMenuItemView);
+        }
+
+        /// <summary>
+        /// One SyvatecMenuItem as a tile: its icon over its description, coloured by the item; a tap
+        /// runs the item's MenuCommand with the item, while the item is enabled.
+        /// </summary>
+        static View CreateMenuItemView()
+        {
+            var icon = new Label { FontFamily = "Icons", FontSize = 24, HorizontalTextAlignment = TextAlignment.Center };
+            icon.SetBinding(Label.TextProperty, nameof(ViewModels.SyvatecMenuItem.Image));
+            icon.SetBinding(Label.TextColorProperty, nameof(ViewModels.SyvatecMenuItem.Color));
+            var text = new Label { FontSize = 12, HorizontalTextAlignment = TextAlignment.Center, MaxLines = 2, LineBreakMode = LineBreakMode.WordWrap };
+            text.SetBinding(Label.TextProperty, nameof(ViewModels.SyvatecMenuItem.Description));
+            text.SetBinding(Label.TextColorProperty, nameof(ViewModels.SyvatecMenuItem.Color));
+            var tile = new StackLayout { WidthRequest = 88, Padding = new Thickness(4, 12, 4, 8), Margin = new Thickness(4, 8), Spacing = 4, Children = { icon, text } };
+            tile.SetBinding(VisualElement.BackgroundColorProperty, nameof(ViewModels.SyvatecMenuItem.Background));
+            tile.SetBinding(VisualElement.IsEnabledProperty, nameof(ViewModels.SyvatecMenuItem.IsEnabled));
+            var tap = new TapGestureRecognizer();
+            tap.SetBinding(TapGestureRecognizer.CommandProperty, nameof(ViewModels.SyvatecMenuItem.MenuCommand));
+            tap.SetBinding(TapGestureRecognizer.CommandParameterProperty, ".");
+            tile.GestureRecognizers.Add(tap);
+            return tile;
         }
 
         #endregion

@@ -226,6 +226,15 @@ namespace Syvatec.Forms
             }
         }
 
+        /// <summary>
+        /// Tells the listeners of "TableChanged" that the rows of a local table changed outside a
+        /// sync (e.g. the table was truncated), so they read it again.
+        /// </summary>
+        public static void ExecuteTriggerOn(string name)
+        {
+            MessagingCenter.Send<object, string>(SyvatecService.MessageHub, "TableChanged", name);
+        }
+
         static bool InitCoreSyncObj()
         {
             var result = false;

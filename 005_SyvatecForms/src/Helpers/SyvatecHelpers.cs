@@ -222,6 +222,14 @@ namespace Syvatec.Forms.Helpers
             return source.Skip(skip).Take(take);
         }
 
+        /// <summary>
+        /// The rows of a query from index start up to, not including, index end.
+        /// </summary>
+        public static IEnumerable<T> Paginate<T>(this IQueryable<T> source, int start, int end)
+        {
+            return source.Skip(start).Take(Math.Max(0, end - start));
+        }
+
         #endregion
 
         #region Encryption
@@ -388,6 +396,29 @@ namespace Syvatec.Forms.Helpers
         public static System.Drawing.Rectangle ToSystemRectangle(Rectangle bounds)
         {
             return new System.Drawing.Rectangle((int)bounds.X, (int)bounds.Y, (int)bounds.Width, (int)bounds.Height);
+        }
+
+        /// <summary>
+        /// Binds the property to a dynamic resource and returns the element, for use in initializers.
+        /// </summary>
+        public static T DynamicResource<T>(this T element, BindableProperty property, string key) where T : Element
+        {
+            element.SetDynamicResource(property, key);
+            return element;
+        }
+
+        /// <summary>
+        /// Reorders the collection in place to the order the function gives, moving items rather than
+        /// replacing the collection, so bound lists keep their rows.
+        /// </summary>
+        public static void Sort<T>(this System.Collections.ObjectModel.ObservableCollection<T> collection, Func<IEnumerable<T>, IOrderedEnumerable<T>> order)
+        {
+            var sorted = order(collection).ToList();
+            for (int i = 0; i < sorted.Count; i++)
+            {
+                int from = collection.IndexOf(sorted[i]);
+                if (from != i) collection.Move(from, i);
+            }
         }
 
         #endregion

@@ -129,6 +129,31 @@ namespace Syvatec.Forms.Models
 		}
 
 		/// <summary>
+		/// The columns a table's rows show: Id, then the properties of its Realm class that carry
+		/// synced values, by property name.
+		/// </summary>
+		[Realms.Ignored]
+		public System.Collections.Generic.List<string> Fields => FieldsType.Keys.ToList();
+
+		/// <summary>
+		/// The type of each of Fields (the value type for a nullable one).
+		/// </summary>
+		[Realms.Ignored]
+		public System.Collections.Generic.Dictionary<string, Type> FieldsType
+		{
+			get
+			{
+				var type = Helpers.SyvatecHelpers.GetRealmType(Name);
+				var result = new System.Collections.Generic.Dictionary<string, Type>();
+				if (type == null) return result;
+				var id = type.GetProperty("Id");
+				foreach (var p in (id == null ? new System.Reflection.PropertyInfo[0] : new[] { id }).Concat(Helpers.SyvatecHelpers.GetSyncFields(type).Select(i => i.Value)))
+					result[p.Name] = Nullable.GetUnderlyingType(p.PropertyType) ?? p.PropertyType;
+				return result;
+			}
+		}
+
+		/// <summary>
 		/// Forgets the sync state, so the next sync downloads the whole table again. Runs inside a
 		/// write transaction for a managed object.
 		/// </summary>

@@ -163,7 +163,7 @@ namespace Syvatec.Forms.ViewModels
             var monthChartMaxValue = monthChartData.Values.Where(i => i.HasValue).Max(i => i.Value);
 
             int day = 1;
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < 6; i++)
             {
                 int start = 0;
 

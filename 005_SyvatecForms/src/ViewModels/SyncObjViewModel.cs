@@ -8,7 +8,6 @@ using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using ZXing.Net.Mobile.Forms;
-using static Syvatec.Forms.Models.SyvatecPackage;
 using Syvatec.Forms.Models;
 using System.ComponentModel;
 

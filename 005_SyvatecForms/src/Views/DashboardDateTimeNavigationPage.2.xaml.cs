@@ -4,7 +4,6 @@ using Xamarin.Forms.Xaml;
 
 namespace Syvatec.Forms.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class DashboardDateTimeNavigationPage : ContentPage, IPageHasViewModel
     {
         /// <summary>

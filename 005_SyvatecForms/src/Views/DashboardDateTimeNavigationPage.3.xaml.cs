@@ -1,6 +1,5 @@
 using Syvatec.Forms.ViewModels;
 using Syvatec.Forms.Extensions;
-using Syvatec.Forms.Extensions.Database;
 using Rg.Plugins.Popup.Extensions;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -6,6 +6,8 @@ namespace Syvatec.Forms.Views {
 
     public partial class DashboardView : ContentView {
         private sealed partial class dk {
+            internal object[] parentValues;
+            internal DashboardView root;
             internal object LoadDataTemplate() {
                 var rootLayout = new StackLayout {
                     Spacing = 0D,

@@ -48,8 +48,8 @@ namespace Syvatec.Forms.Views {
             frame.SetDynamicResource(Forms9Patch.ContentView.BackgroundColorProperty, "Elevation");
             frame.SetValue(Forms9Patch.ContentView.BorderRadiusProperty, 4f);
             frame.SetValue(Forms9Patch.ContentView.HasShadowProperty, true);
-            frame.SetValue(Layout.PaddingProperty, new Thickness(0));
-            frame.SetValue(Layout.IsClippedToBoundsProperty, true);
+            frame.SetValue(Xamarin.Forms.Layout.PaddingProperty, new Thickness(0));
+            frame.SetValue(Xamarin.Forms.Layout.IsClippedToBoundsProperty, true);
             frame.SetValue(View.MarginProperty, new Thickness(3));
 
             var grid = new Grid();

@@ -7,10 +7,8 @@ using Xamarin.Forms.Xaml;
 
 namespace Syvatec.Forms.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class InformationPage : ContentPage, IPageHasViewModel, ICanCancelClosePage
     {
-        InformationViewModel ViewModel => BindingContext as InformationViewModel;
         protected override void OnSizeAllocated(double width, double height)
         {
             // The carousel is named in the XAML, so it can still be null when a size pass runs

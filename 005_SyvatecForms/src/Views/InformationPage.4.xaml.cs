@@ -7,7 +7,6 @@ using Xamarin.Forms.Xaml;
 
 namespace Syvatec.Forms.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class InformationPage : ContentPage, IPageHasViewModel, ICanCancelClosePage
     {
         /// <summary>

@@ -7,7 +7,6 @@ using Plugin.Fingerprint.Abstractions;
 
 namespace Syvatec.Forms.Views
 {
-	[XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class InformationPage : ContentPage, IPageHasViewModel, ICanCancelClosePage
     {
         private static DataTemplate CreateBulletItemTemplate()

@@ -6,6 +6,7 @@ namespace Syvatec.Forms.Views
     {
         private sealed partial class ModuleRowTemplate
         {
+            internal object[] parentValues;
             internal object LoadDataTemplate()
             {
                 // Column widths: 32 for the icon, the rest for the name, and as much as the

@@ -5,6 +5,7 @@ using Syvatec.Forms.Services;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
+using NetworkAccessEnum = global::Syvatec.Forms.Syvatec.NetworkAccessEnum;
 
 namespace Syvatec.Forms.Views
 {
@@ -24,6 +25,7 @@ namespace Syvatec.Forms.Views
 
             InitializeComponent();
             BindingContext = ViewModel = new InformationViewModel(this);
+            BindableLayout.SetItemTemplate(ModuleList, new DataTemplate(() => new ModuleRowTemplate { parentValues = new object[] { this } }.LoadDataTemplate()));
 
             // One-shot 1 s timer: each tap restarts it, so a pause of a second or more between
             // taps resets the count to zero.

@@ -1,6 +1,7 @@
 using System.Threading.Tasks;
 using Syvatec.Forms.ViewModels;
 using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
 
 namespace Syvatec.Forms.Views
 {

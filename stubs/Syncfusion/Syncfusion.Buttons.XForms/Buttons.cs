@@ -1,5 +1,6 @@
 // Stand-in for Syncfusion Buttons (Syncfusion.XForms.Buttons): SfButton, SfSegmentedControl, SfChipGroup, SfChip.
-// SfButton is a Xamarin.Forms Button (Clicked, Command, SendClicked()) that can also hold a Content view.
+// SfButton is a Xamarin.Forms Button (Clicked, Command, SendClicked()) that can also hold a Content view; a checkable
+// one (IsCheckable) flips its two-way IsChecked on each click, like a toggle.
 // A segmented control shows one Button per segment; a chip group one SfChip per item. Clicking one selects it.
 using System;
 using System.Collections;
@@ -19,7 +20,17 @@ namespace Syncfusion.XForms.Buttons
         public static readonly BindableProperty HorizontalTextAlignmentProperty = BindableProperty.Create(nameof(HorizontalTextAlignment), typeof(TextAlignment), typeof(SfButton), TextAlignment.Center);
         public static readonly BindableProperty VerticalTextAlignmentProperty = BindableProperty.Create(nameof(VerticalTextAlignment), typeof(TextAlignment), typeof(SfButton), TextAlignment.Center);
 
+        public static readonly BindableProperty IsCheckableProperty = BindableProperty.Create(nameof(IsCheckable), typeof(bool), typeof(SfButton), false);
+        public static readonly BindableProperty IsCheckedProperty = BindableProperty.Create(nameof(IsChecked), typeof(bool), typeof(SfButton), false, BindingMode.TwoWay);
+
+        public SfButton()
+        {
+            Clicked += (s, e) => { if (IsCheckable) IsChecked = !IsChecked; };
+        }
+
         public View Content { get => (View)GetValue(ContentProperty); set => SetValue(ContentProperty, value); }
+        public bool IsCheckable { get => (bool)GetValue(IsCheckableProperty); set => SetValue(IsCheckableProperty, value); }
+        public bool IsChecked { get => (bool)GetValue(IsCheckedProperty); set => SetValue(IsCheckedProperty, value); }
         public TextAlignment HorizontalTextAlignment { get => (TextAlignment)GetValue(HorizontalTextAlignmentProperty); set => SetValue(HorizontalTextAlignmentProperty, value); }
         public TextAlignment VerticalTextAlignment { get => (TextAlignment)GetValue(VerticalTextAlignmentProperty); set => SetValue(VerticalTextAlignmentProperty, value); }
     }
