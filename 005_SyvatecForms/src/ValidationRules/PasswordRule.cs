@@ -118,9 +118,9 @@ namespace Syvatec.Forms.ValidationRules
                     ProgressBar.TrackColor = Syvatec.ColorOverlay(ProgressBar.ProgressColor, Color.Black, 0.5);
                 });
             }
-            // Passes when no requirement is enabled, all are met, or the bar is hidden; visibility
-            // is read on the calling thread.
-            return (MaxIndex == 0 || progress == 100 || ProgressBar != null && !ProgressBar.IsVisible);
+            // Passes when no requirement is enabled, all are met (none left a message), or the bar
+            // is hidden; visibility is read on the calling thread.
+            return (MaxIndex == 0 || vs != null && lstMessage.Count == 0 || ProgressBar != null && !ProgressBar.IsVisible);
         }
     }
 }

@@ -457,9 +457,9 @@ namespace Syvatec.Forms.ValidationRules
             other = null;
          }
 
-         // The rules for which Check returns true are the ones whose messages are collected as
-         // errors. Duplicate messages are merged.
-         var errors = (await Validations.WhereAsync2(v => v.Check(Value)))
+         // The rules for which Check returns false (the value breaks them) are the ones whose
+         // messages are collected as errors. Duplicate messages are merged.
+         var errors = (await Validations.WhereAsync2(async v => !await v.Check(Value)))
                        .Select(v => v.ValidationMessage).Distinct();
 
          try 
