@@ -33,12 +33,15 @@ namespace Syvatec.Forms.Views
             base.OnAppearing();
             Syvatec.OfflinePageIsVisible = true;
             MessagingCenter.Subscribe<object, SyncUIMessage>(this, "SyncUI", (s, message) => SyncUI(message));
+            MessagingCenter.Subscribe<object, string>(this, "TableChanged", (s, name) =>
+                ViewModel.BaseSource?.FirstOrDefault(i => i.ClassName == name)?.OnPropertyChanged(nameof(SyncObjViewModel.RowCount)));
         }
 
         protected override void OnDisappearing()
         {
             Syvatec.OfflinePageIsVisible = false;
             MessagingCenter.Unsubscribe<object, SyncUIMessage>(this, "SyncUI");
+            MessagingCenter.Unsubscribe<object, string>(this, "TableChanged");
             base.OnDisappearing();
         }
 
@@ -101,7 +104,7 @@ namespace Syvatec.Forms.Views
         async void ListView_ItemTapped(object sender, Syncfusion.ListView.XForms.ItemTappedEventArgs e)
         {
             if (!(e.ItemData is SyncObjViewModel item)) return;
-            var actions = item.IsNotOffline ? new[] { StopText, RowsText } : new[] { SyncText, TruncateText, RowsText };
+            var actions = item.IsUpdating || item.IsWaiting ? new[] { StopText, RowsText } : new[] { SyncText, TruncateText, RowsText };
             switch (await Syvatec.DisplayActionSheet(item.ClassName, actions))
             {
                 case SyncText:
@@ -112,7 +115,6 @@ namespace Syvatec.Forms.Views
                     break;
                 case TruncateText:
                     await ViewModel.TruncateTable(item);
-                    item.OnPropertyChanged(nameof(SyncObjViewModel.RowCount));
                     break;
                 case RowsText:
                     await Syvatec.Show(new OfflineDataPage(item.ClassName));

@@ -74,6 +74,7 @@ namespace Syvatec.Forms.Views {
             {
                 wc.DownloadDataCompleted += (s, e) =>
                 {
+                    if (e.Error != null) { Console.WriteLine($"PdfViewerPage.Download: Download error - {e.Error.Message}"); waitingEvent.Set(); return; }
                     if (e.Result.Length < 100)
                     {
                         Console.WriteLine($"PdfViewerPage.Download: Download error - {Encoding.UTF8.GetString(e.Result, 0, e.Result.Length)}");
