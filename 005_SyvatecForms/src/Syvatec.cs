@@ -371,6 +371,44 @@ namespace Syvatec.Forms
         }
 
         /// <summary>
+        /// Adds a core entry to the shell menu, after those already there: Inbox opens the offline
+        /// tables page, About the information page. Settings waits for SettingsPage to build.
+        /// </summary>
+        public static void AddMenuItem(Shell shell, FlyoutMenuItemsEnum item)
+        {
+            MenuItem menuItem = null;
+            switch (item)
+            {
+                case FlyoutMenuItemsEnum.MenuInbox:
+                    menuItem = new MenuItem { Text = "Inbox", Command = new Command(async () => await ShowFromMenu(() => new OfflinePage())) };
+                    break;
+                case FlyoutMenuItemsEnum.MenuAbout:
+                    menuItem = new MenuItem { Text = AppResources.Information, Command = new Command(async () => await ShowFromMenu(() => new InformationPage())) };
+                    break;
+            }
+            if (menuItem != null)
+                shell.Items.Add(menuItem);
+        }
+
+        /// <summary>
+        /// Closes the menu, lets it slide away, then shows the page made by create.
+        /// </summary>
+        static async Task ShowFromMenu(Func<Page> create)
+        {
+            if (Shell.Current != null)
+                Shell.Current.FlyoutIsPresented = false;
+            await Task.Delay(300);
+            try
+            {
+                await Show(create());
+            }
+            catch (Exception ex)
+            {
+                System.Console.WriteLine("Syvatec.ShowFromMenu: Throw Exceptions " + ex.Message);
+            }
+        }
+
+        /// <summary>
         /// Pushes a modal page from the given owner, e.g. a page that is itself modal.
         /// </summary>
         public static Task PushModalAsync(Page page, Page owner)
