@@ -226,6 +226,15 @@ namespace Syvatec.Forms
             }
         }
 
+        /// <summary>
+        /// Tells the listeners of "TableChanged" that the rows of a local table changed outside a
+        /// sync (e.g. the table was truncated), so they read it again.
+        /// </summary>
+        public static void ExecuteTriggerOn(string name)
+        {
+            MessagingCenter.Send<object, string>(SyvatecService.MessageHub, "TableChanged", name);
+        }
+
         static bool InitCoreSyncObj()
         {
             var result = false;
@@ -359,6 +368,44 @@ namespace Syvatec.Forms
                 if (navigation != null && navigation.ModalStack.Count > 0)
                     await navigation.PopModalAsync();
             });
+        }
+
+        /// <summary>
+        /// Adds a core entry to the shell menu, after those already there: Inbox opens the offline
+        /// tables page, About the information page. Settings waits for SettingsPage to build.
+        /// </summary>
+        public static void AddMenuItem(Shell shell, FlyoutMenuItemsEnum item)
+        {
+            MenuItem menuItem = null;
+            switch (item)
+            {
+                case FlyoutMenuItemsEnum.MenuInbox:
+                    menuItem = new MenuItem { Text = "Inbox", Command = new Command(async () => await ShowFromMenu(() => new OfflinePage())) };
+                    break;
+                case FlyoutMenuItemsEnum.MenuAbout:
+                    menuItem = new MenuItem { Text = AppResources.Information, Command = new Command(async () => await ShowFromMenu(() => new InformationPage())) };
+                    break;
+            }
+            if (menuItem != null)
+                shell.Items.Add(menuItem);
+        }
+
+        /// <summary>
+        /// Closes the menu, lets it slide away, then shows the page made by create.
+        /// </summary>
+        static async Task ShowFromMenu(Func<Page> create)
+        {
+            if (Shell.Current != null)
+                Shell.Current.FlyoutIsPresented = false;
+            await Task.Delay(300);
+            try
+            {
+                await Show(create());
+            }
+            catch (Exception ex)
+            {
+                System.Console.WriteLine("Syvatec.ShowFromMenu: Throw Exceptions " + ex.Message);
+            }
         }
 
         /// <summary>
