@@ -39,6 +39,7 @@ namespace Syvatec.Forms
             r["SurfacePrimary"] = ui.Primary;
             r["OnSurfacePrimary"] = ui.OnPrimary;
             r["OnSurfacePrimary_Active"] = Alpha(ui.OnPrimary, 0.87);
+            r["OnSurfacePrimary_Inactive"] = Alpha(ui.OnPrimary, 0.60);
             r["OnSurfacePrimary_Disabled"] = Alpha(ui.OnPrimary, 0.38);
             r["OnContainer_OnSurface"] = Alpha(ui.OnSurface, 0.60);
             r["OnContainer_OnPrimary"] = Alpha(ui.OnPrimary, 0.87);
@@ -125,6 +126,53 @@ namespace Syvatec.Forms
 
             r["AbsoluteAllowSelectStyle"] = Style<AbsoluteLayout>(Set(VisualElement.InputTransparentProperty, false));
             r["SyvatecMenuItemTemplate"] = new DataTemplate(CreateMenuItemView);
+
+            r["ChoicePicker_OnSurface"] = Style<Views.ChoicePicker>(
+                Set(Picker.TextColorProperty, ui.OnSurface), Set(Picker.TitleColorProperty, Alpha(ui.OnSurface, 0.60)));
+            r["FlyoutMenuTemplates"] = new DataTemplate(() => CreateFlyoutRow(ui, false));
+            r["FlyoutTemplates"] = new DataTemplate(() => CreateFlyoutRow(ui, false));
+            r["SelectedFlyoutTemplates"] = new DataTemplate(() => CreateFlyoutRow(ui, true));
+        }
+
+        /// <summary>
+        /// One row of the shell menu for a shell item or a menu entry, whose title is its icon glyph,
+        /// a space and its text; the selected item is highlighted. A tap runs the flyout's
+        /// ShellItemCommand with the item.
+        /// </summary>
+        static View CreateFlyoutRow(CustomUI ui, bool selected)
+        {
+            var icon = new Label { FontFamily = "Icons", FontSize = 24, WidthRequest = 40, VerticalTextAlignment = TextAlignment.Center,
+                TextColor = selected ? ui.Primary : Alpha(ui.OnSurface, 0.60) };
+            icon.SetBinding(Label.TextProperty, nameof(BaseShellItem.Title), converter: MenuTitlePart.Icon);
+            var text = new Label { FontSize = 14, VerticalTextAlignment = TextAlignment.Center, LineBreakMode = LineBreakMode.TailTruncation,
+                TextColor = selected ? ui.Primary : Alpha(ui.OnSurface, 0.87) };
+            text.SetBinding(Label.TextProperty, nameof(BaseShellItem.Title), converter: MenuTitlePart.Text);
+            var row = new StackLayout { Orientation = StackOrientation.Horizontal, HeightRequest = 48, Padding = new Thickness(16, 0), Spacing = 16,
+                BackgroundColor = selected ? Alpha(ui.Primary, 0.12) : Color.Transparent, Children = { icon, text } };
+            var tap = new TapGestureRecognizer();
+            tap.Tapped += (s, e) => Views.Flyout.ViewModel?.ShellItemCommand.Execute(row.BindingContext as ShellItem);
+            row.GestureRecognizers.Add(tap);
+            return row;
+        }
+
+        /// <summary>
+        /// Splits a menu title "glyph text" into its icon glyph and its text; a title without a
+        /// leading glyph is all text.
+        /// </summary>
+        class MenuTitlePart : IValueConverter
+        {
+            public static readonly MenuTitlePart Icon = new MenuTitlePart(true), Text = new MenuTitlePart(false);
+            readonly bool icon;
+            MenuTitlePart(bool icon) { this.icon = icon; }
+
+            public object Convert(object value, System.Type targetType, object parameter, System.Globalization.CultureInfo culture)
+            {
+                var title = value as string ?? string.Empty;
+                bool glyph = title.Length >= 2 && title[0] >= '\ue000' && title[0] <= '\uf8ff' && title[1] == ' ';
+                return icon ? (glyph ? title.Substring(0, 1) : null) : (glyph ? title.Substring(2) : title);
+            }
+
+            public object ConvertBack(object value, System.Type targetType, object parameter, System.Globalization.CultureInfo culture) => throw new System.NotSupportedException();
         }
 
         /// <summary>

@@ -371,11 +371,74 @@ namespace Syvatec.Forms
         }
 
         /// <summary>
+        /// Asks the logged user for the password again; true when it was right.
+        /// </summary>
+        public static async Task<bool> PasswordRequest()
+        {
+            PasswordRequestPopup popup = null;
+            await InvokeOnMainThreadAsync(async () =>
+            {
+                popup = new PasswordRequestPopup();
+                await popup.Show();
+            });
+            return popup?.ViewModel.Auth ?? false;
+        }
+
+        /// <summary>
         /// Pushes a modal page from the given owner, e.g. a page that is itself modal.
         /// </summary>
         public static Task PushModalAsync(Page page, Page owner)
         {
             return InvokeOnMainThreadAsync(async () => await (owner?.Navigation ?? Navigation).PushModalAsync(page));
+        }
+
+        #endregion
+
+        #region Shell menu
+
+        /// <summary>
+        /// Adds a core entry to the shell menu, titled by its icon glyph and text: Settings opens the
+        /// settings wizard, Inbox the offline tables, About the information page.
+        /// </summary>
+        public static void AddMenuItem(Shell shell, FlyoutMenuItemsEnum item)
+        {
+            string icon, text;
+            Func<Task> open;
+            switch (item)
+            {
+                case FlyoutMenuItemsEnum.MenuSettings:
+                    icon = Resources.Alias.settings; text = AppResources.Settings;
+                    open = () => ShowModal(new NavigationPageEx(new SettingsPage(false)));
+                    break;
+                case FlyoutMenuItemsEnum.MenuInbox:
+                    icon = Resources.Alias.inbox; text = AppResources.Inbox;
+                    open = () => Show(new OfflinePage());
+                    break;
+                case FlyoutMenuItemsEnum.MenuAbout:
+                    icon = Resources.Alias.info; text = AppResources.Information;
+                    open = () => Show(new InformationPage());
+                    break;
+                default:
+                    return;
+            }
+
+            shell.Items.Add(new MenuItem
+            {
+                Text = $"{icon} {text}",
+                Command = new Command(async () =>
+                {
+                    Shell.Current.FlyoutIsPresented = false;
+                    await Task.Delay(300);
+                    try
+                    {
+                        await open();
+                    }
+                    catch (Exception ex)
+                    {
+                        System.Console.WriteLine("Syvatec.AddMenuItem: Throw Exceptions " + ex.Message);
+                    }
+                })
+            });
         }
 
         #endregion

@@ -382,7 +382,7 @@ namespace Syvatec.Forms.Helpers
         /// <summary>
         /// The element's bounds in page coordinates.
         /// </summary>
-        public static Rectangle GetAbsoluteBounds(VisualElement element)
+        public static Rectangle GetAbsoluteBounds(this VisualElement element)
         {
             double x = element.X, y = element.Y;
             for (var parent = element.Parent as VisualElement; parent != null; parent = parent.Parent as VisualElement)
@@ -393,7 +393,7 @@ namespace Syvatec.Forms.Helpers
             return new Rectangle(x, y, element.Width, element.Height);
         }
 
-        public static System.Drawing.Rectangle ToSystemRectangle(Rectangle bounds)
+        public static System.Drawing.Rectangle ToSystemRectangle(this Rectangle bounds)
         {
             return new System.Drawing.Rectangle((int)bounds.X, (int)bounds.Y, (int)bounds.Width, (int)bounds.Height);
         }

@@ -16,7 +16,7 @@ namespace Syvatec.Forms.Views
     /// SelectedObject and Text in step, and switches to a filterable popup for long lists or
     /// multiple selection.
     /// </summary>
-    public class ChoicePicker : Picker
+    public class ChoicePicker : Xamarin.Forms.Picker
     {
         public static readonly BindableProperty DataSourceProperty =
             BindableProperty.Create(propertyName: nameof(DataSource), typeof(IList), typeof(ChoicePicker),
@@ -92,7 +92,7 @@ namespace Syvatec.Forms.Views
             Focused += ChoicePicker_Focused;
             // On iOS the selection is committed only when the wheel is dismissed, not on every
             // scroll step.
-            this.On<iOS>().SetUpdateMode(UpdateMode.WhenFinished);
+            this.On<Xamarin.Forms.PlatformConfiguration.iOS>().SetUpdateMode(UpdateMode.WhenFinished);
         }
 
         private void ChoicePicker_Focused(object sender, FocusEventArgs e)

@@ -12,7 +12,6 @@ using Syncfusion.ListView.XForms.Control.Helpers;
 using Syvatec.Forms.Resources;
 using Syvatec.Forms.Services;
 using Syvatec.Forms.ViewModels;
-using Syvatec.Forms.Views.Popups;
 using Syvatec.Forms.Models;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

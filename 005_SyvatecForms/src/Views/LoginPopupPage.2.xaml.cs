@@ -8,7 +8,6 @@ using Syvatec.Forms.ViewModels;
 using Syncfusion.ListView.XForms;
 using Syvatec.Forms.Helpers;
 using Syvatec.Forms.Models;
-using Syvatec.Services;
 using Rg.Plugins.Popup.Pages;
 
 namespace Syvatec.Forms.Views

@@ -29,7 +29,7 @@ namespace Syvatec.Forms.Views
             return new DataTemplate(() =>
             {
                 var tapGesture = new TapGestureRecognizer();
-                tapGesture.Tapped += TapGestureRecognizer_Tapped;
+                tapGesture.Tapped += Method_FAB_Tapped;
 
                 var layout = new AbsoluteLayout
                 {

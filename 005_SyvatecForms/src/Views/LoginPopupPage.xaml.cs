@@ -362,7 +362,7 @@ namespace Syvatec.Forms.Views
             // the flag is cleared only after the modal returns and the popup is popped.
             showing = true;
 
-            IsBusy = true;
+            ViewModel.IsBusy = true;
             await Task.Delay(50);
             Task.Run(async () =>
             {
@@ -381,6 +381,7 @@ namespace Syvatec.Forms.Views
 
                         await PopupNavigation.Instance.PopAsync(true);
                         showing = false;
+                        ViewModel.IsBusy = false;
                     });
                 });
             });

@@ -9,7 +9,6 @@ namespace Syvatec.Forms.Views
     using Syncfusion.ListView.XForms;
     using Syncfusion.ListView.XForms.Control.Helpers;
     using global::Syvatec.Forms.ViewModels;
-    using global::Syvatec.Forms.Views.Extensions;
     using Xamarin.Essentials;
     using Xamarin.Forms;
     using Xamarin.Forms.Xaml;

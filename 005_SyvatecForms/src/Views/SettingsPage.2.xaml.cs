@@ -3,8 +3,6 @@ namespace Syvatec.Forms.Views {
   using System.Threading.Tasks;
   using global::Syvatec.Forms.Services;
   using global::Syvatec.Forms.ViewModels;
-  using global::Syvatec.Forms.Views.CustomViews;
-  using Syvatec.Models;
   using Xamarin.Essentials;
   using Xamarin.Forms;
   using Xamarin.Forms.Xaml;

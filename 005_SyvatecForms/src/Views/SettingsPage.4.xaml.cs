@@ -4,7 +4,6 @@ using Rg.Plugins.Popup.Services;
 using Syncfusion.XForms.PopupLayout;
 
 using Syvatec.Forms.Helpers;
-using Syvatec.Forms.Interfaces;
 using Syvatec.Forms.ViewModels;
 
 using Xamarin.Essentials;
@@ -13,7 +12,6 @@ using Xamarin.Forms.Xaml;
 
 namespace Syvatec.Forms.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class SettingsPage : Syncfusion.XForms.Backdrop.SfBackdropPage, ViewModels.IPageHasViewModel, Services.IModalPage
     {
         /// <summary>

@@ -270,15 +270,15 @@ namespace Syvatec.Forms.Views {
                     try {
                         Syvatec.SyncQueue.RemoveAllTasks();
                         await Syvatec.RealmDB(async realm=>{
-                            // Pending changes of non-Fixed sync objects are uploaded to the
+                            // Pending changes of the sync objects that are not download-only (OneWay) are uploaded to the
                             // current server first. This must happen before the tables are cleared
                             // below, or they would be lost.
-                            var items=realm.All<SyncObj>().Where(i=>i.ModeRaw!=(int)ESyncMode.Fixed).ToList();
+                            var items=realm.All<SyncObj>().Where(i=>i.ModeRaw!=(int)SyncTypeEnum.OneWay).ToList();
                             foreach (var item in items){
                                 await SyvatecService.Syncronize(item.Name, WorkTaskEnum.Upload);
                             }
 
-                            // Re-read so that every sync object, Fixed ones included, is emptied,
+                            // Re-read so that every sync object, download-only ones included, is emptied,
                             // its table is removed and its package is deleted.
                             items=realm.All<SyncObj>().ToList();
 
@@ -445,7 +445,7 @@ namespace Syvatec.Forms.Views {
                         ViewModel.Store.Value = ViewModel.Values["Store"];
                     }
 
-                    await ViewModel.EngageDependency ();
+                    await ViewModel.EngageDependency ("<null>");
 
                     DynamicObject[] _itemsSource_Store = await SyvatecService.GetLocalStore (con);
 
@@ -571,7 +571,7 @@ namespace Syvatec.Forms.Views {
 
         private void NFC_OnReadingSessionCancelled(object sender, EventArgs e){
             ViewModel.TagInfo=null;
-            IsBusy=false;
+            ViewModel.IsBusy=false;
         }
 
         private async void NFC_OnMessagePublished (object sender, EventArgs e) {

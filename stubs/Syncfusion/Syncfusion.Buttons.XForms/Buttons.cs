@@ -1,4 +1,4 @@
-// Stand-in for Syncfusion Buttons (Syncfusion.XForms.Buttons): SfButton, SfSegmentedControl, SfChipGroup, SfChip.
+// Stand-in for Syncfusion Buttons (Syncfusion.XForms.Buttons): SfButton, SfSegmentedControl, SfChipGroup, SfChip, SfSwitch.
 // SfButton is a Xamarin.Forms Button (Clicked, Command, SendClicked()) that can also hold a Content view; a checkable
 // one (IsCheckable) flips its two-way IsChecked on each click, like a toggle.
 // A segmented control shows one Button per segment; a chip group one SfChip per item. Clicking one selects it.
@@ -239,5 +239,27 @@ namespace Syncfusion.XForms.Buttons
     public class SwitchStateChangedEventArgs : EventArgs
     {
         public bool? NewValue { get; internal set; }
+    }
+
+    /// <summary>A switch whose state is IsOn; StateChanged follows each change of it (and of IsToggled, which a finger flips).</summary>
+    public class SfSwitch : Switch
+    {
+        public static readonly BindableProperty IsOnProperty = BindableProperty.Create(nameof(IsOn), typeof(bool?), typeof(SfSwitch), false, BindingMode.TwoWay,
+            propertyChanged: (b, o, n) => ((SfSwitch)b).OnStateChanged((bool?)n));
+
+        public SfSwitch()
+        {
+            Toggled += (s, e) => IsOn = e.Value;
+        }
+
+        public bool? IsOn { get => (bool?)GetValue(IsOnProperty); set => SetValue(IsOnProperty, value); }
+
+        public event EventHandler<SwitchStateChangedEventArgs> StateChanged;
+
+        void OnStateChanged(bool? value)
+        {
+            IsToggled = value == true;
+            StateChanged?.Invoke(this, new SwitchStateChangedEventArgs { NewValue = value });
+        }
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for Syncfusion SfBackdropPage (Syncfusion.XForms.Backdrop): a ContentPage whose Content shows the
-// BackLayer (while IsBackLayerRevealed) above the FrontLayer.
+// BackLayer (while IsBackLayerRevealed) above the FrontLayer. Like the control, it puts a toolbar item first that shows
+// or hides the back layer (a page may remove it).
 using Xamarin.Forms;
 
 namespace Syncfusion.XForms.Backdrop
@@ -24,7 +25,11 @@ namespace Syncfusion.XForms.Backdrop
 
         readonly Grid layers = new Grid { RowSpacing = 0, RowDefinitions = { new RowDefinition { Height = GridLength.Auto }, new RowDefinition { Height = GridLength.Star } } };
 
-        public SfBackdropPage() { Content = layers; }
+        public SfBackdropPage()
+        {
+            Content = layers;
+            ToolbarItems.Add(new ToolbarItem { Text = "Back layer", Command = new Command(() => IsBackLayerRevealed = !IsBackLayerRevealed) });
+        }
 
         public BackdropBackLayer BackLayer { get => (BackdropBackLayer)GetValue(BackLayerProperty); set => SetValue(BackLayerProperty, value); }
         public BackdropFrontLayer FrontLayer { get => (BackdropFrontLayer)GetValue(FrontLayerProperty); set => SetValue(FrontLayerProperty, value); }
