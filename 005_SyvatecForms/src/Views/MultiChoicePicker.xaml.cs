@@ -106,11 +106,12 @@ namespace Syvatec.Forms.Views
                 def.Selected = false;
             this.SelectedItems.Clear();
 
-            // Indexes refer to ItemsSource. -1 or an index past the end leaves nothing selected.
-            if (index < (this.ViewModel.ItemsSource?.Count ?? 0) && index != -1)
+            // Indexes refer to Items, the full list, as ChoicePicker and Hide count them. -1 or an
+            // index past the end leaves nothing selected.
+            if (index < (this.ViewModel.Items?.Count ?? 0) && index != -1)
             {
-                this.SelectedItems.Add(this.ViewModel.ItemsSource[index]);
-                this.ViewModel.ItemsSource[index].Selected = true;
+                this.SelectedItems.Add(this.ViewModel.Items[index]);
+                this.ViewModel.Items[index].Selected = true;
             }
         }
 
@@ -126,13 +127,13 @@ namespace Syvatec.Forms.Views
 
             if (indexes != null)
             {
-                if ((this.ViewModel.ItemsSource?.Count ?? 0) > 0)
-                    foreach (var index in indexes.Where(i => i < this.ViewModel.ItemsSource.Count))
+                if ((this.ViewModel.Items?.Count ?? 0) > 0)
+                    foreach (var index in indexes.Where(i => i < this.ViewModel.Items.Count))
                     {
                         if (index != -1)
                         {
-                            this.SelectedItems.Add(this.ViewModel.ItemsSource[index]);
-                            this.ViewModel.ItemsSource[index].Selected = true;
+                            this.SelectedItems.Add(this.ViewModel.Items[index]);
+                            this.ViewModel.Items[index].Selected = true;
                         }
                     }
             }

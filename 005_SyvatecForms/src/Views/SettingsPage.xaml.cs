@@ -70,7 +70,10 @@ namespace Syvatec.Forms.Views {
             } else {
                 ecStore.IsEnabled=false;
             }
+            // Filling the fields from the view model is no edit: TextChanged stays quiet meanwhile.
+            ViewModel.IsVisible = false;
             BindingContext = ViewModel;
+            ViewModel.IsVisible = true;
             MessagingCenter.Subscribe<object, string>(obj, "Barcode", BarcodeSubscription);
             MessagingCenter.Subscribe<object, bool>(obj, "NFCEnabled", NFCEnabledSubscription);
 
