@@ -371,41 +371,17 @@ namespace Syvatec.Forms
         }
 
         /// <summary>
-        /// Adds a core entry to the shell menu, after those already there: Inbox opens the offline
-        /// tables page, About the information page. Settings waits for SettingsPage to build.
+        /// Asks the logged user for the password again; true when it was right.
         /// </summary>
-        public static void AddMenuItem(Shell shell, FlyoutMenuItemsEnum item)
+        public static async Task<bool> PasswordRequest()
         {
-            MenuItem menuItem = null;
-            switch (item)
+            PasswordRequestPopup popup = null;
+            await InvokeOnMainThreadAsync(async () =>
             {
-                case FlyoutMenuItemsEnum.MenuInbox:
-                    menuItem = new MenuItem { Text = "Inbox", Command = new Command(async () => await ShowFromMenu(() => new OfflinePage())) };
-                    break;
-                case FlyoutMenuItemsEnum.MenuAbout:
-                    menuItem = new MenuItem { Text = AppResources.Information, Command = new Command(async () => await ShowFromMenu(() => new InformationPage())) };
-                    break;
-            }
-            if (menuItem != null)
-                shell.Items.Add(menuItem);
-        }
-
-        /// <summary>
-        /// Closes the menu, lets it slide away, then shows the page made by create.
-        /// </summary>
-        static async Task ShowFromMenu(Func<Page> create)
-        {
-            if (Shell.Current != null)
-                Shell.Current.FlyoutIsPresented = false;
-            await Task.Delay(300);
-            try
-            {
-                await Show(create());
-            }
-            catch (Exception ex)
-            {
-                System.Console.WriteLine("Syvatec.ShowFromMenu: Throw Exceptions " + ex.Message);
-            }
+                popup = new PasswordRequestPopup();
+                await popup.Show();
+            });
+            return popup?.ViewModel.Auth ?? false;
         }
 
         /// <summary>
@@ -414,6 +390,55 @@ namespace Syvatec.Forms
         public static Task PushModalAsync(Page page, Page owner)
         {
             return InvokeOnMainThreadAsync(async () => await (owner?.Navigation ?? Navigation).PushModalAsync(page));
+        }
+
+        #endregion
+
+        #region Shell menu
+
+        /// <summary>
+        /// Adds a core entry to the shell menu, titled by its icon glyph and text: Settings opens the
+        /// settings wizard, Inbox the offline tables, About the information page.
+        /// </summary>
+        public static void AddMenuItem(Shell shell, FlyoutMenuItemsEnum item)
+        {
+            string icon, text;
+            Func<Task> open;
+            switch (item)
+            {
+                case FlyoutMenuItemsEnum.MenuSettings:
+                    icon = Resources.Alias.settings; text = AppResources.Settings;
+                    open = () => ShowModal(new NavigationPageEx(new SettingsPage(false)));
+                    break;
+                case FlyoutMenuItemsEnum.MenuInbox:
+                    icon = Resources.Alias.inbox; text = AppResources.Inbox;
+                    open = () => Show(new OfflinePage());
+                    break;
+                case FlyoutMenuItemsEnum.MenuAbout:
+                    icon = Resources.Alias.info; text = AppResources.Information;
+                    open = () => Show(new InformationPage());
+                    break;
+                default:
+                    return;
+            }
+
+            shell.Items.Add(new MenuItem
+            {
+                Text = $"{icon} {text}",
+                Command = new Command(async () =>
+                {
+                    Shell.Current.FlyoutIsPresented = false;
+                    await Task.Delay(300);
+                    try
+                    {
+                        await open();
+                    }
+                    catch (Exception ex)
+                    {
+                        System.Console.WriteLine("Syvatec.AddMenuItem: Throw Exceptions " + ex.Message);
+                    }
+                })
+            });
         }
 
         #endregion

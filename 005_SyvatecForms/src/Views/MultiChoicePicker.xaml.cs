@@ -9,7 +9,6 @@ namespace Syvatec.Forms.Views
     using Syncfusion.ListView.XForms;
     using Syncfusion.ListView.XForms.Control.Helpers;
     using global::Syvatec.Forms.ViewModels;
-    using global::Syvatec.Forms.Views.Extensions;
     using Xamarin.Essentials;
     using Xamarin.Forms;
     using Xamarin.Forms.Xaml;
@@ -107,11 +106,12 @@ namespace Syvatec.Forms.Views
                 def.Selected = false;
             this.SelectedItems.Clear();
 
-            // Indexes refer to ItemsSource. -1 or an index past the end leaves nothing selected.
-            if (index < (this.ViewModel.ItemsSource?.Count ?? 0) && index != -1)
+            // Indexes refer to Items, the full list, as ChoicePicker and Hide count them. -1 or an
+            // index past the end leaves nothing selected.
+            if (index < (this.ViewModel.Items?.Count ?? 0) && index != -1)
             {
-                this.SelectedItems.Add(this.ViewModel.ItemsSource[index]);
-                this.ViewModel.ItemsSource[index].Selected = true;
+                this.SelectedItems.Add(this.ViewModel.Items[index]);
+                this.ViewModel.Items[index].Selected = true;
             }
         }
 
@@ -127,13 +127,13 @@ namespace Syvatec.Forms.Views
 
             if (indexes != null)
             {
-                if ((this.ViewModel.ItemsSource?.Count ?? 0) > 0)
-                    foreach (var index in indexes.Where(i => i < this.ViewModel.ItemsSource.Count))
+                if ((this.ViewModel.Items?.Count ?? 0) > 0)
+                    foreach (var index in indexes.Where(i => i < this.ViewModel.Items.Count))
                     {
                         if (index != -1)
                         {
-                            this.SelectedItems.Add(this.ViewModel.ItemsSource[index]);
-                            this.ViewModel.ItemsSource[index].Selected = true;
+                            this.SelectedItems.Add(this.ViewModel.Items[index]);
+                            this.ViewModel.Items[index].Selected = true;
                         }
                     }
             }
