@@ -137,7 +137,7 @@ namespace AlreRa.Forms
 
         private static void ConnectivityStatusSubscription(object sender, Syvatec.Forms.Syvatec.NetworkAccessEnum status)
         {
-			if (status == Syvatec.Forms.Syvatec.NetworkAccessEnum.Internet)
+			if (status >= Syvatec.Forms.Syvatec.NetworkAccessEnum.Internet)
 			{
 				MessagingCenter.Send<object, EnableItemsExt[]>(Syvatec.Forms.Services.SyvatecService.MessageHub, "EnableItemsExt", new EnableItemsExt[] { new EnableItemsExt("AlreRa_CustomerDataCapture", CustomerDataCaptureNavigationPage != null),
 																						new EnableItemsExt("AlreRa_CustomerWaitingForDoubleOptin", CustomerDataCaptureNavigationPage != null),
@@ -255,7 +255,7 @@ namespace AlreRa.Forms
                         {
 
 #if !DEBUG
-							if (Syvatec.Forms.Syvatec.IsConnected == Syvatec.Forms.Syvatec.NetworkAccessEnum.Internet)
+							if (Syvatec.Forms.Syvatec.IsConnected >= Syvatec.Forms.Syvatec.NetworkAccessEnum.Internet)
 							{
 #endif
                             Shell.Current.FlyoutIsPresented = false;
@@ -284,7 +284,7 @@ namespace AlreRa.Forms
                         Command = new Command(async () =>
                         {
 #if !DEBUG
-							if (Syvatec.Forms.Syvatec.IsConnected == Syvatec.Forms.Syvatec.NetworkAccessEnum.Internet)
+							if (Syvatec.Forms.Syvatec.IsConnected >= Syvatec.Forms.Syvatec.NetworkAccessEnum.Internet)
 							{
                                 if (AlreRa.CustomerDataCaptureNavigationPage != null)
                                 {
@@ -315,7 +315,7 @@ namespace AlreRa.Forms
                             Command = new Command(async () =>
                             {
 #if !DEBUG
-								if (Syvatec.Forms.Syvatec.IsConnected == Syvatec.Forms.Syvatec.NetworkAccessEnum.Internet)
+								if (Syvatec.Forms.Syvatec.IsConnected >= Syvatec.Forms.Syvatec.NetworkAccessEnum.Internet)
 								{
                                     if (AlreRa.CustomerDataCaptureNavigationPage != null)
                                     {

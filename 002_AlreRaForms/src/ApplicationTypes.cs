@@ -1,7 +1,6 @@
 using Essentials=Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using Syvatec.Forms.Interface;
 using Syvatec.Forms.ViewModels;
 using Syvatec.Forms.Extensions;
 using AlreRa.Forms.ViewModels;

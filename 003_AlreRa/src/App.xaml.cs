@@ -50,25 +50,25 @@ namespace AlreRa {
 
             var flyout = new Flyout ();
 
-            AlreRa.Forms.AlreRa.AddFlyoutItem (flyout, AlreRa.Forms.FlyoutItemsEnum.MainItem);
+            AlreRa.Forms.AlreRa.AddFlyoutItem (flyout, AlreRa.Forms.FlyoutItemsEnum.Home);
 
             // The call order sets the menu order.
-            AlreRa.Forms.AlreRa.AddMenuItem (flyout, AlreRa.Forms.FlyoutMenuItemsEnum.MenuMeals);
-            AlreRa.Forms.AlreRa.AddMenuItem (flyout, AlreRa.Forms.FlyoutMenuItemsEnum.MenuFoods);
-            AlreRa.Forms.AlreRa.AddMenuItem (flyout, AlreRa.Forms.FlyoutMenuItemsEnum.MenuCoach);
+            AlreRa.Forms.AlreRa.AddMenuItem (flyout, AlreRa.Forms.FlyoutMenuItemsEnum.Search);
+            AlreRa.Forms.AlreRa.AddMenuItem (flyout, AlreRa.Forms.FlyoutMenuItemsEnum.CustomerDataCapture);
+            AlreRa.Forms.AlreRa.AddMenuItem (flyout, AlreRa.Forms.FlyoutMenuItemsEnum.CustomerWaitingForDoubleOptin);
 
             Syvatec.Forms.Syvatec.AddMenuItem (flyout, Syvatec.Forms.FlyoutMenuItemsEnum.MenuSettings);
             Syvatec.Forms.Syvatec.AddMenuItem (flyout, Syvatec.Forms.FlyoutMenuItemsEnum.MenuInbox);
 
-            AlreRa.Forms.AlreRa.AddMenuItem (flyout, AlreRa.Forms.FlyoutMenuItemsEnum.MenuLogout);
+            AlreRa.Forms.AlreRa.AddMenuItem (flyout, AlreRa.Forms.FlyoutMenuItemsEnum.Logout);
 
             Syvatec.Forms.Syvatec.AddMenuItem (flyout, Syvatec.Forms.FlyoutMenuItemsEnum.MenuAbout);
 
-            // Lights 0 to 3 show the on, loading, warning and error states.
-            flyout.SetLed (0, LedTypeEnum.On);
-            flyout.SetLed (1, LedTypeEnum.Loading);
-            flyout.SetLed (2, LedTypeEnum.Warning);
-            flyout.SetLed (3, LedTypeEnum.Error);
+            // Lights 0 to 3 show the memory, battery, storage and WebSocket states.
+            flyout.SetLed (0, LedTypeEnum.Memory);
+            flyout.SetLed (1, LedTypeEnum.Battery);
+            flyout.SetLed (2, LedTypeEnum.Storage);
+            flyout.SetLed (3, LedTypeEnum.WebSocket);
 
             MainPage = flyout;
             flyout.Refresh ();

@@ -100,18 +100,15 @@ namespace AlreRa.Forms.Models
                 // the current platform; other platforms send nothing.
                 Syvatec.Forms.Syvatec.InvokeOnMainThread(() =>
                  {
-                     switch (DeviceInfo.Platform)
+                     if (DeviceInfo.Platform == DevicePlatform.Android)
                      {
-                         case DevicePlatform.Android:
-                             if (!string.IsNullOrEmpty(ScanditSetup?.ScanditLicense_Android))
-                                 MessagingCenter.Send<object>(SyvatecService.MessageHub, "RealoadBarcodeReader");
-                             break;
-                         case DevicePlatform.iOS:
-                             if (!string.IsNullOrEmpty(ScanditSetup?.ScanditLicense_iOS))
-                                 MessagingCenter.Send<object>(SyvatecService.MessageHub, "RealoadBarcodeReader");
-                             break;
-                         default:
-                             break;
+                         if (!string.IsNullOrEmpty(ScanditSetup?.ScanditLicense_Android))
+                             MessagingCenter.Send<object>(SyvatecService.MessageHub, "RealoadBarcodeReader");
+                     }
+                     else if (DeviceInfo.Platform == DevicePlatform.iOS)
+                     {
+                         if (!string.IsNullOrEmpty(ScanditSetup?.ScanditLicense_iOS))
+                             MessagingCenter.Send<object>(SyvatecService.MessageHub, "RealoadBarcodeReader");
                      }
                  });
             }

@@ -96,6 +96,42 @@ namespace AlreRa.Forms.Resources {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Name, surname, e-mail or phone.
+        /// </summary>
+        internal static string Button_CustomerSearch_Helper {
+            get {
+                return ResourceManager.GetString("Button_CustomerSearch_Helper", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to SEARCH CUSTOMER.
+        /// </summary>
+        internal static string Button_CustomerSearch_Hint {
+            get {
+                return ResourceManager.GetString("Button_CustomerSearch_Hint", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Search.
+        /// </summary>
+        internal static string Button_Search_Description {
+            get {
+                return ResourceManager.GetString("Button_Search_Description", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Starts the search.
+        /// </summary>
+        internal static string Button_Search_Hint {
+            get {
+                return ResourceManager.GetString("Button_Search_Hint", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Choice is required.
         /// </summary>
         internal static string ChoiceIsRequired {

@@ -1,5 +1,4 @@
 using AlreRa.Forms.ViewModels;
-using AlreRa.Forms.Widgets;
 using Xamarin.Forms;
 
 namespace AlreRa.Forms.Selectors

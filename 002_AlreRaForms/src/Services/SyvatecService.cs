@@ -12,10 +12,8 @@ using net = System.Net;
 using System.Net.Http;
 using Realms;
 using Syvatec.Forms;
-using Syvatec.Forms.Data;
 using Syvatec.Forms.Services.WebSocket.Objects;
 using Syvatec.Forms.Services.WebSocket;
-using AlreRa_Core;
 using AlreRa.Forms.Models;
 
 namespace AlreRa.Forms.Services
@@ -80,7 +78,7 @@ namespace AlreRa.Forms.Services
 
 			if (AlreRa.Setup?.setup["DisableMailDoubleOptin"]?.ToString() == "1")
 			{
-				(Syvatec.Forms.Syvatec.App.MainPage as Syvatec.Forms.Views.Flyout)?.HideMenu(AlreRa.Forms.Resources.AppResources.CustomerWaitingForDoubleOptin);
+				(Syvatec.Forms.Syvatec.App.MainPage as Syvatec.Forms.Views.Flyout)?.HideMenu(global::AlreRa.Forms.Resources.AppResources.CustomerWaitingForDoubleOptin);
 			}
 
 			if (!string.IsNullOrEmpty(AlreRa.Setup?.hash) && AlreRa.Setup?.enrollmentData != null)

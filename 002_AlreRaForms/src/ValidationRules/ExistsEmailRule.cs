@@ -60,7 +60,7 @@ namespace AlreRa.Forms.ValidationRules
                 {
                     // Passes the customer id of the capture page view model, presumably so the
                     // customer's own address is not flagged.
-                    int ret = await SyvatecService.CheckEmailExists(val, CustomerDataCapturePage.ViewModel.CustomerId);
+                    int ret = await SyvatecService.CheckEmailExists(val, AlreRa.CustomerDataCapturePage?.ViewModel?.CustomerId);
                     if (ret > 0)
                     {
                         index = ret - 1;

@@ -88,7 +88,7 @@ namespace AlreRa.Forms.ValidationRules
                 {
                     try
                     {
-                        var res = await SyvatecService.CheckPhoneExists(val, CustomerDataCapturePage.ViewModel.CustomerId);
+                        var res = await SyvatecService.CheckPhoneExists(val, AlreRa.CustomerDataCapturePage?.ViewModel?.CustomerId);
                         if (res.code > 0)
                         {
                             index = res.code - 1;

@@ -4,7 +4,6 @@ using Forms = Xamarin.Forms;
 using Syvatec.Forms.Services;
 using Syvatec.Forms.Views;
 using Syvatec.Forms;
-using Syvatec.Forms.PopUp;
 using Xamarin.Forms.Xaml;
 using Syvatec.Forms.ViewModels;
 using Xamarin.Essentials;

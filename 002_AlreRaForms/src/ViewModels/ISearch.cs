@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Syvatec.Forms.Interface;
 using Syvatec.Forms.ViewModels;
 
 namespace AlreRa.Forms.ViewModels

@@ -1,8 +1,6 @@
 using System;
 using Forms = Xamarin.Forms;
-using Syvatec.Forms.Utils;
 using Syvatec.Forms.ViewModels;
-using Syvatec.Forms.Controls;
 
 namespace AlreRa.Forms.ViewModels
 {
@@ -20,7 +18,7 @@ namespace AlreRa.Forms.ViewModels
         /// </summary>
         public bool Modify = false;
 
-        public Forms.Command EditCustomerCommand { get; set; }
+        public Xamarin.Forms.Command EditCustomerCommand { get; set; }
 
         private bool hasCDCForms = false;
         public bool HasCDCForms
@@ -44,7 +42,7 @@ namespace AlreRa.Forms.ViewModels
         {
             CurrentCustomer = customer;
 
-            EditCustomerCommand = new Forms.Command(async () =>
+            EditCustomerCommand = new Xamarin.Forms.Command(async () =>
             {
                 if (!this.Modify)
                 {

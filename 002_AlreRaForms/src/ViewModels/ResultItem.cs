@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using Syvatec.Forms.Models;
-using Syvatec.Forms.PopUp;
 using Syvatec.Forms.Resources;
 using Syvatec.Forms.Services;
 using Xamarin.Forms;
-using Message = Syvatec.Forms.Controls.Message;
 using Xamarin.Forms.Xaml;
 
 namespace AlreRa.Forms.ViewModels

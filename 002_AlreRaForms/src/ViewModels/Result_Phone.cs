@@ -1,14 +1,11 @@
 using System;
 using Syvatec.Forms.Models;
 using Syvatec.Forms.Services;
-using Syvatec.Forms.PopUp;
 using Xamarin.Forms;
 using Forms = Xamarin.Forms;
 using Syvatec.Forms.ViewModels;
 using Xamarin.Forms.Xaml;
-using Syvatec.Forms.Utils;
 using Syvatec.Forms.Resources;
-using Syvatec.Forms.Controls;
 
 namespace AlreRa.Forms.ViewModels
 {

@@ -38,7 +38,7 @@ namespace AlreRa.Forms.ViewModels
                 ValidationMessage = Syvatec.Forms.Resources.AppResources.InvalidEmailAddress
             });
 
-            if (Setup.setup["AccountActivation_EmailOrPhoneCheckExists"]?.ToString() == "1")
+            if (AlreRa.Setup.setup["AccountActivation_EmailOrPhoneCheckExists"]?.ToString() == "1")
             {
                 Email.Validations.Add(new ExistsEmailRule<string>()
                 {
@@ -57,7 +57,7 @@ namespace AlreRa.Forms.ViewModels
                 ValidationMessage = Syvatec.Forms.Resources.AppResources.InvalidMobilePhone
             });
 
-            if (Setup.setup["AccountActivation_EmailOrPhoneCheckExists"]?.ToString() == "1")
+            if (AlreRa.Setup.setup["AccountActivation_EmailOrPhoneCheckExists"]?.ToString() == "1")
             {
                 Phone.Validations.Add(new ExistsPhoneRule<string>()
                 {
@@ -491,7 +491,7 @@ namespace AlreRa.Forms.ViewModels
                         }
                         else{
                             // Throws if the setup key is missing.
-                            input.ErrorText = Setup.setup["AccountActivation_SMS_InsertCode_InvalidCodeEntered_Text"].ToString(); 
+                            input.ErrorText = AlreRa.Setup.setup["AccountActivation_SMS_InsertCode_InvalidCodeEntered_Text"].ToString(); 
                             input.HasError = true;
                             IsBusy = false;
                             OnPropertyChanged(nameof(FinishText));
@@ -521,7 +521,7 @@ namespace AlreRa.Forms.ViewModels
 
             SfButton sfButton = new SfButton()
             {
-                Text = Setup.setup["AccountActivation_SMS_InsertCode_Resend_Text"].ToString(),
+                Text = AlreRa.Setup.setup["AccountActivation_SMS_InsertCode_Resend_Text"].ToString(),
                 HorizontalOptions = LayoutOptions.Start,
                 Margin = new Thickness(-8,-8,0,0)
             };
@@ -536,7 +536,7 @@ namespace AlreRa.Forms.ViewModels
                     jsonTokenAction res = await SyvatecService.ResendToken(SMSToken);
                     IsBusy = false;
 
-                    string title = Setup.setup["AccountActivation_SMS_InsertCode_SentSuccesfully_Text"].ToString();
+                    string title = AlreRa.Setup.setup["AccountActivation_SMS_InsertCode_SentSuccesfully_Text"].ToString();
                     // A resend returns a new token that replaces the old one; an empty token means
                     // failure and the old token is kept.
                     if (!String.IsNullOrEmpty(res.token))
@@ -597,7 +597,7 @@ namespace AlreRa.Forms.ViewModels
         {
             // The setup text takes the phone as {0}; a missing key gives a null format, which
             // throws.
-            get => String.Format(Setup.setup["AccountActivation_SMS_InsertCode_Text"]?.ToString(), Phone?.Value);
+            get => String.Format(AlreRa.Setup.setup["AccountActivation_SMS_InsertCode_Text"]?.ToString(), Phone?.Value);
         }
 
     }

@@ -1,5 +1,4 @@
 using System;
-using Logger = Syvatec.Forms.Common.Logger;
 
 using Syncfusion.ListView.XForms;
 using Syncfusion.XForms.Backdrop;
@@ -30,11 +29,6 @@ namespace AlreRa.Forms.Views
         private SfButton bFAB;
         private SfListView resultsView;
 
-        public BackdropSearchPage()
-        {
-            InitializeComponent();
-        }
-
         /// <summary>
         /// Builds the whole page in code. Bindings carry no explicit source, so they resolve
         /// against whatever BindingContext the page is given later.
@@ -45,8 +39,8 @@ namespace AlreRa.Forms.Views
 
             // Page resources
             var inverter = new NegateBooleanConverter();
-            var searchLoyaltyCustomerTemplate = new DataTemplate(LoadLoyaltyCustomerTemplate);
-            var searchSelectedLoyaltyCustomerTemplate = new DataTemplate(LoadSelectedLoyaltyCustomerTemplate);
+            var searchLoyaltyCustomerTemplate = new DataTemplate(LoadDataTemplate);
+            var searchSelectedLoyaltyCustomerTemplate = new DataTemplate(LoadDataTemplate);
             Resources = new ResourceDictionary
             {
                 { "inverter", inverter },

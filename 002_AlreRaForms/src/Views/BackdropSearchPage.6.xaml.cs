@@ -5,7 +5,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 namespace AlreRa.Forms.Views {
-  [XamlCompilation(XamlCompilationOptions.Compile)]
   public partial class BackdropSearchPage : Syncfusion.XForms.Backdrop.SfBackdropPage, IPageHasViewModel {
     /// <summary>
     /// Builds one result row: a 72-unit-high absolute layout holding an icon, description, phone

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Syncfusion.ListView.XForms.Control.Helpers;
-using Syvatec.Forms.Data.Realm;
 using Syvatec.Forms.Services;
 using Syvatec.Forms.ViewModels;
 using AlreRa.Forms.ViewModels;

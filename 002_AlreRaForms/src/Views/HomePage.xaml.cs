@@ -62,7 +62,7 @@ namespace AlreRa.Forms.Views
                 // beeped as valid but otherwise ignored.
                 switch (result.Type)
                 {
-                    case Result_InfoGiven.LOYALTYCUSTOMER:
+                    case ESearchType.LoyaltyCustomer:
                         {
                             AlreRa.CurrentLoyaltyCustomer = result as Result_LoyaltyCustomer;
 

@@ -5,7 +5,6 @@ using Syvatec.Forms.Services;
 using Syvatec.Forms.ViewModels;
 using AlreRa.Forms.Services;
 using AlreRa.Forms.ViewModels;
-using AlreRa.Resources;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
@@ -31,12 +30,12 @@ namespace AlreRa.Forms.Views
 
             // Stays subscribed until CheckIfClose runs; until then the messaging centre keeps
             // calling this page.
-            MessagingCenter.Subscribe<object, string>(msgCntr, nameof(MessagingHelper.RefreshLoyaltyCustomer), RefreshLoyaltyCustomerSubscription);
+            MessagingCenter.Subscribe<object, string>(msgCntr, "RefreshLoyaltyCustomer", RefreshLoyaltyCustomerSubscription);
         }
 
         private async void RefreshLoyaltyCustomerSubscription(object sender, string customer_id)
         {
-            ViewModel.CurrentCustomer = await SyvatecService.GetLoyaltyCustomer(customer_id);
+            ViewModel.CurrentCustomer = await Services.SyvatecService.GetLoyaltyCustomer(customer_id);
             AlreRa.CurrentLoyaltyCustomer = null;
             ViewModel.Refresh();
         }
@@ -67,7 +66,7 @@ namespace AlreRa.Forms.Views
                 {
                     // Set to null after unsubscribing so a repeated close request does not
                     // unsubscribe twice; the page can always close, hence true.
-                    MessagingCenter.Unsubscribe<object, string>(msgCntr, nameof(MessagingHelper.RefreshLoyaltyCustomer));
+                    MessagingCenter.Unsubscribe<object, string>(msgCntr, "RefreshLoyaltyCustomer");
                     msgCntr = null;
                 }
             });

@@ -29,7 +29,7 @@ namespace AlreRa.Forms.Views
             InitializeComponent();
             // Text from setup overrides the label. An empty or missing value falls back to the
             // localized upper-case text.
-            var agree = Setup.setup["Privacy_ShowInApp_Button_Text"]?.ToString();
+            var agree = AlreRa.Setup.setup["Privacy_ShowInApp_Button_Text"]?.ToString();
             if (string.IsNullOrEmpty(agree))
             {
                 agree = AppResources.IAgree.ToUpper();
@@ -38,7 +38,7 @@ namespace AlreRa.Forms.Views
             epAgree.Text = agree;
             // With "ToLastPage", the arrow jumps straight to the end. Any other value moves one
             // page per tap.
-            scrollToEnd = Setup.setup["Privacy_ShowInApp_ScrollMode"]?.ToString() == "ToLastPage";
+            scrollToEnd = AlreRa.Setup.setup["Privacy_ShowInApp_ScrollMode"]?.ToString() == "ToLastPage";
         }
 
         public void LoadDocument(Stream pdf_stream)

@@ -24,7 +24,7 @@ namespace AlreRa.Forms.Views
         {
             InitializeComponent();
 
-            Title = AlreRa.Forms.Resources.AppResources.CustomerWaitingForDoubleOptin;
+            Title = global::AlreRa.Forms.Resources.AppResources.CustomerWaitingForDoubleOptin;
             // The view model is the binding context and keeps this page so it can call back into
             // it.
             BindingContext = ViewModel = new WaitingForActivationViewModel( this );
