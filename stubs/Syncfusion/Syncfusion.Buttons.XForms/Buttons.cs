@@ -1,5 +1,6 @@
-// Stand-in for Syncfusion Buttons (Syncfusion.XForms.Buttons): SfButton, SfSegmentedControl, SfChipGroup, SfChip.
-// SfButton is a Xamarin.Forms Button (Clicked, Command, SendClicked()) that can also hold a Content view.
+// Stand-in for Syncfusion Buttons (Syncfusion.XForms.Buttons): SfButton, SfSegmentedControl, SfChipGroup, SfChip, SfSwitch.
+// SfButton is a Xamarin.Forms Button (Clicked, Command, SendClicked()) that can also hold a Content view; a checkable
+// one (IsCheckable) flips its two-way IsChecked on each click, like a toggle.
 // A segmented control shows one Button per segment; a chip group one SfChip per item. Clicking one selects it.
 using System;
 using System.Collections;
@@ -19,7 +20,17 @@ namespace Syncfusion.XForms.Buttons
         public static readonly BindableProperty HorizontalTextAlignmentProperty = BindableProperty.Create(nameof(HorizontalTextAlignment), typeof(TextAlignment), typeof(SfButton), TextAlignment.Center);
         public static readonly BindableProperty VerticalTextAlignmentProperty = BindableProperty.Create(nameof(VerticalTextAlignment), typeof(TextAlignment), typeof(SfButton), TextAlignment.Center);
 
+        public static readonly BindableProperty IsCheckableProperty = BindableProperty.Create(nameof(IsCheckable), typeof(bool), typeof(SfButton), false);
+        public static readonly BindableProperty IsCheckedProperty = BindableProperty.Create(nameof(IsChecked), typeof(bool), typeof(SfButton), false, BindingMode.TwoWay);
+
+        public SfButton()
+        {
+            Clicked += (s, e) => { if (IsCheckable) IsChecked = !IsChecked; };
+        }
+
         public View Content { get => (View)GetValue(ContentProperty); set => SetValue(ContentProperty, value); }
+        public bool IsCheckable { get => (bool)GetValue(IsCheckableProperty); set => SetValue(IsCheckableProperty, value); }
+        public bool IsChecked { get => (bool)GetValue(IsCheckedProperty); set => SetValue(IsCheckedProperty, value); }
         public TextAlignment HorizontalTextAlignment { get => (TextAlignment)GetValue(HorizontalTextAlignmentProperty); set => SetValue(HorizontalTextAlignmentProperty, value); }
         public TextAlignment VerticalTextAlignment { get => (TextAlignment)GetValue(VerticalTextAlignmentProperty); set => SetValue(VerticalTextAlignmentProperty, value); }
     }
@@ -228,5 +239,27 @@ namespace Syncfusion.XForms.Buttons
     public class SwitchStateChangedEventArgs : EventArgs
     {
         public bool? NewValue { get; internal set; }
+    }
+
+    /// <summary>A switch whose state is IsOn; StateChanged follows each change of it (and of IsToggled, which a finger flips).</summary>
+    public class SfSwitch : Switch
+    {
+        public static readonly BindableProperty IsOnProperty = BindableProperty.Create(nameof(IsOn), typeof(bool?), typeof(SfSwitch), false, BindingMode.TwoWay,
+            propertyChanged: (b, o, n) => ((SfSwitch)b).OnStateChanged((bool?)n));
+
+        public SfSwitch()
+        {
+            Toggled += (s, e) => IsOn = e.Value;
+        }
+
+        public bool? IsOn { get => (bool?)GetValue(IsOnProperty); set => SetValue(IsOnProperty, value); }
+
+        public event EventHandler<SwitchStateChangedEventArgs> StateChanged;
+
+        void OnStateChanged(bool? value)
+        {
+            IsToggled = value == true;
+            StateChanged?.Invoke(this, new SwitchStateChangedEventArgs { NewValue = value });
+        }
     }
 }
