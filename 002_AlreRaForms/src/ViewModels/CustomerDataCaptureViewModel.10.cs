@@ -14,7 +14,7 @@ namespace AlreRa.Forms.ViewModels
 {
     public partial class CustomerDataCaptureViewModel : BaseViewModel
     {
-        public override async Task<bool> Validate(bool currentOnly)
+        public override async Task<bool> Validate(bool currentOnly = true)
         {
             if (currentStep is not null)
             {

@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using Newtonsoft.Json;
 using Syvatec.Forms;
-using Syvatec.Forms.Effects;
 using Syvatec.Forms.Models;
 using Syvatec.Forms.ValidationRules;
 using AlreRa.Forms.Helpers;
@@ -20,7 +19,6 @@ using AlreRa.Forms.Views;
 using Syvatec.Forms.Services;
 using Xamarin.Essentials;
 using Xamarin.Forms;
-using NotConsensi = AlreRa.Forms.Helpers.NotConsensi;
 using Page = Xamarin.Forms.Page;
 using System.Threading.Tasks;
 
@@ -47,7 +45,6 @@ namespace AlreRa.Forms.ViewModels
                 {
                     scSCRequestPassword.SelectedIndex = UpdatingPasswordVisible ? 0 : 1;
                 }
-                SignatureObject.PasswordField.IsEnabled = false;
             });
 
             Loading = true;
@@ -85,7 +82,7 @@ namespace AlreRa.Forms.ViewModels
             // the count. For example, 5 steps give (5 - 1) * 56 + 8 = 232. In update mode only the
             // steps with ShowInUpdater count.
             if (!UpdatingData) StepHeight = (Steps.Count - 1) * 56 + 8;
-            else StepHeight = (Steps.Count(s => s.ShowInUpdater) - 1) * 56 + 8;
+            else StepHeight = (Steps.Count(s => !s.HideOnUpdating) - 1) * 56 + 8;
             LastEnabledStep = -1;
 
 
@@ -115,6 +112,7 @@ namespace AlreRa.Forms.ViewModels
             // remembered "Last" values are wiped, so that no data from the previous customer
             // carries over. The setup values must parse as integers or int.Parse throws.
             // FirstOrDefault assumes a profile row exists.
+#if false // foreign: the CapturePage profile exists nowhere
             Syvatec.Forms.Syvatec.RealmDB(config =>
             {
                 var profile = config.All<CapturePage>().FirstOrDefault();
@@ -142,6 +140,7 @@ namespace AlreRa.Forms.ViewModels
                 profile.LastStoreName = null;
                 profile.LastTitle = null;
             });
+#endif
 
 
             // SignatureNotBlank acts as the guard that the signature controls have been built; the
@@ -168,13 +167,11 @@ namespace AlreRa.Forms.ViewModels
                     if (UpdatingPasswordVisible)
                     {
                         this.scRequestPassword.SelectedIndex = 0;
-                        SignatureObject.PasswordField.IsEnabled = false;
                         OnPropertyChanged(nameof(SignatureObject));
                     }
                     else
                     {
                         this.scRequestPassword.SelectedIndex = 1;
-                        SignatureObject.PasswordField.IsEnabled = true;
                         OnPropertyChanged(nameof(SignatureObject));
                     }
                 }
@@ -218,7 +215,7 @@ namespace AlreRa.Forms.ViewModels
 
             // Raised on the main thread so that the signature view redraws with the points that
             // were just set.
-            Syvatec.Forms.Syvatec.InvokeOnMainThread(() => SignatureObject.OnPropertyChanged(nameof(SignatureObject.CurrentSignature)));
+            Syvatec.Forms.Syvatec.InvokeOnMainThread(() => SignatureObject.CurrentSignature = SignatureObject.CurrentSignature);
 
             // The privacy values are concatenated in the order of PrivacyKeys, with CR and LF
             // stripped, so that a difference only in line endings does not change the hash.
@@ -233,6 +230,7 @@ namespace AlreRa.Forms.ViewModels
             old_email = (data["EmailAddress"])?.ToString() ?? (data["mailaddress"])?.ToString();
             old_phone = (data["MobileNumber"])?.ToString() ?? (data["mobilephone"])?.ToString();
 
+#if false // foreign: sCountry, sCityProvince, sCity and jsonProperty.Key exist nowhere
             if (data.ContainsKey("Address.Country"))
             {
                 // When the country value is null, the store's country from the active connection
@@ -297,6 +295,7 @@ namespace AlreRa.Forms.ViewModels
                     OnPropertyChanged(nameof(EnrollmentData));
                 });
             }
+#endif
         }
 
         /// <summary>

@@ -9,16 +9,9 @@ using Syvatec.Forms.Converters;
 using Syvatec.Forms.Models;
 using Syvatec.Forms.Resources;
 using Syvatec.Forms.Services;
-using Syvatec.Forms.Services.SqliteDatabase;
 using Syvatec.Forms.ValidationRules;
 using Syvatec.Forms.ViewModels;
 using Syvatec.Forms.Views;
-using AlreRa.Forms.Services.LocalDatabase;
-using AlreRa.Forms.Services.PermissionHandling;
-using AlreRa.Forms.Services.RemoteDatabase;
-using AlreRa.Forms.Services.SqliteDatabase;
-using AlreRa.Forms.Services.StorageService;
-using AlreRa.Forms.Messages;
 using AlreRa.Forms.Models;
 using AlreRa.Forms.ValidationRules;
 using AlreRa.Forms.Views;
@@ -162,8 +155,7 @@ namespace AlreRa.Forms.ViewModels
                         // through the HelperText.
                         if (String.IsNullOrEmpty(validateable.StringValue))
                         {
-                            validateable.IsValid = true;
-                            validateable.Value = null;
+                            validateable.Clear();
                         }
                         else
                         {
@@ -173,7 +165,7 @@ namespace AlreRa.Forms.ViewModels
                             var isvalid = validateable.Validate();
 
                             if (validation)
-                                ((SfTextInputLayout)input).HelperText = validateable.IsValid ? "" : validateable.Errors.First();
+                                ((SfTextInputLayout)input).HelperText = validateable.HasError ? validateable.Error : "";
                         }
                     };
 
@@ -246,8 +238,7 @@ namespace AlreRa.Forms.ViewModels
                         if (String.IsNullOrEmpty(validateable.StringValue))
                         {
                             Console.WriteLine($"validateable.StringValue {0}");
-                            validateable.IsValid = true;
-                            validateable.Value = null;
+                            validateable.Clear();
                         }
                         else
                         {
@@ -255,7 +246,7 @@ namespace AlreRa.Forms.ViewModels
                             var isvalid = validateable.Validate();
 
                             if (validation)
-                                ((SfTextInputLayout)input).HelperText = validateable.IsValid ? "" : validateable.Errors.First();
+                                ((SfTextInputLayout)input).HelperText = validateable.HasError ? validateable.Error : "";
 
                         }
                     };
@@ -330,7 +321,7 @@ namespace AlreRa.Forms.ViewModels
                         var isvalid = validateable.Validate();
 
                         if (validation)
-                            ((SfTextInputLayout)input).HelperText = validateable.IsValid ? "" : validateable.Errors.First();
+                            ((SfTextInputLayout)input).HelperText = validateable.HasError ? validateable.Error : "";
                     };
 
                     stack.Children.Add(input);

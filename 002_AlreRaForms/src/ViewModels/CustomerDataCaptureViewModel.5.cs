@@ -1,4 +1,5 @@
 using Forms9Patch;
+using Label = Xamarin.Forms.Label;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Rg.Plugins.Popup.Services;
@@ -7,16 +8,10 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Runtime.Serialization.Json;
-using Syvatec.Forms.Effects;
-using Syvatec.Forms.Enums;
 using Syvatec.Forms.Helpers;
 using Syvatec.Forms.Models;
 using Syvatec.Forms.ViewModels;
 using Syvatec.Forms.Views;
-using AlreRa.Forms.ViewModels.Popup;
-using AlreRa.Forms.Views.DataCapture;
-using AlreRa.Forms.Views.DataCaptureSteps;
-using AlreRa.Forms.Views.Theme;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

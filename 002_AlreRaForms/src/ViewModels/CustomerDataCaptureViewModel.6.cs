@@ -448,7 +448,6 @@ namespace AlreRa.Forms.ViewModels
                             int index = (int)e.NewSegmentIndex;
                             if (validateable_reading is ValidatableObject<short?> primitive)
                             {
-                                primitive.IsValueSet = true;
                                 primitive.Value = (short)index;
                             }
                         };
@@ -653,7 +652,7 @@ namespace AlreRa.Forms.ViewModels
                     {
                         // Fields with fixed items are copied only when the value matches one of
                         // the items. Unknown values are dropped.
-                        var item = key.items.Where(it => it.value == data[keyLower].ToString()).FirstOrDefault();
+                        var item = key.items.Where(it => it.value.ToString() == data[keyLower].ToString()).FirstOrDefault();
                         if (item != null)
                             enrollment.Add(key.name, item.value);
                     }

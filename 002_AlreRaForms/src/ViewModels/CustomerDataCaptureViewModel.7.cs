@@ -13,7 +13,6 @@ using Syncfusion.XForms.Buttons;
 using Syvatec.Forms.Models;
 using Syvatec.Forms.Services;
 using Syvatec.Forms.ViewModels;
-using Syvatec.Forms.UserControls;
 using Syvatec.Forms.ValidationRules;
 using AlreRa.Forms.Models;
 using AlreRa.Forms.Resources;

@@ -14,9 +14,7 @@ using Syvatec.Forms.Models;
 using Syvatec.Forms.ValidationRules;
 using Syvatec.Forms.ViewModels;
 using Syvatec.Forms.Resources;
-using Syvatec.Forms.UiController;
 using Syvatec.Forms.Views;
-using Syvatec.Forms.Behaviors;
 
 using AlreRa.Forms;
 using AlreRa.Forms.Models;
@@ -154,6 +152,7 @@ namespace AlreRa.Forms.ViewModels
                 await Validate(true);
         }
 
+#if false // foreign: GetFirstKeyForFieldIndex, CommonFormFields and SfTextInputLayout.Validator exist nowhere
         private async void OnIdTypeChanged(object? sender, Syncfusion.XForms.Buttons.SelectionChangedEventArgs e)
         {
             string? key = GetFirstKeyForFieldIndex(48);
@@ -173,5 +172,6 @@ namespace AlreRa.Forms.ViewModels
             if (!Loading)
                 await InvokeOnMainThreadAsync(async () => await Validate(false));
         }
+#endif
     }
 }

@@ -77,7 +77,6 @@ namespace AlreRa.Forms.ViewModels
         private static PdfViewerPage PdfViewerPage;
         private bool HasPageConsensiAppeared;
         private bool loading;
-        public StepItem CurrentStep { get; set; }
 
         /// <summary>
         /// The -2 fallback keeps a null step from matching the default JoinCardIndex of -1.
@@ -590,7 +589,7 @@ namespace AlreRa.Forms.ViewModels
             };
             SfButton button = new SfButton() { HorizontalOptions = LayoutOptions.End, Text = Syvatec.Forms.Resources.AppResources.Next.ToUpper() };
             button.SetDynamicResource(VisualElement.StyleProperty, "CONTAINED");
-            button.Clicked += (e, s) => NextPage();
+            button.Clicked += (e, s) => NextStep();
             Grid buttonLayout = new Grid() { Margin = new Thickness(16, 12), Padding = 0 };
             buttonLayout.Children.Add(button);
             lt.Children.Add(buttonLayout);

@@ -3,7 +3,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xamarin.Forms.Xaml;
 using Syvatec.Forms.ViewModels;
-using Syvatec.Forms.Messages;
 using Syvatec.Forms.Converters;
 using AlreRa.Forms.ViewModels;
 using Syvatec.Forms.Services;
@@ -13,48 +12,15 @@ using Syncfusion.XForms.Backdrop;
 
 namespace AlreRa.Forms.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class CustomerDataCapturePage : SfBackdropPage, IPageHasViewModel, IDisposable, IModalPage
     {
         private CustomerDataCapturePage settings;
         private Grid MainGrid;
         private SfButton FAB;
 
-        /// <summary>
-        /// Every handler casts BindingContext, so it must be a CustomerDataCaptureViewModel before
-        /// any of them runs.
-        /// </summary>
         public CustomerDataCapturePage()
         {
             InitializeComponent();
-        }
-
-        protected override void OnAppearing()
-        {
-            // Initialization runs on first appearance only, so returning to the page keeps the
-            // capture state.
-            if (!((CustomerDataCaptureViewModel)this.BindingContext).IsInitialized)
-                ((CustomerDataCaptureViewModel)this.BindingContext).OnInitialize();
-        }
-
-        public void CloseBackLayer_Clicked(object sender, EventArgs e)
-        {
-            ((CustomerDataCaptureViewModel)BindingContext).OnCloseBackLayer();
-        }
-
-        public void BackButton_Clicked(object sender, EventArgs e)
-        {
-            ((CustomerDataCaptureViewModel)BindingContext).BackButton();
-        }
-
-        public void ImageButton_Clicked(object sender, EventArgs e)
-        {
-            ((CustomerDataCaptureViewModel)BindingContext).RevealBackLayer();
-        }
-
-        public void SfButton_Clicked(object sender, EventArgs e)
-        {
-            ((CustomerDataCaptureViewModel)BindingContext).Barcode();
         }
 
         /// <summary>
@@ -78,9 +44,9 @@ namespace AlreRa.Forms.Views
             SetValue(Shell.NavBarIsVisibleProperty, true);
             SetValue(Shell.TabBarIsVisibleProperty, false);
             NavigationPage.SetHasBackButton(this, false);
-            SetBinding(IsBackLayerRevealedProperty, "IsBackLayerRevealed");
+            this.SetBinding(IsBackLayerRevealedProperty, "IsBackLayerRevealed");
             SetValue(BackLayerRevealOptionProperty, RevealOption.Auto);
-            SetBinding(TitleProperty, "Title");
+            this.SetBinding(TitleProperty, "Title");
             SetDynamicResource(BackgroundColorProperty, "SurfacePrimary");
             Resources.Add(converters);
 
@@ -114,7 +80,7 @@ namespace AlreRa.Forms.Views
             };
             stepsTaken.SetBinding(BindableLayout.ItemsSourceProperty, "StepsTake1");
             BindableLayout.SetItemTemplate(stepsTaken, stepTemplate);
-            stepsTaken.SetBinding(MarginProperty, "Step1Margin");
+            stepsTaken.SetBinding(View.MarginProperty, "Step1Margin");
             stepsBar.Children.Add(stepsTaken);
 
             var closeBackLayerButton = new SfButton

@@ -28,7 +28,7 @@ namespace AlreRa.Forms.Views
         public CustomerDataCapturePage(DynamicObject loyalty_customer = null)
         {
             obj = new object();
-            ToolbarItems.RemoveAt(0);
+            if (ToolbarItems.Count > 0) ToolbarItems.RemoveAt(0);
             InitializeComponent();
             service = DependencyService.Get<IBarcodeReaderService>();
             BindingContext = ViewModel = new CustomerDataCaptureViewModel(this);
@@ -295,7 +295,7 @@ namespace AlreRa.Forms.Views
 
             try
             {
-                var sItem = (sender as Grid).BindingContext as StepItem;
+                var sItem = (sender as Grid).BindingContext as ViewModels.StepItem;
                 if (sItem != null && sItem.IsEnabled)
                 {
                     ViewModel.IsBackLayerRevealed = false;
