@@ -6,6 +6,7 @@ using Syncfusion.XForms.Buttons;
 using Syncfusion.XForms.TextInputLayout;
 using Syvatec.Forms;
 using Syvatec.Forms.Converters;
+using Syvatec.Forms.Helpers;
 using Syvatec.Forms.Models;
 using Syvatec.Forms.Resources;
 using Syvatec.Forms.Services;

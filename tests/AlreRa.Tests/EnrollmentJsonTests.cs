@@ -1,0 +1,76 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading.Tasks;
+using AlreRa.Forms.Models;
+using AlreRa.Forms.Views;
+using Newtonsoft.Json.Linq;
+using Syvatec.Forms.Models;
+using Syvatec.Forms.Services;
+using Xamarin.Forms;
+using Xunit;
+
+namespace AlreRa.Tests
+{
+    public class EnrollmentJsonTests
+    {
+        class Display : Application, Syvatec.Forms.IDisplay
+        {
+            public string Name => "AlreRa";
+            public string Version => "1.0";
+            public bool Loading { get; set; }
+            public Syvatec.Forms.Syvatec.NetworkAccessEnum IsConnected { get; set; }
+            public Page CurrentPage => MainPage;
+            public void ShowSplash() { }
+            public void StartShell() { }
+        }
+
+        // A setup as LoyaltyCDC_GetSetup sends it: two sections, no password, join card, privacy or
+        // activation step.
+        const string SetupJson = @"{""hash"":""h1"",""enrollmentData"":{""properties"":[
+            {""section"":""Personal data"",""properties"":[
+                {""name"":""Name"",""label"":""Name"",""mandatory"":""true"",""Type"":""tkString"",""Primitive"":""string"",""Length"":50},
+                {""name"":""Surname"",""label"":""Surname"",""mandatory"":""false"",""Type"":""tkString"",""Primitive"":""string""},
+                {""name"":""DateOfBirth"",""label"":""Date of birth"",""mandatory"":""false"",""Type"":""tkDate"",""Primitive"":""date""}]},
+            {""section"":""Contacts"",""properties"":[
+                {""name"":""EmailAddress"",""label"":""E-mail"",""mandatory"":""false"",""Type"":""tkEmail"",""Primitive"":""string""},
+                {""name"":""Tags"",""label"":""Tags"",""mandatory"":""false"",""Type"":""tkString"",""List"":""true"",""Primitive"":""string""}]}]},
+            ""setup"":{""DataSource"":""cliente"",""AccountActivation_Mode"":""email"",""DisableMailDoubleOptin"":""1"",""RequestPassword"":""0""}}";
+
+        [Fact]
+        public async Task FilledFormGivesTheEnrollmentJson()
+        {
+            // The platform and the shared layer start as the app starts them, with a display that
+            // shows no splash (the app's own App waits for the shell).
+            Xamarin.Forms.Forms.Init(null, null);
+            await Device.InvokeOnMainThreadAsync(() => Syvatec.Forms.Syvatec.Init(new Display(), null));
+            SyvatecService.Connection.StoreCode = "S01";
+            // The setup is saved and restored the way GetSetup and the home page do it; the page
+            // then builds its steps in the background.
+            Syvatec.Forms.Syvatec.Save_LocalSettings(nameof(jsonGetcdcsetup), SetupJson);
+            jsonGetcdcsetup.Load();
+            var page = await Device.InvokeOnMainThreadAsync(() => new CustomerDataCapturePage(null));
+            var vm = page.ViewModel;
+            for (var watch = Stopwatch.StartNew(); vm.EnrollmentData.Count < 5 && watch.ElapsedMilliseconds < 10000;)
+                await Task.Delay(50);
+
+            void Fill(string name, string value) => vm.EnrollmentData[vm.EnrollmentData.Keys.Single(k => k.name == name)].StringValue = value;
+            Fill("Name", "Mario");
+            Fill("DateOfBirth", "15/03/1990");
+            Fill("EmailAddress", "Mario.Rossi@Example.com");
+            Fill("Tags", "sport, music");
+
+            var json = JObject.Parse(vm.GetJson());
+            Assert.Equal("Mario", (string)json["Name"]);
+            Assert.Equal(JTokenType.Null, json["Surname"].Type);
+            Assert.Equal(new DateTime(1990, 3, 15), (DateTime)json["DateOfBirth"]);
+            Assert.Equal("mario.rossi@example.com", (string)json["EmailAddress"]);
+            Assert.Equal(new[] { "sport", "music" }, json["Tags"].Values<string>());
+            Assert.Equal(JTokenType.Null, json["ActivationChoice"].Type);
+            // Without a password step a random one is sent, and the store becomes the favourite.
+            Assert.True(Guid.TryParse((string)json["Password"], out _));
+            Assert.Equal("S01", (string)json["FavoriteStore"]);
+            Assert.Null(json["Signature"]);
+        }
+    }
+}
