@@ -6,19 +6,13 @@ using Syncfusion.XForms.Buttons;
 using Syncfusion.XForms.TextInputLayout;
 using Syvatec.Forms;
 using Syvatec.Forms.Converters;
+using Syvatec.Forms.Helpers;
 using Syvatec.Forms.Models;
 using Syvatec.Forms.Resources;
 using Syvatec.Forms.Services;
-using Syvatec.Forms.Services.SqliteDatabase;
 using Syvatec.Forms.ValidationRules;
 using Syvatec.Forms.ViewModels;
 using Syvatec.Forms.Views;
-using AlreRa.Forms.Services.LocalDatabase;
-using AlreRa.Forms.Services.PermissionHandling;
-using AlreRa.Forms.Services.RemoteDatabase;
-using AlreRa.Forms.Services.SqliteDatabase;
-using AlreRa.Forms.Services.StorageService;
-using AlreRa.Forms.Messages;
 using AlreRa.Forms.Models;
 using AlreRa.Forms.ValidationRules;
 using AlreRa.Forms.Views;
@@ -162,8 +156,7 @@ namespace AlreRa.Forms.ViewModels
                         // through the HelperText.
                         if (String.IsNullOrEmpty(validateable.StringValue))
                         {
-                            validateable.IsValid = true;
-                            validateable.Value = null;
+                            validateable.Clear();
                         }
                         else
                         {
@@ -173,7 +166,7 @@ namespace AlreRa.Forms.ViewModels
                             var isvalid = validateable.Validate();
 
                             if (validation)
-                                ((SfTextInputLayout)input).HelperText = validateable.IsValid ? "" : validateable.Errors.First();
+                                ((SfTextInputLayout)input).HelperText = validateable.HasError ? validateable.Error : "";
                         }
                     };
 
@@ -246,8 +239,7 @@ namespace AlreRa.Forms.ViewModels
                         if (String.IsNullOrEmpty(validateable.StringValue))
                         {
                             Console.WriteLine($"validateable.StringValue {0}");
-                            validateable.IsValid = true;
-                            validateable.Value = null;
+                            validateable.Clear();
                         }
                         else
                         {
@@ -255,7 +247,7 @@ namespace AlreRa.Forms.ViewModels
                             var isvalid = validateable.Validate();
 
                             if (validation)
-                                ((SfTextInputLayout)input).HelperText = validateable.IsValid ? "" : validateable.Errors.First();
+                                ((SfTextInputLayout)input).HelperText = validateable.HasError ? validateable.Error : "";
 
                         }
                     };
@@ -330,7 +322,7 @@ namespace AlreRa.Forms.ViewModels
                         var isvalid = validateable.Validate();
 
                         if (validation)
-                            ((SfTextInputLayout)input).HelperText = validateable.IsValid ? "" : validateable.Errors.First();
+                            ((SfTextInputLayout)input).HelperText = validateable.HasError ? validateable.Error : "";
                     };
 
                     stack.Children.Add(input);
