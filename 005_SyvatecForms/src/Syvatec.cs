@@ -634,6 +634,14 @@ namespace Syvatec.Forms
             }
         }
 
+        /// <summary>
+        /// Asks for the camera permission the scanners need; true when it is granted.
+        /// </summary>
+        public static async Task<bool> ValidateMediaPermission()
+        {
+            return await Permissions.RequestAsync<Permissions.Camera>().ConfigureAwait(false) == PermissionStatus.Granted;
+        }
+
         #endregion
 
         #region Theme, UI and files

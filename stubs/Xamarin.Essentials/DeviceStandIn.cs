@@ -7,6 +7,9 @@ namespace Xamarin.Essentials
 {
     public static class DeviceStandIn
     {
+        /// <summary>What the user answers when the app asks for the camera.</summary>
+        public static PermissionStatus CameraPermission { get; set; } = PermissionStatus.Granted;
+
         /// <summary>The app's private data folder (ALRERA_DATA if set, else ~/.alrera).</summary>
         public static string AppDataDirectory { get; set; } =
             Environment.GetEnvironmentVariable("ALRERA_DATA") is string dir && dir.Length > 0

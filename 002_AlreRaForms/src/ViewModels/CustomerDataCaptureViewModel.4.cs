@@ -500,7 +500,7 @@ namespace AlreRa.Forms.ViewModels
                     var tapGestureRecognizer = new Xamarin.Forms.TapGestureRecognizer();
                     tapGestureRecognizer.Tapped += (s, e) =>
                     {
-                        choice.Open();
+                        choice.Focus();
                     };
                     grid_.GestureRecognizers.Add(tapGestureRecognizer);
 
@@ -593,7 +593,7 @@ namespace AlreRa.Forms.ViewModels
                     var tapGestureRecognizer__ = new Xamarin.Forms.TapGestureRecognizer();
                     tapGestureRecognizer__.Tapped += (s, e) =>
                     {
-                        choice.Open();
+                        choice.Focus();
                     };
                     grid___.GestureRecognizers.Add(tapGestureRecognizer__);
 
@@ -755,7 +755,7 @@ namespace AlreRa.Forms.ViewModels
                     var tapGestureRecognizer_choice = new Xamarin.Forms.TapGestureRecognizer();
                     tapGestureRecognizer_choice.Tapped += (s, e) =>
                     {
-                        choice.Open();
+                        choice.Focus();
                     };
                     grid_choice.GestureRecognizers.Add(tapGestureRecognizer_choice);
 
@@ -845,7 +845,7 @@ namespace AlreRa.Forms.ViewModels
                     var tapGestureRecognizer_choice_zpc = new Xamarin.Forms.TapGestureRecognizer();
                     tapGestureRecognizer_choice_zpc.Tapped += (s, e) =>
                     {
-                        choice.Open();
+                        choice.Focus();
                     };
                     grid_choice_zpc.GestureRecognizers.Add(tapGestureRecognizer_choice_zpc);
 
@@ -962,7 +962,7 @@ namespace AlreRa.Forms.ViewModels
 
                                 // multi
 
-                                if ((picker = (o as ChoicePicker)) != null && picker.IsMultiChoice)
+                                if ((picker = (o as ChoicePicker)) != null && picker.MultiChoice)
                                 {
                                     // This index hides the method's index parameter only inside
                                     // the lambda.
@@ -1014,7 +1014,7 @@ namespace AlreRa.Forms.ViewModels
                             var tapGestureRecognizer_choice_e = new Xamarin.Forms.TapGestureRecognizer();
                             tapGestureRecognizer_choice_e.Tapped += (s, e) =>
                             {
-                                choice.Open();
+                                choice.Focus();
                             };
                             grid_choice_e.GestureRecognizers.Add(tapGestureRecognizer_choice_e);
 
@@ -1126,7 +1126,7 @@ namespace AlreRa.Forms.ViewModels
                                 return;
                             }
 
-                            if ((picker = (o as ChoicePicker)) != null && picker.IsMultiChoice)
+                            if ((picker = (o as ChoicePicker)) != null && picker.MultiChoice)
                             {
                                 int index = 0;
                                 bool first = true;
@@ -1172,7 +1172,7 @@ namespace AlreRa.Forms.ViewModels
                         var tapGestureRecognizer_choice_k = new Xamarin.Forms.TapGestureRecognizer();
                         tapGestureRecognizer_choice_k.Tapped += (s, e) =>
                         {
-                            choice.Open();
+                            choice.Focus();
                         };
                         grid_choice_k.GestureRecognizers.Add(tapGestureRecognizer_choice_k);
 
