@@ -1,10 +1,14 @@
+using Syvatec.Forms.Services;
+using Xamarin.Essentials;
 using Xunit;
+using XForms = Xamarin.Forms.Forms;
 
 namespace AlreRa.Tests
 {
     /// <summary>
-    /// Job 1 and the login (jobs 3, issue 9): the app starts on the phone stand-in, shows the
-    /// shell's menu and the login popup, and logs in to the server stand-in.
+    /// Job 1 and the login of job 3: the app starts on the phone stand-in, shows the shell's menu
+    /// and the login popup; with the server stand-in as its server, a wrong password is refused
+    /// and the right one logs in.
     /// </summary>
     [Collection("app")]
     public class StartTests
@@ -14,7 +18,7 @@ namespace AlreRa.Tests
         public StartTests(AppFixture app) { this.app = app; }
 
         [Fact]
-        public void StartShowsTheShellMenuAndTheLoginPopup()
+        public void StartShowsTheShellAndTheLoginPopupThenLogsIn()
         {
             var screen = app.Phone.WaitFor("LoginPopupPage", 20);
             Assert.Contains("Log in", screen);
@@ -22,6 +26,24 @@ namespace AlreRa.Tests
             foreach (var item in new[] { "Search", "CUSTOMER DATA CAPTURE", "Customer waiting for verification", "Settings", "Inbox", "Log out", "Information" })
                 Assert.Contains(item, screen);
             app.Run("back");
+
+            // The server as Settings saves it.
+            XForms.Invoke(() =>
+            {
+                foreach (var (key, value) in new[] { ("SyvatecHost", app.Host), ("IsSecure", "False"), ("Environment", "DEMO") })
+                    Preferences.Set(key, value);
+                SyvatecService.Connection.Reload();
+            });
+            app.Run("type ecUserName demo", "type ecPassword wrong");
+            screen = app.Phone.WaitFor("Invalid", 15);
+            Assert.Contains("LoginPopupPage", screen);
+            app.Run("answer OK");
+
+            app.Run("type ecPassword Demo1234");
+            for (int i = 0; i < 40 && app.Phone.Screen().Contains("LoginPopupPage"); i++)
+                app.Run("wait 0.5");
+            screen = app.Phone.Screen();
+            Assert.False(screen.Contains("LoginPopupPage"), screen);
         }
     }
 }
