@@ -9,21 +9,19 @@ using Syvatec.Forms.Models;
 using Syvatec.Forms.Services;
 using Xamarin.Forms;
 using Xunit;
+using XForms = Xamarin.Forms.Forms;
 
 namespace AlreRa.Tests
 {
+    /// <summary>
+    /// Job 4, enrollment: a filled capture form gives the JSON the enrollment sends.
+    /// </summary>
+    [Collection("app")]
     public class EnrollmentJsonTests
     {
-        class Display : Application, Syvatec.Forms.IDisplay
-        {
-            public string Name => "AlreRa";
-            public string Version => "1.0";
-            public bool Loading { get; set; }
-            public Syvatec.Forms.Syvatec.NetworkAccessEnum IsConnected { get; set; }
-            public Page CurrentPage => MainPage;
-            public void ShowSplash() { }
-            public void StartShell() { }
-        }
+        readonly AppFixture app;
+
+        public EnrollmentJsonTests(AppFixture app) { this.app = app; }
 
         // A setup as LoyaltyCDC_GetSetup sends it: two sections, no password, join card, privacy or
         // activation step.
@@ -40,37 +38,45 @@ namespace AlreRa.Tests
         [Fact]
         public async Task FilledFormGivesTheEnrollmentJson()
         {
-            // The platform and the shared layer start as the app starts them, with a display that
-            // shows no splash (the app's own App waits for the shell).
-            Xamarin.Forms.Forms.Init(null, null);
-            await Device.InvokeOnMainThreadAsync(() => Syvatec.Forms.Syvatec.Init(new Display(), null));
-            SyvatecService.Connection.StoreCode = "S01";
-            // The setup is saved and restored the way GetSetup and the home page do it; the page
-            // then builds its steps in the background.
-            Syvatec.Forms.Syvatec.Save_LocalSettings(nameof(jsonGetcdcsetup), SetupJson);
-            jsonGetcdcsetup.Load();
-            var page = await Device.InvokeOnMainThreadAsync(() => new CustomerDataCapturePage(null));
-            var vm = page.ViewModel;
-            for (var watch = Stopwatch.StartNew(); vm.EnrollmentData.Count < 5 && watch.ElapsedMilliseconds < 10000;)
-                await Task.Delay(50);
+            // The app is booted on the phone; the store is the one the connection holds.
+            string store = null;
+            XForms.Invoke(() => { store = SyvatecService.Connection.StoreCode; SyvatecService.Connection.StoreCode = "S01"; });
+            try
+            {
+                // The setup is saved and restored the way GetSetup and the home page do it; the page
+                // then builds its steps in the background.
+                XForms.Invoke(() =>
+                {
+                    Syvatec.Forms.Syvatec.Save_LocalSettings(nameof(jsonGetcdcsetup), SetupJson);
+                    jsonGetcdcsetup.Load();
+                });
+                var page = XForms.Invoke(() => new CustomerDataCapturePage(null));
+                var vm = page.ViewModel;
+                for (var watch = Stopwatch.StartNew(); vm.EnrollmentData.Count < 5 && watch.ElapsedMilliseconds < 10000;)
+                    await Task.Delay(50);
 
-            void Fill(string name, string value) => vm.EnrollmentData[vm.EnrollmentData.Keys.Single(k => k.name == name)].StringValue = value;
-            Fill("Name", "Mario");
-            Fill("DateOfBirth", "15/03/1990");
-            Fill("EmailAddress", "Mario.Rossi@Example.com");
-            Fill("Tags", "sport, music");
+                void Fill(string name, string value) => vm.EnrollmentData[vm.EnrollmentData.Keys.Single(k => k.name == name)].StringValue = value;
+                Fill("Name", "Mario");
+                Fill("DateOfBirth", "15/03/1990");
+                Fill("EmailAddress", "Mario.Rossi@Example.com");
+                Fill("Tags", "sport, music");
 
-            var json = JObject.Parse(vm.GetJson());
-            Assert.Equal("Mario", (string)json["Name"]);
-            Assert.Equal(JTokenType.Null, json["Surname"].Type);
-            Assert.Equal(new DateTime(1990, 3, 15), (DateTime)json["DateOfBirth"]);
-            Assert.Equal("mario.rossi@example.com", (string)json["EmailAddress"]);
-            Assert.Equal(new[] { "sport", "music" }, json["Tags"].Values<string>());
-            Assert.Equal(JTokenType.Null, json["ActivationChoice"].Type);
-            // Without a password step a random one is sent, and the store becomes the favourite.
-            Assert.True(Guid.TryParse((string)json["Password"], out _));
-            Assert.Equal("S01", (string)json["FavoriteStore"]);
-            Assert.Null(json["Signature"]);
+                var json = JObject.Parse(vm.GetJson());
+                Assert.Equal("Mario", (string)json["Name"]);
+                Assert.Equal(JTokenType.Null, json["Surname"].Type);
+                Assert.Equal(new DateTime(1990, 3, 15), (DateTime)json["DateOfBirth"]);
+                Assert.Equal("mario.rossi@example.com", (string)json["EmailAddress"]);
+                Assert.Equal(new[] { "sport", "music" }, json["Tags"].Values<string>());
+                Assert.Equal(JTokenType.Null, json["ActivationChoice"].Type);
+                // Without a password step a random one is sent, and the store becomes the favourite.
+                Assert.True(Guid.TryParse((string)json["Password"], out _));
+                Assert.Equal("S01", (string)json["FavoriteStore"]);
+                Assert.Null(json["Signature"]);
+            }
+            finally
+            {
+                XForms.Invoke(() => SyvatecService.Connection.StoreCode = store);
+            }
         }
     }
 }
