@@ -30,7 +30,7 @@ namespace AlreRa.Tests
             // The server as Settings saves it.
             XForms.Invoke(() =>
             {
-                foreach (var (key, value) in new[] { ("SyvatecHost", app.Host), ("IsSecure", "False"), ("Environment", "DEMO") })
+                foreach (var (key, value) in new[] { ("SyvatecHost", app.Host), ("IsSecure", "False"), ("Environment", "DEMO"), ("StoreId", "st-001") })
                     Preferences.Set(key, value);
                 SyvatecService.Connection.Reload();
             });
