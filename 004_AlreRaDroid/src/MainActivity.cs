@@ -42,20 +42,38 @@ namespace AlreRa.Droid
         }
 
         /// <summary>
-        /// Scandit when the setup carries its Android licence, else the device's own scanner (Honeywell, Zebra), else the camera.
+        /// Scandit when the setup carries its Android licence, else the device's own scanner (Honeywell, Zebra), else the camera;
+        /// once the app exists the reader is started and what it reads goes out as the "Barcode" message the pages listen to.
         /// </summary>
-        void RegisterBarcodeReader()
+        async void RegisterBarcodeReader()
         {
             string manufacturer = DeviceInfo.Manufacturer ?? "";
             if (!string.IsNullOrEmpty(Syvatec.Forms.Syvatec.ScanditSetup?.ScanditLicense_Android))
-                DependencyService.Register<IBarcodeReaderService, BarcodeReader_Scandit>();
+                Use<BarcodeReader_Scandit>();
             else if (manufacturer.StartsWith("Honeywell", StringComparison.OrdinalIgnoreCase))
-                DependencyService.Register<IBarcodeReaderService, BarcodeReader_Honeywell>();
+                Use<BarcodeReader_Honeywell>();
             else if (manufacturer.StartsWith("Zebra", StringComparison.OrdinalIgnoreCase))
-                DependencyService.Register<IBarcodeReaderService, BarcodeReader_Zebra>();
+                Use<BarcodeReader_Zebra>();
             else
-                DependencyService.Register<IBarcodeReaderService, BarcodeReader_InternalCamera>();
+                Use<BarcodeReader_InternalCamera>();
+
+            var reader = DependencyService.Get<IBarcodeReaderService>();
+            reader.DataReady -= Reader_DataReady;
+            reader.DataReady += Reader_DataReady;
+            // Its scan page takes the app's styles, so it starts once the app is made.
+            if (Xamarin.Forms.Application.Current != null && await reader.Init())
+                await reader.Start(false);
         }
+
+        /// <summary>Registering again would make a new reader while the pages hold the one they got.</summary>
+        static void Use<TReader>() where TReader : class, IBarcodeReaderService
+        {
+            if (!(DependencyService.Get<IBarcodeReaderService>() is TReader))
+                DependencyService.Register<IBarcodeReaderService, TReader>();
+        }
+
+        void Reader_DataReady(object sender, DataReaderEventArgs e) =>
+            MessagingCenter.Send<object, string>(SyvatecService.MessageHub, "Barcode", e.Data);
 
         public void ApplyTheme(bool DarkMode)
         {

@@ -106,8 +106,10 @@ namespace AlreRa.Forms.Views
         private async void IsLoggedSubscription(object sender, bool logged)
         {
             ViewModel.IsLogged = logged;
-            // Login state changes always re-enable scanning and the FAB, even for a logout.
+            // Login state changes always re-enable scanning and the FAB, even for a logout, and end
+            // the busy state the login popup was shown with.
             enableBarcode = true;
+            ViewModel.IsBusy = false;
             ShowFAB(true);
 
             // Setup data and the after-loading tasks are skipped on a constrained connection; the
@@ -190,8 +192,9 @@ namespace AlreRa.Forms.Views
             else
             {
                 // Coming back with user info already present counts as logged in, even if no
-                // IsLogged message reached this page.
+                // IsLogged message reached this page; a search or scan started here is over.
                 ViewModel.IsLogged = true;
+                ViewModel.IsBusy = false;
                 DependencyService.Get<ISoftKeyboard>().Hide();
             }
         }

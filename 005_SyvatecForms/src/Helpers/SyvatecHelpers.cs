@@ -276,9 +276,11 @@ namespace Syvatec.Forms.Helpers
             }
         }
 
+        /// <summary>Null for a code that is not one of ours (e.g. a loyalty card scanned at the login popup).</summary>
         public static string Decrypt(this string text)
         {
-            return text == null ? null : Convert.FromBase64String(text.Trim()).Decrypt();
+            try { return text == null ? null : Convert.FromBase64String(text.Trim()).Decrypt(); }
+            catch (Exception ex) when (ex is FormatException || ex is ArgumentException || ex is CryptographicException) { return null; }
         }
 
         #endregion
