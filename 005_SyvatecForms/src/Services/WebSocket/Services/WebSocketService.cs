@@ -40,14 +40,14 @@ namespace Syvatec.Forms.Services.WebSocket.Services
         }
 
         /// <summary>
-        /// Closes the link. Only when both Services and subscribes hold entries, it moves every
-        /// recorded subscription back to SubscribeServices, so the next open or poll runs them
-        /// again.
+        /// Closes the link and moves every recorded subscription back to SubscribeServices, so the
+        /// next open or poll runs them again (also those that returned null, e.g. before a setup
+        /// was chosen).
         /// </summary>
         public async Task ResetSubscription()
         {
             await Close();
-            if (Services.Count > 0 && subscribes.Count > 0)
+            if (subscribes.Count > 0)
             {
                 Services.Clear();
                 while (subscribes.Count > 0)
