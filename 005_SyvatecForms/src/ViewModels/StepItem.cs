@@ -24,6 +24,7 @@ namespace Syvatec.Forms.ViewModels
             }
         }
 
+        [PropertyChanged.DoNotCheckEquality]
         public bool Validated
         {
             get => validated;

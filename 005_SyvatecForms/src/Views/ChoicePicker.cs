@@ -329,6 +329,7 @@ namespace Syvatec.Forms.Views
             }
         }
 
+        [PropertyChanged.DoNotCheckEquality]
         public string SelectedValue
         {
             get { return (string) GetValue(SelectedValueProperty); }
