@@ -203,6 +203,8 @@ namespace AndroidHost
                     if (!string.IsNullOrEmpty(tc.Detail)) Add(tc, tc.Detail, tc.Detail);
                     return;
             }
+            // A control made of buttons (segments, chips) beside its caption is named by that caption, for pick.
+            if (e is ContentView cv && e.GetType().GetProperty("InputView") == null && SiblingLabel(cv) is string caption) Hidden(cv, caption, null);
             var children = ((IElementController)e).LogicalChildren;
             if ((e is Layout layout && BindableLayout.GetItemsSource(layout) != null) || e.GetType().Name == "VisualContainer")
                 foreach (var child in children.ToList()) Row(child, null);

@@ -108,51 +108,20 @@ namespace AlreRa.Forms.ViewModels
 
 
 
-            // The first CapturePage profile has its expiry defaults reset from setup, and its
-            // remembered "Last" values are wiped, so that no data from the previous customer
-            // carries over. The setup values must parse as integers or int.Parse throws.
-            // FirstOrDefault assumes a profile row exists.
-#if false // foreign: the CapturePage profile exists nowhere
-            Syvatec.Forms.Syvatec.RealmDB(config =>
-            {
-                var profile = config.All<CapturePage>().FirstOrDefault();
-                profile.DefaultExpiryEnabled = true;
-                profile.DefaultExpiryDays = int.Parse(AlreRa.Setup.setup["Credentials_DefaultExpireTime"].ToString());
-                profile.DefaultExpiryMonths = int.Parse(AlreRa.Setup.setup["Credentials_DefaultExpireTime_In_Months"].ToString());
-                profile.DefaultExpiryYears = int.Parse(AlreRa.Setup.setup["Credentials_DefaultExpireTime_In_Years"].ToString());
-                profile.LastPostalCode = null;
-                profile.LastAddress = null;
-                profile.LastAddressDetail = null;
-                profile.LastNameFirst = null;
-                profile.LastNameMiddle = null;
-                profile.LastNameLast = null;
-                profile.LastMobilePhone = null;
-                profile.LastBirthDate = null;
-                profile.LastBirthPlace = null;
-                profile.LastEmailAddress = null;
-                profile.LastMemberType = null;
-                profile.LastMembershipNumber = null;
-                profile.LastPassword = null;
-                profile.LastSignature = null;
-                profile.LastSource = null;
-                profile.LastSourceDetail = null;
-                profile.LastStoreID = null;
-                profile.LastStoreName = null;
-                profile.LastTitle = null;
-            });
-#endif
 
 
-            // SignatureNotBlank acts as the guard that the signature controls have been built; the
-            // pad and the stored points are reset together.
-            if (SignatureNotBlank != null)
+            // The pad is there only when the setup has a privacy step (the ctor always makes
+            // SignatureNotBlank); the pad and the stored points are reset together.
+            if (SignaturePad != null)
             {
                 SignatureNotBlank.Clear();
                 SignaturePad.Clear();
                 SignatureObject.CurrentSignature = new Point[] { };
             }
-            // Record data is applied only after every field and the profile have been cleared, so
-            // the loaded values are not wiped afterwards.
+            // The store's country (and its provinces) comes back for the next customer.
+            Syvatec.Forms.Syvatec.RealmDB(GetCurrentRealmCountry);
+            // Record data is applied only after every field has been cleared, so the loaded values
+            // are not wiped afterwards.
             if (data != null) ApplyData(REST2Enrollment(data));
 
 
@@ -230,72 +199,23 @@ namespace AlreRa.Forms.ViewModels
             old_email = (data["EmailAddress"])?.ToString() ?? (data["mailaddress"])?.ToString();
             old_phone = (data["MobileNumber"])?.ToString() ?? (data["mobilephone"])?.ToString();
 
-#if false // foreign: sCountry, sCityProvince, sCity and jsonProperty.Key exist nowhere
+            // The form shows the record's values; the address codes are looked up in the offline
+            // tables, which also fill the province, city and zip code choices.
+            ShowEnrollmentData(data);
             if (data.ContainsKey("Address.Country"))
             {
                 // When the country value is null, the store's country from the active connection
                 // is used instead.
-                string country_code = (data["Address.Country"])?.ToString() ?? Syvatec.Forms.Services.SyvatecService.Connection.StoreCountry;
-                string province_code = (data["Address.StateProvince"])?.ToString();
-                string city = (data["Address.City"])?.ToString();
-                string zip_code = (data["Address.ZipCode"])?.ToString();
-                string country_id = null;
-                string province_id = null;
-                string city_id = null;
-
-                Syvatec.Forms.Syvatec.RealmDB(realmdb =>
+                AddressSelection address = new AddressSelection
                 {
-                    // When ZipCode_Country_Select is "no", the first country row matches
-                    // regardless of its code. If no country is found, none of the IDs are set and
-                    // only the zip code is filled in.
-                    var country = realmdb.All<sCountry>().FirstOrDefault(c => c.Code2.ToLower() == country_code.Trim().ToLower() || AlreRa.Setup.setup["ZipCode_Country_Select"].ToString() == "no");
-                    if (country == null) return;
-                    country_id = country.CountryID;
-
-                    var provinces = realmdb.All<sCityProvince>().Where(c => c.CountryID == country_id);
-                    if (provinces.Any())
-                    {
-                        // When ZipCode_Province_Select is "no", the first province of the country
-                        // matches regardless of its code. A province lookup with a null
-                        // province_code is not guarded here.
-                        sCityProvince province = provinces.FirstOrDefault(p => p.Code.ToLower() == province_code.Trim().ToLower() || AlreRa.Setup.setup["ZipCode_Province_Select"].ToString() == "no");
-                        if (province == null) return;
-                        province_id = province.CityProvinceID;
-
-                        var es_cities = realmdb.All<sCity>().Where(c => c.CountryID == country_id && c.CityProvinceID == province_id);
-                        // If the province has exactly one city, that city is used. Otherwise a
-                        // city is looked up whose name equals the province code, not the city
-                        // value read above.
-                        if (es_cities.Count() == 1)
-                        {
-                            var c = es_cities.FirstOrDefault();
-                            if (c != null) city_id = c.CityID;
-                        }
-                        else
-                        {
-                            var var_temp = es_cities.FirstOrDefault(c => c.Name.ToLower() == province_code.Trim().ToLower());
-                            if (var_temp != null) city_id = var_temp.CityID;
-                        }
-                    }
-                });
-
-                // Form fields are written on the main thread. Keys are matched by substring, and
-                // the first match in the chain wins. A field stays unchanged when its resolved
-                // value is null.
-                Syvatec.Forms.Syvatec.InvokeOnMainThread(() =>
-                {
-                    foreach (var field in EnrollmentData)
-                    {
-                        string key = field.Key.Key;
-                        if (key.Contains("ZipCode") && zip_code != null) field.Value.StringValue = zip_code;
-                        else if (key.Contains("Address.City") && city_id != null) field.Value.StringValue = city_id;
-                        else if (key.Contains("Address.StateProvince") && province_id != null) field.Value.StringValue = province_id;
-                        else if (key.Contains("Address.Country") && country_id != null) field.Value.StringValue = country_id;
-                    }
-                    OnPropertyChanged(nameof(EnrollmentData));
-                });
+                    CountryCode = (data["Address.Country"])?.ToString() ?? Syvatec.Forms.Services.SyvatecService.Connection.StoreCountry,
+                    ProvinceCode = (data["Address.StateProvince"])?.ToString(),
+                    City = (data["Address.City"])?.ToString(),
+                    ZipCode = (data["Address.ZipCode"])?.ToString()
+                };
+                Syvatec.Forms.Syvatec.RealmDB(realmdb => ResolveAddress(realmdb, address));
+                Syvatec.Forms.Syvatec.InvokeOnMainThread(() => ApplyAddress(address));
             }
-#endif
         }
 
         /// <summary>

@@ -169,6 +169,9 @@ namespace AlreRa.Forms.ViewModels
                 // The Next button binds to the current step, not to this step, so it is enabled
                 // only while the step on screen is validated.
                 button.SetBinding(VisualElement.IsEnabledProperty, $"CurrentStep.Validated");
+                // A card typed right the first time changes no error state, so the step is
+                // checked again on each change of the number.
+                WatchField(key);
             });
         }
 
@@ -207,7 +210,7 @@ namespace AlreRa.Forms.ViewModels
                 IsVisible = false
             };
 
-            // This list is the chip source, and the OnAppearing handler below fills it. The first
+            // This list is the chip source, and the OnAppearing handler below refills it. The first
             // entry decides which mode is preselected when both are offered.
             List<jsonRecord> chipsTexts = new List<jsonRecord>();
             SfChipGroup chipGroup = new SfChipGroup
@@ -542,6 +545,8 @@ namespace AlreRa.Forms.ViewModels
                 OnAppearing = async () =>
                 {
                     sms_activation_stack.IsVisible = false;
+                    // The chips are made afresh on each appearance (not added to last time's).
+                    chipsTexts = new List<jsonRecord>();
 
                     // Email is offered only when there is an address and no SMS code is already
                     // pending.

@@ -198,8 +198,9 @@ namespace AlreRa.Forms.ViewModels
 
                     Syvatec.Forms.Syvatec.InvokeOnMainThread(() =>
                     {
-                    }
-                    ); 
+                        entry.SetBinding(Entry.TextProperty, $"AddIn[{key}].StringValue");
+                        BindInputLayout(input, key);
+                    });
 
                     break;
 
@@ -278,8 +279,9 @@ namespace AlreRa.Forms.ViewModels
 
                     Syvatec.Forms.Syvatec.InvokeOnMainThread(() =>
                     {
-                    }
-                    );
+                        entry_.SetBinding(Entry.TextProperty, $"AddIn[{key}].StringValue");
+                        BindInputLayout(input, key);
+                    });
 
                     break;
 
@@ -336,8 +338,11 @@ namespace AlreRa.Forms.ViewModels
 
                     Syvatec.Forms.Syvatec.InvokeOnMainThread(() =>
                     {
-                    }
-                    );
+                        entrydate.SetBinding(Entry.TextProperty, $"AddIn[{key}].StringValue");
+                        BindInputLayout(input, key);
+                        // The date is checked again (its mask) after each change; the step follows its error state.
+                        input.PropertyChanged += OnBirthdateChanged;
+                    });
 
                     break;
 
@@ -440,8 +445,12 @@ namespace AlreRa.Forms.ViewModels
 
                     Syvatec.Forms.Syvatec.InvokeOnMainThread(() =>
                     {
-                    }
-                    );
+                        // Segment 0 is No, 1 Yes, 2 unset: the index is the value.
+                        segmentedControl.SetBinding(SfSegmentedControl.SelectedIndexProperty, $"AddIn[{key}].StringValue");
+                        segmentedControl.SelectionChanged += (sender, e) => OnSelectionChange(validateable, e);
+                        if (validateable is INotifyPropertyChanged yesno)
+                            yesno.PropertyChanged += async (sender, e) => { if (e.PropertyName == nameof(IValidatableObject.StringValue) && !Loading) await Validate(true); };
+                    });
 
                     break;
 
@@ -464,8 +473,8 @@ namespace AlreRa.Forms.ViewModels
 
                     choice.SetDynamicResource(VisualElement.StyleProperty, "ChoicePicker_OnSurface");
 
-                    // Clearing the picker clears the value; otherwise the value is the "prcd"
-                    // field of the chosen item.
+                    // Clearing the picker clears the value; otherwise the value is the chosen
+                    // province's code (the picker's SelectedValue).
                     choice.SelectedIndexChanged += (o, e) =>
                     {
                         if (((ChoicePicker)o).SelectedItem == null)
@@ -475,7 +484,7 @@ namespace AlreRa.Forms.ViewModels
                         }
                         if (validateable is ValidatableObject<string> vos)
                         {
-                            vos.StringValue = (((ChoicePicker)o).SelectedItem as DynamicObject)["prcd"] as string;
+                            vos.StringValue = ((ChoicePicker)o).SelectedValue;
                         }
                     };
 
@@ -537,8 +546,14 @@ namespace AlreRa.Forms.ViewModels
 
                     Syvatec.Forms.Syvatec.InvokeOnMainThread(() =>
                     {
-                    }
-                    );
+                        choice.SetBinding(ChoicePicker.DataSourceProperty, "Provinces");
+                        choice.SetBinding(ChoicePicker.TextProperty, $"AddIn[{key}].Description");
+                        choice.SetBinding(ChoicePicker.SelectedValueProperty, $"AddIn[{key}].StringValue");
+                        input.SetBinding(VisualElement.IsVisibleProperty, "HasProvinces");
+                        BindInputLayout(input, key);
+                        // A province picked by the user lists its cities.
+                        choice.SelectedIndexChanged += (o, e) => { if (!Loading) SetProvince((choice.SelectedObject as jsonRecord)?.id); };
+                    });
 
                     break;
 
@@ -569,8 +584,8 @@ namespace AlreRa.Forms.ViewModels
 
                         if (validateable is ValidatableObject<string> vos)
                         {
-                            // The stored value is the "ctry3" field of the chosen country item.
-                            vos.StringValue = (((ChoicePicker)o).SelectedItem as DynamicObject)["ctry3"] as string;
+                            // The stored value is the chosen country's code (SelectedValue).
+                            vos.StringValue = ((ChoicePicker)o).SelectedValue;
                         }
                     };
 
@@ -621,8 +636,13 @@ namespace AlreRa.Forms.ViewModels
 
                     Syvatec.Forms.Syvatec.InvokeOnMainThread(() =>
                     {
-                    }
-                    );
+                        choice.SetBinding(ChoicePicker.DataSourceProperty, "Countries");
+                        choice.SetBinding(ChoicePicker.TextProperty, $"AddIn[{key}].Description");
+                        choice.SetBinding(ChoicePicker.SelectedValueProperty, $"AddIn[{key}].StringValue");
+                        BindInputLayout(input, key);
+                        // A country picked by the user lists its provinces.
+                        choice.SelectedIndexChanged += (o, e) => { if (!Loading) SetCountry((choice.SelectedObject as jsonRecord)?.id); };
+                    });
 
                     break;
 
@@ -709,7 +729,7 @@ namespace AlreRa.Forms.ViewModels
 
 
                     // Zip code also gets a picker bound to the same validatable. Choosing an item
-                    // overwrites the typed text with the item's "id".
+                    // overwrites the typed text with the item's code.
                     choice = new ChoicePicker
                     {
                         Title = item.label,
@@ -729,9 +749,7 @@ namespace AlreRa.Forms.ViewModels
 
                         if (validateable is ValidatableObject<string> vos)
                         {
-                            var data = ((o as ChoicePicker).SelectedItem as DynamicObject);
-
-                            vos.StringValue = (String)data["id"] as string;
+                            vos.StringValue = ((ChoicePicker)o).SelectedValue;
 
                         }
                     };
@@ -788,8 +806,16 @@ namespace AlreRa.Forms.ViewModels
 
                     Syvatec.Forms.Syvatec.InvokeOnMainThread(() =>
                     {
-                    }
-                    );
+                        // The typed zip code shows while the city has no zip codes, else the picker of its zip codes.
+                        entryzpd.SetBinding(Entry.TextProperty, $"AddIn[{key}].StringValue", BindingMode.OneWay);
+                        entry_input.SetBinding(VisualElement.IsVisibleProperty, "NoZipCodes");
+                        BindInputLayout(entry_input, key);
+                        choice.SetBinding(ChoicePicker.DataSourceProperty, "ZipCodes");
+                        choice.SetBinding(ChoicePicker.TextProperty, $"AddIn[{key}].Description");
+                        choice.SetBinding(ChoicePicker.SelectedValueProperty, $"AddIn[{key}].StringValue");
+                        input.SetBinding(VisualElement.IsVisibleProperty, "HasZipCodes");
+                        BindInputLayout(input, key, false);
+                    });
 
                     break;
 
@@ -819,9 +845,7 @@ namespace AlreRa.Forms.ViewModels
 
                         if (validateable is ValidatableObject<string> vos)
                         {
-                            var data = ((o as ChoicePicker).SelectedItem as DynamicObject);
-
-                            vos.StringValue = (String)data["id"] as string;
+                            vos.StringValue = ((ChoicePicker)o).SelectedValue;
 
                         }
                     };
@@ -879,8 +903,8 @@ namespace AlreRa.Forms.ViewModels
 
 
 
-                    // This city entry is not connected to the validatable. Its text only drives
-                    // the HasText check of its own layout.
+                    // This city entry is bound to the same validatable (below), for a province
+                    // without cities.
                     var entry_input_zip = new Entry()
                     {
                         Keyboard = Keyboard.Plain,
@@ -924,8 +948,18 @@ namespace AlreRa.Forms.ViewModels
 
                     Syvatec.Forms.Syvatec.InvokeOnMainThread(() =>
                     {
-                    }
-                    );
+                        choice.SetBinding(ChoicePicker.DataSourceProperty, "Cities");
+                        choice.SetBinding(ChoicePicker.TextProperty, $"AddIn[{key}].Description");
+                        choice.SetBinding(ChoicePicker.SelectedValueProperty, $"AddIn[{key}].StringValue");
+                        input.SetBinding(VisualElement.IsVisibleProperty, "HasCities");
+                        BindInputLayout(input, key);
+                        // A city picked by the user lists its zip codes.
+                        choice.SelectedIndexChanged += (o, e) => OnProvinceSelected(choice.SelectedObject, () => Validate(true));
+                        // The city is typed when the province has no cities.
+                        entry_input_zip.SetBinding(Entry.TextProperty, $"AddIn[{key}].StringValue");
+                        entry_input.SetBinding(VisualElement.IsVisibleProperty, "NoCities");
+                        BindInputLayout(entry_input, key, false);
+                    });
 
                     break;
 
@@ -1045,8 +1079,9 @@ namespace AlreRa.Forms.ViewModels
 
                             Syvatec.Forms.Syvatec.InvokeOnMainThread(() =>
                             {
-                            }
-                            );
+                                choice.SetBinding(ChoicePicker.TextProperty, $"AddIn[{key}].Description");
+                                BindInputLayout(input, key);
+                            });
 
                         }
                         else
@@ -1095,8 +1130,9 @@ namespace AlreRa.Forms.ViewModels
 
                             Syvatec.Forms.Syvatec.InvokeOnMainThread(() =>
                             {
-                            }
-                            );
+                                entry_e.SetBinding(Entry.TextProperty, $"AddIn[{key}].StringValue");
+                                BindInputLayout(input, key);
+                            });
 
                         }
                     }
@@ -1203,8 +1239,9 @@ namespace AlreRa.Forms.ViewModels
 
                         Syvatec.Forms.Syvatec.InvokeOnMainThread(() =>
                         {
-                        }
-                        );
+                            choice.SetBinding(ChoicePicker.TextProperty, $"AddIn[{key}].Description");
+                            BindInputLayout(input, key);
+                        });
 
                     }
                     // Any type that starts with neither "tk" nor "k" adds no control, but it is

@@ -368,6 +368,10 @@ namespace AlreRa.Forms.ViewModels
             });
 
             SignatureObject = new SignatureObject(SignaturePad.GetImageStreamAsync);
+            // The pad shows and keeps the signature's points and its required state; each
+            // stroke checks the step again.
+            SignaturePad.SignaturePadCanvas.StrokeCompleted += OnSignatureChanged;
+            Syvatec.Forms.Syvatec.InvokeOnMainThread(() => BindSignaturePad(captureSignatureBehavior));
 
             if (Setup.setup.ContainsKey("Privacy_Label"))
             {
@@ -475,17 +479,14 @@ namespace AlreRa.Forms.ViewModels
                         BindingContext = this,
                         PrivacyUrl = PrivacyUrl
                     };
-                    PdfViewerPage.Click += (o, e) =>
-                    {
-                        // Both the PDF page's own Click event and the button open the same page
-                        // instance modally.
-                        Syvatec.Forms.Syvatec.PushModalAsync(PdfViewerPage, _page);
-                    };
+                    // Agree or Cancel on the PDF page records the consent (Agree only) and
+                    // closes the page.
+                    PdfViewerPage.Click += (o, e) => OnConsentClosed(validateable_reading);
 
                     var button = new Syncfusion.XForms.Buttons.SfButton { Text = Setup.setup["Privacy_Label"].ToString().ToUpper(), Margin = new Thickness(16, 0, 16, 0), HorizontalOptions = LayoutOptions.Start };
                     button.SetDynamicResource(VisualElement.StyleProperty, "TEXT");
                     (step.ScrollView.Children.First() as StackLayout).Children.Insert(at_position, button);
-                    button.Clicked += async (o, e) => await Syvatec.Forms.Syvatec.PushModalAsync(PdfViewerPage, _page);
+                    button.Clicked += ShowRegDeclaration;
                 }
             }
 

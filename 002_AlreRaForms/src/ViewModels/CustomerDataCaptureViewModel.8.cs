@@ -151,27 +151,5 @@ namespace AlreRa.Forms.ViewModels
             if (e.PropertyName == "HasError" && !Loading)
                 await Validate(true);
         }
-
-#if false // foreign: GetFirstKeyForFieldIndex, CommonFormFields and SfTextInputLayout.Validator exist nowhere
-        private async void OnIdTypeChanged(object? sender, Syncfusion.XForms.Buttons.SelectionChangedEventArgs e)
-        {
-            string? key = GetFirstKeyForFieldIndex(48);
-            SfTextInputLayout? input = (key != null) ? CommonFormFields.GetValueOrDefault(key) : null;
-
-            if (input?.Validator is IValidatableObject validateable)
-            {
-                // Index 0 maps to No and index 1 to Yes. Other indices clear the hint.
-                if (e.Index < 2)
-                    validateable.Description = (e.Index == 0) ? AppResources.No : AppResources.Yes;
-                else
-                    validateable.Description = null;
-            }
-
-            // Skipped while loading so that programmatic selection does not validate a half-filled
-            // form.
-            if (!Loading)
-                await InvokeOnMainThreadAsync(async () => await Validate(false));
-        }
-#endif
     }
 }

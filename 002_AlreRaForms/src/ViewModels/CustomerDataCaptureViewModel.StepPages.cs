@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
 using Syncfusion.XForms.Buttons;
 using Syncfusion.XForms.ProgressBar;
@@ -46,7 +47,13 @@ namespace AlreRa.Forms.ViewModels
                 HorizontalOptions = LayoutOptions.End
             };
             button.SetDynamicResource(VisualElement.StyleProperty, "CONTAINED");
-            button.Clicked += (s, e) => NextStep();
+            // Next checks the step's fields first: a required field left empty (or any field in
+            // error) keeps the step, with its message shown.
+            button.Clicked += async (s, e) =>
+            {
+                if (await Validate(true))
+                    NextStep();
+            };
             var grid = new Grid { Margin = new Thickness(16, 12), Padding = 0 };
             grid.Children.Add(button);
             stack.Children.Add(grid);
@@ -61,11 +68,35 @@ namespace AlreRa.Forms.ViewModels
             Grid.SetRow(scrollView, 1);
             step.ScrollView = scrollView;
 
-            // As on the join page, Next is enabled only while the step on screen is validated.
-            Syvatec.Forms.Syvatec.InvokeOnMainThread(() =>
-            {
-                button.SetBinding(VisualElement.IsEnabledProperty, "CurrentStep.Validated");
-            });
+        }
+
+        /// <summary>
+        /// Binds an input layout to its field of AddIn (hint, error text and error state, as on the
+        /// join page) and, with watch, re-checks the step on screen whenever the field's value
+        /// changes, so Next follows what is typed or picked; nothing is checked while the form is
+        /// being filled. A field shown by two layouts (zip code, city) is watched once.
+        /// </summary>
+        private void BindInputLayout(SfTextInputLayout input, string key, bool watch = true)
+        {
+            input.SetBinding(SfTextInputLayout.HintProperty, $"AddIn[{key}].Label");
+            input.SetBinding(SfTextInputLayout.ErrorTextProperty, $"AddIn[{key}].Error");
+            input.SetBinding(SfTextInputLayout.HasErrorProperty, $"AddIn[{key}].HasError");
+            if (watch)
+                WatchField(key);
+        }
+
+        /// <summary>
+        /// Re-checks the step on screen whenever the field's value changes (not while the form is
+        /// being filled).
+        /// </summary>
+        private void WatchField(string key)
+        {
+            if (AddIn[key] is INotifyPropertyChanged field)
+                field.PropertyChanged += async (s, e) =>
+                {
+                    if (e.PropertyName == nameof(IValidatableObject.StringValue) && !Loading)
+                        await Validate(true);
+                };
         }
 
         /// <summary>

@@ -311,6 +311,20 @@ namespace AlreRa.Forms.ViewModels
             }
             Syvatec.Forms.Syvatec.InvokeOnMainThread(() =>
             {
+                if (!error)
+                {
+                    Steps = steps;
+                    // Every step's view sits in the page's second row; only the step on screen
+                    // (Selected) is visible.
+                    foreach (StepItem step in steps)
+                    {
+                        step.ScrollView.SetBinding(VisualElement.IsVisibleProperty, new Binding(nameof(StepItem.Selected), source: step));
+                        layout.Children.Add(step.ScrollView);
+                    }
+                    Syvatec.Forms.Syvatec.RealmDB(GetCurrentRealmCountry);
+                    GetCurrentStep();
+                }
+                DynamicPagesCreated.Set();
             });
         }
 
@@ -389,7 +403,7 @@ namespace AlreRa.Forms.ViewModels
                     if (input.IsEnabled) { }
                     else
                     {
-                        CurrentStep.HasChanges = false;
+                        CurrentStep?.HasChanges = false;
                         if (ZipCodeBeforeProvince)
                         {
                             allProvinceCount = 0;
@@ -452,7 +466,7 @@ namespace AlreRa.Forms.ViewModels
                 if (verify_input.IsEnabled) { }
                 else
                 {
-                    CurrentStep.HasChanges = false;
+                    CurrentStep?.HasChanges = false;
                     if (ZipCodeBeforeProvince)
                     {
                         allProvinceCount = 0;
@@ -485,7 +499,7 @@ namespace AlreRa.Forms.ViewModels
             {
                 if (input != null && input.Parent is Grid g1)
                 {
-                    CurrentStep.HasChanges = true;
+                    CurrentStep?.HasChanges = true;
                     // Child 0 of the parent grid is the input layout and child 1 is its error
                     // grid. This relies on the order of the children added above.
                     if (scRequestPassword.SelectedIndex == 0)
@@ -501,6 +515,12 @@ namespace AlreRa.Forms.ViewModels
                             passwordInput.IsEnabled = false;
                             passwordInput.Focused -= _page.AddIn_Focused;
                         }
+                        // The verify field sits in the step's own StackLayout, so the ScrollView
+                        // test below never holds: it follows the password input here, and with No
+                        // neither field counts in the step's checks.
+                        verify_input.IsEnabled = false;
+                        steps[next_count].ValidatableAddIn.Remove(validateable);
+                        steps[next_count].ValidatableAddIn.Remove(verify_validateable);
                         if (verify_input != null && verify_input.Parent is ScrollView sv && sv.Parent is StackLayout sl1)
                         {
                             if (sl1.Parent is Grid grid1)
@@ -549,6 +569,9 @@ namespace AlreRa.Forms.ViewModels
                             else
                                 CompletePassword(passwordInput, AddIn[key] as ValidatableObject<string>);
                         }
+                        verify_input.IsEnabled = true;
+                        foreach (IValidatableObject field in new IValidatableObject[] { validateable, verify_validateable })
+                            if (!steps[next_count].ValidatableAddIn.Contains(field)) steps[next_count].ValidatableAddIn.Add(field);
                         if (verify_input != null && verify_input.Parent is ScrollView sv && sv.Parent is StackLayout sl1)
                         {
                             if (sv.Parent is ScrollView sb)
@@ -604,6 +627,11 @@ namespace AlreRa.Forms.ViewModels
             steps.Last().ScrollView = scrollView;
             Syvatec.Forms.Syvatec.InvokeOnMainThread(() =>
             {
+                entry.SetBinding(Entry.TextProperty, $"AddIn[{key}].StringValue");
+                BindInputLayout(input, key);
+                verify_entry.SetBinding(Entry.TextProperty, $"AddIn[{verify_key}].StringValue");
+                BindInputLayout(verify_input, verify_key);
+                button.SetBinding(VisualElement.IsEnabledProperty, "CurrentStep.Validated");
             });
         }
 
@@ -616,9 +644,9 @@ namespace AlreRa.Forms.ViewModels
         private async Task FinishDisplay()
         {
             string name = null;
-            // Only the first property named "name" is used for the greeting. The name stays null
-            // when there is none.
-            jsonProperty key = EnrollmentData.Keys.Where(i => i.name == "name").FirstOrDefault();
+            // Only the first property named "name" (in any case, e.g. "Name") is used for the
+            // greeting. The name stays null when there is none.
+            jsonProperty key = EnrollmentData.Keys.Where(i => string.Equals(i.name, "name", StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
             if (key != null)
                 name = EnrollmentData[key].StringValue;
             string email = Email?.Value;
@@ -642,9 +670,9 @@ namespace AlreRa.Forms.ViewModels
             // phone are checked instead.
             if ((both_changes == false) & changes)
                 both_changes = Setup.setup["AccountActivation_Mode"]?.ToString().ToLower() == "customchoice" && !string.IsNullOrEmpty(old_email) && !string.IsNullOrEmpty(old_phone);
-            // This flag is true unless SMS activation is explicitly true; both null and false give
-            // true.
-            SetFinishTitles(name, email, phone, email != old_email, phone != old_phone, (both_changes == true) || changes, true, SMSActivation == true ? false : true, out string headerText, out string finalMessageText);
+            // The SMS check counts as aborted only when SMS activation was set false (a code not
+            // entered, or Abort); an e-mail activation leaves it null.
+            SetFinishTitles(name, email, phone, email != old_email, phone != old_phone, (both_changes == true) || changes, true, SMSActivation == false, out string headerText, out string finalMessageText);
             // Search lists always refresh. The loyalty customer is refreshed only when existing
             // data was edited.
             Syvatec.Forms.Syvatec.InvokeOnMainThread(() => MessagingCenter.Send<object>(SyvatecService.MessageHub, "RefreshSearch"));

@@ -21,8 +21,14 @@ namespace Syvatec.Forms.Converters
             return (parameter as IEnumerable)?.OfType<DynamicObject>().FirstOrDefault(i => i[Key]?.ToString() == value.ToString());
         }
 
+        /// <summary>
+        /// The stored code of a choice: a DynamicObject's field, or the same field of a jsonRecord
+        /// (the capture wizard's country, province, city and zip code lists).
+        /// </summary>
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
+            if (value is jsonRecord record)
+                return Key == "id" ? record.id : record.code;
             return (value as DynamicObject)?[Key]?.ToString();
         }
     }

@@ -199,6 +199,9 @@ namespace Syvatec.Forms.Views
             }
         }
 
+        // Bindings reach this setter through DataSourceValueChanged with the value already stored,
+        // so the weaver's equality check must not skip the rebuild of the choices.
+        [PropertyChanged.DoNotCheckEquality]
         public IList DataSource
         {
             get { return (IList) GetValue(DataSourceProperty); }
