@@ -612,7 +612,13 @@ namespace AlreRa.Forms.ViewModels
             };
             SfButton button = new SfButton() { HorizontalOptions = LayoutOptions.End, Text = Syvatec.Forms.Resources.AppResources.Next.ToUpper() };
             button.SetDynamicResource(VisualElement.StyleProperty, "CONTAINED");
-            button.Clicked += (e, s) => NextStep();
+            // As on the section steps, Next checks the step first (with No, the password fields
+            // are not among its checks).
+            button.Clicked += async (e, s) =>
+            {
+                if (await Validate(true))
+                    NextStep();
+            };
             Grid buttonLayout = new Grid() { Margin = new Thickness(16, 12), Padding = 0 };
             buttonLayout.Children.Add(button);
             lt.Children.Add(buttonLayout);
@@ -631,7 +637,6 @@ namespace AlreRa.Forms.ViewModels
                 BindInputLayout(input, key);
                 verify_entry.SetBinding(Entry.TextProperty, $"AddIn[{verify_key}].StringValue");
                 BindInputLayout(verify_input, verify_key);
-                button.SetBinding(VisualElement.IsEnabledProperty, "CurrentStep.Validated");
             });
         }
 
