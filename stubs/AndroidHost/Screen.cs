@@ -52,6 +52,8 @@ namespace AndroidHost
             }
             if (shell?.CurrentItem is ShellItem shellItem) Tabs(shellItem.Items.ToList(), shellItem.CurrentItem, s => shellItem.CurrentItem = s);
             if (shell?.CurrentItem?.CurrentItem is ShellSection section) Tabs(section.Items.ToList(), section.CurrentItem, c => section.CurrentItem = c);
+            // The title view (navigation bar or shell) is on screen too.
+            if ((NavigationPage.GetTitleView(page) ?? Shell.GetTitleView(page)) is View titleView) Walk(titleView);
             Walk(page);
 
             layer = 1;
