@@ -652,8 +652,8 @@ namespace AlreRa.Forms.ViewModels
                     if (key.items != null && key.items.Length > 0)
                     {
                         // Fields with fixed items are copied only when the value matches one of
-                        // the items. Unknown values are dropped.
-                        var item = key.items.Where(it => it.value.ToString() == data[keyLower].ToString()).FirstOrDefault();
+                        // the items. Unknown (or empty) values are dropped.
+                        var item = key.items.Where(it => it.value.ToString() == data[keyLower]?.ToString()).FirstOrDefault();
                         if (item != null)
                             enrollment.Add(key.name, item.value);
                     }
@@ -664,8 +664,8 @@ namespace AlreRa.Forms.ViewModels
                             var Type = key.Type;
                             // A list type name has a one-character prefix that is removed to find
                             // the setup table. Only the first array element is mapped, through
-                            // code_1 to description_1. An empty array makes arr[0] throw.
-                            var list = (Setup.setup[Type.Substring(1)] as DynamicObject[]).Where(x => x["code_1"]?.ToString() == arr[0]?.ToString()).Select(x => x["description_1"]?.ToString()).FirstOrDefault();
+                            // code_1 to description_1; an empty array maps to nothing.
+                            var list = (Setup.setup[Type.Substring(1)] as DynamicObject[]).Where(x => x["code_1"]?.ToString() == arr.FirstOrDefault()?.ToString()).Select(x => x["description_1"]?.ToString()).FirstOrDefault();
                             enrollment.Add(key.name, list);
                         }
                     }

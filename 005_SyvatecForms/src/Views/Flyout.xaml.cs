@@ -290,9 +290,10 @@ namespace Syvatec.Forms.Views
             if (args.Source == ShellNavigationSource.Pop || (!ForceNavigateToRoot && args.Source == ShellNavigationSource.PopToRoot))
             {
                 // Navigation goes ahead unless the top page implements ICanCancelClosePage and its
-                // CheckIfClose returns false.
+                // CheckIfClose returns false. A modal page closing (Pop too) leaves that page open,
+                // so it is not asked.
                 var continueNavigation = true;
-                if (Navigation.NavigationStack.LastOrDefault() is ICanCancelClosePage page)
+                if (Navigation.ModalStack.Count == 0 && Navigation.NavigationStack.LastOrDefault() is ICanCancelClosePage page)
                 {
                     continueNavigation = await page.CheckIfClose();
                 }
