@@ -1,0 +1,140 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Rg.Plugins.Popup.Services;
+using Syvatec.Forms.Models;
+using Syvatec.Forms.Services;
+using Syvatec.Forms.Views;
+using AlreRa.Forms.Views;
+using Xamarin.Essentials;
+using Xamarin.Forms;
+using Xunit;
+using XForms = Xamarin.Forms.Forms;
+using Hub = Syvatec.Forms.Syvatec;
+using Cdc = AlreRa.Forms.AlreRa;
+
+namespace AlreRa.Tests
+{
+    /// <summary>
+    /// The capture wizard's jobs as the host drives them, with the store's setup STORE chosen: the login popup
+    /// (when on screen) is hidden for the job and shown again after it; the job ends back at Home.
+    /// </summary>
+    static class Wizard
+    {
+        public static async Task Run(AppFixture app, Action job)
+        {
+            // What the settings page saves for store st-001 (its country is the wizard's default country).
+            if (Preferences.Get("StoreId", null) == null) Preferences.Set("StoreId", "st-001");
+            if (SyvatecService.Connection.StoreCountry == null) { Preferences.Set("StoreCountry", "IT"); SyvatecService.Connection.StoreCountry = "IT"; }
+            await app.EnsureLoggedIn();
+            var setting = Connection.AddInSettings["AlreRa"].Properties["CDCSetup"];
+            var old = setting.Value;
+            setting.Value = "STORE";
+            // What a login does after it: the setup is fetched (building the wizard) and the offline tables come down.
+            await XForms.RunOnUiThread(async () =>
+            {
+                if (Cdc.CustomerDataCapturePage == null) await AlreRa.Forms.Services.SyvatecService.GetSetup();
+                Hub.InitSyncObj(false);
+                MessagingCenter.Send<object, bool>(SyvatecService.MessageHub, "IsLogged", true);
+            });
+            for (int i = 0; i < 40 && (Hub.RealmDB(r => r.All<StateProvince>().Count()) == 0 || Cdc.CustomerDataCapturePage?.ViewModel?.Steps == null); i++)
+                app.Run("wait 0.5");
+            app.Phone.WaitFor("HomePage", 20);
+            if (!XForms.Invoke(() => (Shell.Current.CurrentPage as HomePage)?.ViewModel.IsLogged ?? true))
+                app.Phone.WaitFor("LoginPopupPage", 20);
+            var login = XForms.Invoke(() => PopupNavigation.Instance.PopupStack.OfType<LoginPopupPage>().FirstOrDefault());
+            if (login != null) await XForms.RunOnUiThread(() => login.Hide());
+            XForms.Invoke(() => Shell.Current.FlyoutIsPresented = false);
+            try { job(); }
+            finally
+            {
+                for (int i = 0; i < 5 && (!app.Phone.Screen().Split('\n')[0].Contains("(HomePage)") || app.Phone.Screen().Contains("-- ")); i++)
+                    app.Run("back");
+                if (login != null) await XForms.RunOnUiThread(() => login.Show());
+                setting.Value = old;
+            }
+        }
+
+        /// <summary>The preferences step: a stroke on the pad, Newsletter yes, the privacy PDF read and agreed.</summary>
+        public static string Preferences_(AppFixture app)
+        {
+            app.Run("sign", "pick Newsletter YES", "tap PRIVACY NOTICE");
+            app.Phone.WaitFor("PdfViewerPage", 10);
+            app.Run("tap Read the privacy notice");
+            return app.Run("tap NEXT");
+        }
+    }
+
+    [Collection("app")]
+    public class CaptureWizardTests
+    {
+        readonly AppFixture app;
+
+        public CaptureWizardTests(AppFixture app) { this.app = app; }
+
+        [Fact]
+        public Task NewCustomerIsSavedAndActivatedBySmsCode() => Wizard.Run(app, () =>
+        {
+            app.Run("menu CUSTOMER DATA CAPTURE");
+            Assert.Contains("Personal data", app.Phone.WaitFor("Step 1 of 8", 10));
+            app.Run("type Name* Sara", "type Surname* Procedura", "tap NEXT");
+
+            // Live checks against the server: a stored e-mail and phone are refused with the rules' messages.
+            Assert.Contains("EMAIL ADDRESS ALREADY EXISTS", app.Run("type E-mail mario.rossi@example.com"));
+            Assert.Contains("PHONE ALREADY EXISTS", app.Run("type \"Mobile number\" +393331234567"));
+            app.Run("type E-mail sara.procedura@example.com", "type \"Mobile number\" +393405550001");
+            var s = app.Run("tap NEXT");
+
+            // The address: the store's country, its provinces, cities and zip codes from the offline tables.
+            Assert.Contains("Country: <Italy>", s);
+            app.Run("pick Province Milano", "pick City Milano");
+            s = app.Run("pick \"Zip code\" 20122", "type Address Via Verdi 2", "tap NEXT");
+            Assert.Contains("Preferences", s);
+
+            s = Wizard.Preferences_(app);
+            Assert.Contains("Set password", s);
+            app.Run("pick \"Would you like\" YES", "type \"New password*\" Sara12345", "type \"Verify password*\" Sara12345");
+            Assert.Contains("JOIN", app.Run("tap NEXT"));
+
+            // The card: a stored one is refused; the camera scanner reads a free one.
+            Assert.Contains("Barcode already exists", app.Run("type \"Loyalty card*\" 2000000000015"));
+            app.Run("tap FAB");
+            app.Phone.WaitFor("ZXingDataCapturePage", 10);
+            app.Run("tap FAB", "scan 2000000000060");
+            s = app.Run("tap NEXT");
+            foreach (var text in new[] { "Confirmation", "Sara", "Procedura", "sara.procedura@example.com", "Milano", "20122", "2000000000060" })
+                Assert.Contains(text, s);
+
+            app.Run("tap NEXT", "tap SMS");
+            s = app.Run("tap FINISH");
+            Assert.Contains("Type the code sent by SMS to +393405550001", s);
+            var customer = app.State.Customers.Single(c => (string)c["emailaddress"] == "sara.procedura@example.com");
+            Assert.Equal("toactivate", (string)customer["status"]);
+
+            string first = app.State.LastSmsCode("+393405550001");
+            Assert.Contains("A new code was sent", app.Run("tap Send the code again"));
+            app.Run("answer OK");
+            string code = app.State.LastSmsCode("+393405550001");
+            Assert.NotEqual(first, code);
+            Assert.Contains("The code is not valid", app.Run("type \"VERIFICATION CODE\" 000000"));
+            s = app.Run($"type \"VERIFICATION CODE\" {code}");
+            Assert.Contains("Sara, your number +393405550001 is verified", s);
+            Assert.Contains("HomePage", app.Run("answer Done"));
+            Assert.Equal("active", (string)customer["status"]);
+            Assert.Equal("2000000000060", (string)customer["loyaltycards"][0]["code"]);
+            Assert.Equal("MI", (string)customer["address_stateprovince_code"]);
+        });
+
+        [Fact]
+        public Task RequiredFieldLeftEmptyStopsTheStep() => Wizard.Run(app, () =>
+        {
+            app.Run("menu CUSTOMER DATA CAPTURE");
+            app.Phone.WaitFor("Step 1 of 8", 10);
+            app.Run("type Name* Ugo");
+            var s = app.Run("tap NEXT");
+            Assert.Contains("Step 1 of 8", s);
+            Assert.Contains("Surname*: []\nIs required", s.Replace("\r", ""));
+            Assert.Contains("Step 2 of 8", app.Run("type Surname* Fermo", "tap NEXT"));
+        });
+    }
+}
