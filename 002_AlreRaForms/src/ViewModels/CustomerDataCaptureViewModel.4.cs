@@ -1168,12 +1168,15 @@ namespace AlreRa.Forms.ViewModels
                                 bool first = true;
 
                                 var items = (DynamicObject[])picker.DataSource;
-                                var datas = picker.SelectedItem as DynamicObject[];
+                                // The picked rows are the picker's objects (its SelectedItem is only a
+                                // label); the value is made afresh from them.
+                                var datas = (picker.SelectedObjects ?? new[] { picker.SelectedObject }).OfType<DynamicObject>().ToArray();
+                                validateable.StringValue = null;
 
                                 foreach (var data in datas)
                                 {
                                     // Multi choice stores the "id" of each item, padded and joined
-                                    // with commas, appended to any value already there.
+                                    // with commas.
                                     index = Convert.ToInt32(data["id"]);
 
                                     validateable.StringValue = string.Format("{0}{1}{2}", validateable.StringValue, first ? "" : ",", String.Format("0000{0}", index).RemoveCharactersFromEnd(5));
@@ -1184,7 +1187,7 @@ namespace AlreRa.Forms.ViewModels
                             {
                                 // Single choice stores the item's "preselected" field, or null if
                                 // it is missing.
-                                validateable.StringValue = (((ChoicePicker)o).SelectedItem as DynamicObject)["preselected"]?.ToString();
+                                validateable.StringValue = (((ChoicePicker)o).SelectedObject as DynamicObject)?["preselected"]?.ToString();
                             }
                         };
 
