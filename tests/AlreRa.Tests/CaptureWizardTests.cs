@@ -36,8 +36,10 @@ namespace AlreRa.Tests
                 if (Cdc.CustomerDataCapturePage == null) await AlreRa.Forms.Services.SyvatecService.GetSetup();
                 Hub.InitSyncObj(false);
                 MessagingCenter.Send<object, bool>(SyvatecService.MessageHub, "IsLogged", true);
+                await SyvatecService.SyncAll();
             });
-            for (int i = 0; i < 40 && (Hub.RealmDB(r => r.All<StateProvince>().Count()) == 0 || Cdc.CustomerDataCapturePage?.ViewModel?.Steps == null); i++)
+            for (int i = 0; i < 40 && (Hub.RealmDB(r => r.All<Country>().Count() == 0 || r.All<StateProvince>().Count() == 0 || r.All<MunicipalityZipCode>().Count() == 0)
+                || Cdc.CustomerDataCapturePage?.ViewModel?.Steps == null); i++)
                 app.Run("wait 0.5");
             app.Phone.WaitFor("HomePage", 20);
             if (!XForms.Invoke(() => (Shell.Current.CurrentPage as HomePage)?.ViewModel.IsLogged ?? true))

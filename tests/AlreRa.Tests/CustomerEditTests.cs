@@ -29,15 +29,16 @@ namespace AlreRa.Tests
             app.Run("type \"SEARCH LOYALTY CUSTOMER\" modifica");
             app.Phone.WaitFor("Elena Modifica", 10);
             app.Run("tap Elena Modifica");
-            app.Phone.WaitFor("EDIT CUSTOMER", 10);
+            var s = app.Phone.WaitFor("EDIT CUSTOMER", 10);
+            Assert.True(s.Contains("LoyaltyCustomerPage"), s);
             app.Run("tap EDIT CUSTOMER");
-            var s = app.Phone.WaitFor("Step 1 of 5", 10);
+            s = app.Phone.WaitFor("Step 1 of 5", 10);
             foreach (var text in new[] { "Name*: [Elena]", "Surname*: [Modifica]", "[15/03/1975]" })
-                Assert.Contains(text, s);
+                Assert.True(s.Contains(text), s);
             app.Run("type Surname* Cambiata", "tap NEXT");
             s = app.Run("tap NEXT");
             foreach (var text in new[] { "Country: <Italy>", "Province: <Torino>", "City: <Torino>", "Zip code: <10121>", "Address: [Via Po 3]" })
-                Assert.Contains(text, s);
+                Assert.True(s.Contains(text), s);
             app.Run("tap NEXT");
             s = Wizard.Preferences_(app);
             Assert.Contains("Cambiata", s);

@@ -106,10 +106,6 @@ namespace AlreRa.Forms.ViewModels
                 }
             }
 
-
-
-
-
             // The pad is there only when the setup has a privacy step (the ctor always makes
             // SignatureNotBlank); the pad and the stored points are reset together.
             if (SignaturePad != null)
