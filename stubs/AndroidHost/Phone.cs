@@ -54,7 +54,7 @@ namespace AndroidHost
         readonly List<string> errors = new List<string>();
         Activity activity;
         DateTime mark = DateTime.UtcNow;
-        int uriMark, intentMark, installMark, errorMark;
+        int uriMark, intentMark, installMark, errorMark, handlerMark;
         ITagInfo lastTag;
         int tags;
 
@@ -288,9 +288,13 @@ namespace AndroidHost
             lock (Activity.StartedIntents) intentMark = Activity.StartedIntents.Count;
             lock (PackageInstaller.Requests) installMark = PackageInstaller.Requests.Count;
             lock (errors) errorMark = errors.Count;
+            handlerMark = XForms.RunningHandlers;
         }
 
-        /// <summary>Waits until the UI thread is idle and the screen has stopped changing (at most about 8 s).</summary>
+        /// <summary>
+        /// Waits until the UI thread is idle and the screen has stopped changing (at most about 8 s), and for up to a second
+        /// more while a handler the command started still runs (e.g. one that waits for the menu to close before opening a popup).
+        /// </summary>
         public void Settle()
         {
             var clock = Stopwatch.StartNew();
@@ -299,7 +303,7 @@ namespace AndroidHost
             {
                 XForms.WaitForIdle(TimeSpan.FromSeconds(2));
                 string now = Screen();
-                if (now == last) return;
+                if (now == last && (XForms.RunningHandlers <= handlerMark || clock.Elapsed.TotalSeconds >= 1)) return;
                 last = now;
                 Thread.Sleep(150);
             }

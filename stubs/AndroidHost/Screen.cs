@@ -183,6 +183,11 @@ namespace AndroidHost
                 case SignaturePadView pad:
                     Add(pad, "signature pad: " + (pad.IsBlank ? "blank" : "signed"));
                     return;
+                case View code when code.GetType().Name == "SfBarcode":
+                    // A code the app shows (e.g. a login QR): printed as a camera would read it, to give back with scan.
+                    string content = code.GetType().GetProperty("Text")?.GetValue(code) as string;
+                    Add(code, "QR code: " + content, content);
+                    return;
                 case ZXingScannerView scanner:
                     Add(scanner, "camera scanner" + (scanner.IsScanning ? " (scanning)" : ""));
                     return;

@@ -113,6 +113,8 @@ namespace Syvatec.Forms.Views
                 // unsubscribe with the same key; a different key would leave handlers attached.
                 MessagingCenter.Subscribe<object, string>(obj, "Barcode", BarcodeSubscription);
                 MessagingCenter.Subscribe<object, bool>(obj, "NFCEnabled", NFCEnabledSubscription);
+                // Reads login tags while shown (Disappearing stops it); NFCEnabled only tells of later switches.
+                EnableReadTag(true);
 
                 ShowFAB(true);
 
@@ -128,6 +130,13 @@ namespace Syvatec.Forms.Views
                 }
 
                 await PopupNavigation.Instance.PushAsync(this);
+
+                // The saved account is offered the fingerprint when biometric login is set (bag).
+                if (ViewModel.TabSelected == 0)
+                {
+                    scanning = true;
+                    bag(Task.CompletedTask);
+                }
             }
         }
 

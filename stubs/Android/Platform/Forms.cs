@@ -61,6 +61,9 @@ namespace Xamarin.Forms
         /// <summary>Waits until the UI thread has drained its queue and no timer is due soon; false if <paramref name="max"/> passed first.</summary>
         public static bool WaitForIdle(TimeSpan max) => UiThread.WaitForIdle(max);
 
+        /// <summary>The async void handlers and commands started on the UI thread that have not ended yet (e.g. one awaiting a delay).</summary>
+        public static int RunningHandlers => UiThread.Running;
+
         /// <summary>Raised (on the UI thread) for an exception no code caught there; it is also written to standard error.</summary>
         public static event Action<Exception> UnhandledException { add => UiThread.Unhandled += value; remove => UiThread.Unhandled -= value; }
 

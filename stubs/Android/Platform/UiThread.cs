@@ -16,12 +16,16 @@ namespace Xamarin.Forms.Platform.Android
         static Thread thread;
         static bool busy;
         static long seq;
+        static int running;
 
         /// <summary>Runs after each message (the page host settles Appearing/Disappearing there).</summary>
         internal static Action AfterEachMessage;
         internal static event Action<Exception> Unhandled;
 
         internal static bool IsCurrent => Thread.CurrentThread == thread;
+
+        /// <summary>The async void methods (event handlers, commands) started on the UI thread that have not ended yet.</summary>
+        internal static int Running { get { lock (gate) return running; } }
         static long Now => clock.ElapsedMilliseconds;
 
         internal static void EnsureStarted()
@@ -130,6 +134,10 @@ namespace Xamarin.Forms.Platform.Android
             }
 
             public override SynchronizationContext CreateCopy() => this;
+
+            // An async void method tells its context when it starts and ends.
+            public override void OperationStarted() { lock (gate) running++; }
+            public override void OperationCompleted() { lock (gate) running--; }
         }
     }
 }
