@@ -67,6 +67,8 @@ namespace AlreRa.Tests
             await app.EnsureLoggedIn();
             XForms.Invoke(() => SyvatecService.Connection.Reload());
             app.Phone.WaitFor("HomePage", 20);
+            // Back to Home from a page another job left open (Back on Home itself would close the app).
+            for (int i = 0; i < 5 && !app.Phone.Screen().Split('\n')[0].Contains("(HomePage)"); i++) app.Run("back");
             if (!XForms.Invoke(() => (Xamarin.Forms.Shell.Current.CurrentPage as HomePage)?.ViewModel.IsLogged ?? true))
                 app.Phone.WaitFor("LoginPopupPage", 20);
             if (!LoginPopupUp() && (SyvatecService.CurrentUser == null || SyvatecService.UserInfo == null)) LogOut(app);
