@@ -66,12 +66,12 @@ namespace AlreRa.Tests
             if (Preferences.Get("StoreId", null) == null) Preferences.Set("StoreId", (string)app.State.Stores[0]["id"]);
             await app.EnsureLoggedIn();
             XForms.Invoke(() => SyvatecService.Connection.Reload());
-            app.Phone.WaitFor("HomePage", 20);
+            for (int i = 0; i < 40 && app.Phone.Screen().Contains("(LoadPage)"); i++) app.Run("wait 0.5");
             // Back to Home from a page another job left open (Back on Home itself would close the app).
             for (int i = 0; i < 5 && !app.Phone.Screen().Split('\n')[0].Contains("(HomePage)"); i++) app.Run("back");
-            if (!XForms.Invoke(() => (Xamarin.Forms.Shell.Current.CurrentPage as HomePage)?.ViewModel.IsLogged ?? true))
-                app.Phone.WaitFor("LoginPopupPage", 20);
-            if (!LoginPopupUp() && (SyvatecService.CurrentUser == null || SyvatecService.UserInfo == null)) LogOut(app);
+            bool logged = XForms.Invoke(() => (Xamarin.Forms.Shell.Current.CurrentPage as HomePage)?.ViewModel.IsLogged ?? true);
+            if (!logged) app.Phone.WaitFor("LoginPopupPage", 3);
+            if (!LoginPopupUp() && (!logged || SyvatecService.CurrentUser == null || SyvatecService.UserInfo == null)) LogOut(app);
             if (LoginPopupUp()) Assert.False(LogIn(app).Contains("LoginPopupPage"));
             Assert.True(AtHome(app.Phone.Screen()), app.Phone.Screen());
         }
