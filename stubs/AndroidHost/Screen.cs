@@ -153,7 +153,8 @@ namespace AndroidHost
                     if (!string.IsNullOrWhiteSpace(text)) Add(l, text, text);
                     return;
                 case Button b:
-                    Add(b, "[" + (string.IsNullOrEmpty(b.Text) ? NameOf(b) ?? "button" : b.Text) + "]" + (b.IsEnabled ? "" : " (disabled)"), b.Text);
+                    Add(b, "[" + (string.IsNullOrEmpty(b.Text) ? NameOf(b) ?? "button" : b.Text) + "]" + (b.IsEnabled ? "" : " (disabled)")
+                        + (b.ImageSource is FileImageSource { File: { Length: > 0 } file } ? " (image " + System.IO.Path.GetFileName(file) + ")" : ""), b.Text);
                     return;
                 case ImageButton ib:
                     Add(ib, "[" + (NameOf(ib) ?? ib.AutomationId ?? "image") + "]");

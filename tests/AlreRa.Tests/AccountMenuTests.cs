@@ -62,9 +62,9 @@ namespace AlreRa.Tests
                 Assert.EndsWith("avatar.png", url);
                 Assert.Equal(bytes, app.State.Files[url].Bytes);
 
-                app.Run("menu");
                 var shown = XForms.Invoke(() => ((Shell.Current as Flyout).FindByName<Syncfusion.XForms.Buttons.SfButton>("Avatar").ImageSource as FileImageSource)?.File);
                 Assert.Equal(bytes, File.ReadAllBytes(shown));
+                Assert.Contains($"[{Account.User}] (image {Path.GetFileName(shown)})", app.Run("menu"));
                 app.Run("back");
             }
             finally { Account.Restore(app); }

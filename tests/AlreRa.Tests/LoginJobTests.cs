@@ -72,7 +72,7 @@ namespace AlreRa.Tests
             bool logged = XForms.Invoke(() => (Xamarin.Forms.Shell.Current.CurrentPage as HomePage)?.ViewModel.IsLogged ?? true);
             if (!logged) app.Phone.WaitFor("LoginPopupPage", 3);
             if (!LoginPopupUp() && (!logged || SyvatecService.CurrentUser == null || SyvatecService.UserInfo == null)) LogOut(app);
-            if (LoginPopupUp()) Assert.False(LogIn(app).Contains("LoginPopupPage"));
+            if (LoginPopupUp()) Assert.DoesNotContain("LoginPopupPage", LogIn(app));
             Assert.True(AtHome(app.Phone.Screen()), app.Phone.Screen());
         }
 
@@ -132,7 +132,7 @@ namespace AlreRa.Tests
 
             Account.LogOut(app);
             app.Run("tap Accounts");
-            screen = app.Run("tap \ue872");
+            screen = app.Run("tap Delete");
             Assert.Equal(0, Account.SavedAccounts());
             Assert.Contains("User name*", screen);
             app.Run("type ecUserName " + Account.User, "type ecPassword " + Account.Password);
