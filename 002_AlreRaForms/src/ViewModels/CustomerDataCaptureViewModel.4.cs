@@ -448,8 +448,7 @@ namespace AlreRa.Forms.ViewModels
                         // Segment 0 is No, 1 Yes, 2 unset: the index is the value.
                         segmentedControl.SetBinding(SfSegmentedControl.SelectedIndexProperty, $"AddIn[{key}].StringValue");
                         segmentedControl.SelectionChanged += (sender, e) => OnSelectionChange(validateable, e);
-                        if (validateable is INotifyPropertyChanged yesno)
-                            yesno.PropertyChanged += async (sender, e) => { if (e.PropertyName == nameof(IValidatableObject.StringValue) && !Loading) await Validate(true); };
+                        WatchField(key);
                     });
 
                     break;

@@ -67,7 +67,6 @@ namespace AlreRa.Forms.ViewModels
             };
             Grid.SetRow(scrollView, 1);
             step.ScrollView = scrollView;
-
         }
 
         /// <summary>
@@ -105,7 +104,7 @@ namespace AlreRa.Forms.ViewModels
         private bool Validation => CurrentStep?.ValidatableAddIn.All(v => !v.HasError) ?? false;
 
         /// <summary>
-        /// The Next button of the current step: it is bound to CurrentStep.Validated.
+        /// Whether the current step counts as validated (the join step's Next is bound to it).
         /// </summary>
         private bool NextEnabled
         {
