@@ -85,6 +85,9 @@ namespace AndroidHost
                 ZebraStandIn.HasEmdk = device == "zebra";
                 if (dataFolder != null) DeviceStandIn.AppDataDirectory = Path.GetFullPath(dataFolder);
                 Directory.CreateDirectory(DeviceStandIn.AppDataDirectory);
+                // On Android an app's documents folder (SpecialFolder.MyDocuments) lies in its own data folder.
+                Directory.CreateDirectory(Path.Combine(DeviceStandIn.AppDataDirectory, "Documents"));
+                System.Environment.SetEnvironmentVariable("HOME", DeviceStandIn.AppDataDirectory);
                 activityType ??= FindMainActivity();
                 var phone = booted = new Phone(device);
                 XForms.UnhandledException += ex => { lock (phone.errors) phone.errors.Add(ex.GetType().Name + ": " + ex.Message); };
