@@ -36,7 +36,7 @@ namespace AlreRa.Tests
         /// <summary>Logs in with the store and the add-in's setup chosen; returns the setup to restore.</summary>
         async Task<object> WithSetup()
         {
-            if (Preferences.Get("StoreId", null) == null) Preferences.Set("StoreId", "st-001");
+            if (Preferences.Get("StoreId", null) == null) Preferences.Set("StoreId", "8F3C2A10-5B7D-4E21-9A64-1C0D2E3F4A01");
             if (SyvatecService.Connection.StoreId == null) XForms.Invoke(() => SyvatecService.Connection.Reload());
             await app.EnsureLoggedIn();
             var setting = Connection.AddInSettings["AlreRa"].Properties["CDCSetup"];

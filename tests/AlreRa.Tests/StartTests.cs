@@ -30,7 +30,7 @@ namespace AlreRa.Tests
             // The server as Settings saves it.
             XForms.Invoke(() =>
             {
-                foreach (var (key, value) in new[] { ("SyvatecHost", app.Host), ("IsSecure", "False"), ("Environment", "DEMO"), ("StoreId", "st-001") })
+                foreach (var (key, value) in new[] { ("SyvatecHost", app.Host), ("IsSecure", "False"), ("Environment", "DEMO"), ("StoreId", "8F3C2A10-5B7D-4E21-9A64-1C0D2E3F4A01") })
                     Preferences.Set(key, value);
                 SyvatecService.Connection.Reload();
             });

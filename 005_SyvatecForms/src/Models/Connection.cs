@@ -68,11 +68,12 @@ namespace Syvatec.Forms.Models
         }
 
         /// <summary>
-        /// Saves the connection after a session change (token, lock session, store).
+        /// Saves the connection after a session change (token, lock session, store); a copy being
+        /// edited (the settings page's test login) is saved only by Save, so nothing is kept before Save.
         /// </summary>
         public void Update()
         {
-            Save(false);
+            if (IsCurrent) Save(false);
         }
 
         /// <summary>

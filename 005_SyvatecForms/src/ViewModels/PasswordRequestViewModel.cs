@@ -62,7 +62,7 @@ namespace Syvatec.Forms.ViewModels
         {
             if (await Validate())
             {
-                Auth = (Password.Value.GetHashCode() == CurrentUser.PasswordHash);
+                Auth = (Password.Value.GetHashCode() == CurrentUser?.PasswordHash);
                 return Auth;
             }
             return false;
