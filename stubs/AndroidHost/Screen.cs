@@ -93,7 +93,7 @@ namespace AndroidHost
 
         Node Add(Element target, string line, string text = null, params string[] names)
         {
-            var node = new Node { Target = target, Line = inRow > 0 ? null : line, Text = text, Layer = layer, Indent = indent };
+            var node = new Node { Target = target, Line = inRow > 0 ? null : Glyphs(line), Text = Glyphs(text), Layer = layer, Indent = indent };
             foreach (var n in names.Prepend(text).Append(target == null ? null : NameOf(target)).Append((target as VisualElement)?.AutomationId))
                 if (!string.IsNullOrWhiteSpace(n) && !node.Names.Contains(n.Trim())) node.Names.Add(n.Trim());
             if (target != null) node.Tap = TapOf(target);
@@ -183,6 +183,10 @@ namespace AndroidHost
                 case SignaturePadView pad:
                     Add(pad, "signature pad: " + (pad.IsBlank ? "blank" : "signed"));
                     return;
+                case View code when code.GetType().Name == "SfBarcode":
+                    string content = code.GetType().GetProperty("Text")?.GetValue(code) as string;
+                    Add(code, $"barcode {code.GetType().GetProperty("Symbology")?.GetValue(code)}: {content}", content);
+                    return;
                 case ZXingScannerView scanner:
                     Add(scanner, "camera scanner" + (scanner.IsScanning ? " (scanning)" : ""));
                     return;
@@ -257,6 +261,9 @@ namespace AndroidHost
             n.Names.Any(name => exact ? string.Equals(Norm(name), query, StringComparison.OrdinalIgnoreCase)
                                       : Norm(name).Contains(query, StringComparison.OrdinalIgnoreCase));
 
-        public static string Norm(string s) => string.Join(" ", (s ?? "").Split((char[])null, StringSplitOptions.RemoveEmptyEntries));
+        public static string Norm(string s) => string.Join(" ", Glyphs(s ?? "").Split((char[])null, StringSplitOptions.RemoveEmptyEntries));
+
+        /// <summary>An icon font's glyph (private use area) shows and is tapped as U+XXXX.</summary>
+        static string Glyphs(string s) => s == null ? null : string.Concat(s.Select(c => c >= '\ue000' && c <= '\uf8ff' ? $"U+{(int)c:X4}" : c.ToString()));
     }
 }
