@@ -16,8 +16,8 @@ using Cdc = AlreRa.Forms.AlreRa;
 namespace AlreRa.Tests
 {
     /// <summary>
-    /// The capture wizard's jobs as the host drives them, with the store's setup STORE chosen: the login popup
-    /// (when on screen) is hidden for the job and shown again after it; the job ends back at Home.
+    /// The capture wizard's jobs as the host drives them, with the store's setup STORE chosen: the job starts at
+    /// Home logged in through the login popup (Account.Start, whatever ran before) and ends back at Home.
     /// </summary>
     static class Wizard
     {
@@ -26,7 +26,7 @@ namespace AlreRa.Tests
             // What the settings page saves for store st-001 (its country is the wizard's default country).
             if (Preferences.Get("StoreId", null) == null) Preferences.Set("StoreId", "st-001");
             if (SyvatecService.Connection.StoreCountry == null) { Preferences.Set("StoreCountry", "IT"); SyvatecService.Connection.StoreCountry = "IT"; }
-            await app.EnsureLoggedIn();
+            await Account.Start(app);
             var setting = Connection.AddInSettings["AlreRa"].Properties["CDCSetup"];
             var old = setting.Value;
             setting.Value = "STORE";

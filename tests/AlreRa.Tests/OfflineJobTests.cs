@@ -38,7 +38,7 @@ namespace AlreRa.Tests
         {
             if (Preferences.Get("StoreId", null) == null) Preferences.Set("StoreId", "8F3C2A10-5B7D-4E21-9A64-1C0D2E3F4A01");
             if (SyvatecService.Connection.StoreId == null) XForms.Invoke(() => SyvatecService.Connection.Reload());
-            await app.EnsureLoggedIn();
+            await Account.Start(app);
             var setting = Connection.AddInSettings["AlreRa"].Properties["CDCSetup"];
             var old = setting.Value;
             setting.Value = "STORE";

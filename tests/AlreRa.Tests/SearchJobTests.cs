@@ -1,19 +1,14 @@
 using System;
-using System.Linq;
 using System.Threading.Tasks;
 using Plugin.SimpleAudioPlayer;
-using AlreRa.Forms.Views;
-using Syvatec.Forms.Views;
-using Rg.Plugins.Popup.Services;
 using Xunit;
-using XForms = Xamarin.Forms.Forms;
 
 namespace AlreRa.Tests
 {
     /// <summary>
     /// Jobs 5-7 driven through the host's commands: search from Home and from the Search menu item, a card
-    /// scanned on Home, and the customer page with its details and card. The login popup, when on screen,
-    /// is hidden for the test and shown again after it, so the shared app is left as it was found.
+    /// scanned on Home, and the customer page with its details and card. Each starts at Home logged in through
+    /// the login popup (Account.Start, whatever ran before) and ends back at Home, logged in.
     /// </summary>
     [Collection("app")]
     public class SearchJobTests
@@ -24,22 +19,13 @@ namespace AlreRa.Tests
 
         async Task Run(Action job)
         {
-            await app.EnsureLoggedIn();
-            // Right after the start, Home shows the login popup once it has appeared.
-            app.Phone.WaitFor("HomePage", 20);
-            if (!XForms.Invoke(() => (Xamarin.Forms.Shell.Current.CurrentPage as HomePage)?.ViewModel.IsLogged ?? true))
-                app.Phone.WaitFor("LoginPopupPage", 20);
-            // The login popup hides as after a login (Home then counts the user as logged in) and shows again after.
-            var login = XForms.Invoke(() => PopupNavigation.Instance.PopupStack.OfType<LoginPopupPage>().FirstOrDefault());
-            if (login != null) await XForms.RunOnUiThread(() => login.Hide());
-            XForms.Invoke(() => Xamarin.Forms.Shell.Current.FlyoutIsPresented = false);
+            await Account.Start(app);
             try { job(); }
             finally
             {
                 // Back to Home, closing what the job left open (back on Home itself would close the app).
                 for (int i = 0; i < 5 && (!app.Phone.Screen().Split('\n')[0].Contains("(HomePage)") || app.Phone.Screen().Contains("-- popup")); i++)
                     app.Run("back");
-                if (login != null) await XForms.RunOnUiThread(() => login.Show());
             }
         }
 

@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using Syvatec.Forms.Services;
 using Xamarin.Essentials;
 using Xunit;
@@ -18,10 +19,13 @@ namespace AlreRa.Tests
         public StartTests(AppFixture app) { this.app = app; }
 
         [Fact]
-        public void StartShowsTheShellAndTheLoginPopupThenLogsIn()
+        public async Task StartShowsTheShellAndTheLoginPopupThenLogsIn()
         {
-            var screen = app.Phone.WaitFor("LoginPopupPage", 20);
+            // On the fresh app the popup shows after the splash; after other tests, back to Home and log out.
+            var screen = app.Phone.WaitFor("LoginPopupPage", string.IsNullOrEmpty(SyvatecService.Connection.AuthToken) ? 20 : 3);
+            if (!screen.Contains("LoginPopupPage")) { await Account.Start(app); screen = Account.LogOut(app); }
             Assert.Contains("Log in", screen);
+            var saved = screen.Contains("[Accounts]");
             screen = app.Run("menu");
             foreach (var item in new[] { "Search", "CUSTOMER DATA CAPTURE", "Customer waiting for verification", "Settings", "Inbox", "Log out", "Information" })
                 Assert.Contains(item, screen);
@@ -34,6 +38,8 @@ namespace AlreRa.Tests
                     Preferences.Set(key, value);
                 SyvatecService.Connection.Reload();
             });
+            // A saved account is offered after a logout: the user name is typed as a new user's.
+            if (saved) app.Run("tap Accounts", "tap New user");
             app.Run("type ecUserName demo", "type ecPassword wrong");
             screen = app.Phone.WaitFor("Invalid", 15);
             Assert.Contains("LoginPopupPage", screen);

@@ -38,6 +38,11 @@ namespace Syvatec.Forms.Services
         /// before attaching a token.
         /// </summary>
         private static readonly ManualResetEvent _event = new ManualResetEvent(true);
+        /// <summary>
+        /// This is true in the flow of a re-login after a 401 (its login, the DefaultCalls it runs and the
+        /// resent request), which passes the closed gate; every other call waits for the re-login in Init.
+        /// </summary>
+        private static readonly AsyncLocal<bool> _relogin = new AsyncLocal<bool>();
         private static string _errorMessage;
         private static long _callid = 0;
         private static readonly object lock_obj = new object();
@@ -80,12 +85,11 @@ namespace Syvatec.Forms.Services
             
 			//if token not yet set don't load http request header.
 			//wait for login to complete.
+            // This waits while a re-login is in progress, so a new client is not built without the
+            // token or with one that is about to be replaced. The re-login's own calls skip the wait.
+            if (!_relogin.Value) _event.WaitOne();
             if (!string.IsNullOrEmpty(connection.AuthToken))
             {
-                // This waits while a re-login is in progress, so a new client is not built with a
-                // token that is about to be replaced. Clients with no token skip the wait, which
-                // lets the login request itself go through.
-                _event.WaitOne();
                 clientHttp.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue (
                    "Syvatec",
                    connection.AuthToken);
@@ -311,10 +315,11 @@ namespace Syvatec.Forms.Services
                                 response_message.StatusCode == HttpStatusCode.Unauthorized)
                             {
                                 connection.AuthToken = null;
-                                // While the gate is reset, any Init call made with a non-empty
-                                // token blocks until the gate is set again. Both outcomes of the
+                                // While the gate is reset, any Init call outside this re-login
+                                // blocks until the gate is set again. Both outcomes of the
                                 // login below set it, so waiters are always released.
                                 _event.Reset();
+                                _relogin.Value = true;
 
                                 if (await SyvatecService.LoginAsync(exception =>
                                 {
@@ -652,6 +657,7 @@ namespace Syvatec.Forms.Services
                             {
                                 connection.AuthToken = null;
                                 _event.Reset();
+                                _relogin.Value = true;
 
                                 if (await SyvatecService.LoginAsync(exception =>
                                 {
@@ -974,6 +980,7 @@ namespace Syvatec.Forms.Services
                             {
                                 connection.AuthToken = null;
                                 _event.Reset();
+                                _relogin.Value = true;
 
                                 if (await SyvatecService.LoginAsync(exception =>
                                 {
@@ -1275,6 +1282,7 @@ namespace Syvatec.Forms.Services
                             {
                                 connection.AuthToken = null;
                                 _event.Reset();
+                                _relogin.Value = true;
 
                                 if (await SyvatecService.LoginAsync(exception =>
                                 {
