@@ -67,7 +67,8 @@ namespace AlreRa.Tests
             await app.EnsureLoggedIn();
             XForms.Invoke(() => SyvatecService.Connection.Reload());
             for (int i = 0; i < 40 && app.Phone.Screen().Contains("(LoadPage)"); i++) app.Run("wait 0.5");
-            // Back to Home from a page another job left open (Back on Home itself would close the app).
+            // Back to Home from a page or the menu another job left open (Back on Home itself would close the app).
+            XForms.Invoke(() => Xamarin.Forms.Shell.Current.FlyoutIsPresented = false);
             for (int i = 0; i < 5 && !app.Phone.Screen().Split('\n')[0].Contains("(HomePage)"); i++) app.Run("back");
             bool logged = XForms.Invoke(() => (Xamarin.Forms.Shell.Current.CurrentPage as HomePage)?.ViewModel.IsLogged ?? true);
             if (!logged) app.Phone.WaitFor("LoginPopupPage", 3);
