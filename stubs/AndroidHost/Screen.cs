@@ -20,6 +20,8 @@ namespace AndroidHost
         public int Layer, Indent;
         public Element Target;
         public Action Tap;
+        /// <summary>A list row: its texts are its inner nodes' texts (a row inside a row is not counted twice).</summary>
+        public bool IsRow;
         public readonly List<string> Names = new List<string>();
     }
 
@@ -47,9 +49,10 @@ namespace AndroidHost
             var toolbar = pages.SelectMany(p => p.ToolbarItems).Distinct().ToList();
             if (toolbar.Count > 0)
             {
-                Add(null, "toolbar: " + string.Join(" ", toolbar.Select(i => "[" + i.Text + "]")));
-                foreach (var item in toolbar) Hidden(item, item.Text, () => ((IMenuItemController)item).Activate());
+                Add(null, "toolbar: " + string.Join(" ", toolbar.Select(i => "[" + ItemText(i) + "]")));
+                foreach (var item in toolbar) Hidden(item, ItemText(item), () => ((IMenuItemController)item).Activate());
             }
+            TopBar(pages.Select(p => Shell.GetTitleView(p) ?? NavigationPage.GetTitleView(p)).FirstOrDefault(v => v != null));
             if (shell?.CurrentItem is ShellItem shellItem) Tabs(shellItem.Items.ToList(), shellItem.CurrentItem, s => shellItem.CurrentItem = s);
             if (shell?.CurrentItem?.CurrentItem is ShellSection section) Tabs(section.Items.ToList(), section.CurrentItem, c => section.CurrentItem = c);
             Walk(page);
@@ -84,6 +87,22 @@ namespace AndroidHost
             }
         }
 
+        /// <summary>A toolbar item's text, else its icon: a font glyph (as U+XXXX) or the image file's name.</summary>
+        static string ItemText(ToolbarItem i) => !string.IsNullOrEmpty(i.Text) ? i.Text
+            : i.IconImageSource is FontImageSource f ? f.Glyph : (i.IconImageSource as FileImageSource)?.File ?? "icon";
+
+        /// <summary>The page's title view (the top bar's own buttons, e.g. icon-only search/add/filter) on one line; each part stays tappable.</summary>
+        void TopBar(View titleView)
+        {
+            if (titleView == null) return;
+            int start = Nodes.Count;
+            Walk(titleView);
+            var parts = Nodes.Skip(start).Where(n => n.Line != null).ToList();
+            if (parts.Count == 0) return;
+            Nodes.Insert(start, new Node { Line = "top bar: " + string.Join(" ", parts.Select(n => n.Line)), Layer = layer });
+            foreach (var n in parts) n.Line = null;
+        }
+
         void Tabs<T>(List<T> tabs, T current, Action<T> select) where T : BaseShellItem
         {
             if (tabs.Count < 2) return;
@@ -93,7 +112,7 @@ namespace AndroidHost
 
         Node Add(Element target, string line, string text = null, params string[] names)
         {
-            var node = new Node { Target = target, Line = inRow > 0 ? null : line, Text = text, Layer = layer, Indent = indent };
+            var node = new Node { Target = target, Line = inRow > 0 ? null : Glyphs(line), Text = Glyphs(text), Layer = layer, Indent = indent };
             foreach (var n in names.Prepend(text).Append(target == null ? null : NameOf(target)).Append((target as VisualElement)?.AutomationId))
                 if (!string.IsNullOrWhiteSpace(n) && !node.Names.Contains(n.Trim())) node.Names.Add(n.Trim());
             if (target != null) node.Tap = TapOf(target);
@@ -156,7 +175,12 @@ namespace AndroidHost
                     Add(b, "[" + (string.IsNullOrEmpty(b.Text) ? NameOf(b) ?? "button" : b.Text) + "]" + (b.IsEnabled ? "" : " (disabled)"), b.Text);
                     return;
                 case ImageButton ib:
-                    Add(ib, "[" + (NameOf(ib) ?? ib.AutomationId ?? "image") + "]");
+                    string icon = ib.Source is FontImageSource glyph ? glyph.Glyph : (ib.Source as FileImageSource)?.File;
+                    Add(ib, "[" + (NameOf(ib) ?? ib.AutomationId ?? icon ?? "image") + "]", null, icon);
+                    return;
+                case WebView web:
+                    string url = (web.Source as UrlWebViewSource)?.Url ?? ((web.Source as HtmlWebViewSource) != null ? "(html)" : "");
+                    Add(web, "web page: " + url);
                     return;
                 case InputView input when input is Entry || input is Editor || input is SearchBar:
                     string value = input is Entry { IsPassword: true } ? new string('*', input.Text?.Length ?? 0) : input.Text;
@@ -219,9 +243,9 @@ namespace AndroidHost
             inRow++;
             Walk(root);
             inRow--;
-            var texts = Nodes.Skip(start).Select(n => n.Text).Where(t => !string.IsNullOrWhiteSpace(t)).ToList();
+            var texts = Nodes.Skip(start).Where(n => !n.IsRow).Select(n => n.Text).Where(t => !string.IsNullOrWhiteSpace(t)).ToList();
             if (texts.Count == 0) return;
-            var row = new Node { Target = root, Line = inRow > 0 ? null : "| " + string.Join(" | ", texts), Text = string.Join(" ", texts), Layer = layer, Indent = indent, Tap = tap ?? TapOf(root) };
+            var row = new Node { IsRow = true, Target = root, Line = inRow > 0 ? null : "| " + string.Join(" | ", texts), Text = string.Join(" ", texts), Layer = layer, Indent = indent, Tap = tap ?? TapOf(root) };
             row.Names.Add(string.Join(" | ", texts));
             Nodes.Insert(start, row);
         }
@@ -257,6 +281,9 @@ namespace AndroidHost
             n.Names.Any(name => exact ? string.Equals(Norm(name), query, StringComparison.OrdinalIgnoreCase)
                                       : Norm(name).Contains(query, StringComparison.OrdinalIgnoreCase));
 
-        public static string Norm(string s) => string.Join(" ", (s ?? "").Split((char[])null, StringSplitOptions.RemoveEmptyEntries));
+        public static string Norm(string s) => string.Join(" ", Glyphs(s ?? "").Split((char[])null, StringSplitOptions.RemoveEmptyEntries));
+
+        /// <summary>An icon font's glyph (private use area) shows and is tapped as U+XXXX.</summary>
+        static string Glyphs(string s) => s == null ? null : string.Concat(s.Select(c => c >= '\ue000' && c <= '\uf8ff' ? $"U+{(int)c:X4}" : c.ToString()));
     }
 }
