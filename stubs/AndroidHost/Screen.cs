@@ -172,7 +172,8 @@ namespace AndroidHost
                     if (!string.IsNullOrWhiteSpace(text)) Add(l, text, text);
                     return;
                 case Button b:
-                    Add(b, "[" + (string.IsNullOrEmpty(b.Text) ? NameOf(b) ?? "button" : b.Text) + "]" + (b.IsEnabled ? "" : " (disabled)"), b.Text);
+                    bool isChecked = b.GetType().GetProperty("IsCheckable")?.GetValue(b) is true && b.GetType().GetProperty("IsChecked")?.GetValue(b) is true;
+                    Add(b, "[" + (string.IsNullOrEmpty(b.Text) ? NameOf(b) ?? "button" : b.Text) + "]" + (isChecked ? " (on)" : "") + (b.IsEnabled ? "" : " (disabled)"), b.Text);
                     return;
                 case ImageButton ib:
                     string icon = ib.Source is FontImageSource glyph ? glyph.Glyph : (ib.Source as FileImageSource)?.File;
