@@ -167,21 +167,28 @@ namespace AndroidHost
             LearnNames(e);
             switch (e)
             {
+                case Button cb when cb.GetType().GetProperty("IsCheckable")?.GetValue(cb) is true && cb.GetType().GetProperty("IsChecked")?.GetValue(cb) is true:
+                    // A checked toggle button (e.g. the day/week/month tabs of a dashboard).
+                    Add(cb, "[" + (string.IsNullOrEmpty(cb.Text) ? NameOf(cb) ?? "button" : cb.Text) + "] (on)" + (cb.IsEnabled ? "" : " (disabled)"), cb.Text);
+                    return;
+                case ImageButton ic when NameOf(ic) == null && ic.AutomationId == null && (ic.Source is FontImageSource || ic.Source is FileImageSource):
+                    // An icon-only image button: shown by its glyph (U+XXXX) or image file.
+                    string icon = ic.Source is FontImageSource glyph ? glyph.Glyph : ((FileImageSource)ic.Source).File;
+                    Add(ic, "[" + icon + "]", null, icon);
+                    return;
+                case WebView web:
+                    string url = (web.Source as UrlWebViewSource)?.Url ?? ((web.Source as HtmlWebViewSource) != null ? "(html)" : "");
+                    Add(web, "web page: " + url);
+                    return;
                 case Label l:
                     string text = l.FormattedText != null ? string.Concat(l.FormattedText.Spans.Select(s => s.Text)) : l.Text;
                     if (!string.IsNullOrWhiteSpace(text)) Add(l, text, text);
                     return;
                 case Button b:
-                    bool isChecked = b.GetType().GetProperty("IsCheckable")?.GetValue(b) is true && b.GetType().GetProperty("IsChecked")?.GetValue(b) is true;
-                    Add(b, "[" + (string.IsNullOrEmpty(b.Text) ? NameOf(b) ?? "button" : b.Text) + "]" + (isChecked ? " (on)" : "") + (b.IsEnabled ? "" : " (disabled)"), b.Text);
+                    Add(b, "[" + (string.IsNullOrEmpty(b.Text) ? NameOf(b) ?? "button" : b.Text) + "]" + (b.IsEnabled ? "" : " (disabled)"), b.Text);
                     return;
                 case ImageButton ib:
-                    string icon = ib.Source is FontImageSource glyph ? glyph.Glyph : (ib.Source as FileImageSource)?.File;
-                    Add(ib, "[" + (NameOf(ib) ?? ib.AutomationId ?? icon ?? "image") + "]", null, icon);
-                    return;
-                case WebView web:
-                    string url = (web.Source as UrlWebViewSource)?.Url ?? ((web.Source as HtmlWebViewSource) != null ? "(html)" : "");
-                    Add(web, "web page: " + url);
+                    Add(ib, "[" + (NameOf(ib) ?? ib.AutomationId ?? "image") + "]");
                     return;
                 case InputView input when input is Entry || input is Editor || input is SearchBar:
                     string value = input is Entry { IsPassword: true } ? new string('*', input.Text?.Length ?? 0) : input.Text;
