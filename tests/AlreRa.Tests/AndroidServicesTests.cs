@@ -79,13 +79,15 @@ namespace AlreRa.Tests
             {
                 string store;
                 lock (app.State.Lock) store = (string)app.State.Stores[0]["id"];
-                await XForms.RunOnUiThread(async () =>
+                var login = XForms.RunOnUiThread(async () =>
                 {
                     if (storeSet = Preferences.Get("StoreId", null) == null) Preferences.Set("StoreId", store);
                     Preferences.Set("AuthToken", null);
                     SyvatecService.Connection.Reload();
                     if (await SyvatecService.LoginAsync(ex => { }, SyvatecService.Connection)) SyvatecService.Connection.Update();
                 });
+                // An unexpected alert would hold the login: fail (Back answers it) rather than hang.
+                Assert.True(await Task.WhenAny(login, Task.Delay(30000)) == login, app.Phone.Screen());
                 Assert.True(app.State.Devices.ContainsKey(DependencyService.Get<IFileSystemService>().GetDeviceId()));
                 var screen = app.Phone.WaitFor("Version 9.0.0 is available", 15);
                 Assert.Contains("Version 9.0.0 is available", screen);
