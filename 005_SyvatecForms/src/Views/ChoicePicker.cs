@@ -107,16 +107,11 @@ namespace Syvatec.Forms.Views
 
         ~ChoicePicker()
         {
-            DataSource = null;
-            SelectedValue = null;
-            SelectedObject = null;
+            // The finalizer thread runs this once the page holding the picker is gone: clearing the
+            // bindable properties here raised SelectedIndexChanged and binding updates for that dead
+            // page (its handlers then posted server calls to the UI thread), so only plain fields go.
             popup = null;
-
-            SelectedIndexChanged -= ChoicePicker_SelectedIndexChanged;
-            Focused -= ChoicePicker_Focused;
             _converter = null;
-            ItemsSource = null;
-            Items.Clear();
         }
 
         /// <summary>

@@ -191,7 +191,11 @@ namespace Syvatec.Forms.Views {
         /// The finalizer disposes the view model when the page is collected.
         /// </summary>
         ~SettingsPage () {
-            ViewModel?.Dispose();
+            // On the finalizer thread the bindings' weak handles may already be gone and the view model's
+            // notifications throw (an exception here would end the app); IsVisible false first keeps the
+            // pickers' selection handlers quiet for this dead page.
+            try { if (ViewModel != null) ViewModel.IsVisible = false; ViewModel?.Dispose(); }
+            catch (Exception ex) { System.Console.WriteLine ("SettingsPage.~SettingsPage: Throw Exceptions " + ex.Message); }
             ViewModel = null;
             validateStoreContext = null;
         
