@@ -136,7 +136,7 @@ namespace AlreRa.Tests
             app.Run("tap Next", "tap Next", "tap Create QR code", "type Password wrong");
             Has(app.Phone.WaitFor("Authorization denied", 5), "Authorization denied");
             app.Run("answer OK", "type Password Demo1234");
-            var code = Regex.Match(app.Phone.WaitFor("barcode QRCode", 10), @"barcode QRCode: (\S+)").Groups[1].Value;
+            var code = Regex.Match(app.Phone.WaitFor("QR code: ", 10), @"QR code: (\S+)").Groups[1].Value;
             Assert.NotEmpty(code);
             app.Run("back");
             Close();
