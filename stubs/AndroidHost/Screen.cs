@@ -55,6 +55,8 @@ namespace AndroidHost
             TopBar(pages.Select(p => Shell.GetTitleView(p) ?? NavigationPage.GetTitleView(p)).FirstOrDefault(v => v != null));
             if (shell?.CurrentItem is ShellItem shellItem) Tabs(shellItem.Items.ToList(), shellItem.CurrentItem, s => shellItem.CurrentItem = s);
             if (shell?.CurrentItem?.CurrentItem is ShellSection section) Tabs(section.Items.ToList(), section.CurrentItem, c => section.CurrentItem = c);
+            // The title view (navigation bar or shell) is on screen too.
+            if ((NavigationPage.GetTitleView(page) ?? Shell.GetTitleView(page)) is View titleView) Walk(titleView);
             Walk(page);
 
             layer = 1;
@@ -241,6 +243,8 @@ namespace AndroidHost
                     if (!string.IsNullOrEmpty(tc.Detail)) Add(tc, tc.Detail, tc.Detail);
                     return;
             }
+            // A control made of buttons (segments, chips) beside its caption is named by that caption, for pick.
+            if (e is ContentView cv && e.GetType().GetProperty("InputView") == null && SiblingLabel(cv) is string caption) Hidden(cv, caption, null);
             var children = ((IElementController)e).LogicalChildren;
             if ((e is Layout layout && BindableLayout.GetItemsSource(layout) != null) || e.GetType().Name == "VisualContainer")
                 foreach (var child in children.ToList()) Row(child, null);

@@ -368,6 +368,10 @@ namespace AlreRa.Forms.ViewModels
             });
 
             SignatureObject = new SignatureObject(SignaturePad.GetImageStreamAsync);
+            // The pad shows and keeps the signature's points and its required state; each
+            // stroke checks the step again.
+            SignaturePad.SignaturePadCanvas.StrokeCompleted += OnSignatureChanged;
+            Syvatec.Forms.Syvatec.InvokeOnMainThread(() => BindSignaturePad(captureSignatureBehavior));
 
             if (Setup.setup.ContainsKey("Privacy_Label"))
             {
@@ -475,17 +479,14 @@ namespace AlreRa.Forms.ViewModels
                         BindingContext = this,
                         PrivacyUrl = PrivacyUrl
                     };
-                    PdfViewerPage.Click += (o, e) =>
-                    {
-                        // Both the PDF page's own Click event and the button open the same page
-                        // instance modally.
-                        Syvatec.Forms.Syvatec.PushModalAsync(PdfViewerPage, _page);
-                    };
+                    // Agree or Cancel on the PDF page records the consent (Agree only) and
+                    // closes the page.
+                    PdfViewerPage.Click += (o, e) => OnConsentClosed(validateable_reading);
 
                     var button = new Syncfusion.XForms.Buttons.SfButton { Text = Setup.setup["Privacy_Label"].ToString().ToUpper(), Margin = new Thickness(16, 0, 16, 0), HorizontalOptions = LayoutOptions.Start };
                     button.SetDynamicResource(VisualElement.StyleProperty, "TEXT");
                     (step.ScrollView.Children.First() as StackLayout).Children.Insert(at_position, button);
-                    button.Clicked += async (o, e) => await Syvatec.Forms.Syvatec.PushModalAsync(PdfViewerPage, _page);
+                    button.Clicked += ShowRegDeclaration;
                 }
             }
 
@@ -651,8 +652,8 @@ namespace AlreRa.Forms.ViewModels
                     if (key.items != null && key.items.Length > 0)
                     {
                         // Fields with fixed items are copied only when the value matches one of
-                        // the items. Unknown values are dropped.
-                        var item = key.items.Where(it => it.value.ToString() == data[keyLower].ToString()).FirstOrDefault();
+                        // the items. Unknown (or empty) values are dropped.
+                        var item = key.items.Where(it => it.value.ToString() == data[keyLower]?.ToString()).FirstOrDefault();
                         if (item != null)
                             enrollment.Add(key.name, item.value);
                     }
@@ -663,8 +664,8 @@ namespace AlreRa.Forms.ViewModels
                             var Type = key.Type;
                             // A list type name has a one-character prefix that is removed to find
                             // the setup table. Only the first array element is mapped, through
-                            // code_1 to description_1. An empty array makes arr[0] throw.
-                            var list = (Setup.setup[Type.Substring(1)] as DynamicObject[]).Where(x => x["code_1"]?.ToString() == arr[0]?.ToString()).Select(x => x["description_1"]?.ToString()).FirstOrDefault();
+                            // code_1 to description_1; an empty array maps to nothing.
+                            var list = (Setup.setup[Type.Substring(1)] as DynamicObject[]).Where(x => x["code_1"]?.ToString() == arr.FirstOrDefault()?.ToString()).Select(x => x["description_1"]?.ToString()).FirstOrDefault();
                             enrollment.Add(key.name, list);
                         }
                     }
