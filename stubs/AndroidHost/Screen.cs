@@ -34,6 +34,8 @@ namespace AndroidHost
         readonly Dictionary<Element, Action> rowTaps = new Dictionary<Element, Action>();
         public readonly List<Node> Nodes = new List<Node>();
         int layer, indent, inRow;
+        View topBar;
+        bool inTopBar;
 
         /// <summary>The layer taps go to: the top popup, else the open flyout, else the page.</summary>
         public int ActiveLayer => Nodes.Count == 0 ? 0 : Nodes.Max(n => n.Layer);
@@ -98,7 +100,10 @@ namespace AndroidHost
         {
             if (titleView == null) return;
             int start = Nodes.Count;
+            topBar = titleView;
+            inTopBar = true;
             Walk(titleView);
+            inTopBar = false;
             var parts = Nodes.Skip(start).Where(n => n.Line != null).ToList();
             if (parts.Count == 0) return;
             Nodes.Insert(start, new Node { Line = "top bar: " + string.Join(" ", parts.Select(n => n.Line)), Layer = layer });
@@ -165,7 +170,7 @@ namespace AndroidHost
 
         void Walk(Element e)
         {
-            if (e == null || (e is VisualElement ve && !ve.IsVisible)) return;
+            if (e == null || (e is VisualElement ve && !ve.IsVisible) || (e == topBar && !inTopBar)) return;
             LearnNames(e);
             switch (e)
             {
