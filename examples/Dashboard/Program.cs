@@ -2,7 +2,7 @@
 // stand-in in process, or the one at --server <url>); then, as an add-in's home page would, it reads a month of the
 // "enrollments" board with SyvatecService.RetrieveBoardData, shows the KPI tile (DashboardView) and taps it: the
 // DashboardDateTimeNavigationPage's day, week and month views are printed by the host's screen printer.
-//   dotnet run --project examples/Dashboard -- [--server http://127.0.0.1:5080 --store st-001] [--date 2024-05-20]
+//   dotnet run --project examples/Dashboard -- [--server http://127.0.0.1:5080 --store <store id>] [--date 2024-05-20]
 using System;
 using System.Collections.Generic;
 using System.Globalization;
