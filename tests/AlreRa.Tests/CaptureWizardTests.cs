@@ -23,8 +23,8 @@ namespace AlreRa.Tests
     {
         public static async Task Run(AppFixture app, Action job)
         {
-            // What the settings page saves for store st-001 (its country is the wizard's default country).
-            if (Preferences.Get("StoreId", null) == null) Preferences.Set("StoreId", "st-001");
+            // What the settings page saves for the seed's first store (its country is the wizard's default country).
+            if (Preferences.Get("StoreId", null) == null) Preferences.Set("StoreId", (string)app.State.Stores[0]["id"]);
             if (SyvatecService.Connection.StoreCountry == null) { Preferences.Set("StoreCountry", "IT"); SyvatecService.Connection.StoreCountry = "IT"; }
             await app.EnsureLoggedIn();
             var setting = Connection.AddInSettings["AlreRa"].Properties["CDCSetup"];

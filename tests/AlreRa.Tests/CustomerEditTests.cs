@@ -2,6 +2,7 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Xunit;
+using Xamarin.Essentials;
 
 namespace AlreRa.Tests
 {
@@ -22,8 +23,9 @@ namespace AlreRa.Tests
             var customer = JsonNode.Parse(@"{ ""id"": ""cu-edit-1"", ""code"": ""C000901"", ""name"": ""Elena"", ""surname"": ""Modifica"",
                 ""emailaddress"": ""elena.modifica@example.com"", ""mobilenumber"": null, ""dateofbirth"": ""1975-03-15"", ""gender"": 1,
                 ""address_address"": ""Via Po 3"", ""address_city"": ""TORINO"", ""address_zipcode"": ""10121"", ""address_stateprovince_code"": ""TO"",
-                ""address_country_code"": ""IT"", ""interests"": [], ""newsletter"": 1, ""status"": ""active"", ""issuestore"": ""st-001"",
+                ""address_country_code"": ""IT"", ""interests"": [], ""newsletter"": 1, ""status"": ""active"", ""issuestore"": null,
                 ""password"": ""Elena1234"", ""loyaltycards"": [ { ""code"": ""2000000000077"" } ], ""customers"": [] }").AsObject();
+            customer["issuestore"] = Preferences.Get("StoreId", null);
             lock (app.State.Lock) app.State.Customers.Add(customer);
 
             app.Run("type \"SEARCH LOYALTY CUSTOMER\" modifica");
