@@ -20,6 +20,8 @@ namespace AndroidHost
         public int Layer, Indent;
         public Element Target;
         public Action Tap;
+        /// <summary>A list row: its texts are its inner nodes' texts (a row inside a row is not counted twice).</summary>
+        public bool IsRow;
         public readonly List<string> Names = new List<string>();
     }
 
@@ -32,6 +34,8 @@ namespace AndroidHost
         readonly Dictionary<Element, Action> rowTaps = new Dictionary<Element, Action>();
         public readonly List<Node> Nodes = new List<Node>();
         int layer, indent, inRow;
+        View topBar;
+        bool inTopBar;
 
         /// <summary>The layer taps go to: the top popup, else the open flyout, else the page.</summary>
         public int ActiveLayer => Nodes.Count == 0 ? 0 : Nodes.Max(n => n.Layer);
@@ -47,9 +51,10 @@ namespace AndroidHost
             var toolbar = pages.SelectMany(p => p.ToolbarItems).Distinct().ToList();
             if (toolbar.Count > 0)
             {
-                Add(null, "toolbar: " + string.Join(" ", toolbar.Select(i => "[" + i.Text + "]")));
-                foreach (var item in toolbar) Hidden(item, item.Text, () => ((IMenuItemController)item).Activate());
+                Add(null, "toolbar: " + string.Join(" ", toolbar.Select(i => "[" + ItemText(i) + "]")));
+                foreach (var item in toolbar) Hidden(item, ItemText(item), () => ((IMenuItemController)item).Activate());
             }
+            TopBar(pages.Select(p => Shell.GetTitleView(p) ?? NavigationPage.GetTitleView(p)).FirstOrDefault(v => v != null));
             if (shell?.CurrentItem is ShellItem shellItem) Tabs(shellItem.Items.ToList(), shellItem.CurrentItem, s => shellItem.CurrentItem = s);
             if (shell?.CurrentItem?.CurrentItem is ShellSection section) Tabs(section.Items.ToList(), section.CurrentItem, c => section.CurrentItem = c);
             // The title view (navigation bar or shell) is on screen too.
@@ -84,6 +89,25 @@ namespace AndroidHost
                 indent = 1;
                 Walk(popup);
             }
+        }
+
+        /// <summary>A toolbar item's text, else its icon: a font glyph (as U+XXXX) or the image file's name.</summary>
+        static string ItemText(ToolbarItem i) => !string.IsNullOrEmpty(i.Text) ? i.Text
+            : i.IconImageSource is FontImageSource f ? f.Glyph : (i.IconImageSource as FileImageSource)?.File ?? "icon";
+
+        /// <summary>The page's title view (the top bar's own buttons, e.g. icon-only search/add/filter) on one line; each part stays tappable.</summary>
+        void TopBar(View titleView)
+        {
+            if (titleView == null) return;
+            int start = Nodes.Count;
+            topBar = titleView;
+            inTopBar = true;
+            Walk(titleView);
+            inTopBar = false;
+            var parts = Nodes.Skip(start).Where(n => n.Line != null).ToList();
+            if (parts.Count == 0) return;
+            Nodes.Insert(start, new Node { Line = "top bar: " + string.Join(" ", parts.Select(n => n.Line)), Layer = layer });
+            foreach (var n in parts) n.Line = null;
         }
 
         void Tabs<T>(List<T> tabs, T current, Action<T> select) where T : BaseShellItem
@@ -146,10 +170,23 @@ namespace AndroidHost
 
         void Walk(Element e)
         {
-            if (e == null || (e is VisualElement ve && !ve.IsVisible)) return;
+            if (e == null || (e is VisualElement ve && !ve.IsVisible) || (e == topBar && !inTopBar)) return;
             LearnNames(e);
             switch (e)
             {
+                case Button cb when cb.GetType().GetProperty("IsCheckable")?.GetValue(cb) is true && cb.GetType().GetProperty("IsChecked")?.GetValue(cb) is true:
+                    // A checked toggle button (e.g. the day/week/month tabs of a dashboard).
+                    Add(cb, "[" + (string.IsNullOrEmpty(cb.Text) ? NameOf(cb) ?? "button" : cb.Text) + "] (on)" + (cb.IsEnabled ? "" : " (disabled)"), cb.Text);
+                    return;
+                case ImageButton ic when NameOf(ic) == null && ic.AutomationId == null && (ic.Source is FontImageSource || ic.Source is FileImageSource):
+                    // An icon-only image button: shown by its glyph (U+XXXX) or image file.
+                    string icon = ic.Source is FontImageSource glyph ? glyph.Glyph : ((FileImageSource)ic.Source).File;
+                    Add(ic, "[" + icon + "]", null, icon);
+                    return;
+                case WebView web:
+                    string url = (web.Source as UrlWebViewSource)?.Url ?? ((web.Source as HtmlWebViewSource) != null ? "(html)" : "");
+                    Add(web, "web page: " + url);
+                    return;
                 case Label l:
                     string text = l.FormattedText != null ? string.Concat(l.FormattedText.Spans.Select(s => s.Text)) : l.Text;
                     if (!string.IsNullOrWhiteSpace(text)) Add(l, text, text);
@@ -229,9 +266,9 @@ namespace AndroidHost
             inRow++;
             Walk(root);
             inRow--;
-            var texts = Nodes.Skip(start).Select(n => n.Text).Where(t => !string.IsNullOrWhiteSpace(t)).ToList();
+            var texts = Nodes.Skip(start).Where(n => !n.IsRow).Select(n => n.Text).Where(t => !string.IsNullOrWhiteSpace(t)).ToList();
             if (texts.Count == 0) return;
-            var row = new Node { Target = root, Line = inRow > 0 ? null : "| " + string.Join(" | ", texts), Text = string.Join(" ", texts), Layer = layer, Indent = indent, Tap = tap ?? TapOf(root) };
+            var row = new Node { IsRow = true, Target = root, Line = inRow > 0 ? null : "| " + string.Join(" | ", texts), Text = string.Join(" ", texts), Layer = layer, Indent = indent, Tap = tap ?? TapOf(root) };
             row.Names.Add(string.Join(" | ", texts));
             Nodes.Insert(start, row);
         }
