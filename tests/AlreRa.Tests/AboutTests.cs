@@ -13,14 +13,14 @@ using XForms = Xamarin.Forms.Forms;
 namespace AlreRa.Tests
 {
     /// <summary>
-    /// A job run from Home, logged in: the login popup, when on screen, is hidden for the job (as after a login) and
-    /// shown again after it; what the job left open is closed with the Back key, so the app is left at Home.
+    /// A job run from Home, logged in through the login popup (Account.Start, whatever ran before); what the job left
+    /// open is closed with the Back key, so the app is left at Home.
     /// </summary>
     static class FromHome
     {
         public static async Task Run(AppFixture app, Func<Task> job)
         {
-            await app.EnsureLoggedIn();
+            await Account.Start(app);
             app.Phone.WaitFor("HomePage", 20);
             if (!XForms.Invoke(() => (Shell.Current.CurrentPage as HomePage)?.ViewModel.IsLogged ?? true))
                 app.Phone.WaitFor("LoginPopupPage", 20);
