@@ -38,9 +38,11 @@ namespace AlreRa.Tests
         [Fact]
         public async Task FilledFormGivesTheEnrollmentJson()
         {
-            // The app is booted on the phone; the store is the one the connection holds.
-            string store = null;
-            XForms.Invoke(() => { store = SyvatecService.Connection.StoreCode; SyvatecService.Connection.StoreCode = "S01"; });
+            // The app is booted on the phone (its start past the splash, which this setup would disturb); the store is
+            // the one the connection holds.
+            for (int i = 0; i < 40 && app.Phone.Screen().Contains("(LoadPage)"); i++) app.Run("wait 0.5");
+            string store = null, setup = null;
+            XForms.Invoke(() => { store = SyvatecService.Connection.StoreCode; SyvatecService.Connection.StoreCode = "S01"; setup = Syvatec.Forms.Syvatec.Load_LocalSettings(nameof(jsonGetcdcsetup)); });
             try
             {
                 // The setup is saved and restored the way GetSetup and the home page do it; the page
@@ -75,7 +77,8 @@ namespace AlreRa.Tests
             }
             finally
             {
-                XForms.Invoke(() => SyvatecService.Connection.StoreCode = store);
+                // The app's own setup back, for the wizard jobs that run after this test.
+                XForms.Invoke(() => { SyvatecService.Connection.StoreCode = store; Syvatec.Forms.Syvatec.Save_LocalSettings(nameof(jsonGetcdcsetup), setup); jsonGetcdcsetup.Load(); });
             }
         }
     }
