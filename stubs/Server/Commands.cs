@@ -346,10 +346,11 @@ namespace AlreRa.Server
                     value = DateTime.TryParse(S(v), CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d.ToString("yyyy-MM-dd") : null;
                 else if (S(p["List"]) == "true")
                 {
-                    // k<Table> lists arrive as padded ids ("0001,0003"); they are stored as the items' code_1.
+                    // k<Table> lists arrive as padded ids ("0001,0003") from the picker, or as the items'
+                    // description_1 from an edit that kept them; they are stored as the items' code_1.
                     var table = setup["setup"]?[S(p["Type"])?.Substring(1) ?? ""] as JsonArray;
                     var parts = (v as JsonArray ?? new JsonArray()).SelectMany(x => (S(x) ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
-                    value = new JsonArray(parts.Select(x => (JsonNode)(table?.FirstOrDefault(i => int.TryParse(x, out var n) && S(i["id"]) == n.ToString()) is JsonNode it ? S(it["code_1"]) : x)).ToArray());
+                    value = new JsonArray(parts.Select(x => (JsonNode)(table?.FirstOrDefault(i => int.TryParse(x, out var n) && S(i["id"]) == n.ToString() || S(i["description_1"]) == x) is JsonNode it ? S(it["code_1"]) : x)).ToArray());
                 }
                 else if ((p["items"] is JsonArray items && items.Count > 0) || S(p["Primitive"]) == "smallint" || S(p["Primitive"]) == "int")
                     value = int.TryParse(S(v), out var n) ? n : null;

@@ -1079,6 +1079,9 @@ namespace AlreRa.Forms.ViewModels
                             Syvatec.Forms.Syvatec.InvokeOnMainThread(() =>
                             {
                                 choice.SetBinding(ChoicePicker.TextProperty, $"AddIn[{key}].Description");
+                                // The stored position selects the item again (an edit, a cleared form);
+                                // the handler above stays the one that writes the value.
+                                if (!choice.MultiChoice) choice.SetBinding(ChoicePicker.SelectedValueProperty, $"AddIn[{key}].StringValue", BindingMode.OneWay);
                                 BindInputLayout(input, key);
                             });
 

@@ -663,9 +663,9 @@ namespace AlreRa.Forms.ViewModels
                         {
                             var Type = key.Type;
                             // A list type name has a one-character prefix that is removed to find
-                            // the setup table. Only the first array element is mapped, through
-                            // code_1 to description_1; an empty array maps to nothing.
-                            var list = (Setup.setup[Type.Substring(1)] as DynamicObject[]).Where(x => x["code_1"]?.ToString() == arr.FirstOrDefault()?.ToString()).Select(x => x["description_1"]?.ToString()).FirstOrDefault();
+                            // the setup table. Each array element is mapped through code_1 to
+                            // description_1, and the list stays an array (as ShowEnrollmentData reads it).
+                            var list = arr.Select(a => (Setup.setup[Type.Substring(1)] as DynamicObject[]).Where(x => x["code_1"]?.ToString() == a?.ToString()).Select(x => x["description_1"]?.ToString()).FirstOrDefault()).ToArray<object>();
                             enrollment.Add(key.name, list);
                         }
                     }

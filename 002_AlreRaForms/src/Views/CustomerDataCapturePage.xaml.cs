@@ -54,7 +54,9 @@ namespace AlreRa.Forms.Views
             Syvatec.Forms.Syvatec.InvokeOnMainThread(() =>
             {
                 // Subscribes with obj as the subscriber, so the Unsubscribe in BackButton_Clicked,
-                // which uses the same obj, removes this handler.
+                // which uses the same obj, removes this handler; a wizard closed another way (saved)
+                // is still subscribed, so the old subscription goes first: one per page.
+                MessagingCenter.Unsubscribe<object, string>(obj, "Barcode");
                 MessagingCenter.Subscribe<object, string>(obj,"Barcode", BarcodeSubscription);
             });
         }

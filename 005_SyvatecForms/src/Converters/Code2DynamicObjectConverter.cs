@@ -23,12 +23,15 @@ namespace Syvatec.Forms.Converters
 
         /// <summary>
         /// The stored code of a choice: a DynamicObject's field, or the same field of a jsonRecord
-        /// (the capture wizard's country, province, city and zip code lists).
+        /// (the capture wizard's country, province, city and zip code lists); a field's own item
+        /// (jsonEnumerateditem) is stored by the wizard as its 1-based position in the choices.
         /// </summary>
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
             if (value is jsonRecord record)
                 return Key == "id" ? record.id : record.code;
+            if (value is jsonEnumerateditem item)
+                return ((parameter as IList)?.IndexOf(item) + 1)?.ToString();
             return (value as DynamicObject)?[Key]?.ToString();
         }
     }
