@@ -687,7 +687,9 @@ namespace AlreRa.Forms.ViewModels
             // alert is skipped if nothing else remains.
             if (!string.IsNullOrEmpty(finalMessageText.Replace("\\n", string.Empty, StringComparison.CurrentCulture)))
                 await Syvatec.Forms.Syvatec.DisplayAlert(headerText, finalMessageText.Replace("\\n", "\n"), null, Syvatec.Forms.Resources.AppResources.Done);
-            // The modal is closed only after the alert is dismissed.
+            // The modal is closed only after the alert is dismissed; the closed wizard takes no
+            // scans (as Back on the first step).
+            MessagingCenter.Unsubscribe<object, string>(_page.obj, "Barcode");
             await Syvatec.Forms.Syvatec.HideModal();
         }
     }

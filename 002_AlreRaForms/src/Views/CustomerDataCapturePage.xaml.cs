@@ -21,7 +21,8 @@ namespace AlreRa.Forms.Views
 
         private readonly IBarcodeReaderService service;
         private bool reading;
-        private object obj;
+        // The "Barcode" subscriber; the view model ends the subscription when the wizard closes after saving.
+        internal object obj;
 
         private bool disposed = false;
 
@@ -54,8 +55,8 @@ namespace AlreRa.Forms.Views
             Syvatec.Forms.Syvatec.InvokeOnMainThread(() =>
             {
                 // Subscribes with obj as the subscriber, so the Unsubscribe in BackButton_Clicked,
-                // which uses the same obj, removes this handler; a wizard closed another way (saved)
-                // is still subscribed, so the old subscription goes first: one per page.
+                // which uses the same obj, removes this handler (FinishDisplay does it too after a
+                // save); any earlier subscription goes first, so there is one per page.
                 MessagingCenter.Unsubscribe<object, string>(obj, "Barcode");
                 MessagingCenter.Subscribe<object, string>(obj,"Barcode", BarcodeSubscription);
             });
