@@ -125,6 +125,11 @@ namespace AlreRa.Tests
             Assert.Equal("active", (string)customer["status"]);
             Assert.Equal("2000000000060", (string)customer["loyaltycards"][0]["code"]);
             Assert.Equal("MI", (string)customer["address_stateprovince_code"]);
+
+            // A reader's scan after the wizard closed is not taken (nor checked) by the saved wizard.
+            XForms.Invoke(() => MessagingCenter.Send<object, string>(SyvatecService.MessageHub, "Barcode", "1234"));
+            app.Run("wait 0.5");
+            Assert.Equal("2000000000060", XForms.Invoke(() => Cdc.CustomerDataCapturePage.ViewModel.Card.StringValue));
         });
 
         [Fact]
