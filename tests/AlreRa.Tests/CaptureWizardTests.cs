@@ -79,7 +79,7 @@ namespace AlreRa.Tests
         {
             app.Run("menu CUSTOMER DATA CAPTURE");
             Assert.Contains("Personal data", app.Phone.WaitFor("Step 1 of 8", 10));
-            app.Run("type Name* Sara", "type Surname* Procedura", "tap NEXT");
+            app.Run("type Name* Sara", "type Surname* Procedura", "pick Gender Male", "tap NEXT");
 
             // Live checks against the server: a stored e-mail and phone are refused with the rules' messages.
             Assert.Contains("EMAIL ADDRESS ALREADY EXISTS", app.Run("type E-mail mario.rossi@example.com"));
@@ -125,6 +125,7 @@ namespace AlreRa.Tests
             Assert.Equal("active", (string)customer["status"]);
             Assert.Equal("2000000000060", (string)customer["loyaltycards"][0]["code"]);
             Assert.Equal("MI", (string)customer["address_stateprovince_code"]);
+            Assert.Equal(2, (int)customer["gender"]);
 
             // A reader's scan after the wizard closed is not taken (nor checked) by the saved wizard.
             XForms.Invoke(() => MessagingCenter.Send<object, string>(SyvatecService.MessageHub, "Barcode", "1234"));
