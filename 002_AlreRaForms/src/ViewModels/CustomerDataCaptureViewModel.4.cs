@@ -1080,8 +1080,8 @@ namespace AlreRa.Forms.ViewModels
                             {
                                 choice.SetBinding(ChoicePicker.TextProperty, $"AddIn[{key}].Description");
                                 // The stored position selects the item again (an edit, a cleared form);
-                                // the handler above stays the one that writes the value.
-                                if (!choice.MultiChoice) choice.SetBinding(ChoicePicker.SelectedValueProperty, $"AddIn[{key}].StringValue", BindingMode.OneWay);
+                                // the choices' values are the same 1-based positions the handler above writes.
+                                if (!choice.MultiChoice) choice.SetBinding(ChoicePicker.SelectedValueProperty, $"AddIn[{key}].StringValue");
                                 BindInputLayout(input, key);
                             });
 
