@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
 using AlreRa.Forms.Models;
@@ -39,8 +38,9 @@ namespace AlreRa.Tests
         public async Task FilledFormGivesTheEnrollmentJson()
         {
             // The app is booted on the phone; the store is the one the connection holds.
-            string store = null;
-            XForms.Invoke(() => { store = SyvatecService.Connection.StoreCode; SyvatecService.Connection.StoreCode = "S01"; });
+            string store = null, saved = null;
+            var setup = AlreRa.Forms.AlreRa.Setup;
+            XForms.Invoke(() => { store = SyvatecService.Connection.StoreCode; SyvatecService.Connection.StoreCode = "S01"; saved = Syvatec.Forms.Syvatec.Load_LocalSettings(nameof(jsonGetcdcsetup)); });
             try
             {
                 // The setup is saved and restored the way GetSetup and the home page do it; the page
@@ -52,8 +52,8 @@ namespace AlreRa.Tests
                 });
                 var page = XForms.Invoke(() => new CustomerDataCapturePage(null));
                 var vm = page.ViewModel;
-                for (var watch = Stopwatch.StartNew(); vm.EnrollmentData.Count < 5 && watch.ElapsedMilliseconds < 10000;)
-                    await Task.Delay(50);
+                // The fields are ready (their labels read, so a date field masks its value) once the steps are shown.
+                await Task.Run(() => vm.DynamicPagesCreated.WaitOne(10000));
 
                 void Fill(string name, string value) => vm.EnrollmentData[vm.EnrollmentData.Keys.Single(k => k.name == name)].StringValue = value;
                 Fill("Name", "Mario");
@@ -75,7 +75,8 @@ namespace AlreRa.Tests
             }
             finally
             {
-                XForms.Invoke(() => SyvatecService.Connection.StoreCode = store);
+                // The app's own setup comes back (in memory and saved), as the wizard tests use it.
+                XForms.Invoke(() => { SyvatecService.Connection.StoreCode = store; Syvatec.Forms.Syvatec.Save_LocalSettings(nameof(jsonGetcdcsetup), saved); AlreRa.Forms.AlreRa.Setup = setup; });
             }
         }
     }
