@@ -34,6 +34,11 @@ namespace AlreRa.Forms.ValidationRules
             }
         }
 
+        /// <summary>
+        /// The customer whose own value is not counted; when unset, the capture page's customer.
+        /// </summary>
+        public Func<string> CustomerId { get; set; }
+
         string prev_str = null;
         bool prev_result = false;
 
@@ -58,9 +63,9 @@ namespace AlreRa.Forms.ValidationRules
             {
                 try
                 {
-                    // Passes the customer id of the capture page view model, presumably so the
-                    // customer's own address is not flagged.
-                    int ret = await SyvatecService.CheckEmailExists(val, AlreRa.CustomerDataCapturePage?.ViewModel?.CustomerId);
+                    // Passes the customer id (the capture page view model's unless CustomerId is
+                    // set), so the customer's own address is not flagged.
+                    int ret = await SyvatecService.CheckEmailExists(val, CustomerId != null ? CustomerId() : AlreRa.CustomerDataCapturePage?.ViewModel?.CustomerId);
                     if (ret > 0)
                     {
                         index = ret - 1;

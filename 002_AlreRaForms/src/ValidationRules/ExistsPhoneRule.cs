@@ -41,6 +41,11 @@ namespace AlreRa.Forms.ValidationRules
             }
         }
 
+        /// <summary>
+        /// The customer whose own number is not counted; when unset, the capture page's customer.
+        /// </summary>
+        public Func<string> CustomerId { get; set; }
+
         string prev_str = null;
         bool prev_result = false;
 
@@ -88,7 +93,7 @@ namespace AlreRa.Forms.ValidationRules
                 {
                     try
                     {
-                        var res = await SyvatecService.CheckPhoneExists(val, AlreRa.CustomerDataCapturePage?.ViewModel?.CustomerId);
+                        var res = await SyvatecService.CheckPhoneExists(val, CustomerId != null ? CustomerId() : AlreRa.CustomerDataCapturePage?.ViewModel?.CustomerId);
                         if (res.code > 0)
                         {
                             index = res.code - 1;

@@ -42,7 +42,8 @@ namespace AlreRa.Forms.ViewModels
             {
                 Email.Validations.Add(new ExistsEmailRule<string>()
                 {
-                    ValidationMessage = AppResources.EmailAlreadyExists
+                    ValidationMessage = AppResources.EmailAlreadyExists,
+                    CustomerId = () => CurrentToken?.customer
                 });
             }
 
@@ -61,7 +62,8 @@ namespace AlreRa.Forms.ViewModels
             {
                 Phone.Validations.Add(new ExistsPhoneRule<string>()
                 {
-                    ValidationMessage = AppResources.PhoneAlreadyExists
+                    ValidationMessage = AppResources.PhoneAlreadyExists,
+                    CustomerId = () => CurrentToken?.customer
                 });
             }
 
@@ -310,11 +312,11 @@ namespace AlreRa.Forms.ViewModels
                     // chip and any source other than "Mail" picks the SMS chip.
                     if (currentToken.tokensource == "Mail")
                     {
-                        chipGroup.SelectedItem = chipGroup.ItemsSource[0];
+                        chipGroup.SelectedItem = chipGroup.ItemsSource.Cast<object>().ElementAt(0);
                     }
                     else
                     {
-                        chipGroup.SelectedItem = chipGroup.ItemsSource[1];
+                        chipGroup.SelectedItem = chipGroup.ItemsSource.Cast<object>().ElementAt(1);
                     }
                     // Validation is queued back to the main thread so it runs after the setter
                     // returns and the bindings update.
@@ -385,6 +387,8 @@ namespace AlreRa.Forms.ViewModels
 
 
         bool validated = false;
+        // Set on every validation, also to the same value, so InsertCodeLabel follows the phone.
+        [PropertyChanged.DoNotCheckEquality]
         public bool Validated
         {
             get => validated;

@@ -117,7 +117,7 @@ namespace AlreRa.Forms.Views
             }
         }
 
-        private async void chipGroup_SelectionChanged(object sender, Syncfusion.Buttons.XForms.SfChip.SelectionChangedEventArgs e)
+        private async void chipGroup_SelectionChanged(object sender, Syncfusion.XForms.Buttons.SelectionChangedEventArgs e)
         {
             await ViewModel.Validate();
         }

@@ -72,7 +72,7 @@ namespace Syncfusion.XForms.Buttons
 
         public SfSegmentedControl() { Content = segments; }
 
-        public IList ItemsSource { get => (IList)GetValue(ItemsSourceProperty); set => SetValue(ItemsSourceProperty, value); }
+        public IEnumerable ItemsSource { get => (IEnumerable)GetValue(ItemsSourceProperty); set => SetValue(ItemsSourceProperty, value); }
         public int SelectedIndex { get => (int)GetValue(SelectedIndexProperty); set => SetValue(SelectedIndexProperty, value); }
         public Color BorderColor { get => (Color)GetValue(BorderColorProperty); set => SetValue(BorderColorProperty, value); }
         public Color FontColor { get => (Color)GetValue(FontColorProperty); set => SetValue(FontColorProperty, value); }
@@ -148,8 +148,8 @@ namespace Syncfusion.XForms.Buttons
     /// <summary>A wrap panel of chips: one SfChip per ItemsSource item (text from DisplayMemberPath) or the chips of Items.</summary>
     public class SfChipGroup : ContentView
     {
-        public static readonly BindableProperty ItemsSourceProperty = BindableProperty.Create(nameof(ItemsSource), typeof(IList), typeof(SfChipGroup), null,
-            propertyChanged: (b, o, n) => ((SfChipGroup)b).OnItemsSource((IList)n));
+        public static readonly BindableProperty ItemsSourceProperty = BindableProperty.Create(nameof(ItemsSource), typeof(IEnumerable), typeof(SfChipGroup), null,
+            propertyChanged: (b, o, n) => ((SfChipGroup)b).OnItemsSource((IEnumerable)n));
         public static readonly BindableProperty SelectedItemProperty = BindableProperty.Create(nameof(SelectedItem), typeof(object), typeof(SfChipGroup), null, BindingMode.TwoWay,
             propertyChanged: (b, o, n) => ((SfChipGroup)b).OnSelectedItem());
         public static readonly BindableProperty SelectedChipBackgroundColorProperty = BindableProperty.Create(nameof(SelectedChipBackgroundColor), typeof(Color), typeof(SfChipGroup), Color.Default,
@@ -165,7 +165,7 @@ namespace Syncfusion.XForms.Buttons
             Items.CollectionChanged += (s, e) => Render();
         }
 
-        public IList ItemsSource { get => (IList)GetValue(ItemsSourceProperty); set => SetValue(ItemsSourceProperty, value); }
+        public IEnumerable ItemsSource { get => (IEnumerable)GetValue(ItemsSourceProperty); set => SetValue(ItemsSourceProperty, value); }
         public object SelectedItem { get => GetValue(SelectedItemProperty); set => SetValue(SelectedItemProperty, value); }
         public Color SelectedChipBackgroundColor { get => (Color)GetValue(SelectedChipBackgroundColorProperty); set => SetValue(SelectedChipBackgroundColorProperty, value); }
         public Color SelectedChipTextColor { get => (Color)GetValue(SelectedChipTextColorProperty); set => SetValue(SelectedChipTextColorProperty, value); }
@@ -181,11 +181,11 @@ namespace Syncfusion.XForms.Buttons
             set => SelectedItem = value >= 0 && value < Items.Count ? Items[value].Item ?? Items[value] : null;
         }
 
-        public event EventHandler<global::Syncfusion.Buttons.XForms.SfChip.SelectionChangedEventArgs> SelectionChanged;
+        public event EventHandler<SelectionChangedEventArgs> SelectionChanged;
 
         internal void Select(SfChip chip) => SelectedItem = chip.Item ?? chip;
 
-        void OnItemsSource(IList items)
+        void OnItemsSource(IEnumerable items)
         {
             Items.Clear();
             if (items == null) return;
@@ -201,7 +201,7 @@ namespace Syncfusion.XForms.Buttons
         void OnSelectedItem()
         {
             Render();
-            SelectionChanged?.Invoke(this, new global::Syncfusion.Buttons.XForms.SfChip.SelectionChangedEventArgs());
+            SelectionChanged?.Invoke(this, new SelectionChangedEventArgs());
         }
 
         void Render()
@@ -226,11 +226,6 @@ namespace Syncfusion.XForms.Buttons
             }
         }
     }
-}
-
-namespace Syncfusion.Buttons.XForms.SfChip
-{
-    public class SelectionChangedEventArgs : EventArgs { }
 }
 
 namespace Syncfusion.XForms.Buttons
