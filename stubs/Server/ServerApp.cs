@@ -1,7 +1,7 @@
 // Stands in for the backend the app talks to: builds the web application with the command
 // endpoints (/v2.0/exec*.vcmd), the REST data API (/{environment}/api/data/…), files, the
 // WebSocket and a few control endpoints of the stand-in (change a row, offer an upgrade, expire
-// sessions, read the outbox). Start: dotnet run --project stubs/Server -- --urls http://127.0.0.1:5080
+// sessions, read the outbox, refuse the socket). Start: dotnet run --project stubs/Server -- --urls http://127.0.0.1:5080
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -186,6 +186,12 @@ namespace AlreRa.Server
                 await ctx.Request.Body.CopyToAsync(ms);
                 state.OfferUpgrade(ctx.Request.Query["version"], ms.ToArray());
                 await ctx.Response.WriteAsync("upgrade offered");
+            });
+            // refuse=true: the WebSocket is refused (apps fall back to polling); refuse=false: accepted again.
+            app.MapPost("/control/socket", async ctx =>
+            {
+                state.Hub.Refuse = ctx.Request.Query["refuse"] == "true";
+                await ctx.Response.WriteAsync(state.Hub.Refuse ? "websocket refused" : "websocket accepted");
             });
             app.MapPost("/control/expire-sessions", async ctx => { state.ExpireSessions(); await ctx.Response.WriteAsync("sessions expired"); });
             app.MapGet("/control/outbox", async ctx =>

@@ -201,7 +201,7 @@ namespace AlreRa.Server
             NotifyChange(table);
         }
 
-        internal void ApplyRow(SyncTable t, string id, bool deleted, JsonNode[] values)
+        public void ApplyRow(SyncTable t, string id, bool deleted, JsonNode[] values)
         {
             if (!t.Rows.TryGetValue(id, out var r)) t.Rows[id] = r = new SyncRow { Id = id, Values = new JsonNode[t.Fields.Length] };
             if (values != null) r.Values = values;

@@ -27,6 +27,14 @@ namespace AlreRa.Server
         readonly ConcurrentDictionary<Client, byte> clients = new ConcurrentDictionary<Client, byte>();
         readonly ConcurrentDictionary<string, ConcurrentQueue<JsonObject>> pollers = new ConcurrentDictionary<string, ConcurrentQueue<JsonObject>>();
 
+        bool refuse;
+        /// <summary>While true, /ws refuses the socket (503) and the open sockets are dropped, so apps poll instead.</summary>
+        public bool Refuse
+        {
+            get => refuse;
+            set { refuse = value; if (value) foreach (var c in clients.Keys) c.Socket.Abort(); }
+        }
+
         /// <summary>Services registered over open sockets (one entry per socket and service).</summary>
         public int RegisteredServices => clients.Keys.Sum(c => c.Services.Count);
 
@@ -44,6 +52,7 @@ namespace AlreRa.Server
         public async Task Run(HttpContext ctx, ServerState state)
         {
             if (!ctx.WebSockets.IsWebSocketRequest) { ctx.Response.StatusCode = 400; return; }
+            if (Refuse) { ctx.Response.StatusCode = 503; state.Log("websocket refused"); return; }
             var client = new Client { Socket = await ctx.WebSockets.AcceptWebSocketAsync() };
             clients[client] = 0;
             state.Log("websocket opened from " + ctx.Connection.RemoteIpAddress);

@@ -1,9 +1,14 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
+using AlreRa.Server;
 using Syvatec.Forms.Models;
 using Syvatec.Forms.Services;
+using Syvatec.Forms.Views;
+using Rg.Plugins.Popup.Services;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xunit;
@@ -36,6 +41,13 @@ namespace AlreRa.Tests
         /// <summary>Logs in with the store and the add-in's setup chosen; returns the setup to restore.</summary>
         async Task<object> WithSetup()
         {
+            app.Phone.WaitFor("HomePage", 30);
+            // Right after the start, Home shows the login popup once it has appeared; it is hidden as
+            // after a login (the menu is then reachable) and shown again by Restore.
+            if (!XForms.Invoke(() => (Shell.Current.CurrentPage as AlreRa.Forms.Views.HomePage)?.ViewModel.IsLogged ?? true))
+                app.Phone.WaitFor("LoginPopupPage", 20);
+            login = XForms.Invoke(() => PopupNavigation.Instance.PopupStack.OfType<LoginPopupPage>().FirstOrDefault());
+            if (login != null) await XForms.RunOnUiThread(() => login.Hide());
             if (Preferences.Get("StoreId", null) == null) Preferences.Set("StoreId", "st-001");
             if (SyvatecService.Connection.StoreId == null) XForms.Invoke(() => SyvatecService.Connection.Reload());
             await app.EnsureLoggedIn();
@@ -47,7 +59,13 @@ namespace AlreRa.Tests
             return old;
         }
 
-        static void Restore(object old) => Connection.AddInSettings["AlreRa"].Properties["CDCSetup"].Value = old;
+        LoginPopupPage login;
+
+        void Restore(object old)
+        {
+            Connection.AddInSettings["AlreRa"].Properties["CDCSetup"].Value = old;
+            if (login != null) XForms.RunOnUiThread(() => login.Show()).GetAwaiter().GetResult();
+        }
 
         [Fact]
         public async Task OfflinePageSyncsAllTruncatesAndSyncsOne()
@@ -104,6 +122,125 @@ namespace AlreRa.Tests
                     app.State.ChangeRow("Country", id, null, true);
                     Until(() => Hub.RealmDB(r => r.Find<Country>(id) == null), 10);
                 }
+                Restore(old);
+            }
+        }
+            [Fact]
+        public async Task WithTheSocketRefusedTheAppPollsAndChangeNotifyStillResyncs()
+        {
+            var old = await WithSetup();
+            var ws = (Syvatec.Forms.Services.WebSocket.Services.WebSocketService)SyvatecService.WebSocketService;
+            var time = ws.PollingTime;
+            var led = Color.Default;
+            var listener = new object();
+            MessagingCenter.Subscribe<object, Color>(listener, "WebSocketStatus", (s, c) => led = c);
+            var id = "c-" + Guid.NewGuid().ToString("N");
+            using var http = new HttpClient();
+            try
+            {
+                Assert.Equal("websocket refused", await (await http.PostAsync($"http://{app.Host}/control/socket?refuse=true", null)).Content.ReadAsStringAsync());
+                ws.PollingTime = 1;
+                await ws.ResetSubscription();
+                await SyvatecService.SystemInfoAsync();
+                Assert.True(Until(() => ws.Polling && led == Color.Red));
+                // The first poll only opens the app's queue on the server.
+                app.Run("wait 3");
+
+                app.State.ChangeRow("Country", id, new JsonObject { ["Code"] = "XP", ["Description"] = "Polland", ["ISO2AlfaCode"] = "XP", ["ISO3AlfaCode"] = "XPX" });
+                Assert.True(Until(() => Hub.RealmDB(r => r.Find<Country>(id)?.Description) == "Polland"));
+            }
+            finally
+            {
+                if (app.State.Tables["Country"].Rows.ContainsKey(id))
+                {
+                    app.State.ChangeRow("Country", id, null, true);
+                    Until(() => Hub.RealmDB(r => r.Find<Country>(id)?.Deleted ?? true), 10);
+                }
+                await http.PostAsync($"http://{app.Host}/control/socket?refuse=false", null);
+                ws.PollingTime = time;
+                await ws.ResetSubscription();
+                await SyvatecService.SystemInfoAsync();
+                Until(() => led == Color.Green, 10);
+                MessagingCenter.Unsubscribe<object, Color>(listener, "WebSocketStatus");
+                Restore(old);
+            }
+        }
+
+        [Fact]
+        public async Task QueuedDeviceSettingsAndLogsAreUploadedAndStored()
+        {
+            var old = await WithSetup();
+            var key = "TestSetting" + Guid.NewGuid().ToString("N");
+            try
+            {
+                // A device log as the app writes it, and a device setting saved with sync (which starts the upload).
+                XForms.Invoke(() =>
+                {
+                    OfflineREST_DeviceLog.SendLog(OfflineREST_DeviceLog.WriteLog(Path.Combine(FileSystem.CacheDirectory, "device.log"), "error " + key));
+                    Hub.Save_LocalSettings(key, "on", true);
+                });
+                Assert.True(Until(() =>
+                {
+                    lock (app.State.Lock)
+                        return app.State.Class("kDeviceLog").Any(l => l["content"]?["content"]?.ToString() == "error " + key)
+                            && app.State.Class("kDeviceSettings").Any(d => (string)d["name"] == key && (string)d["value"] == "on");
+                }));
+                Assert.Equal(0, Hub.RealmDB(r => r.All<SyncData>().Count(d => d.ClassName == nameof(OfflineREST) && !d.Uploaded)));
+            }
+            finally
+            {
+                XForms.Invoke(() => Hub.Save_LocalSettings(key, null));
+                Restore(old);
+            }
+        }
+
+        [Fact]
+        public async Task ATableTheServerDoesNotKnowEndsWithTheWarningShownAndRowsOpenInTheGridWithLoadMore()
+        {
+            var old = await WithSetup();
+            var st = app.State;
+            SyncTable zip;
+            lock (st.Lock) { zip = st.Tables["MunicipalityZipCode"]; st.Tables.Remove("MunicipalityZipCode"); }
+            var ids = Enumerable.Range(0, 100).Select(i => "c-more-" + i).ToList();
+            try
+            {
+                app.Run("menu Inbox");
+                app.Phone.WaitFor("OfflinePage", 10);
+                app.Run("tap MunicipalityZipCode", "answer Sync");
+                var row = app.Phone.WaitFor("Warning: ", 15).Split('\n').First(l => l.StartsWith("| MunicipalityZipCode"));
+                Assert.Matches("Warning: .*Sync definition not found for table MunicipalityZipCode", row);
+                var screen = row;
+                Assert.Equal(SyncStatusEnum.UpdateWarning, Hub.RealmDB(r => r.Find<SyncObj>("MunicipalityZipCode").Status));
+                lock (st.Lock) st.Tables["MunicipalityZipCode"] = zip;
+                app.Run("tap MunicipalityZipCode", "answer Sync");
+                Assert.True(Until(() => Hub.RealmDB(r => r.Find<SyncObj>("MunicipalityZipCode").Status) == SyncStatusEnum.Updated));
+
+                // More rows than a page of the grid (100).
+                lock (st.Lock) foreach (var id in ids) st.ApplyRow(st.Tables["Country"], id, false, new JsonNode[] { "M" + id, "More " + id, null, null });
+                app.Run("tap Country", "answer Sync");
+                Assert.True(Until(() => Hub.RealmDB(r => r.All<Country>().Count(c => !c.Deleted)) == Server("Country")));
+                app.Run("tap Country", "answer Show rows");
+                screen = app.Phone.WaitFor("OfflineDataPage", 10);
+                Assert.Contains("Italy", screen);
+                // The grid shows each cell on its own line; each row's Id cell starts with "c-".
+                Assert.Equal(100, screen.Split('\n').Count(l => l.StartsWith("c-")));
+                Assert.Contains("Load more items", screen);
+                screen = app.Run("tap Load more items");
+                Assert.Equal(Local<Country>(), screen.Split('\n').Count(l => l.StartsWith("c-")));
+                app.Run("back");
+            }
+            finally
+            {
+                lock (st.Lock) { st.Tables["MunicipalityZipCode"] = zip; foreach (var id in ids) st.ApplyRow(st.Tables["Country"], id, true, null); }
+                app.Run("menu Inbox");
+                app.Phone.WaitFor("OfflinePage", 10);
+                // Rows deleted by a sync stay flagged Deleted here: truncate and download Country again.
+                app.Run("tap Country", "answer Truncate");
+                app.Phone.WaitFor("truncated", 10);
+                app.Run("answer OK", "tap Country", "answer Sync");
+                Until(() => Local<Country>() == Server("Country"));
+                for (int i = 0; i < 3 && app.Phone.Screen().Split('\n')[0].Contains("(Offline"); i++)
+                    app.Run("back");
                 Restore(old);
             }
         }

@@ -101,6 +101,8 @@ namespace Syvatec.Forms.ViewModels
 				OnPropertyChanged("Progress");
 				OnPropertyChanged("ProgressPerc");
 				OnPropertyChanged("WithError");
+				OnPropertyChanged("WithUpdateWarning");
+				OnPropertyChanged("ErrorMessage");
 				OnPropertyChanged("IsOneWay");
 				OnPropertyChanged("IsOneWayToServer");
 				OnPropertyChanged("IsTwoWay");
