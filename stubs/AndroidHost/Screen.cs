@@ -153,7 +153,8 @@ namespace AndroidHost
                     if (!string.IsNullOrWhiteSpace(text)) Add(l, text, text);
                     return;
                 case Button b:
-                    Add(b, "[" + (string.IsNullOrEmpty(b.Text) ? NameOf(b) ?? "button" : b.Text) + "]" + (b.IsEnabled ? "" : " (disabled)"), b.Text);
+                    Add(b, "[" + (string.IsNullOrEmpty(b.Text) ? NameOf(b) ?? "button" : b.Text) + "]" + (b.IsEnabled ? "" : " (disabled)")
+                        + (b.ImageSource is FileImageSource { File: { Length: > 0 } file } ? " (image " + System.IO.Path.GetFileName(file) + ")" : ""), b.Text);
                     return;
                 case ImageButton ib:
                     Add(ib, "[" + (NameOf(ib) ?? ib.AutomationId ?? "image") + "]");
@@ -182,6 +183,11 @@ namespace AndroidHost
                     return;
                 case SignaturePadView pad:
                     Add(pad, "signature pad: " + (pad.IsBlank ? "blank" : "signed"));
+                    return;
+                case View code when code.GetType().Name == "SfBarcode":
+                    // A code the app shows (e.g. a login QR): printed as a camera would read it, to give back with scan.
+                    string content = code.GetType().GetProperty("Text")?.GetValue(code) as string;
+                    Add(code, "QR code: " + content, content);
                     return;
                 case ZXingScannerView scanner:
                     Add(scanner, "camera scanner" + (scanner.IsScanning ? " (scanning)" : ""));
