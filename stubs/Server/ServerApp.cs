@@ -1,7 +1,7 @@
 // Stands in for the backend the app talks to: builds the web application with the command
 // endpoints (/v2.0/exec*.vcmd), the REST data API (/{environment}/api/data/…), files, the
 // WebSocket and a few control endpoints of the stand-in (change a row, offer an upgrade, expire
-// sessions, read the outbox, refuse the socket). Start: dotnet run --project stubs/Server -- --urls http://127.0.0.1:5080
+// sessions, read the outbox, refuse the socket, forget a table). Start: dotnet run --project stubs/Server -- --urls http://127.0.0.1:5080
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -192,6 +192,17 @@ namespace AlreRa.Server
             {
                 state.Hub.Refuse = ctx.Request.Query["refuse"] == "true";
                 await ctx.Response.WriteAsync(state.Hub.Refuse ? "websocket refused" : "websocket accepted");
+            });
+            // known=false: the offline table is put aside, so a sync of it fails as for a table the server doesn't know; known=true: back.
+            var forgotten = new Dictionary<string, SyncTable>(StringComparer.OrdinalIgnoreCase);
+            app.MapPost("/control/table", async ctx =>
+            {
+                string name = ctx.Request.Query["name"];
+                bool known = ctx.Request.Query["known"] != "false";
+                lock (state.Lock)
+                    if (known && forgotten.Remove(name, out var t)) state.Tables[name] = t;
+                    else if (!known && state.Tables.Remove(name, out t)) forgotten[name] = t;
+                await ctx.Response.WriteAsync($"table {name} {(known ? "known" : "unknown")}");
             });
             app.MapPost("/control/expire-sessions", async ctx => { state.ExpireSessions(); await ctx.Response.WriteAsync("sessions expired"); });
             app.MapGet("/control/outbox", async ctx =>

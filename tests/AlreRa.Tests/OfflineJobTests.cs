@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
-using AlreRa.Server;
 using Syvatec.Forms.Models;
 using Syvatec.Forms.Services;
 using Syvatec.Forms.Views;
@@ -199,8 +198,9 @@ namespace AlreRa.Tests
         {
             var old = await WithSetup();
             var st = app.State;
-            SyncTable zip;
-            lock (st.Lock) { zip = st.Tables["MunicipalityZipCode"]; st.Tables.Remove("MunicipalityZipCode"); }
+            using var http = new HttpClient();
+            Task Known(bool known) => http.PostAsync($"http://{app.Host}/control/table?name=MunicipalityZipCode&known={(known ? "true" : "false")}", null);
+            await Known(false);
             var ids = Enumerable.Range(0, 100).Select(i => "c-more-" + i).ToList();
             try
             {
@@ -211,7 +211,7 @@ namespace AlreRa.Tests
                 Assert.Matches("Warning: .*Sync definition not found for table MunicipalityZipCode", row);
                 var screen = row;
                 Assert.Equal(SyncStatusEnum.UpdateWarning, Hub.RealmDB(r => r.Find<SyncObj>("MunicipalityZipCode").Status));
-                lock (st.Lock) st.Tables["MunicipalityZipCode"] = zip;
+                await Known(true);
                 app.Run("tap MunicipalityZipCode", "answer Sync");
                 Assert.True(Until(() => Hub.RealmDB(r => r.Find<SyncObj>("MunicipalityZipCode").Status) == SyncStatusEnum.Updated));
 
@@ -231,7 +231,8 @@ namespace AlreRa.Tests
             }
             finally
             {
-                lock (st.Lock) { st.Tables["MunicipalityZipCode"] = zip; foreach (var id in ids) st.ApplyRow(st.Tables["Country"], id, true, null); }
+                await Known(true);
+                lock (st.Lock) foreach (var id in ids) st.ApplyRow(st.Tables["Country"], id, true, null);
                 app.Run("menu Inbox");
                 app.Phone.WaitFor("OfflinePage", 10);
                 // Rows deleted by a sync stay flagged Deleted here: truncate and download Country again.
