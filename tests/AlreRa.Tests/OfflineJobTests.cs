@@ -60,6 +60,13 @@ namespace AlreRa.Tests
 
         LoginPopupPage login;
 
+        /// <summary>Back from the offline pages to Home.</summary>
+        void Home()
+        {
+            for (int i = 0; i < 3 && app.Phone.Screen().Split('\n')[0].Contains("(Offline"); i++)
+                app.Run("back");
+        }
+
         void Restore(object old)
         {
             Connection.AddInSettings["AlreRa"].Properties["CDCSetup"].Value = old;
@@ -90,7 +97,7 @@ namespace AlreRa.Tests
             }
             finally
             {
-                app.Run("menu Search");
+                Home();
                 Restore(old);
             }
         }
@@ -119,7 +126,7 @@ namespace AlreRa.Tests
                 if (app.State.Tables["Country"].Rows.ContainsKey(id))
                 {
                     app.State.ChangeRow("Country", id, null, true);
-                    Until(() => Hub.RealmDB(r => r.Find<Country>(id) == null), 10);
+                    Until(() => Hub.RealmDB(r => r.Find<Country>(id)?.Deleted ?? true), 10);
                 }
                 Restore(old);
             }
@@ -240,8 +247,7 @@ namespace AlreRa.Tests
                 app.Phone.WaitFor("truncated", 10);
                 app.Run("answer OK", "tap Country", "answer Sync");
                 Until(() => Local<Country>() == Server("Country"));
-                for (int i = 0; i < 3 && app.Phone.Screen().Split('\n')[0].Contains("(Offline"); i++)
-                    app.Run("back");
+                Home();
                 Restore(old);
             }
         }

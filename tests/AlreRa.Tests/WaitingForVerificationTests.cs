@@ -3,7 +3,9 @@ using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using AlreRa.Forms.Views;
 using Rg.Plugins.Popup.Services;
+using Xamarin.Essentials;
 using Syvatec.Forms.Models;
+using Syvatec.Forms.Services;
 using Syvatec.Forms.Views;
 using Xunit;
 using XForms = Xamarin.Forms.Forms;
@@ -25,6 +27,9 @@ namespace AlreRa.Tests
         [Fact]
         public async Task PickChangePhoneRegenerateBySmsAndTypeTheCode()
         {
+            // Logged in with the store, as the offline tests do (the socket and the uploads need it).
+            if (Preferences.Get("StoreId", null) == null) Preferences.Set("StoreId", "st-001");
+            if (SyvatecService.Connection.StoreId == null) XForms.Invoke(() => SyvatecService.Connection.Reload());
             await app.EnsureLoggedIn();
             var setting = Connection.AddInSettings["AlreRa"].Properties["CDCSetup"];
             var oldSetup = setting.Value;
