@@ -52,6 +52,8 @@ namespace AndroidHost
             }
             if (shell?.CurrentItem is ShellItem shellItem) Tabs(shellItem.Items.ToList(), shellItem.CurrentItem, s => shellItem.CurrentItem = s);
             if (shell?.CurrentItem?.CurrentItem is ShellSection section) Tabs(section.Items.ToList(), section.CurrentItem, c => section.CurrentItem = c);
+            // The title view (navigation bar or shell) is on screen too.
+            if ((NavigationPage.GetTitleView(page) ?? Shell.GetTitleView(page)) is View titleView) Walk(titleView);
             Walk(page);
 
             layer = 1;
@@ -93,7 +95,7 @@ namespace AndroidHost
 
         Node Add(Element target, string line, string text = null, params string[] names)
         {
-            var node = new Node { Target = target, Line = inRow > 0 ? null : line, Text = text, Layer = layer, Indent = indent };
+            var node = new Node { Target = target, Line = inRow > 0 ? null : Glyphs(line), Text = Glyphs(text), Layer = layer, Indent = indent };
             foreach (var n in names.Prepend(text).Append(target == null ? null : NameOf(target)).Append((target as VisualElement)?.AutomationId))
                 if (!string.IsNullOrWhiteSpace(n) && !node.Names.Contains(n.Trim())) node.Names.Add(n.Trim());
             if (target != null) node.Tap = TapOf(target);
@@ -209,6 +211,8 @@ namespace AndroidHost
                     if (!string.IsNullOrEmpty(tc.Detail)) Add(tc, tc.Detail, tc.Detail);
                     return;
             }
+            // A control made of buttons (segments, chips) beside its caption is named by that caption, for pick.
+            if (e is ContentView cv && e.GetType().GetProperty("InputView") == null && SiblingLabel(cv) is string caption) Hidden(cv, caption, null);
             var children = ((IElementController)e).LogicalChildren;
             if ((e is Layout layout && BindableLayout.GetItemsSource(layout) != null) || e.GetType().Name == "VisualContainer")
                 foreach (var child in children.ToList()) Row(child, null);
@@ -263,6 +267,9 @@ namespace AndroidHost
             n.Names.Any(name => exact ? string.Equals(Norm(name), query, StringComparison.OrdinalIgnoreCase)
                                       : Norm(name).Contains(query, StringComparison.OrdinalIgnoreCase));
 
-        public static string Norm(string s) => string.Join(" ", (s ?? "").Split((char[])null, StringSplitOptions.RemoveEmptyEntries));
+        public static string Norm(string s) => string.Join(" ", Glyphs(s ?? "").Split((char[])null, StringSplitOptions.RemoveEmptyEntries));
+
+        /// <summary>An icon font's glyph (private use area) shows and is tapped as U+XXXX.</summary>
+        static string Glyphs(string s) => s == null ? null : string.Concat(s.Select(c => c >= '\ue000' && c <= '\uf8ff' ? $"U+{(int)c:X4}" : c.ToString()));
     }
 }

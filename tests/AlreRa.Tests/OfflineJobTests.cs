@@ -47,7 +47,7 @@ namespace AlreRa.Tests
                 app.Phone.WaitFor("LoginPopupPage", 20);
             login = XForms.Invoke(() => PopupNavigation.Instance.PopupStack.OfType<LoginPopupPage>().FirstOrDefault());
             if (login != null) await XForms.RunOnUiThread(() => login.Hide());
-            if (Preferences.Get("StoreId", null) == null) Preferences.Set("StoreId", "st-001");
+            if (Preferences.Get("StoreId", null) == null) Preferences.Set("StoreId", "8F3C2A10-5B7D-4E21-9A64-1C0D2E3F4A01");
             if (SyvatecService.Connection.StoreId == null) XForms.Invoke(() => SyvatecService.Connection.Reload());
             await app.EnsureLoggedIn();
             var setting = Connection.AddInSettings["AlreRa"].Properties["CDCSetup"];

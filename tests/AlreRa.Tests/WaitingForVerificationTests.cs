@@ -28,7 +28,7 @@ namespace AlreRa.Tests
         public async Task PickChangePhoneRegenerateBySmsAndTypeTheCode()
         {
             // Logged in with the store, as the offline tests do (the socket and the uploads need it).
-            if (Preferences.Get("StoreId", null) == null) Preferences.Set("StoreId", "st-001");
+            if (Preferences.Get("StoreId", null) == null) Preferences.Set("StoreId", "8F3C2A10-5B7D-4E21-9A64-1C0D2E3F4A01");
             if (SyvatecService.Connection.StoreId == null) XForms.Invoke(() => SyvatecService.Connection.Reload());
             await app.EnsureLoggedIn();
             var setting = Connection.AddInSettings["AlreRa"].Properties["CDCSetup"];

@@ -107,16 +107,11 @@ namespace Syvatec.Forms.Views
 
         ~ChoicePicker()
         {
-            DataSource = null;
-            SelectedValue = null;
-            SelectedObject = null;
+            // The finalizer thread runs this once the page holding the picker is gone: clearing the
+            // bindable properties here raised SelectedIndexChanged and binding updates for that dead
+            // page (its handlers then posted server calls to the UI thread), so only plain fields go.
             popup = null;
-
-            SelectedIndexChanged -= ChoicePicker_SelectedIndexChanged;
-            Focused -= ChoicePicker_Focused;
             _converter = null;
-            ItemsSource = null;
-            Items.Clear();
         }
 
         /// <summary>
@@ -199,6 +194,9 @@ namespace Syvatec.Forms.Views
             }
         }
 
+        // Bindings reach this setter through DataSourceValueChanged with the value already stored,
+        // so the weaver's equality check must not skip the rebuild of the choices.
+        [PropertyChanged.DoNotCheckEquality]
         public IList DataSource
         {
             get { return (IList) GetValue(DataSourceProperty); }
