@@ -3,9 +3,7 @@ using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using AlreRa.Forms.Views;
 using Rg.Plugins.Popup.Services;
-using Xamarin.Essentials;
 using Syvatec.Forms.Models;
-using Syvatec.Forms.Services;
 using Syvatec.Forms.Views;
 using Xunit;
 using XForms = Xamarin.Forms.Forms;
@@ -27,9 +25,6 @@ namespace AlreRa.Tests
         [Fact]
         public async Task PickChangePhoneRegenerateBySmsAndTypeTheCode()
         {
-            // Logged in with the store, as the offline tests do (the socket and the uploads need it).
-            if (Preferences.Get("StoreId", null) == null) Preferences.Set("StoreId", "8F3C2A10-5B7D-4E21-9A64-1C0D2E3F4A01");
-            if (SyvatecService.Connection.StoreId == null) XForms.Invoke(() => SyvatecService.Connection.Reload());
             await app.EnsureLoggedIn();
             var setting = Connection.AddInSettings["AlreRa"].Properties["CDCSetup"];
             var oldSetup = setting.Value;
