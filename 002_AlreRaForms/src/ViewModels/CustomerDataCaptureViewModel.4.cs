@@ -1079,6 +1079,9 @@ namespace AlreRa.Forms.ViewModels
                             Syvatec.Forms.Syvatec.InvokeOnMainThread(() =>
                             {
                                 choice.SetBinding(ChoicePicker.TextProperty, $"AddIn[{key}].Description");
+                                // The stored position selects the item again (an edit, a cleared form);
+                                // the choices' values are the same 1-based positions the handler above writes.
+                                if (!choice.MultiChoice) choice.SetBinding(ChoicePicker.SelectedValueProperty, $"AddIn[{key}].StringValue");
                                 BindInputLayout(input, key);
                             });
 
