@@ -6,8 +6,6 @@ using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Syvatec.Forms.Models;
 using Syvatec.Forms.Services;
-using Syvatec.Forms.Views;
-using Rg.Plugins.Popup.Services;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xunit;
@@ -40,15 +38,9 @@ namespace AlreRa.Tests
         /// <summary>Logs in with the store and the add-in's setup chosen; returns the setup to restore.</summary>
         async Task<object> WithSetup()
         {
-            app.Phone.WaitFor("HomePage", 30);
-            // Right after the start, Home shows the login popup once it has appeared; it is hidden as
-            // after a login (the menu is then reachable) and shown again by Restore.
-            if (!XForms.Invoke(() => (Shell.Current.CurrentPage as AlreRa.Forms.Views.HomePage)?.ViewModel.IsLogged ?? true))
-                app.Phone.WaitFor("LoginPopupPage", 20);
-            login = XForms.Invoke(() => PopupNavigation.Instance.PopupStack.OfType<LoginPopupPage>().FirstOrDefault());
-            if (login != null) await XForms.RunOnUiThread(() => login.Hide());
             if (Preferences.Get("StoreId", null) == null) Preferences.Set("StoreId", "8F3C2A10-5B7D-4E21-9A64-1C0D2E3F4A01");
             if (SyvatecService.Connection.StoreId == null) XForms.Invoke(() => SyvatecService.Connection.Reload());
+            // Logged in at Home through the login popup, whatever ran before (a popup left up blocks the menu).
             await Account.Start(app);
             var setting = Connection.AddInSettings["AlreRa"].Properties["CDCSetup"];
             var old = setting.Value;
@@ -57,8 +49,6 @@ namespace AlreRa.Tests
             XForms.Invoke(() => { Hub.InitSyncObj(false); MessagingCenter.Send<object, bool>(SyvatecService.MessageHub, "IsLogged", true); });
             return old;
         }
-
-        LoginPopupPage login;
 
         /// <summary>Back from the offline pages to Home.</summary>
         void Home()
@@ -70,7 +60,6 @@ namespace AlreRa.Tests
         void Restore(object old)
         {
             Connection.AddInSettings["AlreRa"].Properties["CDCSetup"].Value = old;
-            if (login != null) XForms.RunOnUiThread(() => login.Show()).GetAwaiter().GetResult();
         }
 
         [Fact]

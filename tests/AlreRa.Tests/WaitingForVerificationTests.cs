@@ -25,7 +25,7 @@ namespace AlreRa.Tests
         [Fact]
         public async Task PickChangePhoneRegenerateBySmsAndTypeTheCode()
         {
-            await app.EnsureLoggedIn();
+            await Account.Start(app);
             var setting = Connection.AddInSettings["AlreRa"].Properties["CDCSetup"];
             var oldSetup = setting.Value;
             setting.Value = "STORE";
