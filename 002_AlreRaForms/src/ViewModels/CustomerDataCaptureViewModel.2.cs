@@ -53,6 +53,7 @@ namespace AlreRa.Forms.ViewModels
             HideRequestPassword = true;
             addIssueStore = false;
             old_password = null;
+            CustomerId = null;
 
             if (data != null)
             {
