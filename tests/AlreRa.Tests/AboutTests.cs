@@ -2,10 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using AlreRa.Forms.Views;
-using Rg.Plugins.Popup.Services;
 using Syvatec.Forms.Services;
-using Syvatec.Forms.Views;
 using Xamarin.Forms;
 using Xunit;
 using XForms = Xamarin.Forms.Forms;
@@ -21,18 +18,11 @@ namespace AlreRa.Tests
         public static async Task Run(AppFixture app, Func<Task> job)
         {
             await Account.Start(app);
-            app.Phone.WaitFor("HomePage", 20);
-            if (!XForms.Invoke(() => (Shell.Current.CurrentPage as HomePage)?.ViewModel.IsLogged ?? true))
-                app.Phone.WaitFor("LoginPopupPage", 20);
-            var login = XForms.Invoke(() => PopupNavigation.Instance.PopupStack.OfType<LoginPopupPage>().FirstOrDefault());
-            if (login != null) await XForms.RunOnUiThread(() => login.Hide());
-            XForms.Invoke(() => Shell.Current.FlyoutIsPresented = false);
             try { await job(); }
             finally
             {
-                for (int i = 0; i < 5 && (!app.Phone.Screen().Split('\n')[0].Contains("(HomePage)") || app.Phone.Screen().Contains("-- popup")); i++)
+                for (int i = 0; i < 5 && (!app.Phone.Screen().Split('\n')[0].Contains("(HomePage)") || app.Phone.Screen().Contains("-- ")); i++)
                     app.Run("back");
-                if (login != null) await XForms.RunOnUiThread(() => login.Show());
             }
         }
     }

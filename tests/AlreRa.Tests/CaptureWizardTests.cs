@@ -1,11 +1,8 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using Rg.Plugins.Popup.Services;
 using Syvatec.Forms.Models;
 using Syvatec.Forms.Services;
-using Syvatec.Forms.Views;
-using AlreRa.Forms.Views;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xunit;
@@ -21,40 +18,32 @@ namespace AlreRa.Tests
     /// </summary>
     static class Wizard
     {
-        public static async Task Run(AppFixture app, Action job)
+        public static Task Run(AppFixture app, Action job)
         {
-            // What the settings page saves for the seed's first store (its country is the wizard's default country).
-            if (Preferences.Get("StoreId", null) == null) Preferences.Set("StoreId", (string)app.State.Stores[0]["id"]);
+            // What the settings page saves for the store (its country is the wizard's default country).
             if (SyvatecService.Connection.StoreCountry == null) { Preferences.Set("StoreCountry", "IT"); SyvatecService.Connection.StoreCountry = "IT"; }
-            await Account.Start(app);
-            var setting = Connection.AddInSettings["AlreRa"].Properties["CDCSetup"];
-            var old = setting.Value;
-            setting.Value = "STORE";
-            // What a login does after it: the setup is fetched (building the wizard) and the offline tables come down.
-            await XForms.RunOnUiThread(async () =>
+            return FromHome.Run(app, async () =>
             {
-                if (Cdc.CustomerDataCapturePage == null) await AlreRa.Forms.Services.SyvatecService.GetSetup();
-                Hub.InitSyncObj(false);
-                MessagingCenter.Send<object, bool>(SyvatecService.MessageHub, "IsLogged", true);
-                await SyvatecService.SyncAll();
+                var setting = Connection.AddInSettings["AlreRa"].Properties["CDCSetup"];
+                var old = setting.Value;
+                setting.Value = "STORE";
+                try
+                {
+                    // What a login does after it: the setup is fetched (building the wizard) and the offline tables come down.
+                    await XForms.RunOnUiThread(async () =>
+                    {
+                        if (Cdc.CustomerDataCapturePage == null) await AlreRa.Forms.Services.SyvatecService.GetSetup();
+                        Hub.InitSyncObj(false);
+                        MessagingCenter.Send<object, bool>(SyvatecService.MessageHub, "IsLogged", true);
+                        await SyvatecService.SyncAll();
+                    });
+                    for (int i = 0; i < 40 && (Hub.RealmDB(r => r.All<Country>().Count() == 0 || r.All<StateProvince>().Count() == 0 || r.All<MunicipalityZipCode>().Count() == 0)
+                        || Cdc.CustomerDataCapturePage?.ViewModel?.Steps == null); i++)
+                        app.Run("wait 0.5");
+                    job();
+                }
+                finally { setting.Value = old; }
             });
-            for (int i = 0; i < 40 && (Hub.RealmDB(r => r.All<Country>().Count() == 0 || r.All<StateProvince>().Count() == 0 || r.All<MunicipalityZipCode>().Count() == 0)
-                || Cdc.CustomerDataCapturePage?.ViewModel?.Steps == null); i++)
-                app.Run("wait 0.5");
-            app.Phone.WaitFor("HomePage", 20);
-            if (!XForms.Invoke(() => (Shell.Current.CurrentPage as HomePage)?.ViewModel.IsLogged ?? true))
-                app.Phone.WaitFor("LoginPopupPage", 20);
-            var login = XForms.Invoke(() => PopupNavigation.Instance.PopupStack.OfType<LoginPopupPage>().FirstOrDefault());
-            if (login != null) await XForms.RunOnUiThread(() => login.Hide());
-            XForms.Invoke(() => Shell.Current.FlyoutIsPresented = false);
-            try { job(); }
-            finally
-            {
-                for (int i = 0; i < 5 && (!app.Phone.Screen().Split('\n')[0].Contains("(HomePage)") || app.Phone.Screen().Contains("-- ")); i++)
-                    app.Run("back");
-                if (login != null) await XForms.RunOnUiThread(() => login.Show());
-                setting.Value = old;
-            }
         }
 
         /// <summary>The preferences step: a stroke on the pad, Newsletter yes, the privacy PDF read and agreed.</summary>

@@ -1,12 +1,8 @@
 using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
-using AlreRa.Forms.Views;
-using Rg.Plugins.Popup.Services;
 using Syvatec.Forms.Models;
-using Syvatec.Forms.Views;
 using Xunit;
-using XForms = Xamarin.Forms.Forms;
 
 namespace AlreRa.Tests
 {
@@ -30,13 +26,6 @@ namespace AlreRa.Tests
             var oldSetup = setting.Value;
             setting.Value = "STORE";
             if (global::AlreRa.Forms.AlreRa.Setup?.setup == null) await global::AlreRa.Forms.Services.SyvatecService.GetSetup();
-            app.Phone.WaitFor("HomePage", 20);
-            // Right after the start, Home shows the login popup once it has appeared; it is hidden
-            // as after a login and shown again at the end.
-            if (!XForms.Invoke(() => (Xamarin.Forms.Shell.Current.CurrentPage as HomePage)?.ViewModel.IsLogged ?? true))
-                app.Phone.WaitFor("LoginPopupPage", 20);
-            var login = XForms.Invoke(() => PopupNavigation.Instance.PopupStack.OfType<LoginPopupPage>().FirstOrDefault());
-            if (login != null) await XForms.RunOnUiThread(() => login.Hide());
 
             var st = app.State;
             JsonObject customer = st.Customer("cu-003"), savedCustomer = (JsonObject)customer.DeepClone();
@@ -87,7 +76,6 @@ namespace AlreRa.Tests
                     st.ActivationTokens.AddRange(savedTokens);
                 }
                 setting.Value = oldSetup;
-                if (login != null) await XForms.RunOnUiThread(() => login.Show());
             }
         }
     }
