@@ -23,7 +23,7 @@ namespace AlreRa.Forms.Converters
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
             if (value is double dValue && !dValue.Equals(0.0))
-                return (Math.Round(dValue) + Additional).ToString();
+                return (Math.Round(dValue) - Additional).ToString();
             return string.Empty;
         }
     }
