@@ -232,7 +232,7 @@ namespace AlreRa.Forms.Services
 				ported_uers = $"existingcustomertoken({id})";
 			}
 
-			await Syvatec.Forms.Services.SyvatecService.RestService.MakeRequest<jsonRootobject, jsonResult>(Syvatec.Forms.Services.SyvatecService.Connection, $"/execservice.vcmd?commands=Loyalty_Email_Exists value({email}) {ported_uers}", null,
+			await Syvatec.Forms.Services.SyvatecService.RestService.MakeRequest<jsonRootobject, jsonResult>(Syvatec.Forms.Services.SyvatecService.Connection, $"/execservice.vcmd?commands=Loyalty_Email_Exists value({Uri.EscapeDataString(email)}) {ported_uers}", null,
 			async (success_result) =>
 			{
 				if (!success_result.success)
@@ -554,11 +554,18 @@ namespace AlreRa.Forms.Services
 							Console.WriteLine("SyvatecService.Download: Download error - " + System.Text.Encoding.UTF8.GetString(e.Result, 0, e.Result.Length));
 						}
 
-						System.IO.File.WriteAllBytes(full_path, e.Result);
-						result = new System.IO.MemoryStream(System.IO.File.ReadAllBytes(full_path));
+						try
+						{
+							System.IO.File.WriteAllBytes(full_path, e.Result);
+							result = new System.IO.MemoryStream(System.IO.File.ReadAllBytes(full_path));
+						}
+						catch (Exception ex)
+						{
+							Console.WriteLine("SyvatecService.Download: Write error - " + ex.Message);
+						}
 						resetEvent.Set();
 					};
-					wc.DownloadDataAsync(uri);
+					Task.Run(() => wc.DownloadDataAsync(uri)).Wait();
 					resetEvent.WaitOne();
 
 					return result;
