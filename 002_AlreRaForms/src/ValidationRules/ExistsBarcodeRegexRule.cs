@@ -9,10 +9,9 @@ namespace AlreRa.Forms.ValidationRules
     public class ExistsBarcodeRegexRule<T> : IValidationRule<T>
     {
         /// <summary>
-        /// Static: every instance shares the last pattern built, so a new rule replaces the pattern
-        /// of the existing ones.
+        /// Each instance keeps the pattern it was built with.
         /// </summary>
-        private static Regex _regex;
+        private Regex _regex;
         private string _message { get; set; }
         private int index = 0;
 
