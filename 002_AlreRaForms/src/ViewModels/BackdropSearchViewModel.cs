@@ -47,9 +47,9 @@ namespace AlreRa.Forms.ViewModels
             };
             _timer.Elapsed += (sender, e) =>
             {
-                // Runs on a timer thread, not the UI thread, so whatever binds to ResultsSelected
-                // is notified from that thread.
-                ResultsSelected = null;
+                // Runs on a timer thread, so the reset is posted to the UI thread before it is
+                // applied to ResultsSelected.
+                Device.BeginInvokeOnMainThread(() => ResultsSelected = null);
             };
 
             Title = Syvatec.Forms.Resources.AppResources.LoyaltyCustomerSearch;
