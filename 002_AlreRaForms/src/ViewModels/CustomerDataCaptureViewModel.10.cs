@@ -30,7 +30,7 @@ namespace AlreRa.Forms.ViewModels
 
                     if (lastvalidstepIndex is null)
                     {
-                        lastvalidstepIndex = -1;
+                        lastvalidstepIndex = 0;
                     }
 
                     var validity = true;
@@ -63,9 +63,9 @@ namespace AlreRa.Forms.ViewModels
                     {
                         // A step is valid only if its own answers pass and the nearest earlier
                         // counted step is valid, so one failure carries forward to every later
-                        // step. When the lookup found nothing it was set to -1, and Steps[-1]
-                        // throws; this branch runs only for a non-first step, so -1 can arise only
-                        // when updating with every earlier step hidden.
+                        // step. When the lookup found nothing it was set to 0; this branch runs
+                        // only for a non-first step, so that can arise only when updating with
+                        // every earlier step hidden.
                         Steps[currentIndex].Validated = Steps[lastvalidstepIndex ?? 0].Validated && validity;
                     }
 
@@ -92,7 +92,7 @@ namespace AlreRa.Forms.ViewModels
 
                         if (lastvalidstepIndex is null)
                         {
-                            lastvalidstepIndex = -1;
+                            lastvalidstepIndex = 0;
                         }
 
                         var validity = true;
