@@ -13,10 +13,10 @@ using Syncfusion.XForms.Buttons;
 namespace AlreRa.Forms.ViewModels
 {
     /// <summary>
-    /// Holds no state or members of its own, so any page bound to it gets only what BaseViewModel
-    /// exposes.
+    /// This part of the class declares no state or members; they come from BaseViewModel and any
+    /// other part of the class.
     /// </summary>
-    public class CustomerDataCaptureViewModel : BaseViewModel
+    public partial class CustomerDataCaptureViewModel : BaseViewModel
     {
     }
 }
