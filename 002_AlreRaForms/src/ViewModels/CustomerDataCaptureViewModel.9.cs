@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Syncfusion.XForms.ProgressBar;
@@ -333,7 +334,7 @@ namespace AlreRa.Forms.ViewModels {
 						masked.IsVisible = false;
 
 						// The visible entry takes free typing. The hidden masked entry overlays it
-						// in the same grid cell and receives only the digits, so "$1,250" becomes
+						// in the same grid cell and receives only the digits and decimal point, so "$1,250" becomes
 						// "1250". Unfocusing before the write and refocusing after keeps the
 						// masked entry's binding update separate from the keystroke.
 						entry.TextChanged += (object s, TextChangedEventArgs e) => {
@@ -344,6 +345,8 @@ namespace AlreRa.Forms.ViewModels {
 								foreach (char c in entry.Text) {
 									if (char.IsDigit(c)) {
 										result += c;
+									} else if (c.ToString() == CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator && !result.Contains(".")) {
+										result += '.';
 									}
 								}
 							}
@@ -402,7 +405,7 @@ namespace AlreRa.Forms.ViewModels {
 						};
 					} else if (Stype.ToUpper() == "DOB") {						
 
-						// Masks input toward the shape "NNN-NN-NNNN", at most 10 characters. Each
+						// Masks input toward the shape "NNN-NN-NNNN", at most 11 characters. Each
 						// branch checks only the character just typed at a given length. Typing
 						// "1234" becomes "123-4", and a dash is also inserted at index 6. Setting
 						// Text inside the handler raises TextChanged again with the corrected
@@ -453,7 +456,7 @@ namespace AlreRa.Forms.ViewModels {
 								if (!Char.IsNumber(c)) {
 									entry.Text = newValue.Substring(0, 7);
 								}
-							} else if (newValue.Length > 10) {
+							} else if (newValue.Length > 11) {
 								entry.Text = oldValue;
 							}
 						};
