@@ -103,10 +103,10 @@ namespace AlreRa.Forms.ViewModels
         }
 
         /// <summary>
-        /// BirthdayToString is always a formatted date once a customer exists, so this is false
-        /// only when CurrentCustomer is null.
+        /// BirthdayToString is always a formatted date once a customer exists, so this is also false
+        /// when Birthday is still at its minimum value.
         /// </summary>
-        public bool Birthday_IsVisible => !string.IsNullOrEmpty(CurrentCustomer?.BirthdayToString);
+        public bool Birthday_IsVisible => CurrentCustomer != null && CurrentCustomer.Birthday != DateTime.MinValue && !string.IsNullOrEmpty(CurrentCustomer.BirthdayToString);
 
         public bool Email_IsVisible => !string.IsNullOrEmpty(CurrentCustomer?.Email);
 
