@@ -65,6 +65,7 @@ namespace AlreRa.Forms.Views {
         FontSize = 12,
         Margin = new Thickness(72, 0, 16, 0),
         HorizontalOptions = LayoutOptions.EndAndExpand,
+        HorizontalTextAlignment = TextAlignment.End,
         InputTransparent = true
       };
       birthdayLabel.SetBinding(Label.TextProperty, nameof(Result_LoyaltyCustomer.BirthdayToString));
