@@ -252,9 +252,11 @@ namespace AlreRa.Forms.Views
                 return;
             }
 
-            // If no barcode reader service is registered, service is null and this line awaits a
-            // null task.
-            await service?.Scan();
+            // If no barcode reader service is registered, service is null and no scan is started.
+            if (service != null)
+            {
+                await service.Scan();
+            }
         }
     }
 }
