@@ -107,9 +107,8 @@ namespace AlreRa.Forms.Views
             // afterwards, not through that reference.
             await ViewModel.NavigateSegment(ref step, findedItemIndex);
 
-			// Clears selection from the target onward only; items before it keep their Selected
-			// flag.
-			for (int i = findedItemIndex; i < stepsItemSource.Count; i++)
+			// Clears selection from every item before the target is marked as selected.
+			for (int i = 0; i < stepsItemSource.Count; i++)
 			{
 				var stepAction = StepsItemSource[i];
 				stepAction.Selected = false;
@@ -125,9 +124,9 @@ namespace AlreRa.Forms.Views
 		{
 			await ViewModel.ReturnToSegment(ref step, findedItemIndex);
 
-			// Clears ticks up to and including the target, then re-ticks only the target, so
-			// earlier steps lose their tick when going back.
-			for (int i = 0; i <= findedItemIndex; i++)
+			// Clears ticks from the target onward, then re-ticks the target, so earlier steps
+			// keep their tick when going back.
+			for (int i = findedItemIndex; i < StepsItemSource.Count; i++)
 			{
 				StepsItemSource[i].Validated = false;
 			}
@@ -149,12 +148,11 @@ namespace AlreRa.Forms.Views
 		{
 			double progressBarStep = 0;
 
-			// Two formulas: up to Count - 5 the value is Count / (step + 4), e.g. Count 10 and
-			// step 2 give 10 / 6, about 1.67; beyond that it is step / Count, e.g. step 8 of 10
+			// Both branches give step / Count, e.g. step 2 of 10 gives 0.2 and step 8 of 10
 			// gives 0.8.
 			if(step <= stepsItemSource.Count - 5)
 			{
-				progressBarStep =  Convert.ToDouble(stepsItemSource.Count) / Convert.ToDouble(step+4);
+				progressBarStep =  Convert.ToDouble(step) / Convert.ToDouble(stepsItemSource.Count);
 			}
 			else if(step > stepsItemSource.Count -5)
 			{
