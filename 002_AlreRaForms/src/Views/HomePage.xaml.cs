@@ -219,6 +219,7 @@ namespace AlreRa.Forms.Views
                 AlreRa.SearchPage.Parent = null;
 
                 await Syvatec.Forms.Syvatec.Show(AlreRa.SearchPage);
+                ViewModel.IsBusy = false;
             }
         }
 
