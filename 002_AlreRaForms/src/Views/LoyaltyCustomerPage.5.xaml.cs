@@ -16,6 +16,7 @@ namespace AlreRa.Forms.Views
         public LoyaltyCustomerPage()
         {
             InitializeComponent();
+            _viewModel = BindingContext as LoyaltyViewModel;
         }
 
         Xamarin.Forms.DataTemplate LoadDataTemplate()
