@@ -94,7 +94,7 @@ namespace AlreRa.Forms.Views
                 this.chipGroup.Items.Add(new SfChip { Text = "Email" });
                 this.chipGroup.Items.Add(new SfChip { Text = "Phone" });
                 if (this.BindingContext.CurrentToken.Phone != string.Empty && this.BindingContext.CurrentToken.Phone != null)
-                    this.chipGroup.SelectedIndex = 0;
+                    this.chipGroup.SelectedIndex = 1;
                 else if (this.BindingContext.CurrentToken.Email != string.Empty && this.BindingContext.CurrentToken.Email != null)
                     this.chipGroup.SelectedIndex = 0;
                 // A new handler is added each time the binding context changes while a token is
@@ -103,12 +103,12 @@ namespace AlreRa.Forms.Views
                 {
                     if (string.Equals(args.PropertyName, nameof(this.BindingContext.PhoneIsVisible)) || string.Equals(args.PropertyName, nameof(this.BindingContext.EmailIsVisible)))
                     {
-                        // Phone takes precedence: when both are visible, the first chip stays
+                        // Phone takes precedence: when both are visible, the Phone chip stays
                         // selected.
                         if (this.BindingContext.PhoneIsVisible)
-                            this.chipGroup.SelectedIndex = 0;
-                        else if (this.BindingContext.EmailIsVisible)
                             this.chipGroup.SelectedIndex = 1;
+                        else if (this.BindingContext.EmailIsVisible)
+                            this.chipGroup.SelectedIndex = 0;
                     }
                 };
             };
