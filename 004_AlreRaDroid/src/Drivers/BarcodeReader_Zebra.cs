@@ -26,6 +26,7 @@ namespace AlreRa.Droid.Drivers
         ManualResetEvent manualReset;
         private bool ContinuousScan;
         private bool Suspended_ContinuousScan;
+        private string DisconnectedName;
         #endregion Attributes
 
         #region Handlers
@@ -244,6 +245,7 @@ namespace AlreRa.Droid.Drivers
             catch (Exception ex)
             {
                 System.Console.WriteLine("BarcodeReader_Zebra.OnOpened: Throw Exceptions " + ex.Message);
+                manualReset?.Set();
             }
         }
 
@@ -417,12 +419,14 @@ namespace AlreRa.Droid.Drivers
 
             String DecoderName = scannerInfo.FriendlyName;
 
-            // Only reacts when the event concerns the scanner currently held, matched
-            // case-insensitively by friendly name.
-            if (CurrentReader != null && CurrentReader.ScannerInfo.FriendlyName.ToLower().Equals(DecoderName.ToLower()))
+            // Only reacts when the event concerns the scanner currently held, or the one last
+            // disconnected, matched case-insensitively by friendly name.
+            if ((CurrentReader != null && CurrentReader.ScannerInfo.FriendlyName.ToLower().Equals(DecoderName.ToLower()))
+                || (CurrentReader == null && DecoderName.Equals(DisconnectedName, StringComparison.OrdinalIgnoreCase)))
             {
                 if (connectionState == BarcodeManager.ConnectionState.Connected)
                 {
+                    DisconnectedName = null;
                     // On reconnection the old handle is released and a new one is obtained,
                     // enabled and given its decoder settings. No read is armed here.
                     DeInitScanner();
@@ -431,6 +435,7 @@ namespace AlreRa.Droid.Drivers
                 }
                 if (connectionState == BarcodeManager.ConnectionState.Disconnected)
                 {
+                    DisconnectedName = DecoderName;
                     DeInitScanner();
                 }
             }
