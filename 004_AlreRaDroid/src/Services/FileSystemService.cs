@@ -19,7 +19,7 @@ namespace AlreRa.Droid.Services
 
         public string GetDocumentsFolder()
         {
-            if (!DeviceInfo.VersionString.StartsWith("11"))
+            if (Build.VERSION.SdkInt < BuildVersionCodes.R)
                 return Android.OS.Environment.GetExternalStoragePublicDirectory(Android.OS.Environment.DirectoryDownloads).AbsolutePath;
             return MainActivity.Current.GetExternalFilesDir(Android.OS.Environment.DirectoryDownloads).AbsolutePath;
         }
@@ -36,8 +36,10 @@ namespace AlreRa.Droid.Services
 
             if (!allowed)
             {
-                var intent = new Intent("android.settings.MANAGE_UNKNOWN_APP_SOURCES")
-                    .SetData(Android.Net.Uri.Parse("package:" + Application.Context.PackageName));
+                var intent = Build.VERSION.SdkInt >= BuildVersionCodes.O
+                    ? new Intent("android.settings.MANAGE_UNKNOWN_APP_SOURCES")
+                        .SetData(Android.Net.Uri.Parse("package:" + Application.Context.PackageName))
+                    : new Intent(Settings.ActionSecuritySettings);
                 MainActivity.Current.StartActivityForResult(intent, InstallPermissionRequestCode);
             }
             return allowed;

@@ -4,7 +4,7 @@ using Xamarin.Essentials;
 
 namespace Android.OS
 {
-    public enum BuildVersionCodes { JellyBeanMr1 = 17, O = 26 }
+    public enum BuildVersionCodes { JellyBeanMr1 = 17, O = 26, R = 30 }
 
     public sealed class Bundle : Java.Lang.Object
     {

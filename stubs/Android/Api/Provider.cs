@@ -13,6 +13,8 @@ namespace Android.Provider
 
     public static class Settings
     {
+        public const string ActionSecuritySettings = "android.settings.SECURITY_SETTINGS";
+
         public static class Secure
         {
             public const string AndroidId = "android_id";
