@@ -9,6 +9,7 @@ namespace AlreRa.Droid.Services
     public class TextMeterService : ITextMeterService
     {
         private Typeface textTypeface;
+        private string textTypefaceName;
 
         public double MeasureTextSize(string text, double width, double fontSize, string fontName = null)
         {
@@ -25,8 +26,11 @@ namespace AlreRa.Droid.Services
         {
             if (fontName == null)
                 return Typeface.Default;
-            if (textTypeface == null)
+            if (textTypeface == null || textTypefaceName != fontName)
+            {
                 textTypeface = Typeface.Create(fontName, TypefaceStyle.Normal);
+                textTypefaceName = fontName;
+            }
             return textTypeface;
         }
     }
