@@ -38,7 +38,7 @@ namespace Syvatec.Forms.Models
         [JsonIgnore] public bool ShowCompareChart { get => showCompareChart; set => SetProperty(ref showCompareChart, value); }
 
         bool showTarget;
-        [JsonIgnore] public bool ShowTarget { get => showTarget; set => SetProperty(ref showTarget, value); }
+        [JsonIgnore] public bool ShowTarget { get => showTarget; set { SetProperty(ref showTarget, value); OnPropertyChanged(nameof(ChartHeight)); OnPropertyChanged(nameof(ShowTargetAndTarget)); } }
 
         bool showTargetIcon;
         [JsonIgnore] public bool ShowTargetIcon { get => showTargetIcon; set => SetProperty(ref showTargetIcon, value); }
