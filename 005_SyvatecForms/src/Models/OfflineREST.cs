@@ -280,8 +280,8 @@ namespace Syvatec.Forms.Models
         public jsonSyncupdate ToSyncJson(SyncObj SyncObj, DateTimeOffset? ModifyDate)
         {
 
-            // The format appends Z as a literal and does not convert. The text is UTC only when
-            // DateTime has a zero offset, as DateTimeOffset.UtcNow gives.
+            // The format appends Z as a literal, so DateTime is converted to UTC and formatted
+            // with the invariant culture first.
             var r = new jsonSyncupdate
             {
                 id = Id,
@@ -290,7 +290,7 @@ namespace Syvatec.Forms.Models
                 {
                     Description,
                     Owner,
-                    DateTime.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"),
+                    DateTime.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture),
                     Verb,
                     Service,
                     Parameter,
