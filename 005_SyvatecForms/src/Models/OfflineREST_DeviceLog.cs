@@ -17,7 +17,7 @@ namespace Syvatec.Forms.Models
     {
         public string id { get; set; } = System.Guid.NewGuid().ToString().ToUpper();
 
-        public DateTime logdatetime { get; set; } = DateTime.Now;
+        public DateTime logdatetime { get; set; } = DateTime.UtcNow;
 
         public string device { get; set; } = SyvatecService.DeviceId;
 
