@@ -27,9 +27,9 @@ namespace Syvatec.Forms.Parser
             // the final argument is left as the default.
             for (int i = 0; i < Params.Count - 1; i += 2)
             {
-                // Conditions here are expected to be lists; an entry with no matching key comes
-                // back as FirstOrDefault's default.
-                var condResult = Params[i].Tuple.Where(k => k.Hash == hash).FirstOrDefault();
+                // A list condition is looked up by key and a single-value condition applies to every
+                // key; an entry with no matching key comes back as FirstOrDefault's default.
+                var condResult = Params[i].Tuple != null ? Params[i].Tuple.Where(k => k.Hash == hash).FirstOrDefault() : Params[i];
                 if (condResult.Logic != null && condResult.Logic == true)
                 {
                     if (Params[i + 1].Tuple != null)
