@@ -905,7 +905,7 @@ namespace Syvatec.Forms.Resources
 		public const string gif_box = "\ue7a3";
 		public const string girl = "\ueb68";
 		public const string gite = "\ue58b";
-		public const string goat = "\u10fffd";
+		public const string goat = "\U0010fffd";
 		public const string golf_course = "\ueb45";
 		public const string gpp_bad = "\uf012";
 		public const string gpp_good = "\uf013";
