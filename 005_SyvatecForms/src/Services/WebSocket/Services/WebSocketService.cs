@@ -122,23 +122,23 @@ namespace Syvatec.Forms.Services.WebSocket.Services
         private async void _timer_Elapsed(object sender, ElapsedEventArgs e)
         {
             _timer.Enabled = false;
-            while(SubscribeServices.Count > 0)
-            {
-                var subscribe = SubscribeServices.Dequeue();
-                if(subscribe != null)
-                {
-                    // Recorded before it runs, so it is kept for ResetSubscription even when it
-                    // returns null.
-                    subscribes.Enqueue(subscribe);
-                    var srv = await subscribe();
-                    if (srv != null)
-                    {
-                        this.Services[srv.Id] = srv;
-                    }
-                }
-            }
             try
             {
+                while(SubscribeServices.Count > 0)
+                {
+                    var subscribe = SubscribeServices.Dequeue();
+                    if(subscribe != null)
+                    {
+                        // Recorded before it runs, so it is kept for ResetSubscription even when it
+                        // returns null.
+                        subscribes.Enqueue(subscribe);
+                        var srv = await subscribe();
+                        if (srv != null)
+                        {
+                            this.Services[srv.Id] = srv;
+                        }
+                    }
+                }
                 var result = await SyvatecService.ServicePolling();
                 if (result != null)
                 {
@@ -149,6 +149,10 @@ namespace Syvatec.Forms.Services.WebSocket.Services
                         Parallel.ForEach(Services.Values.Where(i => i.MessageMethod == message.envelope.method), (srv) => { srv.Engage.Invoke(message); });
                     }
                 }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine($"WebSocketService._timer_Elapsed: Throw Exceptions {ex.Message}");
             }
             finally
             {
