@@ -71,16 +71,16 @@ namespace Syvatec.Forms.ValidationRules
                     if (vs.Length >= Rule.MinLength) index++;
                     else lstMessage.Add(string.Format(AppResources.AtLeast_Chars, Rule.MinLength));
                 }
-                else if (vs.Length >= 8) index++;
-                // Each character class found scores a point whether or not it is required; a
-                // missing class adds a message only when required.
-                if (Regex.Match(vs, @"\d+", RegexOptions.ECMAScript).Success) index++;
+                else if (vs.Length >= 8 && MaxIndex == 0) index++;
+                // With no requirement enabled each character class found scores a point; otherwise
+                // only required classes score. A missing class adds a message only when required.
+                if (Regex.Match(vs, @"\d+", RegexOptions.ECMAScript).Success) index += (Rule.DigitCharacter || MaxIndex == 0) ? 1 : 0;
                 else if (Rule.DigitCharacter) lstMessage.Add(AppResources.AtLeastOneNumericChar);
-                if (Regex.Match(vs, @"[a-z]", RegexOptions.ECMAScript).Success) index++;
+                if (Regex.Match(vs, @"[a-z]", RegexOptions.ECMAScript).Success) index += (Rule.LowerCharacter || MaxIndex == 0) ? 1 : 0;
                 else if (Rule.LowerCharacter) lstMessage.Add(AppResources.AtLeastOneLowerCaseLetter);
-                if (Regex.Match(vs, @"[A-Z]", RegexOptions.ECMAScript).Success) index++;
+                if (Regex.Match(vs, @"[A-Z]", RegexOptions.ECMAScript).Success) index += (Rule.UpperCharacter || MaxIndex == 0) ? 1 : 0;
                 else if (Rule.UpperCharacter) lstMessage.Add(AppResources.AtLeastOneUpperCaseLetter);
-                if (Regex.Match(vs, @"[!@#$%^&*?_~-£()€+°={}.]", RegexOptions.ECMAScript).Success) index++;
+                if (Regex.Match(vs, @"[!@#$%^&*?_~-£()€+°={}.]", RegexOptions.ECMAScript).Success) index += (Rule.SpecialCharacter || MaxIndex == 0) ? 1 : 0;
                 else if (Rule.SpecialCharacter) lstMessage.Add(AppResources.AtLeastOneSpecialChar);
 
             }
