@@ -12,6 +12,8 @@ namespace Syvatec.Forms.ValidationRules
         private T maxValue;
         private double? dbl_min;
         private double? dbl_max;
+        private bool minSet;
+        private bool maxSet;
 
         public T MinValue
         {
@@ -19,6 +21,7 @@ namespace Syvatec.Forms.ValidationRules
             set
             {
                 minValue = value;
+                minSet = true;
                 // Clearing the cached double forces re-conversion on the next check after a bound
                 // changes.
                 dbl_min = null;
@@ -31,6 +34,7 @@ namespace Syvatec.Forms.ValidationRules
             set
             {
                 maxValue = value;
+                maxSet = true;
                 dbl_max = null;
             }
         }
@@ -51,10 +55,10 @@ namespace Syvatec.Forms.ValidationRules
                 // input passes.
                 if (double.TryParse(value.ToString(), out double dbl_value))
                 {
-                    // A bound equal to default(T), such as 0 for numbers, is treated as unset and
-                    // not checked.
-                    if (!Equals(MinValue, default(T)) && !dbl_min.HasValue) dbl_min = Convert.ToDouble(MinValue);
-                    if (!Equals(MaxValue, default(T)) && !dbl_max.HasValue) dbl_max = Convert.ToDouble(MaxValue);
+                    // A bound that was never assigned, or is null, is treated as unset and not
+                    // checked.
+                    if (minSet && MinValue != null && !dbl_min.HasValue) dbl_min = Convert.ToDouble(MinValue);
+                    if (maxSet && MaxValue != null && !dbl_max.HasValue) dbl_max = Convert.ToDouble(MaxValue);
                     // Both bounds are inclusive; a value equal to a bound passes.
                     if (dbl_min.HasValue && dbl_value < dbl_min.Value) return false;
                     if (dbl_max.HasValue && dbl_value > dbl_max.Value) return false;
