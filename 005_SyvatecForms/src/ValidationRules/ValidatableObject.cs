@@ -197,7 +197,7 @@ namespace Syvatec.Forms.ValidationRules
                   if (this._value != null && this._value.ToString().Length > sval.ToString().Length)
                   {
                      var old = this._value as string;
-                     if (old.EndsWith(Thread.CurrentThread.CurrentCulture.DateTimeFormat.DateSeparator))
+                     if (old.EndsWith(Thread.CurrentThread.CurrentCulture.DateTimeFormat.DateSeparator) && sval.Length >= Thread.CurrentThread.CurrentCulture.DateTimeFormat.DateSeparator.Length)
                         this._value = (T)(object)sval.Substring(0, sval.Length - Thread.CurrentThread.CurrentCulture.DateTimeFormat.DateSeparator.Length);
                      else
                         this._value = (T)(object)sval;
