@@ -164,6 +164,7 @@ namespace AlreRa.Tests
             var code = screen.Split('\n').Select(l => l.Trim()).FirstOrDefault(l => l.StartsWith("QR code: "))?.Substring(9);
             Assert.False(string.IsNullOrEmpty(code), screen);
             app.Run("back");
+            Assert.DoesNotContain("(busy)", app.Run("menu"));
             Account.LogOut(app);
             app.Run("tap FAB");
             app.Phone.WaitFor("ZXingDataCapturePage", 10);

@@ -250,6 +250,7 @@ namespace Syvatec.Forms.ViewModels
                     await Task.Delay(50);
                     var content = new JObject() { { "u", CurrentUser.UserCode }, { "p", CurrentUser.Password?.Decrypt() } };
                     await Syvatec.Show(new Views.QRCodePage(content.ToString(Formatting.None).Encrypt()));
+                    IsBusy = false;
                 }
             });
 
@@ -327,9 +328,9 @@ namespace Syvatec.Forms.ViewModels
                         });
                         realm.Refresh();
                     });
-                    loadingAvatar = false;
-                    OnPropertyChanged(nameof(Avatar));
                 }
+                loadingAvatar = false;
+                OnPropertyChanged(nameof(Avatar));
                 file.Dispose();
             }, () => SyvatecService.UserInfo != null && !SyvatecService.UserInfo.externaluser);
 
