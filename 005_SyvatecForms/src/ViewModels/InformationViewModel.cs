@@ -126,7 +126,14 @@ namespace Syvatec.Forms.ViewModels
                     // The short delay lets the busy indicator render before the page navigation
                     // starts.
                     await Task.Delay(50);
-                    await Syvatec.Show(new ModuleInformationPage(item));
+                    try
+                    {
+                        await Syvatec.Show(new ModuleInformationPage(item));
+                    }
+                    finally
+                    {
+                        IsBusy = false;
+                    }
                 });
 
             MenuCommand = new Command<SyvatecMenuItem>(
