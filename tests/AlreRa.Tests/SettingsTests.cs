@@ -139,6 +139,7 @@ namespace AlreRa.Tests
             var code = Regex.Match(app.Phone.WaitFor("QR code: ", 10), @"QR code: (\S+)").Groups[1].Value;
             Assert.NotEmpty(code);
             app.Run("back");
+            Assert.DoesNotContain("(busy)", Gone("(busy)", 5));
             Close();
 
             // Another user name on the server step; the scanned QR brings the saved ones back and tests them.

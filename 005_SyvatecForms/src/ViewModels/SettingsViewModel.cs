@@ -219,6 +219,8 @@ namespace Syvatec.Forms.ViewModels
                 ValidationMessage = AppResources.IsRequired
             });
             StoreCountry = _connection.StoreCountry;
+            StoreCode = _connection.StoreCode;
+            StoreDescription = _connection.StoreDescription;
 
             ShowQrCodeCommand = new Command(async () =>
             {
@@ -274,6 +276,7 @@ namespace Syvatec.Forms.ViewModels
                     var encrypted = SyvatecHelpers.Encrypt(JsonConvert.SerializeObject(scanQRCode, settings));
 
                     await (Page as SettingsPage).Navigation.PushAsync(new QRCodePage(encrypted));
+                    IsBusy = false;
                 }
             });
 
