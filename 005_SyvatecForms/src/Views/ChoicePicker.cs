@@ -51,15 +51,16 @@ namespace Syvatec.Forms.Views
             .Create(propertyName: nameof(ExtendedPicker), typeof(bool), typeof(ChoicePicker), false);
 
         public static readonly BindableProperty MultiChoiceProperty = BindableProperty.Create(
-            propertyName: nameof(MultiChoice), typeof(bool), typeof(ChoicePicker), false);
+            propertyName: nameof(MultiChoice), typeof(bool), typeof(ChoicePicker), false,
+            propertyChanged: MultiChoiceValueChanged);
 
         public static readonly BindableProperty SelectedIndexesProperty = BindableProperty.Create(
             propertyName: nameof(SelectedIndexes), typeof(int[]), typeof(ChoicePicker),
-            defaultBindingMode: BindingMode.TwoWay);
+            defaultBindingMode: BindingMode.TwoWay, propertyChanged: SelectedIndexesValueChanged);
 
         public static readonly BindableProperty SelectedValuesProperty = BindableProperty.Create(
             propertyName: nameof(SelectedValues), typeof(string[]), typeof(ChoicePicker),
-            defaultBindingMode: BindingMode.TwoWay);
+            defaultBindingMode: BindingMode.TwoWay, propertyChanged: SelectedValuesValueChanged);
 
         public static readonly BindableProperty SelectedObjectsProperty =
             BindableProperty.Create(propertyName: nameof(SelectedObjects), typeof(object[]), typeof(ChoicePicker),
@@ -289,6 +290,7 @@ namespace Syvatec.Forms.Views
                     SelectedIndexes = e.SelectedIndexes;
                     if (SelectedIndexes.Length == 0)
                     {
+                        SetValue(SelectedValueProperty, null);
                         SelectedIndex = -1;
                     }
                     else
@@ -405,6 +407,25 @@ namespace Syvatec.Forms.Views
             picker.SelectedValue = value;
         }
 
+        private static void MultiChoiceValueChanged(BindableObject bindable, object oldValue, object newValue)
+        {
+            var picker = (ChoicePicker) bindable;
+            picker.MultiChoice = (bool) newValue;
+        }
+
+        private static void SelectedIndexesValueChanged(BindableObject bindable, object oldValue, object newValue)
+        {
+            var picker = (ChoicePicker) bindable;
+            picker.SelectedIndexes = (int[]) newValue;
+        }
+
+        private static void SelectedValuesValueChanged(BindableObject bindable, object oldValue, object newValue)
+        {
+            var picker = (ChoicePicker) bindable;
+            if (picker.Choices != null)
+                picker.SelectedValues = (string[]) newValue;
+        }
+
         public object SelectedObject
         {
             get { return GetValue(SelectedObjectProperty); }
@@ -415,9 +436,9 @@ namespace Syvatec.Forms.Views
                 {
                     if (value != null)
                     {
-                        // Only a ChoicePickerItem taken from Choices selects anything. Any other
-                        // object resolves to index -1.
-                        SelectedIndex = Choices?.IndexOf(value as ChoicePickerItem) ?? -1;
+                        // A ChoicePickerItem taken from Choices, or the data object it wraps,
+                        // selects its entry. Any other object resolves to index -1.
+                        SelectedIndex = Choices?.FindIndex(c => ReferenceEquals(c, value) || Equals(c.Object, value)) ?? -1;
                     }
                     else
                     {
@@ -667,13 +688,13 @@ namespace Syvatec.Forms.Views
                 if (!changing && value != null)
                 {
                     var indexes = new List<int>();
-                    // Elements must be ChoicePickerItem instances; they are matched by reference
-                    // against Choices.
-                    foreach (ChoicePickerItem item in value)
+                    // Elements are ChoicePickerItem instances, matched by reference against
+                    // Choices, or the data objects those entries wrap.
+                    foreach (object item in value)
                     {
                         if (item != null)
                         {
-                            int index = Choices.IndexOf(item);
+                            int index = Choices.FindIndex(c => ReferenceEquals(c, item) || Equals(c.Object, item));
                             if (index != -1)
                             {
                                 indexes.Add(index);
