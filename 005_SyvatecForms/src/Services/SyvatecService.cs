@@ -123,7 +123,7 @@ namespace Syvatec.Forms.Services
         public static async Task<bool> ResetPassword(string email)
         {
             bool result = false;
-            await RestService.MakeRequest<jsonRootstatus, jsonRootstatus>(Connection, $"/execpasswordreset.vcmd?mail={email}&environment={Connection.Environment}&reason=Forgot password", null,
+            await RestService.MakeRequest<jsonRootstatus, jsonRootstatus>(Connection, $"/execpasswordreset.vcmd?mail={Uri.EscapeDataString(email)}&environment={Connection.Environment}&reason=Forgot password", null,
                 async (success_result) =>
                 {
                     if(success_result.root.status.statusCode != "200")
@@ -1791,7 +1791,7 @@ namespace Syvatec.Forms.Services
         public static async Task<bool> SendStoreMail(string email, string template_id, string store_id)
         {
             bool result = false;
-            await RestService.MakeRequest<jsonRootobject, jsonRootobject>(Connection, $"/execservice.vcmd?commands=POSible_SendStoreMail storeid({store_id}) mailtemplate({template_id}) mail({email})", null,
+            await RestService.MakeRequest<jsonRootobject, jsonRootobject>(Connection, $"/execservice.vcmd?commands=POSible_SendStoreMail storeid({store_id}) mailtemplate({template_id}) mail({Uri.EscapeDataString(email)})", null,
                 async (success_result) =>
                 {
                     result = true;
@@ -1806,7 +1806,7 @@ namespace Syvatec.Forms.Services
         public static async Task<bool> SendReceiptMail(string email, string template_id, string json)
         {
             bool result = false;
-            await RestService.MakeRequest<jsonRootobject, jsonRootobject>(Connection, $"/execservice.vcmd?commands=POSible_SendReceiptMail mailtemplate({template_id}) mail({email})", null,
+            await RestService.MakeRequest<jsonRootobject, jsonRootobject>(Connection, $"/execservice.vcmd?commands=POSible_SendReceiptMail mailtemplate({template_id}) mail({Uri.EscapeDataString(email)})", null,
                 async (success_result) =>
                 {
                     result = true;
