@@ -109,7 +109,7 @@ namespace AndroidHost
             try { head = Assembly.Load("AlreRa.Droid"); }
             catch (Exception ex) { throw new InvalidOperationException("The app's Android head (AlreRa.Droid) is not built: " + ex.Message); }
             return head.GetType("AlreRa.Droid.MainActivity") ?? throw new InvalidOperationException(
-                "AlreRa.Droid.MainActivity is not in the build yet: 004_AlreRaDroid/AlreRa.Droid.csproj keeps it out (ItemGroup WaitsForApp) while App does not compile.");
+                "AlreRa.Droid.MainActivity is not in the build yet: AlreRa.Droid/AlreRa.Droid.csproj keeps it out (ItemGroup NotYetBuilt) while App does not compile.");
         }
 
         /// <summary>Runs one command line, lets the UI settle and returns the screen (after a "! ..." line when the command failed).</summary>
