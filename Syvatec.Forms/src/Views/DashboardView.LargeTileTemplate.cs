@@ -5,7 +5,7 @@ namespace Syvatec.Forms.Views {
     using Xamarin.Forms.Shapes;
 
     public partial class DashboardView : ContentView {
-        private sealed partial class dk {
+        private sealed partial class LargeTileTemplate {
             internal object[] parentValues;
             internal DashboardView root;
             internal object LoadDataTemplate() {
@@ -80,7 +80,7 @@ namespace Syvatec.Forms.Views {
                     OverflowMode = ChartLegendOverflowMode.None
                 };
 
-                var legendItemLoader = new dl();
+                var legendItemLoader = new LegendItemTemplate();
                 var legendItemTemplate = new DataTemplate(legendItemLoader.LoadDataTemplate);
                 legendItemLoader.parentValues = WithParents(legendItemTemplate, legend, chart, chartLayout, outerLayout, contentGrid, rootLayout);
                 legendItemLoader.root = root;

@@ -5,9 +5,9 @@ namespace Syvatec.Forms.Views
 {
     public partial class DashboardView : ContentView
     {
-        private sealed partial class dk
+        private sealed partial class LargeTileTemplate
         {
-            internal sealed class dl
+            internal sealed class LegendItemTemplate
             {
                 internal object[] parentValues;
 

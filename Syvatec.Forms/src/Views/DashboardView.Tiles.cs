@@ -5,12 +5,12 @@ namespace Syvatec.Forms.Views
     public partial class DashboardView : ContentView
     {
         /// <summary>
-        /// The large tile built by dk; its converters are looked up in owner's resources, then in
+        /// The large tile built by LargeTileTemplate; its converters are looked up in owner's resources, then in
         /// the app's.
         /// </summary>
         internal static View CreateLargeTile(VisualElement owner)
         {
-            return (View)new dk { parentValues = new object[] { owner } }.LoadDataTemplate();
+            return (View)new LargeTileTemplate { parentValues = new object[] { owner } }.LoadDataTemplate();
         }
     }
 }
