@@ -18,7 +18,7 @@ namespace Syvatec.Forms.Views
 		/// Runs on the main thread because the biometric prompt and focus changes touch the UI. The
 		/// task parameter is never awaited or read.
 		/// </summary>
-		private void bag(System.Threading.Tasks.Task f) => Syvatec.InvokeOnMainThread(async () =>
+		private void OfferBiometricLogin(System.Threading.Tasks.Task f) => Syvatec.InvokeOnMainThread(async () =>
 		{
 			string biometric = Syvatec.Load_LocalSettings("BiometricAuthenticate");
 

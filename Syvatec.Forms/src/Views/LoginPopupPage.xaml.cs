@@ -131,11 +131,11 @@ namespace Syvatec.Forms.Views
 
                 await PopupNavigation.Instance.PushAsync(this);
 
-                // The saved account is offered the fingerprint when biometric login is set (bag).
+                // The saved account is offered the fingerprint when biometric login is set (OfferBiometricLogin).
                 if (ViewModel.TabSelected == 0)
                 {
                     scanning = true;
-                    bag(Task.CompletedTask);
+                    OfferBiometricLogin(Task.CompletedTask);
                 }
             }
         }
