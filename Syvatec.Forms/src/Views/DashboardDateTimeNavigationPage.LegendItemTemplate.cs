@@ -8,7 +8,7 @@ using Realms;
 namespace Syvatec.Forms.Views{
 	public partial class DashboardDateTimeNavigationPage : ContentPage, IPageHasViewModel{
 	
-		DataTemplate CreateTimeNav()
+		DataTemplate CreateLegendItemTemplate()
 		{		
 			// Each legend entry gets its own line and label instance.
 			return new DataTemplate(() =>
