@@ -18,10 +18,10 @@ namespace Syvatec.Forms.Views
 
         System.Timers.Timer timer;
 
-        object obj;
+        object messageSubscriber;
         public InformationPage()
         {
-            obj = new object();
+            messageSubscriber = new object();
 
             InitializeComponent();
             BindingContext = ViewModel = new InformationViewModel(this);
@@ -57,7 +57,7 @@ namespace Syvatec.Forms.Views
             // Subscribes with a private token so CheckIfClose can remove exactly this
             // subscription.
             MessagingCenter.Subscribe<Object, NetworkAccessEnum>(
-                obj, "ConnectivityStatus", ConnectivityStatusSubscription);
+                messageSubscriber, "ConnectivityStatus", ConnectivityStatusSubscription);
         }
 
         private void ConnectivityStatusSubscription(object sender, NetworkAccessEnum status)
@@ -91,7 +91,7 @@ namespace Syvatec.Forms.Views
             // Unsubscribing on close stops network events from refreshing a closed page's view
             // model.
             MessagingCenter.Unsubscribe<Object, NetworkAccessEnum>(
-                obj, "ConnectivityStatus");
+                messageSubscriber, "ConnectivityStatus");
             return true;
         }
     }

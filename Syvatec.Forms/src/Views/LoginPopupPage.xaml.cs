@@ -23,7 +23,7 @@ namespace Syvatec.Forms.Views
 
         public LoginViewModel ViewModel { get; private set; }
 
-        object obj = new object();
+        object messageSubscriber = new object();
 
         public LoginPopupPage()
         {
@@ -109,10 +109,10 @@ namespace Syvatec.Forms.Views
             // popup is visible neither stacks a second copy nor adds duplicate message handlers.
             if (PopupNavigation.Instance.PopupStack.Count == 0)
             {
-                // These subscriptions are keyed on obj, and Hide and the settings button
+                // These subscriptions are keyed on messageSubscriber, and Hide and the settings button
                 // unsubscribe with the same key; a different key would leave handlers attached.
-                MessagingCenter.Subscribe<object, string>(obj, "Barcode", BarcodeSubscription);
-                MessagingCenter.Subscribe<object, bool>(obj, "NFCEnabled", NFCEnabledSubscription);
+                MessagingCenter.Subscribe<object, string>(messageSubscriber, "Barcode", BarcodeSubscription);
+                MessagingCenter.Subscribe<object, bool>(messageSubscriber, "NFCEnabled", NFCEnabledSubscription);
                 // Reads login tags while shown (Disappearing stops it); NFCEnabled only tells of later switches.
                 EnableReadTag(true);
 
@@ -205,8 +205,8 @@ namespace Syvatec.Forms.Views
             Connectivity.ConnectivityChanged -= Connectivity_ConnectivityChanged;
 
             MessagingCenter.Send<object, bool>(SyvatecService.MessageHub, "IsLogged", true);
-            MessagingCenter.Unsubscribe<object, string>(obj, "Barcode");
-            MessagingCenter.Unsubscribe<object, bool>(obj, "NFCEnabled");
+            MessagingCenter.Unsubscribe<object, string>(messageSubscriber, "Barcode");
+            MessagingCenter.Unsubscribe<object, bool>(messageSubscriber, "NFCEnabled");
 
             if (PopupNavigation.Instance.PopupStack.Count > 0)
             {
@@ -383,8 +383,8 @@ namespace Syvatec.Forms.Views
                         // opens, because the popup is popped afterwards and Show adds them again.
                         Connectivity.ConnectivityChanged -= Connectivity_ConnectivityChanged;
 
-                        MessagingCenter.Unsubscribe<object, string>(obj, "Barcode");
-                        MessagingCenter.Unsubscribe<object, bool>(obj, "NFCEnabled");
+                        MessagingCenter.Unsubscribe<object, string>(messageSubscriber, "Barcode");
+                        MessagingCenter.Unsubscribe<object, bool>(messageSubscriber, "NFCEnabled");
 
                         await Syvatec.ShowModal(new NavigationPageEx(new SettingsPage(false)));
 

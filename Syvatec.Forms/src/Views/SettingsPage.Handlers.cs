@@ -68,12 +68,12 @@ namespace Syvatec.Forms.Views {
       if (ViewModel.CurrentStep.Index > 0) {
         ViewModel.IsBackLayerRevealed = true;
       } else if (ViewModel.IsLogged) {
-        // Barcode and NFC subscriptions are dropped before popping, and obj is cleared so a second
+        // Barcode and NFC subscriptions are dropped before popping, and messageSubscriber is cleared so a second
         // back press does not unsubscribe again.
-        if (obj != null) {
-          MessagingCenter.Unsubscribe<object, string>(obj, "Barcode");
-          MessagingCenter.Unsubscribe<object, bool>(obj, "NFCEnabled");
-          obj = null;
+        if (messageSubscriber != null) {
+          MessagingCenter.Unsubscribe<object, string>(messageSubscriber, "Barcode");
+          MessagingCenter.Unsubscribe<object, bool>(messageSubscriber, "NFCEnabled");
+          messageSubscriber = null;
         }
         await Navigation.PopModalAsync();
         // Barcode input is re-enabled only after the modal has been popped.

@@ -34,7 +34,7 @@ namespace Syvatec.Forms.Views {
         private bool reading = false;
         private bool testing = false;
 
-        object obj = new object();
+        object messageSubscriber = new object();
         public SettingsPage (bool init = false) {
             // Removes the first toolbar item before the page is built. The base page must already
             // contain it, or RemoveAt throws.
@@ -74,8 +74,8 @@ namespace Syvatec.Forms.Views {
             ViewModel.IsVisible = false;
             BindingContext = ViewModel;
             ViewModel.IsVisible = true;
-            MessagingCenter.Subscribe<object, string>(obj, "Barcode", BarcodeSubscription);
-            MessagingCenter.Subscribe<object, bool>(obj, "NFCEnabled", NFCEnabledSubscription);
+            MessagingCenter.Subscribe<object, string>(messageSubscriber, "Barcode", BarcodeSubscription);
+            MessagingCenter.Subscribe<object, bool>(messageSubscriber, "NFCEnabled", NFCEnabledSubscription);
 
             // A configured and logged-in device re-tests immediately so that the store list is
             // filled.
@@ -93,9 +93,9 @@ namespace Syvatec.Forms.Views {
         }
 
         private async void BarcodeSubscription(object sender, string code){
-            // obj becomes null once Save has unsubscribed, so late scans are dropped. The reading
+            // messageSubscriber becomes null once Save has unsubscribed, so late scans are dropped. The reading
             // flag drops scans that arrive while one is still being processed.
-            if (obj==null || reading) {
+            if (messageSubscriber==null || reading) {
                 return;
             }
 
@@ -379,10 +379,10 @@ namespace Syvatec.Forms.Views {
                 Preferences.Set ("DeviceName", ViewModel.DeviceName.Value);
 
                 // From here on, barcode and NFC-enabled messages no longer reach this page.
-                if (obj!=null){
-                    MessagingCenter.Unsubscribe<object, string> (obj, "Barcode");
-                    MessagingCenter.Unsubscribe<object, bool> (obj, "NFCEnabled");
-                    obj=null;
+                if (messageSubscriber!=null){
+                    MessagingCenter.Unsubscribe<object, string> (messageSubscriber, "Barcode");
+                    MessagingCenter.Unsubscribe<object, bool> (messageSubscriber, "NFCEnabled");
+                    messageSubscriber=null;
                 }
 
                 Syvatec.InitSyncObj(true);
