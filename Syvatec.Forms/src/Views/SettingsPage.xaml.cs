@@ -23,7 +23,7 @@ namespace Syvatec.Forms.Views {
 
         public SettingsViewModel ViewModel { get; set; }
         private string validateStoreContext = null;
-        private readonly string storage;
+        private readonly string savedDataSetKey;
         private bool storage_changed = false;
         private readonly bool Logged;
         private bool Saving = false;
@@ -64,7 +64,7 @@ namespace Syvatec.Forms.Views {
                 // Host plus environment identifies the local data set. Saving with a different
                 // pair clears the local tables, and editing to a different pair shows the reset
                 // warning.
-                storage=ViewModel.SyvatecHost.Value+ViewModel.SyvatecEnvironment.Value;
+                savedDataSetKey=ViewModel.SyvatecHost.Value+ViewModel.SyvatecEnvironment.Value;
                 ViewModel.Values["Store"]=ViewModel.Connection.StoreId;
                 ViewModel.StoreCountry=ViewModel.Connection.StoreCountry;
             } else {
@@ -236,11 +236,11 @@ namespace Syvatec.Forms.Views {
 
         public async void Save_Clicked () {
             bool truncate=false;
-            string sech=ecSyvatecHost.Text+ecEnvironment.Text;
-            if (!string.IsNullOrEmpty(storage)){
+            string dataSetKey=ecSyvatecHost.Text+ecEnvironment.Text;
+            if (!string.IsNullOrEmpty(savedDataSetKey)){
                 // Only an existing configuration whose host or environment changed asks to confirm
                 // the table reset. Cancel leaves everything untouched.
-                if (storage!=sech){
+                if (savedDataSetKey!=dataSetKey){
                     if (!await Syvatec.DisplayAlert (AppResources.Warning, AppResources.TheTablesWillBeResetContinue, AppResources.Continue, AppResources.Cancel)) {
                         return;
                     }
@@ -618,11 +618,11 @@ namespace Syvatec.Forms.Views {
 
         private async void TextChanged (object sender, TextChangedEventArgs e) {
             if (ViewModel.IsVisible && !qrcode_reading){
-                string sech=ecIsSecure.IsOn.ToString()+ecSyvatecHost.Text+ecEnvironment.Text+ecUserName.Text+ecPassword.Text;
-                string sech2=ecSyvatecHost.Text+ecEnvironment.Text;
+                string storeContext=ecIsSecure.IsOn.ToString()+ecSyvatecHost.Text+ecEnvironment.Text+ecUserName.Text+ecPassword.Text;
+                string dataSetKey=ecSyvatecHost.Text+ecEnvironment.Text;
 
-                if (!string.IsNullOrEmpty(storage)){
-                    if (storage!=sech2){
+                if (!string.IsNullOrEmpty(savedDataSetKey)){
+                    if (savedDataSetKey!=dataSetKey){
                         // Warns once per switch away from the stored server. Returning to the
                         // original pair re-arms the warning.
                         if (!storage_changed){
@@ -636,7 +636,7 @@ namespace Syvatec.Forms.Views {
 
                 // The store picker stays enabled only while all connection fields equal the last
                 // successful test. Any difference forces a new test.
-                if (validateStoreContext == sech){
+                if (validateStoreContext == storeContext){
                     ViewModel.Connected=true;
                     ViewModel.Store.Value=ViewModel.Values["Store"];
                     ecStore.IsEnabled=true;
