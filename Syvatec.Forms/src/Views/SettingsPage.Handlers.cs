@@ -11,9 +11,9 @@ namespace Syvatec.Forms.Views {
 
     void ecStore_SelectedIndexChanged(object sender, EventArgs e) {
       if (ViewModel.IsVisible) {
-        var x = sender as ChoicePicker;
-        if (x.SelectedValue != null) {
-          ViewModel.Values["Store"] = x.SelectedValue;
+        var storePicker = sender as ChoicePicker;
+        if (storePicker.SelectedValue != null) {
+          ViewModel.Values["Store"] = storePicker.SelectedValue;
         }
         Syvatec.InvokeOnMainThread(async () => {
           await ViewModel.EngageDependency("Store");
@@ -105,10 +105,10 @@ namespace Syvatec.Forms.Views {
       ViewModel.IsBusy = true;
       await Task.Delay(50);
       try {
-        var x = (sender as Grid).BindingContext as StepItem;
-        if (x != null && x.IsEnabled) {
+        var step = (sender as Grid).BindingContext as StepItem;
+        if (step != null && step.IsEnabled) {
           ViewModel.IsBackLayerRevealed = false;
-          ViewModel.CurrentStep = x;
+          ViewModel.CurrentStep = step;
         }
       } finally {
         ViewModel.IsBusy = false;
