@@ -301,7 +301,7 @@ namespace Syvatec.Forms.Views {
                             });
                         });
 
-                        Connection con=ViewModel.Connection;
+                        Connection connection=ViewModel.Connection;
 
                         foreach (var setting in Connection.AddInSettings){
                             foreach (var ele in setting.Value.Properties){
@@ -315,8 +315,8 @@ namespace Syvatec.Forms.Views {
 
                         // Dropping the token forces the LoginAsync below to authenticate against
                         // the saved settings.
-                        con.AuthToken=null;
-                        con.Save(true);
+                        connection.AuthToken=null;
+                        connection.Save(true);
 
                         SyvatecService.Connection.Reload();
 
@@ -334,7 +334,7 @@ namespace Syvatec.Forms.Views {
                         Console.WriteLine ("SettingsPage.Save_Clicked: Throw Exceptions " + ex.Message);
                     }
                 } else {
-                    Connection con=ViewModel.Connection;
+                    Connection connection=ViewModel.Connection;
 
                     foreach (var setting in Connection.AddInSettings){
                         foreach (var ele in setting.Value.Properties){
@@ -346,8 +346,8 @@ namespace Syvatec.Forms.Views {
                         }
                     }
 
-                    con.AuthToken=null;
-                    con.Save(true);
+                    connection.AuthToken=null;
+                    connection.Save(true);
 
                     SyvatecService.Connection.Reload();
 
@@ -425,12 +425,12 @@ namespace Syvatec.Forms.Views {
             Syvatec.SyncQueue.RemoveAllTasks();
 
             try {
-                Connection con = ViewModel.Connection;
-                con.AuthToken=null;
-                con.LockSession=null;
-                con.StoreId=null;
+                Connection connection = ViewModel.Connection;
+                connection.AuthToken=null;
+                connection.LockSession=null;
+                connection.StoreId=null;
 
-                con.Timeout=TimeSpan.FromSeconds(15);
+                connection.Timeout=TimeSpan.FromSeconds(15);
 
                 ViewModel.Connected = false;
 
@@ -439,7 +439,7 @@ namespace Syvatec.Forms.Views {
                         await Syvatec.DisplayAlert(exception.Message);
                         return;
                     });
-                }, con, false, false, false)) {
+                }, connection, false, false, false)) {
 
                     await Task.Delay (50);
                     // Records exactly what succeeded, in the same order as the constructor and
@@ -454,7 +454,7 @@ namespace Syvatec.Forms.Views {
 
                     await ViewModel.EngageDependency ("<null>");
 
-                    DynamicObject[] _itemsSource_Store = await SyvatecService.GetLocalStore (con);
+                    DynamicObject[] _itemsSource_Store = await SyvatecService.GetLocalStore (connection);
 
                     Syvatec.InvokeOnMainThread(async ()=>{
                         if (_itemsSource_Store != null) {
@@ -533,12 +533,12 @@ namespace Syvatec.Forms.Views {
         }
 
         public void AddIn_Completed(object sender, EventArgs e){
-            Entry ctl = sender as Entry;
+            Entry entry = sender as Entry;
             // Assumes each entry sits four levels below the shared StackLayout, three levels below
             // its row view. Any other nesting makes view null, and nothing happens.
-            var view=(ctl.Parent.Parent.Parent.Parent as StackLayout)?.Children;
+            var view=(entry.Parent.Parent.Parent.Parent as StackLayout)?.Children;
             if (view!=null){
-                int idx=view.IndexOf(ctl.Parent.Parent.Parent as View);
+                int idx=view.IndexOf(entry.Parent.Parent.Parent as View);
                 // Enter on the last add-in field wraps to the first one. For example, with 3
                 // fields, index 2 goes to 0.
                 int next=idx+1>=view.Count ? 0 : idx+1;
