@@ -19,7 +19,7 @@ namespace Syvatec.Forms.Views
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class LoginPopupPage : PopupPage, IFABPage
     {
-        readonly IBarcodeReaderService service;
+        readonly IBarcodeReaderService barcodeReader;
 
         public LoginViewModel ViewModel { get; private set; }
 
@@ -28,7 +28,7 @@ namespace Syvatec.Forms.Views
         public LoginPopupPage()
         {
             this.InitializeComponent();
-            this.service = DependencyService.Get<IBarcodeReaderService>();
+            this.barcodeReader = DependencyService.Get<IBarcodeReaderService>();
 
             login.BindingContext = this.ViewModel = new LoginViewModel(this);
         }
@@ -340,7 +340,7 @@ namespace Syvatec.Forms.Views
             // Marks a camera scan as running so an NFC tag read during it is ignored; the flag is
             // cleared only when a login fails or an NFC read completes.
             scanning = true;
-            service?.Scan();
+            barcodeReader?.Scan();
         }
 
         private void PopupPage_Disappearing(object sender, EventArgs e)

@@ -23,7 +23,7 @@ namespace Syvatec.Forms.Views {
     }
 
     void SfButton_Clicked(object sender, EventArgs e) {
-      service?.Scan();
+      barcodeReader?.Scan();
     }
 
     public async Task OnAppeared() {

@@ -27,7 +27,7 @@ namespace Syvatec.Forms.Views {
         private bool storage_changed = false;
         private readonly bool Logged;
         private bool Saving = false;
-        readonly global::Syvatec.Forms.Services.IBarcodeReaderService service;
+        readonly global::Syvatec.Forms.Services.IBarcodeReaderService barcodeReader;
         readonly bool _init;
 
         private bool qrcode_reading = false;
@@ -45,7 +45,7 @@ namespace Syvatec.Forms.Views {
             Logged = SyvatecService.UserInfo != null;
             Syvatec.SettingsMode = !Logged;
             InitializeComponent ();
-            service=DependencyService.Get<IBarcodeReaderService> ();
+            barcodeReader=DependencyService.Get<IBarcodeReaderService> ();
 
             ViewModel = new SettingsViewModel (this) {
                 IsLogged = !_init
