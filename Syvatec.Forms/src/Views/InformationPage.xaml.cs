@@ -14,9 +14,9 @@ namespace Syvatec.Forms.Views
     public partial class InformationPage : ContentPage, IPageHasViewModel, ICanCancelClosePage
     {
         public InformationViewModel ViewModel { get; private set; }
-        int counter;
+        int logoTapCount;
 
-        System.Timers.Timer timer;
+        System.Timers.Timer tapResetTimer;
 
         object messageSubscriber;
         public InformationPage()
@@ -29,28 +29,28 @@ namespace Syvatec.Forms.Views
 
             // One-shot 1 s timer: each tap restarts it, so a pause of a second or more between
             // taps resets the count to zero.
-            timer = new System.Timers.Timer(1000.0d)
+            tapResetTimer = new System.Timers.Timer(1000.0d)
             {
                 Enabled = false,
                 AutoReset = false
             };
 
             // Runs on a thread-pool thread, not the UI thread.
-            timer.Elapsed += (s, e) => { counter = 0; };
+            tapResetTimer.Elapsed += (s, e) => { logoTapCount = 0; };
 
             TapGestureRecognizer tapGesture = new TapGestureRecognizer();
             // Stop before counting so a pending reset cannot fire mid-tap; the fourth tap within
             // the window shows the carousel.
             tapGesture.Tapped += (s, e) =>
             {
-                timer.Stop();
-                counter++;
+                tapResetTimer.Stop();
+                logoTapCount++;
 
-                if (counter > 3)
+                if (logoTapCount > 3)
                 {
                     ViewModel.ShowEasterEggs = true;
                 }
-                timer.Start();
+                tapResetTimer.Start();
             };
             logo.GestureRecognizers.Add(tapGesture);
 
