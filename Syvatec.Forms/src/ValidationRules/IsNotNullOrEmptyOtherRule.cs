@@ -18,14 +18,14 @@ namespace Syvatec.Forms.ValidationRules
         public async Task<bool> Check(T value)
         {
             // Other must be assigned before Check runs; a null Other throws.
-            T otherVale = Other.Value;
+            T otherValue = Other.Value;
             // Passes when at least one of the two fields holds non-blank text; fails only when
             // both are blank or non-string.
             if (string.IsNullOrWhiteSpace(value as string))
             {
-                return !string.IsNullOrWhiteSpace(otherVale as string);
+                return !string.IsNullOrWhiteSpace(otherValue as string);
             }
-            return !string.IsNullOrWhiteSpace(value as string) || !string.IsNullOrWhiteSpace(otherVale as string);
+            return !string.IsNullOrWhiteSpace(value as string) || !string.IsNullOrWhiteSpace(otherValue as string);
         }
     }
 }
