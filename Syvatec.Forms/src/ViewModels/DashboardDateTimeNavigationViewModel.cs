@@ -154,7 +154,7 @@ namespace Syvatec.Forms.ViewModels
 
             var MonthStart = new DateTime(CurrentDate.Year, CurrentDate.Month, 1);
             var MonthEnd = MonthStart.AddMonths(1).AddDays(-1);
-            int monthLenght = MonthEnd.Day;
+            int monthLength = MonthEnd.Day;
 
             // ToDictionary throws on a repeated date, so ItemsSource may hold only one entry per
             // calendar date. Max throws when no entry has a value, so at least one non-null value
@@ -178,7 +178,7 @@ namespace Syvatec.Forms.ViewModels
 
                 for (int j = start; j < 7; j++)
                 {
-                    if (day <= monthLenght)
+                    if (day <= monthLength)
                     {
                         Label label = new Label
                         {
