@@ -43,7 +43,7 @@ namespace Syvatec.Forms.ViewModels
 
         static bool updateAll;
 
-        string _udateAllCommandIcon;
+        string _updateAllCommandIcon;
 
         double _swipeWidthAction;
 
@@ -218,8 +218,8 @@ namespace Syvatec.Forms.ViewModels
 
         public string UpdateAllCommandIcon
         {
-            get => _udateAllCommandIcon;
-            set => SetProperty(ref _udateAllCommandIcon, value);
+            get => _updateAllCommandIcon;
+            set => SetProperty(ref _updateAllCommandIcon, value);
         }
 
         public double SwipeWidthAction
