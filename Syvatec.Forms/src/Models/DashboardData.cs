@@ -79,8 +79,8 @@ namespace Syvatec.Forms.Models
         string _valueSerie;
         [JsonIgnore] public string ValueSerie { get => _valueSerie; set => SetProperty(ref _valueSerie, value); }
 
-        string _valueCommpareTo;
-        [JsonIgnore] public string ValueCommpareTo { get => _valueCommpareTo; set => SetProperty(ref _valueCommpareTo, value); }
+        string _valueCompareTo;
+        [JsonIgnore] public string ValueCompareTo { get => _valueCompareTo; set => SetProperty(ref _valueCompareTo, value); }
 
         string _value;
         [JsonProperty("value")] public string Value { get => _value; set => SetProperty(ref _value, value); }
