@@ -82,22 +82,22 @@ namespace Syvatec.Forms.Services.WebSocket.Objects
             {
                 if (kitchendatetime_startdate.HasValue)
                 {
-                    var dif = DateTime.Now.Subtract(kitchendatetime_startdate.Value);
+                    var elapsed = DateTime.Now.Subtract(kitchendatetime_startdate.Value);
                     // Colouring applies only when at least one threshold is positive. Otherwise
                     // the Divider colour from the app resources is used.
                     if (Thresholds?.Any(i => i > 0) ?? false)
                     {
-                        int t;
-                        bool d = true;
+                        int thresholdIndex;
+                        bool pastAllThresholds = true;
                         // Thresholds are minutes, checked in order. The first one the elapsed time
                         // is below picks the colour by its index: with {5,10,15}, 7 minutes gives
                         // index 1, orange.
-                        for (t = 0; t < Thresholds.Length; t++)
+                        for (thresholdIndex = 0; thresholdIndex < Thresholds.Length; thresholdIndex++)
                         {
-                            if (dif.TotalMinutes < Thresholds[t])
+                            if (elapsed.TotalMinutes < Thresholds[thresholdIndex])
                             {
-                                d = false;
-                                switch (t)
+                                pastAllThresholds = false;
+                                switch (thresholdIndex)
                                 {
                                     case 0:
                                         BorderColor = Color.Green;
@@ -116,11 +116,11 @@ namespace Syvatec.Forms.Services.WebSocket.Objects
                             }
                         }
 
-                        // Past every threshold t equals Thresholds.Length, so with three
+                        // Past every threshold thresholdIndex equals Thresholds.Length, so with three
                         // thresholds the colour is fuchsia and with two it is red.
-                        if (d)
+                        if (pastAllThresholds)
                         {
-                            switch (t)
+                            switch (thresholdIndex)
                             {
                                 case 0:
                                     BorderColor = Color.Green;
@@ -139,7 +139,7 @@ namespace Syvatec.Forms.Services.WebSocket.Objects
                     }
                     else
                         BorderColor = (Color)Syvatec.App.Resources["Divider"];
-                    return $"{dif.Minutes}:{dif.Seconds:00}";
+                    return $"{elapsed.Minutes}:{elapsed.Seconds:00}";
                 }
                 BorderColor = (Color)Syvatec.App.Resources["Divider"];
                 return "N/D";
