@@ -7,7 +7,7 @@ namespace Syvatec.Forms.Services.WebSocket.Objects
         protected override void Dispose(bool disposing)
         {
             base.Dispose(disposing);
-            // The base envelope is disposed first; the flag then keeps pickinglistupdate from
+            // The base envelope is disposed first; the flag then keeps kitchenfborder from
             // being disposed twice on repeat calls.
             if (!this.disposed)
             {
