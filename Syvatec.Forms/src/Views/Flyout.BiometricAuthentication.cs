@@ -5,10 +5,10 @@ namespace Syvatec.Forms.Views
 {
     public partial class Flyout : Shell
     {
-        #region biometrics - would like tto be in the viewmodel, but currently need to be here in order to appease FlyoutFooterView.xaml
+        #region biometrics - would like to be in the viewmodel, but kept here beside the flyout's biometric menu item
         /// <summary>
-        /// Nested in Flyout so FlyoutFooterView.xaml can reference it; moving it out of Flyout
-        /// breaks that reference.
+        /// Nested in Flyout, whose GetBiometricAuthentication returns it for the biometric menu
+        /// item.
         /// </summary>
         public enum BiometricAuthenticationEnum
         {
