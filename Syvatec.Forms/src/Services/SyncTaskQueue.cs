@@ -158,7 +158,7 @@ namespace Syvatec.Forms.Services
             var message = new SyncUIMessage { Name = name, Status = status, Progress = status == SyncStatusEnum.Updated ? 1 : 0 };
             Syvatec.InvokeOnMainThread(() =>
             {
-                MessagingCenter.Send(SyvatecService.MessageHub as object, "SyncUI", message);
+                MessagingCenter.Send(SyvatecService.MessageHub, "SyncUI", message);
             });
         }
     }

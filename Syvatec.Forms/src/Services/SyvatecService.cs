@@ -100,7 +100,7 @@ namespace Syvatec.Forms.Services
 
                         Syvatec.InvokeOnMainThread(async () =>
                         {
-                            MessagingCenter.Send(SyvatecService.MessageHub as object, "IsLogged", false);
+                            MessagingCenter.Send(SyvatecService.MessageHub, "IsLogged", false);
                             await Syvatec.HomePage.Show();
                         });
                         retry = true;
@@ -740,7 +740,7 @@ namespace Syvatec.Forms.Services
 
                 Syvatec.InvokeOnMainThread(() =>
                 {
-                    MessagingCenter.Send(SyvatecService.MessageHub as object, "StorageStatus", Syvatec.GetStorageStatus());
+                    MessagingCenter.Send(SyvatecService.MessageHub, "StorageStatus", Syvatec.GetStorageStatus());
                 });
             });
         } // SyncAll
@@ -1407,7 +1407,7 @@ namespace Syvatec.Forms.Services
                                 {
                                     Syvatec.InvokeOnMainThread(() =>
                                     {
-                                        MessagingCenter.Send(SyvatecService.MessageHub as object, "SyncUI", message);
+                                        MessagingCenter.Send(SyvatecService.MessageHub, "SyncUI", message);
                                     });
                                 }
 
@@ -1477,7 +1477,7 @@ namespace Syvatec.Forms.Services
                                 {
                                     Syvatec.InvokeOnMainThread(() =>
                                     {
-                                        MessagingCenter.Send(SyvatecService.MessageHub as object, "SyncUI", message);
+                                        MessagingCenter.Send(SyvatecService.MessageHub, "SyncUI", message);
                                     });
                                 }
 
@@ -1541,7 +1541,7 @@ namespace Syvatec.Forms.Services
                                 {
                                     Syvatec.InvokeOnMainThread(() =>
                                     {
-                                        MessagingCenter.Send(SyvatecService.MessageHub as object, "SyncUI", message);
+                                        MessagingCenter.Send(SyvatecService.MessageHub, "SyncUI", message);
                                     });
                                 }
 
@@ -1626,7 +1626,7 @@ namespace Syvatec.Forms.Services
                 {
                     Syvatec.InvokeOnMainThread(() =>
                     {
-                        MessagingCenter.Send(SyvatecService.MessageHub as object, "SyncUI", message);
+                        MessagingCenter.Send(SyvatecService.MessageHub, "SyncUI", message);
                     });
                 }
 

@@ -201,7 +201,7 @@ namespace Syvatec.Forms.Services.WebSocket.Services
                 Polling = _reconnect.Enabled = _timer.Enabled = !result;
                 if (!result)
                 {
-                    Syvatec.InvokeOnMainThread(() => { MessagingCenter.Send(global::Syvatec.Forms.Services.SyvatecService.MessageHub as object, "WebSocketStatus", GetStatusColor(WebSocketConnectionState.Disconnected)); });
+                    Syvatec.InvokeOnMainThread(() => { MessagingCenter.Send(global::Syvatec.Forms.Services.SyvatecService.MessageHub, "WebSocketStatus", GetStatusColor(WebSocketConnectionState.Disconnected)); });
                 }
             }
         }
@@ -221,7 +221,7 @@ namespace Syvatec.Forms.Services.WebSocket.Services
                     // Connected is shown only once every service is registered. With no services
                     // this holds at once.
                     if (Services.Values.Count(i => i.Registered) == Services.Count)
-                        Syvatec.InvokeOnMainThread(() => { MessagingCenter.Send(global::Syvatec.Forms.Services.SyvatecService.MessageHub as object, "WebSocketStatus", GetStatusColor(WebSocketConnectionState.Connected)); });
+                        Syvatec.InvokeOnMainThread(() => { MessagingCenter.Send(global::Syvatec.Forms.Services.SyvatecService.MessageHub, "WebSocketStatus", GetStatusColor(WebSocketConnectionState.Connected)); });
                 }
                 else
                     Parallel.ForEach(Services.Values.Where(i => i.MessageMethod == message.envelope.method), (srv) => { srv.Engage.Invoke(message); });
@@ -265,7 +265,7 @@ namespace Syvatec.Forms.Services.WebSocket.Services
                     // Stored so the server's WSregister reply, matched by message id, can be tied
                     // back to this service.
                     srv.MessageId = msg.envelope.messageid;
-                    Syvatec.InvokeOnMainThread(() => { MessagingCenter.Send(global::Syvatec.Forms.Services.SyvatecService.MessageHub as object, "WebSocketStatus", GetStatusColor(WebSocketConnectionState.NotRegistered)); });
+                    Syvatec.InvokeOnMainThread(() => { MessagingCenter.Send(global::Syvatec.Forms.Services.SyvatecService.MessageHub, "WebSocketStatus", GetStatusColor(WebSocketConnectionState.NotRegistered)); });
                     try
                     {
                         // A failed send is swallowed and leaves this service unregistered, so the
