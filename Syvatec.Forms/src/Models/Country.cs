@@ -167,7 +167,7 @@ namespace Syvatec.Forms.Models
 			
 			// OneWay sync always sends a null date; otherwise the modify date's wall-clock
 			// DateTime is sent with its offset dropped, or null when none is given.
-			SqlQuery.date = SyncObj.Mode == SyncTypeEnum.OneWay ? null : ModifyDate == null ? (DateTime?)null : ModifyDate.GetValueOrDefault().DateTime;
+			SqlQuery.date = SyncObj.Mode == SyncTypeEnum.OneWay ? null : ModifyDate == null ? null : ModifyDate.GetValueOrDefault().DateTime;
 			// The order of values is positional and must match the column order the receiver
 			// expects; Id travels separately and Deleted is not sent.
 			SqlQuery.values = new object[]{Code,Description,ISO2AlfaCode,ISO3AlfaCode};

@@ -111,7 +111,7 @@ namespace Syvatec.Forms.Models
 			{
 				id = Id,
 				date = SyncObj.Mode == SyncTypeEnum.OneWay ? (default(DateTime?))
-						: (ModifyDate.HasValue ? ModifyDate.GetValueOrDefault().DateTime : (DateTime?)null),
+						: (ModifyDate.HasValue ? ModifyDate.GetValueOrDefault().DateTime : null),
 				values = new object[]
 				{
 					Code, Description, StateProvinceRaw, ReplaceWithRaw
