@@ -254,9 +254,9 @@ namespace Syvatec.Forms.Views {
             if (await ViewModel.Validate ()) {
                 // Looks up the selected store by id in the picker source. Code, description and
                 // country stay null when no entry matches.
-                ViewModel.StoreCode=(ecStore.DataSource as DynamicObject[]).Where(i=>i["id"].ToString()==(string)ViewModel.Values["Store"]).Select(i=>i["code"]?.ToString()).FirstOrDefault();
-                ViewModel.StoreDescription=(ecStore.DataSource as DynamicObject[]).Where(i=>i["id"].ToString()==(string)ViewModel.Values["Store"]).Select(i=>i["description"]?.ToString()).FirstOrDefault();
-                ViewModel.StoreCountry=(ecStore.DataSource as DynamicObject[]).Where(i=>i["id"].ToString()==(string)ViewModel.Values["Store"]).Select(i=>((i["address"] as DynamicObject)?["country"] as DynamicObject)?["code"]?.ToString()).FirstOrDefault();
+                ViewModel.StoreCode=(ecStore.DataSource as DynamicObject[]).Where(i=>i["id"].ToString()==ViewModel.Values["Store"]).Select(i=>i["code"]?.ToString()).FirstOrDefault();
+                ViewModel.StoreDescription=(ecStore.DataSource as DynamicObject[]).Where(i=>i["id"].ToString()==ViewModel.Values["Store"]).Select(i=>i["description"]?.ToString()).FirstOrDefault();
+                ViewModel.StoreCountry=(ecStore.DataSource as DynamicObject[]).Where(i=>i["id"].ToString()==ViewModel.Values["Store"]).Select(i=>((i["address"] as DynamicObject)?["country"] as DynamicObject)?["code"]?.ToString()).FirstOrDefault();
 
                if (truncate){
                     Preferences.Set("SplashImagePath", null);
