@@ -102,8 +102,7 @@ namespace Syvatec.Forms.Views
 
             ViewModel.Connection.Reload();
 
-            var p = Connectivity.NetworkAccess == NetworkAccess.Internet;
-            ViewModel.ShowFooter = p;
+            ViewModel.ShowFooter = Connectivity.NetworkAccess == NetworkAccess.Internet;
 
             // Subscribes and pushes only when no popup is open, so calling Show again while a
             // popup is visible neither stacks a second copy nor adds duplicate message handlers.
