@@ -156,7 +156,7 @@ namespace Syvatec.Forms.Parser
             char ch;
             do
                 ch = data[from++];
-            while (ch != ',');
+            while (ch != Constants.NEXT_ARG);
             return Parser.LoadAndCalculate(data, ref from, Constants.END_ARG_ARRAY, custom);
         }
     }
