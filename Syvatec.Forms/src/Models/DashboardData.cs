@@ -131,7 +131,7 @@ namespace Syvatec.Forms.Models
         public string TargetIconRaw
         {
             // Any other value, including null, clears the icon.
-            set => TargetIcon = value switch { "up" => "\ue8e5", "down" => "\ue8e3", "flat" => "\ue8e4", _ => null };
+            set => TargetIcon = value switch { "up" => Alias.trending_up, "down" => Alias.trending_down, "flat" => Alias.trending_flat, _ => null };
         }
 
         string targetIcon;

@@ -60,22 +60,22 @@ namespace Syvatec.Forms.ViewModels
             {
                 case LedTypeEnum.Battery:
                     Spacing = 8;
-                    Icon = "\uE1A5";
+                    Icon = global::Syvatec.Forms.Resources.Alias.battery_std;
                     break;
 
                 case LedTypeEnum.Memory:
                     Spacing = 12;
-                    Icon = "\uE322";
+                    Icon = global::Syvatec.Forms.Resources.Alias.memory;
                     break;
 
                 case LedTypeEnum.Storage:
                     Spacing = 14;
-                    Icon = "\uE2BD";
+                    Icon = global::Syvatec.Forms.Resources.Alias.cloud;
                     break;
 
                 case LedTypeEnum.WebSocket:
                     Spacing = 10;
-                    Icon = "\uE0E5";
+                    Icon = global::Syvatec.Forms.Resources.Alias.rss_feed;
                     break;
             }
 

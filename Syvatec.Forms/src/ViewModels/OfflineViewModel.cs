@@ -144,7 +144,7 @@ namespace Syvatec.Forms.ViewModels
                     () => { return !BaseSource?.Any(i => i.Status == SyncStatusEnum.Waiting || i.Status == SyncStatusEnum.Updating) ?? true; }
             );
 
-            UpdateAllCommandIcon = updateAll ? "\uE5CD" : "\uE86A";
+            UpdateAllCommandIcon = updateAll ? Alias.close : Alias.cached;
 
             RealmDB((r) =>
             {
@@ -157,13 +157,13 @@ namespace Syvatec.Forms.ViewModels
 
             ClassesName = baseSource.Select(i => i.ClassName).ToList();
 
-            UpdateAllCommandIcon = updateAll ? "\uE5CD" : "\uE86A";
+            UpdateAllCommandIcon = updateAll ? Alias.close : Alias.cached;
         }
 
         public void UpdateAll(bool updateAll)
         {
             Refresh();
-            UpdateAllCommandIcon = updateAll ? "\uE5CD" : "\uE86A";
+            UpdateAllCommandIcon = updateAll ? Alias.close : Alias.cached;
         }
 
         public void RefreshFilter()
@@ -199,7 +199,7 @@ namespace Syvatec.Forms.ViewModels
                 if (!BaseSource.Any(i => i.Status == SyncStatusEnum.Waiting || i.Status == SyncStatusEnum.Updating))
                 {
                     updateAll = false;
-                    UpdateAllCommandIcon = "\uE86A";
+                    UpdateAllCommandIcon = Alias.cached;
                 }
 
                 UpdateAllCommand.ChangeCanExecute();
@@ -285,7 +285,7 @@ namespace Syvatec.Forms.ViewModels
 
         public string SearchIcon
         {
-            get => string.IsNullOrEmpty(search)? "\uE8B6" : "\uEA76";
+            get => string.IsNullOrEmpty(search)? Alias.search : Alias.search_off;
         }
 
         bool searchBarIsVisible = false;

@@ -425,7 +425,7 @@ namespace Syvatec.Forms.ViewModels
                         var icon = new Label
                         {                           
                             Style = (Style)Syvatec.App.Resources["ICON"],
-                            Text = "\uE5C5",    //Keyboard arrow down
+                            Text = Alias.arrow_drop_down,    //Keyboard arrow down
                             HorizontalOptions = LayoutOptions.End,
                             VerticalOptions = LayoutOptions.Center
                         };

@@ -42,7 +42,7 @@ namespace Syvatec.Forms.Views
 
                 var iconLabel = new Label
                 {
-                    Text = "\ue889",
+                    Text = global::Syvatec.Forms.Resources.Alias.history,
                     Style = (Style)FindResource("ICON"),
                     VerticalOptions = LayoutOptions.Center
                 };

@@ -41,7 +41,7 @@ namespace Syvatec.Forms.Views
 
                 var icon = new Label
                 {
-                    Text = "\uE872",
+                    Text = global::Syvatec.Forms.Resources.Alias.delete,
                     TextColor = Color.White,
                     HorizontalOptions = LayoutOptions.Center,
                     VerticalOptions = LayoutOptions.Center,

@@ -27,7 +27,7 @@ namespace Syvatec.Forms.Views
         public bool IsTorchButtonVisible { get; set; }
         IBarcodeReader_InternalCamera Driver { get; set; }
 
-        public string FABImage => EnableReader ? "\uE5CD" : "\uF206";
+        public string FABImage => EnableReader ? global::Syvatec.Forms.Resources.Alias.close : global::Syvatec.Forms.Resources.Alias.qr_code_scanner;
         bool enableReader;
         public ZXingDataCapturePage(IBarcodeReader_InternalCamera driver)
         {

@@ -67,7 +67,7 @@ namespace Syvatec.Forms.Services.WebSocket.Objects
         public string table { get; set; }
         public string aliasid { get; set; }
 
-        private string waiterIcon = "\uE94C";
+        private string waiterIcon = global::Syvatec.Forms.Resources.Alias.contact_support;
 
 
         /// <summary>
