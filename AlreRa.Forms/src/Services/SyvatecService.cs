@@ -226,13 +226,13 @@ namespace AlreRa.Forms.Services
 		{
 			int result = -1;
 
-			String ported_uers = String.Empty;
+			String existingCustomerClause = String.Empty;
 			if (!String.IsNullOrEmpty(id))
 			{
-				ported_uers = $"existingcustomertoken({id})";
+				existingCustomerClause = $"existingcustomertoken({id})";
 			}
 
-			await Syvatec.Forms.Services.SyvatecService.RestService.MakeRequest<jsonRootobject, jsonResult>(Syvatec.Forms.Services.SyvatecService.Connection, $"/execservice.vcmd?commands=Loyalty_Email_Exists value({Uri.EscapeDataString(email)}) {ported_uers}", null,
+			await Syvatec.Forms.Services.SyvatecService.RestService.MakeRequest<jsonRootobject, jsonResult>(Syvatec.Forms.Services.SyvatecService.Connection, $"/execservice.vcmd?commands=Loyalty_Email_Exists value({Uri.EscapeDataString(email)}) {existingCustomerClause}", null,
 			async (success_result) =>
 			{
 				if (!success_result.success)
@@ -262,13 +262,13 @@ namespace AlreRa.Forms.Services
 
 			CheckResult result = new CheckResult() { code = -1, message = String.Empty };
 
-			String ported_uers = String.Empty;
+			String existingCustomerClause = String.Empty;
 			if (!String.IsNullOrEmpty(id))
 			{
-				ported_uers = $"existingcustomertoken({id})";
+				existingCustomerClause = $"existingcustomertoken({id})";
 			}
 
-			await Syvatec.Forms.Services.SyvatecService.RestService.MakeRequest<jsonRootobject, jsonResult>(Syvatec.Forms.Services.SyvatecService.Connection, $"/execservice.vcmd?commands=Loyalty_Phone_Exists value({phone.Replace("+", "%2B")}) {ported_uers}", null,
+			await Syvatec.Forms.Services.SyvatecService.RestService.MakeRequest<jsonRootobject, jsonResult>(Syvatec.Forms.Services.SyvatecService.Connection, $"/execservice.vcmd?commands=Loyalty_Phone_Exists value({phone.Replace("+", "%2B")}) {existingCustomerClause}", null,
 			async (success_result) =>
 			{
 				if (!success_result.success)
@@ -602,7 +602,7 @@ namespace AlreRa.Forms.Services
 		{
 			jsonValidateenrollment result = null;
 
-			var obj = new newtonsoft.JObject
+			var requestBody = new newtonsoft.JObject
 				{
 					{ "activationtoken", token },
 					{ "ActivationChoice", tokensource },
@@ -626,7 +626,7 @@ namespace AlreRa.Forms.Services
 			{
 				throw exception;
 			},
-			obj.ToString()
+			requestBody.ToString()
 			);
 
 			return result;
