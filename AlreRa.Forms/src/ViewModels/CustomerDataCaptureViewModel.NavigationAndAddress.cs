@@ -21,8 +21,8 @@ namespace AlreRa.Forms.ViewModels
     {
         private void CreateSummaryItem(StackLayout summary, string name, string label, string key)
         {
-            // The name is lowercased to match the keys in GetImageSource.
-            var icon = new Label { Style = (Style)Syvatec.Forms.Syvatec.App.Resources["ICON"], Text = GetImageSource(name.ToLower()), HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.Center };
+            // The name is lowercased to match the keys in GetSummaryIcon.
+            var icon = new Label { Style = (Style)Syvatec.Forms.Syvatec.App.Resources["ICON"], Text = GetSummaryIcon(name.ToLower()), HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.Center };
             icon.SetDynamicResource(Label.TextColorProperty, "OnSurface_Inactive");
             var summary_value = new Label { FontSize = 16  };
             summary_value.SetDynamicResource(Label.TextColorProperty, "OnSurface_Active");
@@ -46,7 +46,7 @@ namespace AlreRa.Forms.ViewModels
         /// Returns a single icon-font character for the ICON style. Unknown names give null, which
         /// leaves the icon empty.
         /// </summary>
-        private string GetImageSource(string name)
+        private string GetSummaryIcon(string name)
         {
             switch (name)
             {
