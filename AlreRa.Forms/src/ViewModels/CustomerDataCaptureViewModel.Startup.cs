@@ -57,7 +57,7 @@ namespace AlreRa.Forms.ViewModels
             }
         }
 
-        private async void GetCurrentStep()
+        private async void ShowFirstStep()
         {
             await Steps.First().SetCurrent();
             // The binding context is set only after the first step has been made current.

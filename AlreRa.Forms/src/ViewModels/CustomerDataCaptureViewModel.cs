@@ -322,7 +322,7 @@ namespace AlreRa.Forms.ViewModels
                         layout.Children.Add(step.ScrollView);
                     }
                     Syvatec.Forms.Syvatec.RealmDB(GetCurrentRealmCountry);
-                    GetCurrentStep();
+                    ShowFirstStep();
                 }
                 DynamicPagesCreated.Set();
             });
