@@ -398,11 +398,11 @@ namespace AlreRa.Forms.ViewModels
 
                 if (value)
                 {
-                    MessagingCenter.Subscribe<object, string>(obj, "Barcode", BarcodeSubscription);
+                    MessagingCenter.Subscribe<object, string>(messageSubscriber, "Barcode", BarcodeSubscription);
                 }
                 else
                 {
-                    MessagingCenter.Unsubscribe<object, string>(obj, "Barcode");
+                    MessagingCenter.Unsubscribe<object, string>(messageSubscriber, "Barcode");
                 }
             }
         }
@@ -411,7 +411,7 @@ namespace AlreRa.Forms.ViewModels
         /// Private token used as the subscriber key, so Unsubscribe removes only this view model's
         /// barcode subscription.
         /// </summary>
-        private object obj = new object();
+        private object messageSubscriber = new object();
 
         private async void BarcodeSubscription(object sender, string code)
         {

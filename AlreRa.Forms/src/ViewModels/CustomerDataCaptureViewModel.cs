@@ -689,7 +689,7 @@ namespace AlreRa.Forms.ViewModels
                 await Syvatec.Forms.Syvatec.DisplayAlert(headerText, finalMessageText.Replace("\\n", "\n"), null, Syvatec.Forms.Resources.AppResources.Done);
             // The modal is closed only after the alert is dismissed; the closed wizard takes no
             // scans (as Back on the first step).
-            MessagingCenter.Unsubscribe<object, string>(_page.obj, "Barcode");
+            MessagingCenter.Unsubscribe<object, string>(_page.messageSubscriber, "Barcode");
             await Syvatec.Forms.Syvatec.HideModal();
         }
     }

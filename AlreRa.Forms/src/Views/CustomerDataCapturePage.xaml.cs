@@ -22,13 +22,13 @@ namespace AlreRa.Forms.Views
         private readonly IBarcodeReaderService service;
         private bool reading;
         // The "Barcode" subscriber; the view model ends the subscription when the wizard closes after saving.
-        internal object obj;
+        internal object messageSubscriber;
 
         private bool disposed = false;
 
         public CustomerDataCapturePage(DynamicObject loyalty_customer = null)
         {
-            obj = new object();
+            messageSubscriber = new object();
             if (ToolbarItems.Count > 0) ToolbarItems.RemoveAt(0);
             InitializeComponent();
             service = DependencyService.Get<IBarcodeReaderService>();
@@ -54,11 +54,11 @@ namespace AlreRa.Forms.Views
 
             Syvatec.Forms.Syvatec.InvokeOnMainThread(() =>
             {
-                // Subscribes with obj as the subscriber, so the Unsubscribe in BackButton_Clicked,
-                // which uses the same obj, removes this handler (FinishDisplay does it too after a
+                // Subscribes with messageSubscriber as the subscriber, so the Unsubscribe in BackButton_Clicked,
+                // which uses the same messageSubscriber, removes this handler (FinishDisplay does it too after a
                 // save); any earlier subscription goes first, so there is one per page.
-                MessagingCenter.Unsubscribe<object, string>(obj, "Barcode");
-                MessagingCenter.Subscribe<object, string>(obj,"Barcode", BarcodeSubscription);
+                MessagingCenter.Unsubscribe<object, string>(messageSubscriber, "Barcode");
+                MessagingCenter.Subscribe<object, string>(messageSubscriber,"Barcode", BarcodeSubscription);
             });
         }
 
@@ -262,7 +262,7 @@ namespace AlreRa.Forms.Views
             }
             else
             {
-                MessagingCenter.Unsubscribe<object, string>(obj, "Barcode");
+                MessagingCenter.Unsubscribe<object, string>(messageSubscriber, "Barcode");
                 MessagingCenter.Send<object>(SyvatecService.MessageHub, "EnableBarcode");
                 await Syvatec.Forms.Syvatec.HideModal();
             }

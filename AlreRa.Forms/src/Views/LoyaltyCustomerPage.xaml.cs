@@ -17,12 +17,12 @@ namespace AlreRa.Forms.Views
         /// A private object used only as the subscriber key, so unsubscribing removes this page's
         /// handler and no other subscriber using the same message name.
         /// </summary>
-        private object msgCntr;
+        private object messageSubscriber;
         public LoyaltyCustomerViewModel ViewModel { get; set; }
 
         public LoyaltyCustomerPage(Result_LoyaltyCustomer customer)
         {
-            this.msgCntr = new object();
+            this.messageSubscriber = new object();
             InitializeComponent();
 
             // Set the BindingContext
@@ -30,7 +30,7 @@ namespace AlreRa.Forms.Views
 
             // Stays subscribed until CheckIfClose runs; until then the messaging centre keeps
             // calling this page.
-            MessagingCenter.Subscribe<object, string>(msgCntr, "RefreshLoyaltyCustomer", RefreshLoyaltyCustomerSubscription);
+            MessagingCenter.Subscribe<object, string>(messageSubscriber, "RefreshLoyaltyCustomer", RefreshLoyaltyCustomerSubscription);
         }
 
         private async void RefreshLoyaltyCustomerSubscription(object sender, string customer_id)
@@ -62,12 +62,12 @@ namespace AlreRa.Forms.Views
         {
             Syvatec.Forms.Syvatec.InvokeOnMainThread(() =>
             {
-                if (msgCntr != null)
+                if (messageSubscriber != null)
                 {
                     // Set to null after unsubscribing so a repeated close request does not
                     // unsubscribe twice; the page can always close, hence true.
-                    MessagingCenter.Unsubscribe<object, string>(msgCntr, "RefreshLoyaltyCustomer");
-                    msgCntr = null;
+                    MessagingCenter.Unsubscribe<object, string>(messageSubscriber, "RefreshLoyaltyCustomer");
+                    messageSubscriber = null;
                 }
             });
             return true;
