@@ -655,41 +655,41 @@ namespace AlreRa.Forms.ViewModels
                         _zipCode_Province = 1;
                     }
 
-                    var entryzpd = new Entry()
+                    var zipCodeEntry = new Entry()
                     {
                         Keyboard = Keyboard.Plain,
                         MaxLength = item.Length,
                         IsSpellCheckEnabled = false,
                         IsTextPredictionEnabled = false
                     };
-                    entryzpd.SetDynamicResource(VisualElement.StyleProperty, "Entry_OnSurface");
+                    zipCodeEntry.SetDynamicResource(VisualElement.StyleProperty, "Entry_OnSurface");
 
-                    entryzpd.Completed += _page.AddIn_Completed;
-                    entryzpd.Focused += _page.AddIn_Focused;
+                    zipCodeEntry.Completed += _page.AddIn_Completed;
+                    zipCodeEntry.Focused += _page.AddIn_Focused;
 
                     // Typed text is copied into the value by hand. Empty text clears it.
-                    entryzpd.TextChanged += (sender, e) =>
+                    zipCodeEntry.TextChanged += (sender, e) =>
                     {
-                        ValidatableObject<string> vos;
+                        ValidatableObject<string> zipCode;
 
-                        if ((vos = (validateable as ValidatableObject<string>)) == null) return;
+                        if ((zipCode = (validateable as ValidatableObject<string>)) == null) return;
 
                         if (String.IsNullOrEmpty(e.NewTextValue))
                         {
-                            vos.StringValue = null;
+                            zipCode.StringValue = null;
                         }
                         else
                         {
                             // Skipped when the value already equals the text in upper case, so if
                             // the setter changes the case the handler does not set it again.
-                            if (vos.StringValue == e.NewTextValue.ToUpper()) return;
+                            if (zipCode.StringValue == e.NewTextValue.ToUpper()) return;
 
                             try
                             {
 
                                 // An exception from the setter is swallowed, so the value keeps
                                 // its previous content.
-                                vos.StringValue = e.NewTextValue;
+                                zipCode.StringValue = e.NewTextValue;
 
                             }
                             catch (Exception)
@@ -701,7 +701,7 @@ namespace AlreRa.Forms.ViewModels
 
                     var entry_input = new SfTextInputLayout()
                     {
-                        InputView = entryzpd
+                        InputView = zipCodeEntry
                     };
 
                     entry_input.PropertyChanged += (object sender, PropertyChangedEventArgs e) =>
@@ -806,7 +806,7 @@ namespace AlreRa.Forms.ViewModels
                     Syvatec.Forms.Syvatec.InvokeOnMainThread(() =>
                     {
                         // The typed zip code shows while the city has no zip codes, else the picker of its zip codes.
-                        entryzpd.SetBinding(Entry.TextProperty, $"AddIn[{key}].StringValue", BindingMode.OneWay);
+                        zipCodeEntry.SetBinding(Entry.TextProperty, $"AddIn[{key}].StringValue", BindingMode.OneWay);
                         entry_input.SetBinding(VisualElement.IsVisibleProperty, "NoZipCodes");
                         BindInputLayout(entry_input, key);
                         choice.SetBinding(ChoicePicker.DataSourceProperty, "ZipCodes");
