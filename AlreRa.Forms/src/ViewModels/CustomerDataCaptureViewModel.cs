@@ -334,7 +334,7 @@ namespace AlreRa.Forms.ViewModels
             int next_count = steps.Count;
             // When existing data is being updated, this step is hidden through HideOnUpdatingFunc.
             steps.Add(new StepItem() { Index = steps.Count, Title = Syvatec.Forms.Resources.AppResources.SetPassword, ViewModel = this, HideOnUpdatingFunc = () => UpdatingData });
-            StackLayout lt = new StackLayout()
+            StackLayout passwordStepContent = new StackLayout()
             {
                 Margin = new Thickness(0, 0, 0, 0),
                 Padding = new Thickness(0),
@@ -371,7 +371,7 @@ namespace AlreRa.Forms.ViewModels
                 new SfSegmentItem(){Text=Syvatec.Forms.Resources.AppResources.Yes.ToUpper()  },
                 new SfSegmentItem(){Text=string.Empty}
             };
-            lt.Children.Add(grid);
+            passwordStepContent.Children.Add(grid);
             SfTextInputLayout input = null;
             // This builds a ValidatableObject<string>, the same type as Password, so the cast
             // always succeeds.
@@ -438,7 +438,7 @@ namespace AlreRa.Forms.ViewModels
                     ValidationMessage = Syvatec.Forms.Resources.AppResources.PasswordDoNotMatch
                 });
             }
-            lt.Children.Add(new Grid() { Children = { input, progressBar } });
+            passwordStepContent.Children.Add(new Grid() { Children = { input, progressBar } });
             input.HelperText = Syvatec.Forms.Resources.AppResources.Required;
             input.SetDynamicResource(VisualElement.StyleProperty, "InputLayout_OnSurface");
             Entry verify_entry = null;
@@ -476,7 +476,7 @@ namespace AlreRa.Forms.ViewModels
                     }
                 }
             };
-            lt.Children.Add(verify_input);
+            passwordStepContent.Children.Add(verify_input);
             verify_input.HelperText = Syvatec.Forms.Resources.AppResources.Required;
             verify_input.SetDynamicResource(VisualElement.StyleProperty, "InputLayout_OnSurface");
             if (validateable is ValidatableObject<string> validateable1)
@@ -621,12 +621,12 @@ namespace AlreRa.Forms.ViewModels
             };
             Grid buttonLayout = new Grid() { Margin = new Thickness(16, 12), Padding = 0 };
             buttonLayout.Children.Add(button);
-            lt.Children.Add(buttonLayout);
+            passwordStepContent.Children.Add(buttonLayout);
             // This is a spacer that keeps the Next button clear of the bottom edge when scrolling.
-            lt.Children.Add(new StackLayout() { HeightRequest = 72 });
+            passwordStepContent.Children.Add(new StackLayout() { HeightRequest = 72 });
             ScrollView scrollView = new ScrollView()
             {
-                Content = lt
+                Content = passwordStepContent
             };
             Grid.SetRow(scrollView, 1);
             // The password step was just appended, so Last() is that step.
