@@ -131,7 +131,7 @@ namespace AlreRa.Forms.Views
             revealButton.Style = (Style)Application.Current.Resources["TOOLBAR"];
             revealButton.HorizontalOptions = LayoutOptions.EndAndExpand;
             revealButton.Margin = new Thickness(8, 0);
-            revealButton.Clicked += ImageButton_Clicked;
+            revealButton.Clicked += SkipToLastStep_Clicked;
             revealButton.Text = "\uE16D";
             toolbar.Children.Add(revealButton);
             titleView.Children.Add(toolbar);
@@ -189,7 +189,7 @@ namespace AlreRa.Forms.Views
             {
                 Style = (Style)Application.Current.Resources["FABScan"]
             };
-            FAB.Clicked += SfButton_Clicked;
+            FAB.Clicked += ScanButton_Clicked;
             FAB.SetBinding(IsVisibleProperty, "BarcodeReaderAvailable");
             frontGrid.Children.Add(FAB);
 

@@ -179,7 +179,7 @@ namespace AlreRa.Forms.Views
                 await ViewModel.Validate();
             }
         }
-        private void SfButton_Clicked(object sender, EventArgs e)
+        private void ScanButton_Clicked(object sender, EventArgs e)
         {
             service?.Scan();
         }
@@ -277,7 +277,7 @@ namespace AlreRa.Forms.Views
             }
         }
 
-        private async void ImageButton_Clicked(object sender, EventArgs e)
+        private async void SkipToLastStep_Clicked(object sender, EventArgs e)
         {
             await ViewModel.Validate();
             // Jumps to the last enabled step whatever the validation result.
