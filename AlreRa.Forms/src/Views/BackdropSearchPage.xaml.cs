@@ -17,7 +17,7 @@ namespace AlreRa.Forms.Views
     public partial class BackdropSearchPage : Core.SfBackdropPage, IPageHasViewModel
     {
         bool reload_results = false;
-        private readonly IBarcodeReaderService service;
+        private readonly IBarcodeReaderService barcodeReader;
 
         public BackdropSearchViewModel ViewModel { get; private set; }
 
@@ -34,7 +34,7 @@ namespace AlreRa.Forms.Views
             ToolbarItems.Clear();
 
 
-            service = DependencyService.Get<IBarcodeReaderService>();
+            barcodeReader = DependencyService.Get<IBarcodeReaderService>();
             BindingContext = ViewModel = new BackdropSearchViewModel(this);
 
             if (DeviceInfo.Platform == DevicePlatform.iOS)
@@ -252,10 +252,10 @@ namespace AlreRa.Forms.Views
                 return;
             }
 
-            // If no barcode reader service is registered, service is null and no scan is started.
-            if (service != null)
+            // If no barcode reader service is registered, barcodeReader is null and no scan is started.
+            if (barcodeReader != null)
             {
-                await service.Scan();
+                await barcodeReader.Scan();
             }
         }
     }

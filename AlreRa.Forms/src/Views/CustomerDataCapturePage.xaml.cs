@@ -19,7 +19,7 @@ namespace AlreRa.Forms.Views
     {
         public CustomerDataCaptureViewModel ViewModel { get; set; }
 
-        private readonly IBarcodeReaderService service;
+        private readonly IBarcodeReaderService barcodeReader;
         private bool reading;
         // The "Barcode" subscriber; the view model ends the subscription when the wizard closes after saving.
         internal object messageSubscriber;
@@ -31,7 +31,7 @@ namespace AlreRa.Forms.Views
             messageSubscriber = new object();
             if (ToolbarItems.Count > 0) ToolbarItems.RemoveAt(0);
             InitializeComponent();
-            service = DependencyService.Get<IBarcodeReaderService>();
+            barcodeReader = DependencyService.Get<IBarcodeReaderService>();
             BindingContext = ViewModel = new CustomerDataCaptureViewModel(this);
             Init(loyalty_customer);
         }
@@ -181,7 +181,7 @@ namespace AlreRa.Forms.Views
         }
         private void ScanButton_Clicked(object sender, EventArgs e)
         {
-            service?.Scan();
+            barcodeReader?.Scan();
         }
 
         public async Task OnAppeared()

@@ -16,7 +16,7 @@ namespace AlreRa.Forms.Views
 	public partial class HomePage : ContentPage, IHomePage, IFABPage
 	{
 		public ViewModels.HomeViewModel ViewModel { get; private set; }
-        private readonly IBarcodeReaderService service;
+        private readonly IBarcodeReaderService barcodeReader;
         private readonly LoginPopupPage _loginPopup;
 
         public static bool RefreshTitleView { get; set; } = false;
@@ -26,7 +26,7 @@ namespace AlreRa.Forms.Views
 			InitializeComponent ();
 			home.BindingContext = ViewModel = new ViewModels.HomeViewModel ();
 
-            service = DependencyService.Get<IBarcodeReaderService>();
+            barcodeReader = DependencyService.Get<IBarcodeReaderService>();
 
             _loginPopup = new LoginPopupPage();
 
@@ -227,7 +227,7 @@ namespace AlreRa.Forms.Views
         {
             // Scanning is not started while a search or update is in progress.
             if (!ViewModel.IsBusy)
-                service?.Scan();
+                barcodeReader?.Scan();
         }
         public void SetTitleView()
         {
