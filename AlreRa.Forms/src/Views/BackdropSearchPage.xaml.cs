@@ -8,13 +8,13 @@ using AlreRa.Forms.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration;
 using Xamarin.Essentials;
-using Core = Syncfusion.XForms.Backdrop;
+using Backdrop = Syncfusion.XForms.Backdrop;
 using Syncfusion.XForms.Buttons;
 using Syncfusion.ListView.XForms;
 
 namespace AlreRa.Forms.Views
 {
-    public partial class BackdropSearchPage : Core.SfBackdropPage, IPageHasViewModel
+    public partial class BackdropSearchPage : Backdrop.SfBackdropPage, IPageHasViewModel
     {
         bool reload_results = false;
         private readonly IBarcodeReaderService barcodeReader;
