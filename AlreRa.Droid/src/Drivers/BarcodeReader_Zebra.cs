@@ -397,13 +397,13 @@ namespace AlreRa.Droid.Drivers
             {
                 try
                 {
-                    ScannerConfig cnfg = CurrentReader.GetConfig();             // Get the current config
-                    cnfg.DecoderParams.Ean8.Enabled = true;                     // Set EAN8 
-                    cnfg.DecoderParams.Ean13.Enabled = true;                    // Set EAN13 
-                    cnfg.DecoderParams.Code39.Enabled = true;                   // Set Code39 
-                    cnfg.DecoderParams.Code128.Enabled = true;                  // Set Code128
+                    ScannerConfig config = CurrentReader.GetConfig();           // Get the current config
+                    config.DecoderParams.Ean8.Enabled = true;                   // Set EAN8 
+                    config.DecoderParams.Ean13.Enabled = true;                  // Set EAN13 
+                    config.DecoderParams.Code39.Enabled = true;                 // Set Code39 
+                    config.DecoderParams.Code128.Enabled = true;                // Set Code128
 
-                    CurrentReader.SetConfig(cnfg);                              // Set the new configuration
+                    CurrentReader.SetConfig(config);                            // Set the new configuration
                 }
                 catch (ScannerException ex)
                 {
