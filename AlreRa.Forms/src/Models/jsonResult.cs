@@ -14,7 +14,7 @@ namespace AlreRa.Forms.Models
         /// <summary>
         /// Holds nothing to release; it only marks the object disposed.
         /// </summary>
-        protected virtual void Dispose(bool e)
+        protected virtual void Dispose(bool disposing)
         {
             if (!disposed)
             {

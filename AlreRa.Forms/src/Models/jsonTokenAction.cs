@@ -21,7 +21,7 @@ namespace AlreRa.Forms.Models
         /// <summary>
         /// Nothing to release; the flag only marks the object disposed.
         /// </summary>
-        protected virtual void Dispose(bool e)
+        protected virtual void Dispose(bool disposing)
         {
             if (!disposed)
             {
