@@ -150,8 +150,7 @@ namespace AlreRa.Droid.Drivers
                     var results = await CurrentReader.OpenAsync();
                     if (results.Code == Honeywell.AIDC.CrossPlatform.BarcodeReader.Result.Codes.SUCCESS || results.Code == Honeywell.AIDC.CrossPlatform.BarcodeReader.Result.Codes.READER_ALREADY_OPENED)
                     {
-                        var ok = await SetScannerAndSymbologySettings();
-                        return ok;
+                        return await SetScannerAndSymbologySettings();
                     }
                     else
                     {
@@ -205,8 +204,7 @@ namespace AlreRa.Droid.Drivers
             if (CurrentReader != null && CurrentReader.IsReaderOpened)
             {
                 Suspended_ContinuousScan = ContinuousScan;
-                var success = await Stop();
-                return success;
+                return await Stop();
             }
             return true;
         }
@@ -214,8 +212,7 @@ namespace AlreRa.Droid.Drivers
         {
             if (CurrentReader != null && !CurrentReader.IsReaderOpened)
             {
-                var success = await Start(Suspended_ContinuousScan);
-                return success;
+                return await Start(Suspended_ContinuousScan);
             }
             return true;
         }
