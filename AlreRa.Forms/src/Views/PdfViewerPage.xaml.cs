@@ -61,8 +61,7 @@ namespace AlreRa.Forms.Views
 
         private void PdfViewerControl_PageChanged(object sender, PageChangedEventArgs args)
         {
-            var last_p = args.IsLastPage;
-            epAgree.IsEnabled = last_p;
+            epAgree.IsEnabled = args.IsLastPage;
             // The down arrow is shown only while agree is still locked.
             epDown.IsVisible = !epAgree.IsEnabled;
         }
