@@ -162,11 +162,11 @@ namespace AlreRa.Forms.ViewModels
                         {
                             // The error text is shown only when both InputView and Content are an
                             // Entry.
-                            var validation = input.InputView is Entry && ((SfTextInputLayout)input).Content is Entry;
+                            var validation = input.InputView is Entry && input.Content is Entry;
                             var isvalid = validateable.Validate();
 
                             if (validation)
-                                ((SfTextInputLayout)input).HelperText = validateable.HasError ? validateable.Error : "";
+                                input.HelperText = validateable.HasError ? validateable.Error : "";
                         }
                     };
 
@@ -244,11 +244,11 @@ namespace AlreRa.Forms.ViewModels
                         }
                         else
                         {
-                            var validation = input.InputView is Entry && ((SfTextInputLayout)input).Content is Entry;
+                            var validation = input.InputView is Entry && input.Content is Entry;
                             var isvalid = validateable.Validate();
 
                             if (validation)
-                                ((SfTextInputLayout)input).HelperText = validateable.HasError ? validateable.Error : "";
+                                input.HelperText = validateable.HasError ? validateable.Error : "";
 
                         }
                     };
@@ -320,11 +320,11 @@ namespace AlreRa.Forms.ViewModels
                     {
                         if (!e.PropertyName.Equals("HasText")) return;
 
-                        var validation = input.InputView is Entry && ((SfTextInputLayout)input).Content is Entry;
+                        var validation = input.InputView is Entry && input.Content is Entry;
                         var isvalid = validateable.Validate();
 
                         if (validation)
-                            ((SfTextInputLayout)input).HelperText = validateable.HasError ? validateable.Error : "";
+                            input.HelperText = validateable.HasError ? validateable.Error : "";
                     };
 
                     stack.Children.Add(input);
