@@ -60,7 +60,7 @@ namespace AlreRa.Forms.ViewModels
             {
                 if (property.Primitive == "date")
                 {
-                    string? date = ((object?)data[property.name])?.ToString();
+                    string? date = data[property.name]?.ToString();
                     if (!String.IsNullOrEmpty(date))
                     {
                         // Expects the stored value in ISO form yyyy-MM-dd. For example
@@ -82,7 +82,7 @@ namespace AlreRa.Forms.ViewModels
                     }
                 }
                 else
-                    EnrollmentData[property].StringValue = ((object?)data[property.name])?.ToString() ?? String.Empty;
+                    EnrollmentData[property].StringValue = data[property.name]?.ToString() ?? String.Empty;
             }
         }
 
