@@ -379,7 +379,7 @@ namespace AlreRa.Forms.ViewModels
             validateable.Label = Syvatec.Forms.Resources.AppResources.NewPassword;
             validateable.StringValue = null;
             validateable.Mandatory = true;
-            Password = (ValidatableObject<string>)validateable;
+            Password = validateable;
             // The key carries the step index. The selection handler below looks the password up
             // again with this same key.
             string key = string.Format("password_{0}", next_count);
@@ -447,7 +447,7 @@ namespace AlreRa.Forms.ViewModels
             verify_validateable.Label = Syvatec.Forms.Resources.AppResources.VerifyPassword;
             verify_validateable.StringValue = null;
             verify_validateable.Mandatory = true;
-            VerifyPassword = (ValidatableObject<string>)verify_validateable;
+            VerifyPassword = verify_validateable;
             string verify_key = string.Format("verify_password_{0}", next_count);
             AddIn.TryAdd(verify_key, verify_validateable);
             steps[next_count].ValidatableAddIn.Add(verify_validateable);
