@@ -200,7 +200,7 @@ namespace AlreRa.Forms
                         Icon = new FontImageSource()
                         {
                             FontFamily = "Icons",
-                            Glyph = "\ue88a",
+                            Glyph = Syvatec.Forms.Resources.Alias.home,
                             Size = 24
                         },
                         Title = Syvatec.Forms.Resources.AppResources.Home,
@@ -273,7 +273,7 @@ namespace AlreRa.Forms
 #endif
                         })
                     };
-                    Flyout.ViewModel.ItemsExt["AlreRa_Search"] = new ItemMenuExt("\ue8b6", Syvatec.Forms.Resources.AppResources.Search);
+                    Flyout.ViewModel.ItemsExt["AlreRa_Search"] = new ItemMenuExt(Syvatec.Forms.Resources.Alias.search, Syvatec.Forms.Resources.AppResources.Search);
                     Syvatec.Forms.Syvatec.InvokeOnMainThread(() => menuItem.SetBinding(MenuItem.TextProperty, "ItemsExt[AlreRa_Search].Text"));
                     break;
 
@@ -302,7 +302,7 @@ namespace AlreRa.Forms
 #endif
                         })
                     };
-                    Flyout.ViewModel.ItemsExt["AlreRa_CustomerDataCapture"] = new ItemMenuExt("\ue89a", AppResources.CustomerDataCapture);
+                    Flyout.ViewModel.ItemsExt["AlreRa_CustomerDataCapture"] = new ItemMenuExt(Syvatec.Forms.Resources.Alias.loyalty, AppResources.CustomerDataCapture);
                     Syvatec.Forms.Syvatec.InvokeOnMainThread(() => menuItem.SetBinding(MenuItem.TextProperty, "ItemsExt[AlreRa_CustomerDataCapture].Text"));
                     break;
 
@@ -336,7 +336,7 @@ namespace AlreRa.Forms
 #endif
                             })
                         };
-                        Flyout.ViewModel.ItemsExt["AlreRa_CustomerWaitingForDoubleOptin"] = new ItemMenuExt("\uf1bb", AppResources.CustomerWaitingForDoubleOptin);
+                        Flyout.ViewModel.ItemsExt["AlreRa_CustomerWaitingForDoubleOptin"] = new ItemMenuExt(Syvatec.Forms.Resources.Alias.pending_actions, AppResources.CustomerWaitingForDoubleOptin);
                         Syvatec.Forms.Syvatec.InvokeOnMainThread(() => menuItem.SetBinding(MenuItem.TextProperty, "ItemsExt[AlreRa_CustomerWaitingForDoubleOptin].Text"));
                     }
                     break;
@@ -362,7 +362,7 @@ namespace AlreRa.Forms
                         })
                     };
 
-                    Flyout.ViewModel.ItemsExt["AlreRa_Logout"] = new ItemMenuExt("\ue8ac", Syvatec.Forms.Resources.AppResources.Logout);
+                    Flyout.ViewModel.ItemsExt["AlreRa_Logout"] = new ItemMenuExt(Syvatec.Forms.Resources.Alias.power_settings_new, Syvatec.Forms.Resources.AppResources.Logout);
                     Syvatec.Forms.Syvatec.InvokeOnMainThread(() => menuItem.SetBinding(MenuItem.TextProperty, "ItemsExt[AlreRa_Logout].Text"));
                     menuItem.SetDynamicResource(Shell.MenuItemTemplateProperty, "FooterMenuTemplate");
                     break;

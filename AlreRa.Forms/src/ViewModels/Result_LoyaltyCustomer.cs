@@ -102,7 +102,7 @@ namespace AlreRa.Forms.ViewModels
         [JsonIgnore]
         public StateProvince Province => StateProvinceRaw != null ? _address_StateProvince ??= Syvatec.Forms.Syvatec.RealmDB<StateProvince>(realm => realm.All<StateProvince>().Where(i => i.Code != null && i.Code.Equals(StateProvinceRaw)).FirstOrDefault()) : null;
         [JsonIgnore]
-        public string Image => "\uE89A";
+        public string Image => Alias.loyalty;
         /// <summary>
         /// Uses a fixed day/month/year pattern, e.g. 5 March 1990 gives 05/03/1990.
         /// </summary>
