@@ -66,7 +66,7 @@ namespace AlreRa.Forms.Views
                 Style = GetStyle("TOOLBAR"),
                 HorizontalOptions = LayoutOptions.EndAndExpand,
                 Margin = new Thickness(8, 0, 0, 0),
-                Text = "\uE8B6"
+                Text = Syvatec.Forms.Resources.Alias.search
             };
             engageSearchButton.SetBinding(VisualElement.IsVisibleProperty, new Binding("IsBackLayerRevealed"));
             engageSearchButton.Clicked += EngageSearch_Clicked;
@@ -76,7 +76,7 @@ namespace AlreRa.Forms.Views
                 Style = GetStyle("TOOLBAR"),
                 HorizontalOptions = LayoutOptions.EndAndExpand,
                 Margin = new Thickness(8, 0, 0, 0),
-                Text = "\uE145"
+                Text = Syvatec.Forms.Resources.Alias.add
             };
             addLoyaltyCustomerButton.SetBinding(VisualElement.IsVisibleProperty, new Binding("IsBackLayerRevealed", converter: inverter));
             addLoyaltyCustomerButton.Clicked += AddLoyaltyCustomer_Clicked;
@@ -86,7 +86,7 @@ namespace AlreRa.Forms.Views
                 Style = GetStyle("TOOLBAR"),
                 HorizontalOptions = LayoutOptions.End,
                 Margin = new Thickness(0),
-                Text = "\uE429"
+                Text = Syvatec.Forms.Resources.Alias.tune
             };
             tuningButton.SetBinding(VisualElement.IsVisibleProperty, new Binding("IsBackLayerRevealed", converter: inverter));
             tuningButton.Clicked += Tuning_Clicked;
@@ -116,11 +116,11 @@ namespace AlreRa.Forms.Views
                 Spacing = 4
             };
             searchFields.SetDynamicResource(VisualElement.BackgroundColorProperty, "SurfacePrimary");
-            searchFields.Children.Add(CreateSearchInput(AppResources.SearchByName, "\uE7FD", _searchName, "SearchName", SearchByName_Completed));
-            searchFields.Children.Add(CreateSearchInput(AppResources.SearchBySurname, "\uE7FB", _searchSurname, "SearchSurname", SearchBySurname_Completed));
-            searchFields.Children.Add(CreateSearchInput(AppResources.SearchByEmail, "\uE158", _searchEmail, "SearchEmail", SearchByEmail_Completed));
-            searchFields.Children.Add(CreateSearchInput(AppResources.SearchByPhone, "\uE0CD", _searchPhone, "SearchPhone", SearchByPhone_Completed));
-            searchFields.Children.Add(CreateSearchInput(AppResources.SearchByCard, "\uE8F7", _searchCard, "SearchCard", Entry_Completed));
+            searchFields.Children.Add(CreateSearchInput(AppResources.SearchByName, Syvatec.Forms.Resources.Alias.person, _searchName, "SearchName", SearchByName_Completed));
+            searchFields.Children.Add(CreateSearchInput(AppResources.SearchBySurname, Syvatec.Forms.Resources.Alias.people, _searchSurname, "SearchSurname", SearchBySurname_Completed));
+            searchFields.Children.Add(CreateSearchInput(AppResources.SearchByEmail, Syvatec.Forms.Resources.Alias.mail, _searchEmail, "SearchEmail", SearchByEmail_Completed));
+            searchFields.Children.Add(CreateSearchInput(AppResources.SearchByPhone, Syvatec.Forms.Resources.Alias.phone, _searchPhone, "SearchPhone", SearchByPhone_Completed));
+            searchFields.Children.Add(CreateSearchInput(AppResources.SearchByCard, Syvatec.Forms.Resources.Alias.card_membership, _searchCard, "SearchCard", Entry_Completed));
 
             bFAB = new SfButton { Style = GetStyle("FABScan") };
             bFAB.Clicked += bFAB_Clicked;

@@ -26,7 +26,7 @@ namespace AlreRa.Forms.Views {
         iconStyle = Application.Current.Resources["ICON"];
 
       var icon = new Label {
-        Text = "\uE89A",
+        Text = Syvatec.Forms.Resources.Alias.loyalty,
         Style = (Style)iconStyle,
         InputTransparent = true
       };
