@@ -91,7 +91,7 @@ namespace AlreRa.Forms.Views
                 Margin = new Thickness(8, 0)
             };
             closeBackLayerButton.Clicked += CloseBackLayer_Clicked;
-            closeBackLayerButton.Text = "\uE5CE";
+            closeBackLayerButton.Text = Syvatec.Forms.Resources.Alias.expand_less;
             stepsBar.Children.Add(closeBackLayerButton);
             titleView.Children.Add(stepsBar);
 
@@ -111,12 +111,12 @@ namespace AlreRa.Forms.Views
             backButton.Clicked += BackButton_Clicked;
             if (Device.RuntimePlatform == Device.iOS)
             {
-                backButton.Text = "\uE5E0";
+                backButton.Text = Syvatec.Forms.Resources.Alias.arrow_back_ios;
                 backButton.Margin = new Thickness(-8, 0, 16, 0);
             }
             else if (Device.RuntimePlatform == Device.Android)
             {
-                backButton.Text = "\uE5C4";
+                backButton.Text = Syvatec.Forms.Resources.Alias.arrow_back;
                 backButton.Margin = new Thickness(-8, 0, 24, 0);
             }
             toolbar.Children.Add(backButton);
@@ -132,7 +132,7 @@ namespace AlreRa.Forms.Views
             revealButton.HorizontalOptions = LayoutOptions.EndAndExpand;
             revealButton.Margin = new Thickness(8, 0);
             revealButton.Clicked += SkipToLastStep_Clicked;
-            revealButton.Text = "\uE16D";
+            revealButton.Text = Syvatec.Forms.Resources.Alias.low_priority;
             toolbar.Children.Add(revealButton);
             titleView.Children.Add(toolbar);
 

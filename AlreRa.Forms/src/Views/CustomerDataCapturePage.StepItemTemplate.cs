@@ -63,7 +63,7 @@ namespace AlreRa.Forms.Views
 
                 var validatedIcon = new Label
                 {
-                    Text = "\uE86C",
+                    Text = Syvatec.Forms.Resources.Alias.check_circle,
                     VerticalOptions = LayoutOptions.Center
                 };
                 validatedIcon.SetBinding(VisualElement.IsVisibleProperty, "Validated");
