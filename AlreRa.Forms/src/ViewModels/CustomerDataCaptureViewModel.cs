@@ -322,7 +322,7 @@ namespace AlreRa.Forms.ViewModels
                         layout.Children.Add(step.ScrollView);
                     }
                     Syvatec.Forms.Syvatec.RealmDB(GetCurrentRealmCountry);
-                    GetCurrentStep();
+                    ShowFirstStep();
                 }
                 DynamicPagesCreated.Set();
             });
@@ -334,7 +334,7 @@ namespace AlreRa.Forms.ViewModels
             int next_count = steps.Count;
             // When existing data is being updated, this step is hidden through HideOnUpdatingFunc.
             steps.Add(new StepItem() { Index = steps.Count, Title = Syvatec.Forms.Resources.AppResources.SetPassword, ViewModel = this, HideOnUpdatingFunc = () => UpdatingData });
-            StackLayout lt = new StackLayout()
+            StackLayout passwordStepContent = new StackLayout()
             {
                 Margin = new Thickness(0, 0, 0, 0),
                 Padding = new Thickness(0),
@@ -371,7 +371,7 @@ namespace AlreRa.Forms.ViewModels
                 new SfSegmentItem(){Text=Syvatec.Forms.Resources.AppResources.Yes.ToUpper()  },
                 new SfSegmentItem(){Text=string.Empty}
             };
-            lt.Children.Add(grid);
+            passwordStepContent.Children.Add(grid);
             SfTextInputLayout input = null;
             // This builds a ValidatableObject<string>, the same type as Password, so the cast
             // always succeeds.
@@ -379,7 +379,7 @@ namespace AlreRa.Forms.ViewModels
             validateable.Label = Syvatec.Forms.Resources.AppResources.NewPassword;
             validateable.StringValue = null;
             validateable.Mandatory = true;
-            Password = (ValidatableObject<string>)validateable;
+            Password = validateable;
             // The key carries the step index. The selection handler below looks the password up
             // again with this same key.
             string key = string.Format("password_{0}", next_count);
@@ -438,7 +438,7 @@ namespace AlreRa.Forms.ViewModels
                     ValidationMessage = Syvatec.Forms.Resources.AppResources.PasswordDoNotMatch
                 });
             }
-            lt.Children.Add(new Grid() { Children = { input, progressBar } });
+            passwordStepContent.Children.Add(new Grid() { Children = { input, progressBar } });
             input.HelperText = Syvatec.Forms.Resources.AppResources.Required;
             input.SetDynamicResource(VisualElement.StyleProperty, "InputLayout_OnSurface");
             Entry verify_entry = null;
@@ -447,7 +447,7 @@ namespace AlreRa.Forms.ViewModels
             verify_validateable.Label = Syvatec.Forms.Resources.AppResources.VerifyPassword;
             verify_validateable.StringValue = null;
             verify_validateable.Mandatory = true;
-            VerifyPassword = (ValidatableObject<string>)verify_validateable;
+            VerifyPassword = verify_validateable;
             string verify_key = string.Format("verify_password_{0}", next_count);
             AddIn.TryAdd(verify_key, verify_validateable);
             steps[next_count].ValidatableAddIn.Add(verify_validateable);
@@ -476,7 +476,7 @@ namespace AlreRa.Forms.ViewModels
                     }
                 }
             };
-            lt.Children.Add(verify_input);
+            passwordStepContent.Children.Add(verify_input);
             verify_input.HelperText = Syvatec.Forms.Resources.AppResources.Required;
             verify_input.SetDynamicResource(VisualElement.StyleProperty, "InputLayout_OnSurface");
             if (validateable is ValidatableObject<string> validateable1)
@@ -621,12 +621,12 @@ namespace AlreRa.Forms.ViewModels
             };
             Grid buttonLayout = new Grid() { Margin = new Thickness(16, 12), Padding = 0 };
             buttonLayout.Children.Add(button);
-            lt.Children.Add(buttonLayout);
+            passwordStepContent.Children.Add(buttonLayout);
             // This is a spacer that keeps the Next button clear of the bottom edge when scrolling.
-            lt.Children.Add(new StackLayout() { HeightRequest = 72 });
+            passwordStepContent.Children.Add(new StackLayout() { HeightRequest = 72 });
             ScrollView scrollView = new ScrollView()
             {
-                Content = lt
+                Content = passwordStepContent
             };
             Grid.SetRow(scrollView, 1);
             // The password step was just appended, so Last() is that step.
@@ -689,7 +689,7 @@ namespace AlreRa.Forms.ViewModels
                 await Syvatec.Forms.Syvatec.DisplayAlert(headerText, finalMessageText.Replace("\\n", "\n"), null, Syvatec.Forms.Resources.AppResources.Done);
             // The modal is closed only after the alert is dismissed; the closed wizard takes no
             // scans (as Back on the first step).
-            MessagingCenter.Unsubscribe<object, string>(_page.obj, "Barcode");
+            MessagingCenter.Unsubscribe<object, string>(_page.messageSubscriber, "Barcode");
             await Syvatec.Forms.Syvatec.HideModal();
         }
     }

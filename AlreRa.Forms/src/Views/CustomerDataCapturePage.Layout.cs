@@ -91,7 +91,7 @@ namespace AlreRa.Forms.Views
                 Margin = new Thickness(8, 0)
             };
             closeBackLayerButton.Clicked += CloseBackLayer_Clicked;
-            closeBackLayerButton.Text = "\uE5CE";
+            closeBackLayerButton.Text = Syvatec.Forms.Resources.Alias.expand_less;
             stepsBar.Children.Add(closeBackLayerButton);
             titleView.Children.Add(stepsBar);
 
@@ -111,12 +111,12 @@ namespace AlreRa.Forms.Views
             backButton.Clicked += BackButton_Clicked;
             if (Device.RuntimePlatform == Device.iOS)
             {
-                backButton.Text = "\uE5E0";
+                backButton.Text = Syvatec.Forms.Resources.Alias.arrow_back_ios;
                 backButton.Margin = new Thickness(-8, 0, 16, 0);
             }
             else if (Device.RuntimePlatform == Device.Android)
             {
-                backButton.Text = "\uE5C4";
+                backButton.Text = Syvatec.Forms.Resources.Alias.arrow_back;
                 backButton.Margin = new Thickness(-8, 0, 24, 0);
             }
             toolbar.Children.Add(backButton);
@@ -131,8 +131,8 @@ namespace AlreRa.Forms.Views
             revealButton.Style = (Style)Application.Current.Resources["TOOLBAR"];
             revealButton.HorizontalOptions = LayoutOptions.EndAndExpand;
             revealButton.Margin = new Thickness(8, 0);
-            revealButton.Clicked += ImageButton_Clicked;
-            revealButton.Text = "\uE16D";
+            revealButton.Clicked += SkipToLastStep_Clicked;
+            revealButton.Text = Syvatec.Forms.Resources.Alias.low_priority;
             toolbar.Children.Add(revealButton);
             titleView.Children.Add(toolbar);
 
@@ -189,7 +189,7 @@ namespace AlreRa.Forms.Views
             {
                 Style = (Style)Application.Current.Resources["FABScan"]
             };
-            FAB.Clicked += SfButton_Clicked;
+            FAB.Clicked += ScanButton_Clicked;
             FAB.SetBinding(IsVisibleProperty, "BarcodeReaderAvailable");
             frontGrid.Children.Add(FAB);
 
