@@ -103,10 +103,9 @@ namespace AlreRa.Forms.ViewModels
         }
 
         /// <summary>
-        /// BirthdayToString is always a formatted date once a customer exists, so this is also false
-        /// when Birthday is still at its minimum value.
+        /// False without a customer and when Birthday is still at its minimum value (no birthday).
         /// </summary>
-        public bool Birthday_IsVisible => CurrentCustomer != null && CurrentCustomer.Birthday != DateTime.MinValue && !string.IsNullOrEmpty(CurrentCustomer.BirthdayToString);
+        public bool Birthday_IsVisible => CurrentCustomer != null && CurrentCustomer.Birthday != DateTime.MinValue;
 
         public bool Email_IsVisible => !string.IsNullOrEmpty(CurrentCustomer?.Email);
 
