@@ -60,7 +60,7 @@ namespace AlreRa.Tests
 
             screen = app.Run("tap Report a problem");
             Assert.Contains("WebPage", screen);
-            Assert.Contains("web page: http://issues.example/content/generic-issue-collector.html?components=ALRERA", screen);
+            Assert.Contains("web page: https://issues.example/content/generic-issue-collector.html?components=ALRERA", screen);
             Assert.Contains("appname=AlreRa&version=1.0.1", screen);
             screen = app.Run("back");
             Assert.Contains("InformationPage", screen);

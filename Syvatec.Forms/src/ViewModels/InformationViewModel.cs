@@ -192,9 +192,9 @@ namespace Syvatec.Forms.ViewModels
 
                                 var body = $"components={components}&platform={platform}&device={device}&manufacturer={manufacturer}&osversion={osversion}&idiom={idiom}&appname={appname}&version={version}&usercode={usercode}&fullname={fullname}&host={host}&deviceid={deviceid}&deviceno={deviceno}&environment={environment}&store={store}&setups={setups}";
 
-                                // The whole report is passed as query parameters on a plain http
-                                // URL, so all these values travel in the URL itself.
-                                var url = $"http://issues.example/content/generic-issue-collector.html?{body}";
+                                // The whole report is passed as query parameters on an https
+                                // URL, so these values travel encrypted.
+                                var url = $"https://issues.example/content/generic-issue-collector.html?{body}";
 
                                 await Syvatec.Show(new WebPage(AppResources.ReportAProblem, url));
                             }
