@@ -34,12 +34,12 @@ namespace AlreRa.Tests
             await Account.Start(app);
             try
             {
-                Assert.Contains("Password changed", ChangePassword(Account.Password, "Demo5678"));
+                Assert.Contains("Password changed", ChangePassword(Account.Password, "Demo#5678"));
                 app.Run("answer OK");
                 Assert.False(ServerTakes(Account.Password));
-                Assert.True(ServerTakes("Demo5678"));
+                Assert.True(ServerTakes("Demo#5678"));
 
-                Assert.Contains("Password changed", ChangePassword("Demo5678", Account.Password));
+                Assert.Contains("Password changed", ChangePassword("Demo#5678", Account.Password));
                 app.Run("answer OK");
                 Assert.True(ServerTakes(Account.Password));
             }

@@ -550,7 +550,7 @@ namespace Syvatec.Forms.Services
             jsonGetstoreoperator result = null;
             try
             {
-                await RestService.MakeRequest<jsonRootobject, jsonGetstoreoperator>(Connection, $"/execservice.vcmd?commands=POSible_ValidateStoreOperator store({Connection.StoreId}) username({username}) password({password})", null,
+                await RestService.MakeRequest<jsonRootobject, jsonGetstoreoperator>(Connection, $"/execservice.vcmd?commands=POSible_ValidateStoreOperator store({Connection.StoreId}) username({Uri.EscapeDataString(username)}) password({Uri.EscapeDataString(password)})", null,
                     async (success_result) =>
                     {
                         try
@@ -1717,7 +1717,7 @@ namespace Syvatec.Forms.Services
         public static async Task<bool> ChangePassword(string old_password, string new_password)
         {
             bool result = false;
-            await RestService.MakeRequest<jsonRootobject, jsonRootobject>(Connection, $"/execservice.vcmd?commands=ChangeUserPassword oldpassword({old_password}) newpassword({new_password})", null,
+            await RestService.MakeRequest<jsonRootobject, jsonRootobject>(Connection, $"/execservice.vcmd?commands=ChangeUserPassword oldpassword({Uri.EscapeDataString(old_password)}) newpassword({Uri.EscapeDataString(new_password)})", null,
                 async (success_result) =>
                 {
                     using(success_result)
