@@ -398,18 +398,18 @@ namespace Syvatec.Forms.Services
                         {
                             if (Queue.IsEmpty)
                             {
-                                Queue.Enqueue(queued_event);
                                 first = true;
                             }
+                            Queue.Enqueue(queued_event);
                         }
 
-                        // Requests that are not first join the queue and block this worker thread
-                        // until the request ahead of them finishes. This thread is never the main
+                        // Requests that are not first have joined the queue inside the lock, so the
+                        // request ahead of them always finds their event when it finishes; they block
+                        // this worker thread until then. This thread is never the main
                         // thread, because calls made on the main thread are moved to Task.Run at
                         // the top of the method.
                         if (!first)
                         {
-                            Queue.Enqueue(queued_event);
                             queued_event.WaitOne();
                         }
                     }
@@ -722,14 +722,13 @@ namespace Syvatec.Forms.Services
                         {                            
                             if (Queue.IsEmpty)
                             {
-                                Queue.Enqueue(queued_event);
                                 first = true;
                             }
+                            Queue.Enqueue(queued_event);
                         }
 
                         if (!first)
                         {
-                            Queue.Enqueue(queued_event);
                             queued_event.WaitOne();
                         }
                     }
@@ -1040,14 +1039,13 @@ namespace Syvatec.Forms.Services
                         {
                             if (Queue.IsEmpty)
                             {
-                                Queue.Enqueue(queued_event);
                                 first = true;
                             }
+                            Queue.Enqueue(queued_event);
                         }
 
                         if (!first)
                         {
-                            Queue.Enqueue(queued_event);
                             queued_event.WaitOne();
                         }
                     }
@@ -1341,14 +1339,13 @@ namespace Syvatec.Forms.Services
                         {
                             if (Queue.IsEmpty)
                             {
-                                Queue.Enqueue(queued_event);
                                 first = true;
                             }
+                            Queue.Enqueue(queued_event);
                         }
 
                         if (!first)
                         {
-                            Queue.Enqueue(queued_event);
                             queued_event.WaitOne();
                         }
                     }
