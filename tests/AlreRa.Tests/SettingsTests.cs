@@ -125,6 +125,32 @@ namespace AlreRa.Tests
         }
 
         [Fact]
+        public void SettingsSaveWhoseLoginFailsLeavesThePageReadyToSaveAgain()
+        {
+            bool popup = AtLoginPopup();
+            if (popup || Saved() != (app.Host, false, "DEMO", "demo", "Demo1234", Milano, "MI01", "STORE")) SetUpFromTheLoginPopup();
+            app.Run("menu Settings");
+            app.Phone.WaitFor("SettingsPage", 10);
+            Gone("(busy)");
+            app.Run("tap Next", "tap Next");
+            void ServerPassword(string password) { lock (app.State.Lock) app.State.Users.First(u => (string)u["username"] == "demo")["password"] = password; }
+            ServerPassword("Other123");
+            try
+            {
+                app.Run("tap SAVE");
+                Has(app.Phone.WaitFor("Invalid", 15), "Invalid user name or password");
+                app.Run("answer OK");
+                var screen = Gone("(busy)", 5);
+                Has(screen, "SettingsPage");
+                Assert.DoesNotContain("(busy)", screen);
+            }
+            finally { ServerPassword("Demo1234"); }
+            app.Run("tap SAVE");
+            Assert.DoesNotContain("SettingsPage", Gone("SettingsPage"));
+            if (popup) LogOut();
+        }
+
+        [Fact]
         public void SettingsQrAfterThePasswordIsImportedByAScanAndWrittenToAnNfcTag()
         {
             bool popup = AtLoginPopup();

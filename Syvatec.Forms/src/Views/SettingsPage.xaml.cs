@@ -182,9 +182,8 @@ namespace Syvatec.Forms.Views {
 
             } finally {
                 ViewModel.IsBusy = false;
+                reading = false;
             }
-
-            reading = false;
         }
 
         /// <summary>
@@ -332,6 +331,12 @@ namespace Syvatec.Forms.Views {
 
                     } catch (Exception ex) {
                         Console.WriteLine ("SettingsPage.Save_Clicked: Throw Exceptions " + ex.Message);
+                        // The tables were not reset and the settings not saved, so the save stops
+                        // here and tells why instead of logging in as if it had succeeded.
+                        await Syvatec.DisplayAlert (ex.Message);
+                        Saving=false;
+                        ViewModel.IsBusy = false;
+                        return;
                     }
                 } else {
                     Connection connection=ViewModel.Connection;
@@ -368,8 +373,10 @@ namespace Syvatec.Forms.Views {
                     }, 
                     SyvatecService.Connection, false, truncate, true) 
                     ) {
-                        // On a failed login the page stays open. Saving and IsBusy stay set on
-                        // this path.
+                        // On a failed login the page stays open, no longer busy, so it can be
+                        // corrected and saved again.
+                        Saving=false;
+                        ViewModel.IsBusy = false;
                         return;
                     }
                 } finally {
