@@ -298,12 +298,12 @@ namespace Syvatec.Forms.ViewModels
 
             NavTitle = $"{months[CurrentDate.Month]} {CurrentDate.Year}";
             // This lambda reads CurrentDate when the filter runs, not when it is assigned.
-            Current.Filter = (list) => list.Where(i => i.datetime.Month == CurrentDate.Month).ToList();
+            Current.Filter = (list) => list.Where(i => i.datetime.Month == CurrentDate.Month && i.datetime.Year == CurrentDate.Year).ToList();
             Current.Init(new jsonChartData { datetime = CurrentDate, values = new List<double?> { 0 } });
 
             // Sum over double? skips nulls and yields 0 when nothing matches. A period whose
             // values total exactly 0 therefore also shows "No data".
-            double? monthSum = Current.ItemsSource.Where(i => i.datetime.Month == CurrentDate.Month).Sum(i => i.values[0]);
+            double? monthSum = Current.ItemsSource.Where(i => i.datetime.Month == CurrentDate.Month && i.datetime.Year == CurrentDate.Year).Sum(i => i.values[0]);
 
             if (monthSum != 0)
             {
