@@ -1002,18 +1002,20 @@ namespace AlreRa.Forms.ViewModels
                                     int index = 0;
                                     bool first = true;
 
-                                    var items = (DynamicObject[])picker.DataSource;
-                                    var datas = picker.SelectedItem as DynamicObject[];
+                                    // The field's own items (DataSource is their sorted list)
+                                    // picked in the popup; the value is made afresh from them.
+                                    var items = picker.DataSource;
+                                    var datas = picker.SelectedObjects ?? new[] { picker.SelectedObject };
+                                    validateable.StringValue = null;
 
                                     foreach (var data in datas)
                                     {
-                                        // The position is found by matching "id". No match gives
-                                        // -1 + 1 = 0.
-                                        index = items.ToList().IndexOf(items.Where(y => y["id"].Equals(data["id"])).FirstOrDefault()) + 1;
+                                        // The position of the picked item in the list. No match
+                                        // gives -1 + 1 = 0.
+                                        index = items.IndexOf(data) + 1;
                                         // Each position is padded with zeros and joined with
-                                        // commas. The value is appended to, not reset, so earlier
-                                        // contents stay in front. For example, positions 3 and 12
-                                        // give "0003,0012", on the condition that
+                                        // commas. For example, positions 3 and 12 give
+                                        // "0003,0012", on the condition that
                                         // RemoveCharactersFromEnd(5) leaves four digits.
                                         validateable.StringValue = string.Format("{0}{1}{2}", validateable.StringValue, first ? "" : ",", String.Format("0000{0}", index).RemoveCharactersFromEnd(5));
                                         first = false;
