@@ -215,6 +215,7 @@ namespace AlreRa.Forms.ViewModels
         public void CreateDynamicPages(Grid layout, DynamicObject data)
         {
             bool error = false;
+            Exception failure = null;
             // The view model is in update mode exactly when data is supplied.
             UpdatingData = data != null;
             List<StackLayout> summaries = new List<StackLayout>();
@@ -257,8 +258,9 @@ namespace AlreRa.Forms.ViewModels
                     {
                         CreateStepPages(layout, step, summaries, emailOrPhoneMandatory, EMail_FieldName, Mobile_FieldName, ref _zipCode_Province);
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        failure = ex;
                         error = true;
                     }
                 }
@@ -299,13 +301,14 @@ namespace AlreRa.Forms.ViewModels
                     {
                         // When activation is by email and email is already mandatory, no separate
                         // activation page is added.
-                        if (Setup.setup["AccountActivation_Mode"].ToString().ToLower() == "email" && Email.Mandatory) { }
+                        if (Setup.setup["AccountActivation_Mode"]?.ToString().ToLower() == "email" && Email?.Mandatory == true) { }
                         else
                             AddActivationPage(steps);
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    failure = ex;
                     error = true;
                 }
             }
@@ -323,6 +326,11 @@ namespace AlreRa.Forms.ViewModels
                     }
                     Syvatec.Forms.Syvatec.RealmDB(GetCurrentRealmCountry);
                     ShowFirstStep();
+                }
+                else
+                {
+                    // The form could not be built; the user is told why instead of an empty form.
+                    Syvatec.Forms.Syvatec.DisplayAlert(failure.Message);
                 }
                 DynamicPagesCreated.Set();
             });
