@@ -108,7 +108,7 @@ namespace AlreRa.Forms.ViewModels {
 				ChoicePicker choice = null;
 
 				// Default share of a row. Email, website and city take a full row, and DOB takes
-				// 0.2. These values are assigned to WidthRequest.
+				// 0.2. These values are the field's relative basis in the wrapping row.
 				var width = 0.5;				
 				// Every field must have an entry under this section's options. A missing key
 				// throws here before any control is built.
@@ -133,7 +133,6 @@ namespace AlreRa.Forms.ViewModels {
 					input.ErrorColor = Color.FromHex("#F30004");
 
 					choice = new ChoicePicker();
-					choice.WidthRequest = width;
 					choice.HorizontalOptions = LayoutOptions.FillAndExpand;
 					input.Content = choice;
 
@@ -374,7 +373,6 @@ namespace AlreRa.Forms.ViewModels {
 							Padding = 0,
 							BackgroundColor = Color.Transparent,								
 							Content = grid,
-							WidthRequest = width							
 						};
 					} else if (Stype.ToUpper() == "WEBSITE") {
 						// Keeps the text wrapped in square brackets. Pasting "ab" gives "[ab]". A
@@ -401,7 +399,6 @@ namespace AlreRa.Forms.ViewModels {
 							Padding = 0,
 							BackgroundColor = Color.Transparent,
 							Content = entry,
-							WidthRequest = width
 						};
 					} else if (Stype.ToUpper() == "DOB") {						
 
@@ -465,7 +462,6 @@ namespace AlreRa.Forms.ViewModels {
 							Padding = 0,
 							BackgroundColor = Color.Transparent,
 							Content = entry,
-							WidthRequest = width 
 						};
 
 					} else {
@@ -478,7 +474,6 @@ namespace AlreRa.Forms.ViewModels {
 							Padding = 0,
 							BackgroundColor = Color.Transparent,
 							Content = entry,
-							WidthRequest = width
 						};
 					}
 
@@ -512,6 +507,7 @@ namespace AlreRa.Forms.ViewModels {
 					view.Content = input;
 				}
 								
+				FlexLayout.SetBasis(view, new FlexBasis((float)width, true));
 				flex.Children.Add(view);
 			}
 			
